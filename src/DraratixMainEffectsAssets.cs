@@ -1,0 +1,55 @@
+using System.IO;
+using UnityEngine;
+
+namespace EvsaVel.Stage3Preview {
+public static class DraratixMainEffectsAssets{
+ public static Vector3 FlareScale,StreakScale,ShellScale; public static Material BulletMaterial;
+ /// <summary>
+ /// Loads once, guarded by BulletMaterial; the muzzle layout must match the expected two-layer
+ /// shape exactly or loading throws, so StreakScale and FlareScale always come from known layers.
+ /// </summary>
+ public static void Load(){ if(BulletMaterial)return; DraratixCombatAssets.Load(); DraratixMainSourceCurves.Load(); var n=DraratixMainSourceCurves.Muzzle; if(n.Length!=2||n[0].kind!=1||n[0].texture!=1794748831u||n[1].kind!=3||n[1].mesh!=3467831543u||n[1].texture!=2703861132u) throw new InvalidDataException("Main actual presentation root E59FBB34"); StreakScale=n[0].scale; FlareScale=n[1].scale; ShellScale=Vector3.zero; foreach(var b in DraratixMainSourceCurves.Bullet){ if(b.texture!=2902944246u) throw new InvalidDataException("Main bullet layered texture"); }
+   // Every bullet layer was checked to use the same texture above, so the first layer's texture
+   // stands for all of them.
+   BulletMaterial=DraratixNativeMainMaterial.Create(DraratixCombatAssets.Textures[DraratixMainSourceCurves.Bullet[0].texture],2u);
+ }
+ /// <summary>
+ /// Throws unless the shader exposes blend controls; optional properties are set only when present,
+ /// so one routine serves several shader variants.
+ /// </summary>
+ public static Material Additive(uint texture){ DraratixCombatAssets.Load(); var m=DraratixEffectMaterial.Create(); if(!m.HasProperty("_SrcBlend")||!m.HasProperty("_DstBlend")) throw new InvalidDataException("Main effect requires additive blend controls"); m.name="OriginalMainAdditive_"+texture.ToString("X8"); m.mainTexture=DraratixCombatAssets.Textures[texture]; m.SetFloat("_SrcBlend",(float)UnityEngine.Rendering.BlendMode.SrcAlpha); m.SetFloat("_DstBlend",(float)UnityEngine.Rendering.BlendMode.One); foreach(var p in new[]{"_Cloud1Tex","_Cloud2Tex","_RemapTex"}) if(m.HasProperty(p))m.SetTexture(p,Texture2D.whiteTexture); foreach(var p in new[]{"_Boost","_AlphaBoost"}) if(m.HasProperty(p))m.SetFloat(p,1); if(m.HasProperty("_AlphaBias"))m.SetFloat("_AlphaBias",0); if(m.HasProperty("_Cull"))m.SetFloat("_Cull",0); if(m.HasProperty("_ZWrite"))m.SetFloat("_ZWrite",0); if(m.HasProperty("_TintColor"))m.SetColor("_TintColor",Color.white); if(m.HasProperty("_Color"))m.SetColor("_Color",Color.white); m.EnableKeyword("DISABLEREMAP"); m.renderQueue=3000; return m; }
+}
+
+[DefaultExecutionOrder(10540)] public sealed class DraratixMainEffects:MonoBehaviour{
+ private const int Pool=64;
+ private sealed class Flash{public GameObject root;public Transform[] layers;public Renderer[] renderers;public Transform muzzle;public Quaternion launch,attachmentRotation;public Vector3 origin;public float started;public bool active;public MaterialPropertyBlock block=new MaterialPropertyBlock();}
+ private readonly Flash[] flashes=new Flash[Pool];private Material[] materials;private Mesh quad;private DraratixPilot pilot;
+ public int Pulses,RenderedFrames,CameraVisibleFrames,Dropped,SourceCurveSamples,Merged,PeakActive;
+ public float LargestLayerDimension,MaximumAlpha,AttachmentError;
+ /// <summary>
+ /// AdditiveBlend compares against 5 and 1, the numeric values of BlendMode.SrcAlpha and
+ /// BlendMode.One set in Additive.
+ /// </summary>
+ public bool Ready=>materials!=null;public string ShaderName=>materials==null?"":materials[0].shader.name;public bool AdditiveBlend=>materials!=null&&materials[0].GetFloat("_SrcBlend")==5f&&materials[0].GetFloat("_DstBlend")==1f;
+
+ void Awake(){pilot=GetComponent<DraratixPilot>();}
+ /// <summary>
+ /// Two triangles over a unit quad centred on the origin, so layer scale maps directly to world
+ /// size.
+ /// </summary>
+ void Start(){DraratixMainEffectsAssets.Load();DraratixMainSourceCurves.Load();quad=new Mesh{name="Host quad for source EFXB type1 main layers"};quad.vertices=new[]{new Vector3(-.5f,-.5f,0),new Vector3(.5f,-.5f,0),new Vector3(-.5f,.5f,0),new Vector3(.5f,.5f,0)};quad.uv=new[]{Vector2.zero,Vector2.right,Vector2.up,Vector2.one};quad.triangles=new[]{0,1,2,1,3,2};quad.RecalculateBounds();
+  // Material order follows Muzzle order; ShaderName and AdditiveBlend read index 0.
+  materials=new[]{DraratixMainEffectsAssets.Additive(DraratixMainSourceCurves.Muzzle[0].texture),DraratixMainEffectsAssets.Additive(DraratixMainSourceCurves.Muzzle[1].texture)};
+  for(int i=0;i<flashes.Length;i++)flashes[i]=new Flash();
+ }
+ /// <summary>
+ /// Flashes are only hidden here, not destroyed, so the pool can be reused after re-enabling.
+ /// </summary>
+ public void Clear(){var original=GetComponent<DraratixOriginalParticleEffects>();if(original!=null)original.Clear(0);foreach(var f in flashes)if(f!=null){f.active=false;if(f.root)f.root.SetActive(false);}}
+ /// <summary>
+ /// Materials and the quad are created per instance in Start, so they are destroyed here to avoid
+ /// leaking them.
+ /// </summary>
+ void OnDisable(){Clear();}void OnDestroy(){Clear();foreach(var f in flashes)if(f!=null&&f.root)Object.Destroy(f.root);if(materials!=null)foreach(var m in materials)Object.Destroy(m);if(quad)Object.Destroy(quad);}
+}
+}
