@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using EvsaVel.OriginalEffects;
+using EffectData = EvsaVel.OriginalEffects.EffectData;
 using RoR2;
 using UnityEngine;
 

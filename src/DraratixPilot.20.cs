@@ -23,56 +23,6 @@ namespace EvsaVel.Stage3Preview
 {
     sealed partial class DraratixPilot
     {
-        [Serializable]
-        sealed class MoonVerticalCase
-        {
-            public string direction;
-            public bool drop;
-            public int startHeight;
-            public int lateral;
-            public bool started;
-            public int samples;
-            public bool sourceDropBind;
-            public bool realMovement;
-            public float rise;
-            public float seconds;
-            public float distance;
-            public float maxWriteError;
-            public bool gravityOwned = true;
-            public bool realContact;
-            public bool landingPose;
-            public bool gravityRestored = true;
-            public bool fullVelocityComposed = true;
-        }
-
-        [Serializable]
-        sealed class MoonVerticalCheck
-        {
-            public int boundarySamples;
-            public int referenceSamples;
-            public bool parameterValues;
-            public bool nativeReferences;
-            public float maxBoundaryError;
-            public float maxSlotError;
-            public float maxDeltaError;
-            public float maxGravityError;
-            public float maxClockError;
-            public float maxYawError;
-            public float maxIntegrationError;
-            public bool nativeGravityBounds;
-            public bool stepIntegration;
-            public bool airIncomingCaptured;
-            public bool pauseFrozen;
-            public bool cleanup;
-            public bool weaponCancelRestores;
-            public bool BDCancelRestores;
-            public bool stepCancelRestores;
-            public bool movingKUnaffected;
-            public bool temporaryFloorRemoved;
-            public bool hostGravityRestored;
-            public bool hostAccelerationRestored;
-        }
-
         IEnumerator MoonVerticalSmoke()
         {
             // When this flag file exists it is consumed and only the gravity-cancel smoke runs.

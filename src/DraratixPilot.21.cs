@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using RoR2;
 using RoR2.UI;
 using KinematicCharacterController;
-using Modding;
+using RoR2.Modding;
 using HG;
 
 namespace EvsaVel.Stage3Preview

@@ -11,7 +11,6 @@ using UI = UnityEngine.UI;
 
 namespace EvsaVel.Stage3Preview
 {
-    [DefaultExecutionOrder(-100)]
     public sealed partial class DraratixPilot : MonoBehaviour
     {
         /// <summary>
@@ -559,16 +558,5 @@ namespace EvsaVel.Stage3Preview
         /// </summary>
         public readonly List<SourceShotTrace> SourceShotHistory = new List<SourceShotTrace>();
         readonly List<PodRelease> podReleases = new List<PodRelease>();
-        /// <summary>
-        /// Serialized by public field name like the other records, so renaming a field renames its
-        /// key in the output.
-        /// </summary>
-        [Serializable] public sealed class SourceShotTrace
-        {
-            public bool right;
-            public string action;
-            public float yaw, pitch, interval, first, firstTarget, payload, payloadTarget, rate;
-            public int index;
-        }
     }
 }

@@ -24,46 +24,6 @@ namespace EvsaVel.Stage3Preview
 {
     public sealed partial class DraratixPilot : MonoBehaviour
     {
-        sealed class SpecialMoveCase
-        {
-            public string direction;
-            public bool drop;
-            public bool started;
-            public bool leftGround;
-            public bool realGroundContact;
-            public bool landingPose;
-            public bool mainBlockedInMoon;
-            public bool rate140;
-            public float start;
-            public float end;
-            public float rise;
-            public float seconds;
-            public float minimumHeight;
-            public Vector3 positionError;
-        }
-
-        sealed class SpecialMoveCheck
-        {
-            public string failure;
-            public bool frontBackDirections;
-            public bool dropLowersApex;
-            public bool dropShortensAirTime;
-            public bool allGroundContacts;
-            public bool controlledFloorForStep;
-            public bool groundStepStaysGrounded;
-            public bool groundStepCancel;
-            public bool controlledFloorRemoved;
-            public bool sideEarlyMainBlocked;
-            public bool sideMainCancel;
-            public bool emptyMainCancelFalls;
-            public float stepStartY;
-            public float stepEndY;
-            public float frontDistance;
-            public float backDistance;
-            public int stepUngroundedFrames;
-            public bool bdCanOverrideDrop;
-        }
-
         /// <summary>
         /// Runs front and back special melees, each with and without a drop, then a ground-step
         /// cancel, side-move cancels and a dash override. It writes the results to
@@ -251,37 +211,6 @@ namespace EvsaVel.Stage3Preview
             json += "]}";
             File.WriteAllText(EvidencePath("special_melee_smoke.json"), json);
             Debug.Log("[EvsaVel.Playable] SPECIAL_MELEE " + JsonUtility.ToJson(result));
-        }
-
-        sealed class SphericalBlastCheck
-        {
-            public bool nativeEnemyDamaged;
-            public bool originalNativeComposition;
-            public bool realMissileDetonation;
-            public bool visible;
-            public bool persistsDuringPulses;
-            public bool sourceRadiusGrows;
-            public bool threeDimensionalBounds;
-            public bool originalSphereMesh;
-            public bool notBillboard;
-            public bool threeShells;
-            public bool noExtraCollision;
-            public bool sourceLifetime;
-            public bool damageTimingPreserved;
-            public bool atlasSingleCell;
-            public bool sourceHitBinding;
-            public bool cleansUp;
-            public float firstRadius;
-            public float lastRadius;
-            public float diameter;
-            public float aspectError;
-            public float seconds;
-            public int zones;
-            public int pulses;
-            public int visibleFrames;
-            public int sphereVertices;
-            public string meshKey;
-            public float damage;
         }
 
         /// <summary>

@@ -23,6 +23,7 @@ using UnityEngine.Rendering;
 using static UnityEngine.Object;
 using RoR2.Audio;
 using EvsaVel.OriginalEffects;
+using EffectData = EvsaVel.OriginalEffects.EffectData;
 namespace EvsaVel.Stage3Preview;
 public sealed partial class DraratixPilot:MonoBehaviour{
  private IEnumerator SourceStepSmokeBody(StepEffectsCheck e){

@@ -41,7 +41,6 @@ namespace EvsaVel.Stage3Preview
         public DraratixBDInputSelector BDInputSelector;
         public int BDInputDecisions, BDInputLastMask;
         public uint BDInputLastChoice;
-        enum BDFlowPath { None, Interact, Source, Run, Evasion, Release, Error }
         BDFlowPath captureBDFlow;
         float bdFlowAge;
         bool qaMainStartupBypass;
@@ -49,7 +48,6 @@ namespace EvsaVel.Stage3Preview
         bool qaBDTurnInput;
         int qaBDTurnMask;
         Vector3 qaBDTurnCamera;
-        enum BDTurnPath { None, Source, Normal, Reverse, Run, Held, Release, Evasion, Error }
         BDTurnPath captureBDTurnPath;
         float bdTurnQAAge;
         public int NativeRunStartSerial;

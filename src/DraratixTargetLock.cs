@@ -20,7 +20,7 @@ public sealed class DraratixTargetLock : MonoBehaviour {
     public float MaxCameraError;
     DraratixPilot pilot; float occludedAt = -1f;
     float scanAt; object cameraData; FieldInfo angles;
-    CameraModes.CameraModeBase cameraMode;
+    RoR2.CameraModes.CameraModeBase cameraMode;
     Font font;
     bool warned;
     static readonly FieldInfo guiHint = typeof(InputBindingDisplayController).GetField("guiLabel", BindingFlags.Instance | BindingFlags.NonPublic);

@@ -12,6 +12,7 @@ using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
+using Debug = UnityEngine.Debug;
 
 namespace EvsaVel.Stage3Preview
 {

@@ -271,7 +271,7 @@ Pulse Create(int kind){
   l.Renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;l.Renderer.receiveShadows=false;layers.Add(l);}
  p.Layers=layers.ToArray();p.Root.SetActive(false);return p;
  }catch{if(p.Sprite!=null)p.Sprite.Dispose();if(p.Model!=null)p.Model.Dispose();Object.Destroy(p.Root);throw;}}
-public bool Play(int kind,Vector3 origin,Vector3 direction,Transform attachment,Quaternion? explicitBasis=null){
+public bool Play(int kind,Vector3 origin,Vector3 direction,Transform attachment=null,Quaternion? explicitBasis=null){
  if(!Ready)return false;
  return PlayPreparedPulse059(kind,origin,direction,attachment,explicitBasis);
 }

@@ -15,10 +15,7 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using static EvsaVel.Draratix;
-using static EvsaVel.LoadoutAPI;
-using static EvsaVel.DraratixContent;
-using static EvsaVel.RawSurvivorAPI;
+using static EvsaVel.Stage3Preview.DraratixContent;
 
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;

@@ -3,10 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 using UnityEngine;
-using static EvsaVel.Draratix;
-using static EvsaVel.LoadoutAPI;
-using static EvsaVel.DraratixContent;
-using static EvsaVel.RawSurvivorAPI;
+using static EvsaVel.Stage3Preview.DraratixContent;
 
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
