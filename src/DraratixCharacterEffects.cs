@@ -254,6 +254,12 @@ public sealed partial class DraratixCharacterEffects:MonoBehaviour {
    Parallel.For(0,jobs.Length,ModelWorkers,i=>jobs[i].Evaluate());foreach(var job in jobs)ReturnModelJob(job);}}
   void ReleaseModelJobs(){if(drawNodes!=null)foreach(var node in drawNodes)if(node!=null)foreach(var pass in node.Passes){foreach(var job in pass.Jobs)ReturnModelJob(job);pass.Jobs.Clear();pass.Used=0;}modelJobs.Clear();}
   /// <summary>
+  /// One stack per mesh for unlit (0) and lit (1) jobs, since only lit jobs carry the lighting
+  /// arrays. Rent and return run on the main thread only (workers just Evaluate), so no lock.
+  /// </summary>
+  static ModelJob RentModelJob(DraratixCombatAssets.Geometry g,bool lit){if(!modelJobPool.TryGetValue(g,out var pools))modelJobPool.Add(g,pools=new[]{new Stack<ModelJob>(),new Stack<ModelJob>()});var pool=pools[lit?1:0];return pool.Count>0?pool.Pop():new ModelJob(g.positions.Length,lit);}
+  static void ReturnModelJob(ModelJob job){job.Target=null;modelJobPool[job.Source][job.Normals!=null?1:0].Push(job);}
+  /// <summary>
   /// Blocks only grow. Block n adds n times the vertex count, so with 24 vertices, block 2 adds 48.
   /// checked makes an overflow throw instead of wrapping into wrong indices.
   /// </summary>

@@ -269,7 +269,7 @@ namespace UnityEngine
                 double det = (double)m00 * inv[0] + (double)m01 * inv[4] + (double)m02 * inv[8] + (double)m03 * inv[12];
                 if (det == 0) return zero;
                 var result = new Matrix4x4();
-                for (int i = 0; i < 16; i++) result[i % 4, i / 4] = (float)(inv[i] / det);
+                for (int i = 0; i < 16; i++) result[i / 4, i % 4] = (float)(inv[i] / det);
                 return result;
             }
         }

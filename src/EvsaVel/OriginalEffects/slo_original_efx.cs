@@ -203,6 +203,10 @@ public sealed class StripGeometry:IDisposable {
     g.Outputs(new[]{Vertices.UAV},new uint[]{uint.MaxValue});
     g.Execute(p.Kernel("efxConstructDrawBufferStrip3rd"),segments);g.Clear();
   }
+  // The established persistent trail (CharacterGraph's fast path) holds a single strip; the full
+  // tick covers it.
+  public void TickSinglePersistent(NativeCompute.Storage indices,NativeCompute.Storage objects,NativeCompute.Storage matrices,
+    NativeCompute.Storage ring,IntPtr environment) => Tick(indices,objects,matrices,ring,environment);
   public void ReadComplete() {
     Count=BitConverter.ToInt32(CountBytes,16);
     if(Count<0||Count>segments)

@@ -1,0 +1,907 @@
+// Stand-in for the host game (RoR2, RoR2.Projectile): damage, attacks, projectiles, effects and the global combat events.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using MonoMod.RuntimeDetour;
+using RoR2.Projectile;
+using UnityEngine;
+
+namespace RoR2
+{
+    [Flags]
+    public enum DamageType : uint
+    {
+        Generic = 0,
+        NonLethal = 1u << 0,
+        BypassArmor = 1u << 1,
+        ResetCooldownsOnKill = 1u << 2,
+        SlowOnHit = 1u << 3,
+        WeakPointHit = 1u << 4,
+        Stun1s = 1u << 5,
+        BypassBlock = 1u << 6,
+        IgniteOnHit = 1u << 7,
+        Freeze2s = 1u << 8,
+        BypassOneShotProtection = 1u << 9,
+        DoT = 1u << 10,
+        FallDamage = 1u << 11,
+        AOE = 1u << 12,
+        BleedOnHit = 1u << 13,
+        Silent = 1u << 14,
+        VoidDeath = 1u << 15,
+        BonusToLowHealth = 1u << 16
+    }
+
+    [Flags]
+    public enum DamageTypeExtended : ulong
+    {
+        Generic = 0
+    }
+
+    [Flags]
+    public enum DamageSource : uint
+    {
+        NoneSpecified = 0,
+        Primary = 1,
+        Secondary = 2,
+        Utility = 4,
+        Special = 8,
+        Equipment = 16,
+        Hazard = 32,
+        DOT = 64
+    }
+
+    [Serializable]
+    public struct DamageTypeCombo : IEquatable<DamageTypeCombo>
+    {
+        public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
+        public DamageSource damageSource;
+
+        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
+        {
+            this.damageType = damageType;
+            this.damageTypeExtended = damageTypeExtended;
+            this.damageSource = damageSource;
+        }
+
+        public static DamageTypeCombo Generic => default(DamageTypeCombo);
+
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
+        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
+        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageTypeCombo b) => new DamageTypeCombo(a.damageType | b.damageType, a.damageTypeExtended | b.damageTypeExtended, a.damageSource | b.damageSource);
+        public static DamageTypeCombo operator &(DamageTypeCombo a, DamageType b) { a.damageType &= b; return a; }
+        public static bool operator ==(DamageTypeCombo a, DamageTypeCombo b) => a.Equals(b);
+        public static bool operator !=(DamageTypeCombo a, DamageTypeCombo b) => !a.Equals(b);
+
+        public bool Equals(DamageTypeCombo other) => damageType == other.damageType && damageTypeExtended == other.damageTypeExtended && damageSource == other.damageSource;
+        public override bool Equals(object obj) => obj is DamageTypeCombo other && Equals(other);
+        public override int GetHashCode() => (int)damageType ^ (int)damageTypeExtended ^ ((int)damageSource << 24);
+        public bool IsDamageSourceSkillBased => (damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0;
+    }
+
+    public enum DamageColorIndex : byte
+    {
+        Default,
+        Poison,
+        CritHeal,
+        Item,
+        Heal,
+        WeakPoint,
+        Bleed,
+        Nearby,
+        SuperBleed,
+        Electrocution,
+        Void,
+        Count
+    }
+
+    public enum ProcType
+    {
+        Behemoth,
+        BounceNearby,
+        ChainLightning,
+        Missile,
+        LightningStrikeOnHit,
+        BleedOnHit,
+        Count
+    }
+
+    [Serializable]
+    public struct ProcChainMask : IEquatable<ProcChainMask>
+    {
+        public ulong mask;
+
+        public void AddProc(ProcType procType) => mask |= 1UL << (int)procType;
+        public void RemoveProc(ProcType procType) => mask &= ~(1UL << (int)procType);
+        public bool HasProc(ProcType procType) => (mask & (1UL << (int)procType)) != 0;
+        public bool HasAnyProc() => mask != 0;
+        public bool Equals(ProcChainMask other) => mask == other.mask;
+        public override bool Equals(object obj) => obj is ProcChainMask other && Equals(other);
+        public override int GetHashCode() => mask.GetHashCode();
+    }
+
+    public class DamageInfo
+    {
+        public float damage;
+        public bool crit;
+        public GameObject inflictor;
+        public GameObject attacker;
+        public Vector3 position;
+        public Vector3 force;
+        public bool rejected;
+        public ProcChainMask procChainMask;
+        public float procCoefficient = 1f;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
+        public bool canRejectForce = true;
+    }
+
+    public class DamageReport
+    {
+        public readonly DamageInfo damageInfo;
+        public readonly HealthComponent victim;
+        public readonly CharacterBody victimBody;
+        public readonly CharacterMaster victimMaster;
+        public readonly TeamIndex victimTeamIndex;
+        public readonly GameObject attacker;
+        public readonly CharacterBody attackerBody;
+        public readonly CharacterMaster attackerMaster;
+        public readonly TeamIndex attackerTeamIndex;
+        public readonly float damageDealt;
+        public readonly float combinedHealthBeforeDamage;
+        public readonly DamageTypeCombo damageType;
+
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        {
+            this.damageInfo = damageInfo;
+            this.victim = victim;
+            this.damageDealt = damageDealt;
+            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
+            damageType = damageInfo != null ? damageInfo.damageType : default(DamageTypeCombo);
+            victimBody = victim != null ? victim.body : null;
+            victimMaster = victimBody != null ? victimBody.master : null;
+            victimTeamIndex = victimBody != null && victimBody.teamComponent != null ? victimBody.teamComponent.teamIndex : TeamIndex.None;
+            attacker = damageInfo != null ? damageInfo.attacker : null;
+            attackerBody = attacker != null ? attacker.GetComponent<CharacterBody>() : null;
+            attackerMaster = attackerBody != null ? attackerBody.master : null;
+            attackerTeamIndex = attackerBody != null && attackerBody.teamComponent != null ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
+        }
+
+        public bool isFallDamage => (damageType.damageType & DamageType.FallDamage) != 0;
+    }
+
+    public class GlobalEventManager : MonoBehaviour
+    {
+        static GlobalEventManager _instance;
+
+        public static event Action<DamageReport> onCharacterDeathGlobal;
+        public static event Action<DamageReport> onServerDamageDealt;
+        public static event Action<DamageReport> onClientDamageNotified;
+
+        public static GlobalEventManager instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    var holder = new GameObject("GlobalEventManager");
+                    DontDestroyOnLoad(holder);
+                    _instance = holder.AddComponent<GlobalEventManager>();
+                }
+                return _instance;
+            }
+        }
+
+        void Awake()
+        {
+            if (_instance == null) _instance = this;
+        }
+
+        internal static void RaiseDamageDealt(DamageReport report)
+        {
+            onServerDamageDealt?.Invoke(report);
+            onClientDamageNotified?.Invoke(report);
+        }
+
+        internal static void RaiseCharacterDeath(DamageReport report)
+        {
+            onCharacterDeathGlobal?.Invoke(report);
+        }
+
+        public bool IsImmuneToFallDamage(CharacterBody body)
+        {
+            if (DetourTable.TryRun(MethodBase.GetCurrentMethod(), this, new object[] { body }, out object r)) return (bool)r;
+            return body == null || (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) != 0;
+        }
+
+        public void OnCharacterHitGround(CharacterBody characterBody, Vector3 impactVelocity)
+        {
+            if (characterBody == null) return;
+            float speed = -impactVelocity.y;
+            if (speed <= 38f || IsImmuneToFallDamage(characterBody)) return;
+            var health = characterBody.healthComponent;
+            if (health == null) return;
+            float fraction = Mathf.Clamp01((speed - 38f) / 23f) * 0.6f;
+            health.TakeDamage(new DamageInfo
+            {
+                damage = health.fullCombinedHealth * fraction,
+                position = characterBody.footPosition,
+                damageType = DamageType.NonLethal | DamageType.BypassArmor | DamageType.FallDamage,
+                procCoefficient = 0f
+            });
+        }
+
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
+        {
+            if (damageInfo == null || victim == null || damageInfo.rejected || damageInfo.procCoefficient <= 0f || damageInfo.attacker == null) return;
+            var attacker = damageInfo.attacker.GetComponent<CharacterBody>();
+            var inventory = attacker != null ? attacker.inventory : null;
+            if (inventory == null) return;
+            int bleed = inventory.GetItemCountEffective(RoR2Content.Items.BleedOnHit);
+            if (bleed > 0 && !damageInfo.procChainMask.HasProc(ProcType.BleedOnHit) && Util.CheckRoll(10f * bleed * damageInfo.procCoefficient, attacker.master))
+            {
+                DotController.InflictDot(victim, damageInfo.attacker, DotController.DotIndex.Bleed, 3f * damageInfo.procCoefficient, 1f);
+            }
+        }
+
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
+        {
+        }
+    }
+
+    public class BulletAttack
+    {
+        public enum FalloffModel
+        {
+            None,
+            DefaultBullet,
+            Buckshot
+        }
+
+        public GameObject owner;
+        public GameObject weapon;
+        public Vector3 origin;
+        public Vector3 aimVector;
+        public float damage = 1f;
+        public float force;
+        public bool isCrit;
+        public float maxDistance = 200f;
+        public float minSpread;
+        public float maxSpread;
+        public float radius;
+        public uint bulletCount = 1;
+        public float procCoefficient = 1f;
+        public ProcChainMask procChainMask;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public FalloffModel falloffModel = FalloffModel.DefaultBullet;
+        public string muzzleName = "";
+        public GameObject tracerEffectPrefab;
+        public GameObject hitEffectPrefab;
+        public bool stopperMask = true;
+        public LayerMask hitMask = LayerIndex.world.mask | LayerIndex.entityPrecise.mask;
+
+        public void Fire()
+        {
+            var ownerBody = owner != null ? owner.GetComponent<CharacterBody>() : null;
+            TeamIndex team = ownerBody != null && ownerBody.teamComponent != null ? ownerBody.teamComponent.teamIndex : TeamIndex.None;
+            Vector3 direction = aimVector.sqrMagnitude > 1e-8f ? aimVector.normalized : Vector3.forward;
+            Vector3 start = MuzzlePosition() ?? origin;
+            for (uint i = 0; i < Math.Max(1u, bulletCount); i++)
+            {
+                float limit = maxDistance;
+                if (Physics.Raycast(origin, direction, out RaycastHit wall, maxDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) limit = wall.distance;
+                CharacterBody victim = null;
+                float best = limit;
+                foreach (var body in CharacterBody.readOnlyInstancesList)
+                {
+                    if (body == null || body == ownerBody || body.healthComponent == null || !body.healthComponent.alive) continue;
+                    if (!FriendlyFireManager.ShouldDirectHitProceed(body.healthComponent, team)) continue;
+                    Vector3 offset = body.corePosition - origin;
+                    float along = Vector3.Dot(offset, direction);
+                    if (along < 0f || along > best) continue;
+                    float miss = (offset - direction * along).magnitude;
+                    if (miss > radius + body.bestFitActualRadius) continue;
+                    best = along;
+                    victim = body;
+                }
+                Vector3 end = origin + direction * best;
+                if (victim != null)
+                {
+                    float scale = falloffModel == FalloffModel.None ? 1f : falloffModel == FalloffModel.DefaultBullet ? Mathf.Lerp(1f, 0.5f, Mathf.InverseLerp(25f, 60f, best)) : Mathf.Lerp(1f, 0.25f, Mathf.InverseLerp(25f, 60f, best));
+                    var info = new DamageInfo
+                    {
+                        attacker = owner,
+                        inflictor = weapon != null ? weapon : owner,
+                        damage = damage * scale,
+                        crit = isCrit,
+                        force = direction * force * scale,
+                        position = end,
+                        procChainMask = procChainMask,
+                        procCoefficient = procCoefficient,
+                        damageType = damageType,
+                        damageColorIndex = damageColorIndex
+                    };
+                    victim.healthComponent.TakeDamage(info);
+                    GlobalEventManager.instance.OnHitEnemy(info, victim.gameObject);
+                    GlobalEventManager.instance.OnHitAll(info, victim.gameObject);
+                }
+                if (tracerEffectPrefab != null) EffectManager.SpawnEffect(tracerEffectPrefab, new EffectData { origin = end, start = start }, false);
+            }
+        }
+
+        Vector3? MuzzlePosition()
+        {
+            if (string.IsNullOrEmpty(muzzleName) || weapon == null) return null;
+            var locator = weapon.GetComponent<ModelLocator>();
+            var model = locator != null ? locator.modelTransform : weapon.transform;
+            var child = model != null ? model.GetComponent<ChildLocator>() : null;
+            var muzzle = child != null ? child.FindChild(muzzleName) : null;
+            return muzzle != null ? muzzle.position : (Vector3?)null;
+        }
+    }
+
+    public class BlastAttack
+    {
+        public enum FalloffModel
+        {
+            None,
+            Linear,
+            SweetSpot
+        }
+
+        public struct Result
+        {
+            public int hitCount;
+            public Vector3[] hitPoints;
+        }
+
+        public GameObject attacker;
+        public GameObject inflictor;
+        public TeamIndex teamIndex = TeamIndex.None;
+        public Vector3 position;
+        public float radius;
+        public float baseDamage;
+        public float baseForce;
+        public Vector3 bonusForce;
+        public bool crit;
+        public float procCoefficient = 1f;
+        public ProcChainMask procChainMask;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public FalloffModel falloffModel = FalloffModel.Linear;
+
+        public Result Fire()
+        {
+            var points = new List<Vector3>();
+            foreach (var body in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
+            {
+                var health = body != null ? body.healthComponent : null;
+                if (health == null || !health.alive || !FriendlyFireManager.ShouldSplashHitProceed(health, teamIndex)) continue;
+                Vector3 offset = body.corePosition - position;
+                float distance = Mathf.Max(0f, offset.magnitude - body.bestFitActualRadius);
+                if (distance > radius) continue;
+                float t = radius > 0f ? distance / radius : 0f;
+                float scale = falloffModel == FalloffModel.None ? 1f : falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(t) * 0.75f : t < 0.25f ? 1f : 0.25f;
+                var info = new DamageInfo
+                {
+                    attacker = attacker,
+                    inflictor = inflictor,
+                    damage = baseDamage * scale,
+                    crit = crit,
+                    force = (offset.sqrMagnitude > 1e-8f ? offset.normalized : Vector3.up) * baseForce * scale + bonusForce,
+                    position = body.corePosition,
+                    procChainMask = procChainMask,
+                    procCoefficient = procCoefficient,
+                    damageType = damageType | DamageType.AOE,
+                    damageColorIndex = damageColorIndex
+                };
+                health.TakeDamage(info);
+                GlobalEventManager.instance.OnHitEnemy(info, body.gameObject);
+                GlobalEventManager.instance.OnHitAll(info, body.gameObject);
+                points.Add(body.corePosition);
+            }
+            return new Result { hitCount = points.Count, hitPoints = points.ToArray() };
+        }
+    }
+
+    public static class MissileUtils
+    {
+        public static void FireMissile(Vector3 position, CharacterBody attackerBody, ProcChainMask procChainMask, GameObject victim, float missileDamage, bool isCrit, GameObject projectilePrefab, DamageColorIndex damageColorIndex, bool addMissileProc)
+        {
+            FireMissile(position, attackerBody, procChainMask, victim, missileDamage, isCrit, projectilePrefab, damageColorIndex, Vector3.up + UnityEngine.Random.insideUnitSphere * 0.1f, 200f, addMissileProc);
+        }
+
+        public static void FireMissile(Vector3 position, CharacterBody attackerBody, ProcChainMask procChainMask, GameObject victim, float missileDamage, bool isCrit, GameObject projectilePrefab, DamageColorIndex damageColorIndex, Vector3 initialDirection, float force, bool addMissileProc)
+        {
+            if (projectilePrefab == null) return;
+            int extra = attackerBody != null && attackerBody.inventory != null ? attackerBody.inventory.GetItemCountEffective(DLC1Content.Items.MoreMissile) : 0;
+            float damage = extra > 1 ? missileDamage * (1f + 0.5f * (extra - 1)) : missileDamage;
+            var mask = procChainMask;
+            if (addMissileProc) mask.AddProc(ProcType.Missile);
+            Vector3 direction = initialDirection.sqrMagnitude > 1e-8f ? initialDirection.normalized : Vector3.up;
+            var info = new FireProjectileInfo
+            {
+                projectilePrefab = projectilePrefab,
+                position = position,
+                rotation = Util.QuaternionSafeLookRotation(direction),
+                procChainMask = mask,
+                target = victim,
+                owner = attackerBody != null ? attackerBody.gameObject : null,
+                damage = damage,
+                crit = isCrit,
+                force = force,
+                damageColorIndex = damageColorIndex
+            };
+            ProjectileManager.instance.FireProjectile(info);
+            if (extra <= 0) return;
+            Vector3 axis = Vector3.Cross(direction, Vector3.up);
+            if (axis.sqrMagnitude < 1e-6f) axis = Vector3.right;
+            foreach (float angle in new[] { 45f, -45f })
+            {
+                info.rotation = Util.QuaternionSafeLookRotation(Quaternion.AngleAxis(angle, axis) * direction);
+                ProjectileManager.instance.FireProjectile(info);
+            }
+        }
+    }
+
+    public class EffectData
+    {
+        public Vector3 origin;
+        public Vector3 start;
+        public Quaternion rotation = Quaternion.identity;
+        public float scale = 1f;
+        public Color32 color = new Color32(255, 255, 255, 255);
+        public uint genericUInt;
+        public float genericFloat;
+        public bool genericBool;
+        public GameObject rootObject;
+        public short modelChildIndex = -1;
+
+        public void SetChildLocatorTransformReference(GameObject rootObject, int childIndex)
+        {
+            this.rootObject = rootObject;
+            modelChildIndex = (short)childIndex;
+        }
+
+        public void SetHurtBoxReference(GameObject gameObject)
+        {
+            rootObject = gameObject;
+            modelChildIndex = -1;
+        }
+
+        public Transform ResolveChildLocatorTransformReference()
+        {
+            if (rootObject == null) return null;
+            if (modelChildIndex >= 0)
+            {
+                var locator = rootObject.GetComponent<ModelLocator>();
+                var model = locator != null ? locator.modelTransform : rootObject.transform;
+                var child = model != null ? model.GetComponent<ChildLocator>() : null;
+                var found = child != null ? child.FindChild(modelChildIndex) : null;
+                if (found != null) return found;
+            }
+            return rootObject.transform;
+        }
+
+        public EffectData Clone()
+        {
+            return (EffectData)MemberwiseClone();
+        }
+    }
+
+    public class EffectComponent : MonoBehaviour
+    {
+        public EffectData effectData;
+        public bool positionAtReferencedTransform;
+        public bool parentToReferencedTransform;
+        public bool applyScale;
+        public uint effectIndex;
+    }
+
+    public static class EffectManager
+    {
+        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
+        {
+            if (effectPrefab == null || effectData == null) return;
+            var instance = UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
+            var component = instance.GetComponent<EffectComponent>();
+            if (component != null) component.effectData = effectData.Clone();
+        }
+
+        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
+        {
+            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
+        }
+
+        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
+        {
+            if (obj == null) return;
+            SimpleEffect(effectPrefab, obj.transform.position, obj.transform.rotation, transmit);
+        }
+    }
+
+    public class Tracer : MonoBehaviour
+    {
+        public float speed = 1000f;
+        public float length = 20f;
+        public Transform startTransform;
+        public Transform headTransform;
+        public Transform tailTransform;
+        Vector3 startPos;
+        Vector3 endPos;
+        float distanceTraveled;
+        float totalDistance;
+        bool _startCalled;
+
+        void Start()
+        {
+            var effect = GetComponent<EffectComponent>();
+            var data = effect != null ? effect.effectData : null;
+            if (data != null)
+            {
+                var source = data.ResolveChildLocatorTransformReference();
+                startPos = source != null && data.rootObject != null ? source.position : data.start;
+                endPos = data.origin;
+            }
+            else
+            {
+                startPos = transform.position;
+                endPos = transform.position;
+            }
+            totalDistance = Vector3.Distance(startPos, endPos);
+            transform.position = startPos;
+            _startCalled = true;
+        }
+
+        void Update()
+        {
+            if (!_startCalled) return;
+            distanceTraveled += speed * Time.deltaTime;
+            if (totalDistance > 0f) transform.position = Vector3.Lerp(startPos, endPos, Mathf.Clamp01(distanceTraveled / totalDistance));
+            if (speed > 0f && distanceTraveled >= totalDistance + length) Destroy(gameObject);
+        }
+    }
+
+    public struct LayerIndex
+    {
+        public int intVal;
+
+        public LayerIndex(int layer)
+        {
+            intVal = layer;
+        }
+
+        public LayerMask mask => (LayerMask)(intVal >= 0 ? 1 << intVal : 0);
+        public LayerMask collisionMask => mask;
+
+        public static readonly LayerIndex invalidLayer = new LayerIndex(-1);
+        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
+        public static readonly LayerIndex transparentFX = new LayerIndex(1);
+        public static readonly LayerIndex ignoreRaycast = new LayerIndex(2);
+        public static readonly LayerIndex water = new LayerIndex(4);
+        public static readonly LayerIndex ui = new LayerIndex(5);
+        public static readonly LayerIndex fakeActor = new LayerIndex(8);
+        public static readonly LayerIndex noCollision = new LayerIndex(9);
+        public static readonly LayerIndex pickups = new LayerIndex(10);
+        public static readonly LayerIndex world = new LayerIndex(11);
+        public static readonly LayerIndex entityPrecise = new LayerIndex(12);
+        public static readonly LayerIndex debris = new LayerIndex(13);
+        public static readonly LayerIndex projectile = new LayerIndex(14);
+        public static readonly LayerIndex manualRender = new LayerIndex(15);
+        public static readonly LayerIndex background = new LayerIndex(16);
+        public static readonly LayerIndex ragdoll = new LayerIndex(17);
+        public static readonly LayerIndex noDraw = new LayerIndex(18);
+        public static readonly LayerIndex prefabBrowser = new LayerIndex(19);
+        public static readonly LayerIndex postProcess = new LayerIndex(20);
+        public static readonly LayerIndex uiWorldSpace = new LayerIndex(21);
+        public static readonly LayerIndex playerBody = new LayerIndex(22);
+        public static readonly LayerIndex enemyBody = new LayerIndex(23);
+        public static readonly LayerIndex triggerZone = new LayerIndex(24);
+        public static readonly LayerIndex collideWithCharacterHullOnly = new LayerIndex(25);
+    }
+
+    public static class Util
+    {
+        static readonly System.Random random = new System.Random(1);
+
+        public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
+        {
+            return forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
+        }
+
+        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
+        {
+            return forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
+        }
+
+        public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
+        {
+            if (percentChance <= 0f) return false;
+            if (percentChance >= 100f) return true;
+            return random.NextDouble() * 100.0 < percentChance;
+        }
+
+        public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, 0f, master);
+
+        public static uint PlaySound(string soundString, GameObject gameObject) => string.IsNullOrEmpty(soundString) ? 0u : 1u;
+        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject);
+
+        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax)
+        {
+            return outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
+        }
+
+        public static string GetBestBodyName(GameObject bodyObject)
+        {
+            var body = bodyObject != null ? bodyObject.GetComponent<CharacterBody>() : null;
+            return body != null ? Language.GetString(body.baseNameToken) : "???";
+        }
+
+        public static CharacterBody HurtBoxColliderToBody(Collider collider)
+        {
+            var box = collider != null ? collider.GetComponent<HurtBox>() : null;
+            return box != null && box.healthComponent != null ? box.healthComponent.body : null;
+        }
+    }
+}
+
+namespace RoR2.Projectile
+{
+    public struct FireProjectileInfo
+    {
+        public GameObject projectilePrefab;
+        public Vector3 position;
+        public Quaternion rotation;
+        public GameObject owner;
+        public GameObject target;
+        public float damage;
+        public float force;
+        public bool crit;
+        public DamageColorIndex damageColorIndex;
+        public ProcChainMask procChainMask;
+        public DamageTypeCombo? damageTypeOverride;
+        public bool useSpeedOverride;
+        public bool useFuseOverride;
+        public float fuseOverride;
+        float _speedOverride;
+
+        public float speedOverride
+        {
+            get { return _speedOverride; }
+            set
+            {
+                useSpeedOverride = value != -1f;
+                _speedOverride = value;
+            }
+        }
+    }
+
+    public struct ProjectileImpactInfo
+    {
+        public Collider collider;
+        public Vector3 estimatedPointOfImpact;
+        public Vector3 estimatedImpactNormal;
+    }
+
+    public interface IProjectileImpactBehavior
+    {
+        void OnProjectileImpact(ProjectileImpactInfo impactInfo);
+    }
+
+    public class ProjectileController : MonoBehaviour
+    {
+        public GameObject ghostPrefab;
+        public GameObject owner;
+        public ProcChainMask procChainMask;
+        public float procCoefficient = 1f;
+        public bool allowPrediction = true;
+        public bool isPrediction;
+        public ushort predictionId;
+        public int catalogIndex = -1;
+        public TeamIndex teamIndex = TeamIndex.None;
+        public float startTime;
+
+        public event Action<ProjectileController> onInitialized;
+
+        internal void RaiseInitialized()
+        {
+            onInitialized?.Invoke(this);
+        }
+
+        public bool shouldPlaySounds => true;
+    }
+
+    public class ProjectileDamage : MonoBehaviour
+    {
+        public float damage;
+        public bool crit;
+        public float force;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
+    }
+
+    public class ProjectileTargetComponent : MonoBehaviour
+    {
+        public Transform target;
+    }
+
+    public class ProjectileSimple : MonoBehaviour
+    {
+        public float desiredForwardSpeed = 20f;
+        public float lifetime = 5f;
+    }
+
+    public class MissileController : MonoBehaviour
+    {
+        public float maxVelocity = 25f;
+        public float rollVelocity;
+        public float acceleration = 3f;
+        public float delayTimer = 0.3f;
+        public float giveupTimer = 8f;
+        public float deathTimer = 10f;
+        public float turbulence;
+        public float maxSeekDistance = 40f;
+    }
+
+    public class ProjectileSingleTargetImpact : MonoBehaviour, IProjectileImpactBehavior
+    {
+        public bool destroyWhenNotAlive = true;
+        public bool destroyOnWorld;
+        public GameObject impactEffect;
+        bool alive = true;
+
+        public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
+        {
+            if (!alive) return;
+            var box = impactInfo.collider != null ? impactInfo.collider.GetComponent<HurtBox>() : null;
+            var controller = GetComponent<ProjectileController>();
+            var damage = GetComponent<ProjectileDamage>();
+            if (box != null && box.healthComponent != null && damage != null)
+            {
+                TeamIndex team = controller != null ? controller.teamIndex : TeamIndex.None;
+                if (!FriendlyFireManager.ShouldDirectHitProceed(box.healthComponent, team)) return;
+                var info = new DamageInfo
+                {
+                    attacker = controller != null ? controller.owner : null,
+                    inflictor = gameObject,
+                    damage = damage.damage,
+                    crit = damage.crit,
+                    force = transform.forward * damage.force,
+                    position = impactInfo.estimatedPointOfImpact,
+                    procChainMask = controller != null ? controller.procChainMask : default(ProcChainMask),
+                    procCoefficient = controller != null ? controller.procCoefficient : 1f,
+                    damageType = damage.damageType,
+                    damageColorIndex = damage.damageColorIndex
+                };
+                box.healthComponent.TakeDamage(info);
+                GlobalEventManager.instance.OnHitEnemy(info, box.healthComponent.gameObject);
+                GlobalEventManager.instance.OnHitAll(info, box.healthComponent.gameObject);
+            }
+            else if (!destroyOnWorld) return;
+            if (impactEffect != null) EffectManager.SimpleEffect(impactEffect, impactInfo.estimatedPointOfImpact, transform.rotation, true);
+            alive = false;
+            Destroy(gameObject);
+        }
+    }
+
+    public class ProjectileManager : MonoBehaviour
+    {
+        static ProjectileManager _instance;
+        ushort nextPredictionId;
+
+        public static ProjectileManager instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    var holder = new GameObject("ProjectileManager");
+                    DontDestroyOnLoad(holder);
+                    _instance = holder.AddComponent<ProjectileManager>();
+                }
+                return _instance;
+            }
+        }
+
+        void Awake()
+        {
+            if (_instance == null) _instance = this;
+        }
+
+        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit, DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f)
+        {
+            FireProjectile(new FireProjectileInfo
+            {
+                projectilePrefab = prefab,
+                position = position,
+                rotation = rotation,
+                owner = owner,
+                damage = damage,
+                force = force,
+                crit = crit,
+                damageColorIndex = damageColorIndex,
+                target = target,
+                speedOverride = speedOverride
+            });
+        }
+
+        public void FireProjectile(FireProjectileInfo fireProjectileInfo)
+        {
+            FireProjectileServer(fireProjectileInfo, null, ++nextPredictionId, 0.0);
+        }
+
+        public GameObject FireProjectileServer(FireProjectileInfo fireProjectileInfo, GameObject clientAuthorityOwner, ushort predictionId, double fastForwardTime)
+        {
+            if (fireProjectileInfo.projectilePrefab == null) return null;
+            var instance = UnityEngine.Object.Instantiate(fireProjectileInfo.projectilePrefab, fireProjectileInfo.position, fireProjectileInfo.rotation);
+            instance.SetActive(true);
+            var controller = instance.GetComponent<ProjectileController>();
+            if (controller == null) return instance;
+            controller.predictionId = predictionId;
+            InitializeProjectile(controller, fireProjectileInfo);
+            return instance;
+        }
+
+        public static void InitializeProjectile(ProjectileController projectileController, FireProjectileInfo fireProjectileInfo)
+        {
+            if (projectileController == null) return;
+            var go = projectileController.gameObject;
+            projectileController.owner = fireProjectileInfo.owner;
+            projectileController.procChainMask = fireProjectileInfo.procChainMask;
+            projectileController.startTime = Time.time;
+            var ownerTeam = fireProjectileInfo.owner != null ? fireProjectileInfo.owner.GetComponent<TeamComponent>() : null;
+            projectileController.teamIndex = ownerTeam != null ? ownerTeam.teamIndex : TeamIndex.None;
+            go.transform.SetPositionAndRotation(fireProjectileInfo.position, fireProjectileInfo.rotation);
+            var damage = go.GetComponent<ProjectileDamage>();
+            if (damage != null)
+            {
+                damage.damage = fireProjectileInfo.damage;
+                damage.force = fireProjectileInfo.force;
+                damage.crit = fireProjectileInfo.crit;
+                damage.damageColorIndex = fireProjectileInfo.damageColorIndex;
+                if (fireProjectileInfo.damageTypeOverride.HasValue) damage.damageType = fireProjectileInfo.damageTypeOverride.Value;
+            }
+            var targeting = go.GetComponent<ProjectileTargetComponent>();
+            if (targeting != null && fireProjectileInfo.target != null) targeting.target = fireProjectileInfo.target.transform;
+            if (fireProjectileInfo.useSpeedOverride)
+            {
+                var simple = go.GetComponent<ProjectileSimple>();
+                if (simple != null) simple.desiredForwardSpeed = fireProjectileInfo.speedOverride;
+            }
+            projectileController.RaiseInitialized();
+        }
+
+        public static void ReportImpact(GameObject projectile, ProjectileImpactInfo impactInfo)
+        {
+            if (projectile == null) return;
+            foreach (var behavior in projectile.GetComponents<IProjectileImpactBehavior>()) behavior.OnProjectileImpact(impactInfo);
+        }
+    }
+
+    public static class ProjectileCatalog
+    {
+        static readonly List<GameObject> prefabs = new List<GameObject>();
+
+        public static int projectilePrefabCount => prefabs.Count;
+
+        internal static void Register(GameObject prefab)
+        {
+            if (prefab == null || prefabs.Contains(prefab)) return;
+            var controller = prefab.GetComponent<ProjectileController>();
+            if (controller != null) controller.catalogIndex = prefabs.Count;
+            prefabs.Add(prefab);
+        }
+
+        public static int GetProjectileIndex(GameObject projectileObject)
+        {
+            if (projectileObject == null) return -1;
+            var controller = projectileObject.GetComponent<ProjectileController>();
+            if (controller != null && controller.catalogIndex >= 0) return controller.catalogIndex;
+            return prefabs.IndexOf(projectileObject);
+        }
+
+        public static GameObject GetProjectilePrefab(int projectileIndex) => projectileIndex >= 0 && projectileIndex < prefabs.Count ? prefabs[projectileIndex] : null;
+    }
+}

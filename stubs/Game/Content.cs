@@ -1,0 +1,651 @@
+// Stand-in for the host game (RoR2, RoR2.ContentManagement): content packs, their providers, the catalogs and the stock defs.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using EntityStates;
+using RoR2.ContentManagement;
+using RoR2.Projectile;
+using RoR2.Skills;
+using UnityEngine;
+
+namespace RoR2.ContentManagement
+{
+    public interface IContentPackProvider
+    {
+        string identifier { get; }
+        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
+        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
+        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
+    }
+
+    public class ContentLoadArgs
+    {
+        public float progress { get; private set; }
+
+        public void ReportProgress(float progress)
+        {
+            this.progress = Mathf.Clamp01(progress);
+        }
+    }
+
+    public class LoadStaticContentAsyncArgs : ContentLoadArgs { }
+
+    public class GetContentPackAsyncArgs : ContentLoadArgs
+    {
+        public readonly ContentPack output;
+        public readonly int retriesRemaining;
+
+        public GetContentPackAsyncArgs(ContentPack output, int retriesRemaining = 0)
+        {
+            this.output = output;
+            this.retriesRemaining = retriesRemaining;
+        }
+    }
+
+    public class FinalizeAsyncArgs : ContentLoadArgs
+    {
+        public readonly ReadOnlyContentPack finalContentPack;
+
+        public FinalizeAsyncArgs(ContentPack finalContentPack)
+        {
+            this.finalContentPack = new ReadOnlyContentPack(finalContentPack);
+        }
+    }
+
+    public class NamedAssetCollection<TAsset> : IEnumerable<TAsset>
+    {
+        readonly List<TAsset> assets = new List<TAsset>();
+
+        public int Count => assets.Count;
+        public int Length => assets.Count;
+        public TAsset this[int index] => assets[index];
+
+        public void Add(TAsset[] newAssets)
+        {
+            if (newAssets == null) return;
+            foreach (var asset in newAssets)
+            {
+                if (asset != null && !assets.Contains(asset)) assets.Add(asset);
+            }
+        }
+
+        public void Add(TAsset asset) => Add(new[] { asset });
+        public void Clear() => assets.Clear();
+        public bool Contains(TAsset asset) => assets.Contains(asset);
+        public TAsset[] ToArray() => assets.ToArray();
+
+        public void CopyFrom(NamedAssetCollection<TAsset> other)
+        {
+            assets.Clear();
+            if (other != null) assets.AddRange(other.assets);
+        }
+
+        public TAsset Find(string assetName)
+        {
+            foreach (var asset in assets) if (NameOf(asset) == assetName) return asset;
+            return default(TAsset);
+        }
+
+        static string NameOf(TAsset asset)
+        {
+            if (asset is UnityEngine.Object obj) return obj.name;
+            if (asset is Type type) return type.FullName;
+            return asset != null ? asset.ToString() : null;
+        }
+
+        public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => assets.GetEnumerator();
+    }
+
+    public class ContentPack
+    {
+        public string identifier { get; private set; } = "";
+        public readonly NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<GameObject> gameModePrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
+        public readonly NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
+        public readonly NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public readonly NamedAssetCollection<ItemDef> itemDefs = new NamedAssetCollection<ItemDef>();
+        public readonly NamedAssetCollection<EquipmentDef> equipmentDefs = new NamedAssetCollection<EquipmentDef>();
+        public readonly NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public readonly NamedAssetCollection<UnlockableDef> unlockableDefs = new NamedAssetCollection<UnlockableDef>();
+        public readonly NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
+        public readonly NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
+
+        public ContentPack() { }
+
+        public ContentPack(string identifier)
+        {
+            this.identifier = identifier ?? "";
+        }
+
+        public static void Copy(ContentPack src, ContentPack dest)
+        {
+            if (src == null || dest == null) return;
+            dest.CopyFrom(src);
+        }
+
+        public void CopyFrom(ContentPack src)
+        {
+            identifier = src.identifier;
+            bodyPrefabs.CopyFrom(src.bodyPrefabs);
+            masterPrefabs.CopyFrom(src.masterPrefabs);
+            projectilePrefabs.CopyFrom(src.projectilePrefabs);
+            gameModePrefabs.CopyFrom(src.gameModePrefabs);
+            networkedObjectPrefabs.CopyFrom(src.networkedObjectPrefabs);
+            skillDefs.CopyFrom(src.skillDefs);
+            skillFamilies.CopyFrom(src.skillFamilies);
+            survivorDefs.CopyFrom(src.survivorDefs);
+            itemDefs.CopyFrom(src.itemDefs);
+            equipmentDefs.CopyFrom(src.equipmentDefs);
+            buffDefs.CopyFrom(src.buffDefs);
+            unlockableDefs.CopyFrom(src.unlockableDefs);
+            effectDefs.CopyFrom(src.effectDefs);
+            entityStateTypes.CopyFrom(src.entityStateTypes);
+        }
+    }
+
+    public struct ReadOnlyContentPack
+    {
+        readonly ContentPack src;
+
+        public ReadOnlyContentPack(ContentPack src)
+        {
+            this.src = src;
+        }
+
+        public string identifier => src != null ? src.identifier : "";
+        public bool ContainsBody(GameObject prefab) => src != null && src.bodyPrefabs.Contains(prefab);
+    }
+
+    public static class ContentManager
+    {
+        public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
+        public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
+
+        public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+
+        static readonly List<ContentPack> packs = new List<ContentPack>();
+        static readonly List<string> failures = new List<string>();
+
+        public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
+
+        /// <summary>Failed providers as "identifier: exception", in the order they failed.</summary>
+        public static IReadOnlyList<string> loadFailures => failures;
+
+        public static bool loaded { get; private set; }
+
+        /// <summary>
+        /// Collects the providers, runs their three loading steps (yielded IEnumerators, such as asset handles, are
+        /// run to completion in place) and fills the catalogs from the built-in content and the generated packs.
+        /// A provider that throws is logged, listed in loadFailures and left out.
+        /// </summary>
+        public static void LoadProviders()
+        {
+            var providers = new List<IContentPackProvider>();
+            collectContentPackProviders?.Invoke(provider => { if (provider != null) providers.Add(provider); });
+            var generated = new List<KeyValuePair<IContentPackProvider, ContentPack>>();
+            foreach (var provider in providers)
+            {
+                string id = SafeIdentifier(provider);
+                if (!Drive(id, () => provider.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()))) continue;
+                var output = new ContentPack(id);
+                if (!Drive(id, () => provider.GenerateContentPackAsync(new GetContentPackAsyncArgs(output)))) continue;
+                generated.Add(new KeyValuePair<IContentPackProvider, ContentPack>(provider, output));
+            }
+            packs.Clear();
+            packs.Add(RoR2Content.BuiltInPack());
+            foreach (var entry in generated) packs.Add(entry.Value);
+            Catalogs.Build(packs);
+            foreach (var entry in generated) Drive(SafeIdentifier(entry.Key), () => entry.Key.FinalizeAsync(new FinalizeAsyncArgs(entry.Value)));
+            loaded = true;
+        }
+
+        static string SafeIdentifier(IContentPackProvider provider)
+        {
+            try
+            {
+                return provider.identifier ?? "";
+            }
+            catch (Exception)
+            {
+                return provider.GetType().FullName;
+            }
+        }
+
+        static bool Drive(string id, Func<IEnumerator> start)
+        {
+            var stack = new Stack<IEnumerator>();
+            try
+            {
+                var root = start();
+                if (root != null) stack.Push(root);
+                for (int steps = 0; stack.Count > 0 && steps < 1000000; steps++)
+                {
+                    var top = stack.Peek();
+                    if (!top.MoveNext())
+                    {
+                        stack.Pop();
+                        continue;
+                    }
+                    if (top.Current is IEnumerator nested) stack.Push(nested);
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                failures.Add(id + ": " + e);
+                Debug.LogError("[ContentManager] provider " + id + " failed: " + e);
+                return false;
+            }
+        }
+    }
+}
+
+namespace RoR2
+{
+    public enum ItemIndex
+    {
+        None = -1
+    }
+
+    public enum BuffIndex
+    {
+        None = -1
+    }
+
+    public enum EquipmentIndex
+    {
+        None = -1
+    }
+
+    public enum SurvivorIndex
+    {
+        None = -1
+    }
+
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        Lunar,
+        Boss,
+        NoTier
+    }
+
+    public class ItemDef : ScriptableObject
+    {
+        public ItemIndex itemIndex = ItemIndex.None;
+        public string nameToken = "";
+        public string pickupToken = "";
+        public string descriptionToken = "";
+        public ItemTier tier = ItemTier.NoTier;
+        public bool hidden;
+        public bool canRemove = true;
+    }
+
+    public class BuffDef : ScriptableObject
+    {
+        public BuffIndex buffIndex = BuffIndex.None;
+        public Color buffColor = Color.white;
+        public bool canStack;
+        public bool isDebuff;
+        public bool isHidden;
+    }
+
+    public class EquipmentDef : ScriptableObject
+    {
+        public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public string nameToken = "";
+        public float cooldown = 45f;
+        public bool canDrop = true;
+    }
+
+    public class UnlockableDef : ScriptableObject
+    {
+        public string cachedName = "";
+        public string nameToken = "";
+    }
+
+    public class EffectDef
+    {
+        public GameObject prefab;
+        public string prefabName => prefab != null ? prefab.name : "";
+
+        public EffectDef() { }
+
+        public EffectDef(GameObject prefab)
+        {
+            this.prefab = prefab;
+        }
+    }
+
+    public class SurvivorDef : ScriptableObject
+    {
+        public string cachedName = "";
+        public GameObject bodyPrefab;
+        public GameObject displayPrefab;
+        public UnlockableDef unlockableDef;
+        public string unlockableName = "";
+        public string displayNameToken = "";
+        public string descriptionToken = "";
+        public string outroFlavorToken = "";
+        public string mainEndingEscapeFailureFlavorToken = "";
+        public Color primaryColor = Color.white;
+        public float desiredSortPosition;
+        public bool hidden;
+        public SurvivorIndex survivorIndex = SurvivorIndex.None;
+    }
+
+    public static class RoR2Content
+    {
+        public static class Items
+        {
+            public static ItemDef AlienHead = Make<ItemDef>("AlienHead");
+            public static ItemDef BleedOnHit = Make<ItemDef>("BleedOnHit");
+            public static ItemDef Crowbar = Make<ItemDef>("Crowbar");
+            public static ItemDef ExtraLife = Make<ItemDef>("ExtraLife");
+            public static ItemDef ExtraLifeConsumed = Make<ItemDef>("ExtraLifeConsumed");
+            public static ItemDef SecondarySkillMagazine = Make<ItemDef>("SecondarySkillMagazine");
+            public static ItemDef Syringe = Make<ItemDef>("Syringe");
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef Immune = Make<BuffDef>("Immune");
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef Fruit = Make<EquipmentDef>("Fruit");
+        }
+
+        internal static T Make<T>(string name) where T : ScriptableObject
+        {
+            var def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            return def;
+        }
+
+        internal static ContentPack BuiltInPack()
+        {
+            var pack = new ContentPack("RoR2.BaseContent");
+            pack.itemDefs.Add(new[] { Items.AlienHead, Items.BleedOnHit, Items.Crowbar, Items.ExtraLife, Items.ExtraLifeConsumed, Items.SecondarySkillMagazine, Items.Syringe, DLC1Content.Items.MoreMissile, DLC4Content.Items.IgnoreMapZonesUntilRemoval });
+            pack.buffDefs.Add(new[] { Buffs.Immune });
+            pack.equipmentDefs.Add(new[] { Equipment.Fruit });
+            return pack;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static class Items
+        {
+            public static ItemDef MoreMissile = RoR2Content.Make<ItemDef>("MoreMissile");
+        }
+    }
+
+    public static class DLC4Content
+    {
+        public static class Items
+        {
+            public static ItemDef IgnoreMapZonesUntilRemoval = RoR2Content.Make<ItemDef>("IgnoreMapZonesUntilRemoval");
+        }
+    }
+
+    internal static class Catalogs
+    {
+        internal static void Build(IEnumerable<ContentPack> packs)
+        {
+            BodyCatalog.Clear();
+            SurvivorCatalog.Clear();
+            ItemCatalog.Clear();
+            BuffCatalog.Clear();
+            EquipmentCatalog.Clear();
+            SkillCatalog.Clear();
+            foreach (var pack in packs)
+            {
+                foreach (var body in pack.bodyPrefabs) BodyCatalog.Register(body);
+                foreach (var master in pack.masterPrefabs) MasterCatalog.Register(master);
+                foreach (var projectile in pack.projectilePrefabs) ProjectileCatalog.Register(projectile);
+                foreach (var survivor in pack.survivorDefs) SurvivorCatalog.Register(survivor);
+                foreach (var item in pack.itemDefs) ItemCatalog.Register(item);
+                foreach (var buff in pack.buffDefs) BuffCatalog.Register(buff);
+                foreach (var equipment in pack.equipmentDefs) EquipmentCatalog.Register(equipment);
+                foreach (var skill in pack.skillDefs) SkillCatalog.Register(skill);
+                foreach (var family in pack.skillFamilies) SkillCatalog.Register(family);
+                foreach (var type in pack.entityStateTypes) EntityStateCatalog.Register(type);
+            }
+        }
+    }
+
+    public static class BodyCatalog
+    {
+        static readonly List<GameObject> bodies = new List<GameObject>();
+
+        public static int bodyCount => bodies.Count;
+        public static IEnumerable<GameObject> allBodyPrefabs => bodies;
+
+        internal static void Clear() => bodies.Clear();
+
+        /// <summary>Adds a body prefab (the content loading does this for every pack); returns its index.</summary>
+        public static BodyIndex Register(GameObject prefab)
+        {
+            if (prefab == null) return BodyIndex.None;
+            int index = bodies.IndexOf(prefab);
+            if (index < 0)
+            {
+                index = bodies.Count;
+                bodies.Add(prefab);
+            }
+            var body = prefab.GetComponent<CharacterBody>();
+            if (body != null) body.bodyIndex = (BodyIndex)index;
+            return (BodyIndex)index;
+        }
+
+        public static BodyIndex FindBodyIndex(string bodyName)
+        {
+            for (int i = 0; i < bodies.Count; i++) if (bodies[i] != null && bodies[i].name == bodyName) return (BodyIndex)i;
+            return BodyIndex.None;
+        }
+
+        public static BodyIndex FindBodyIndex(GameObject bodyObject)
+        {
+            var body = bodyObject != null ? bodyObject.GetComponent<CharacterBody>() : null;
+            return body != null ? body.bodyIndex : BodyIndex.None;
+        }
+
+        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+        public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => bodyIndex >= 0 && (int)bodyIndex < bodies.Count ? bodies[(int)bodyIndex] : null;
+        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex bodyIndex) { var prefab = GetBodyPrefab(bodyIndex); return prefab != null ? prefab.GetComponent<CharacterBody>() : null; }
+        public static string GetBodyName(BodyIndex bodyIndex) { var prefab = GetBodyPrefab(bodyIndex); return prefab != null ? prefab.name : null; }
+    }
+
+    public static class MasterCatalog
+    {
+        static readonly List<GameObject> masters = new List<GameObject>();
+
+        internal static void Register(GameObject prefab)
+        {
+            if (prefab != null && !masters.Contains(prefab)) masters.Add(prefab);
+        }
+
+        public static GameObject FindMasterPrefab(string masterName)
+        {
+            foreach (var master in masters) if (master != null && master.name == masterName) return master;
+            return null;
+        }
+    }
+
+    public static class SurvivorCatalog
+    {
+        static readonly List<SurvivorDef> survivors = new List<SurvivorDef>();
+
+        public static int survivorCount => survivors.Count;
+        public static IEnumerable<SurvivorDef> allSurvivorDefs => survivors;
+        public static IEnumerable<SurvivorDef> orderedSurvivorDefs
+        {
+            get
+            {
+                var sorted = new List<SurvivorDef>(survivors);
+                sorted.Sort((a, b) => a.desiredSortPosition.CompareTo(b.desiredSortPosition));
+                return sorted;
+            }
+        }
+
+        internal static void Clear() => survivors.Clear();
+
+        internal static void Register(SurvivorDef def)
+        {
+            if (def == null || survivors.Contains(def)) return;
+            def.survivorIndex = (SurvivorIndex)survivors.Count;
+            if (string.IsNullOrEmpty(def.cachedName)) def.cachedName = def.name;
+            survivors.Add(def);
+        }
+
+        public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex) => survivorIndex >= 0 && (int)survivorIndex < survivors.Count ? survivors[(int)survivorIndex] : null;
+
+        public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab)
+        {
+            foreach (var def in survivors) if (def.bodyPrefab == bodyPrefab) return def;
+            return null;
+        }
+
+        public static SurvivorIndex FindSurvivorIndex(string survivorName)
+        {
+            foreach (var def in survivors) if (def.cachedName == survivorName || def.name == survivorName) return def.survivorIndex;
+            return SurvivorIndex.None;
+        }
+    }
+
+    public static class ItemCatalog
+    {
+        static readonly List<ItemDef> items = new List<ItemDef>();
+
+        public static int itemCount => items.Count;
+        public static IEnumerable<ItemDef> allItemDefs => items;
+
+        internal static void Clear() => items.Clear();
+
+        internal static void Register(ItemDef def)
+        {
+            if (def == null || items.Contains(def)) return;
+            def.itemIndex = (ItemIndex)items.Count;
+            items.Add(def);
+        }
+
+        public static ItemDef GetItemDef(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < items.Count ? items[(int)itemIndex] : null;
+
+        public static ItemIndex FindItemIndex(string itemName)
+        {
+            foreach (var def in items) if (def.name == itemName) return def.itemIndex;
+            return ItemIndex.None;
+        }
+    }
+
+    public static class BuffCatalog
+    {
+        static readonly List<BuffDef> buffs = new List<BuffDef>();
+
+        public static int buffCount => buffs.Count;
+
+        internal static void Clear() => buffs.Clear();
+
+        internal static void Register(BuffDef def)
+        {
+            if (def == null || buffs.Contains(def)) return;
+            def.buffIndex = (BuffIndex)buffs.Count;
+            buffs.Add(def);
+        }
+
+        public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffs.Count ? buffs[(int)buffIndex] : null;
+
+        public static BuffIndex FindBuffIndex(string buffName)
+        {
+            foreach (var def in buffs) if (def.name == buffName) return def.buffIndex;
+            return BuffIndex.None;
+        }
+    }
+
+    public static class EquipmentCatalog
+    {
+        static readonly List<EquipmentDef> equipment = new List<EquipmentDef>();
+
+        public static int equipmentCount => equipment.Count;
+
+        internal static void Clear() => equipment.Clear();
+
+        internal static void Register(EquipmentDef def)
+        {
+            if (def == null || equipment.Contains(def)) return;
+            def.equipmentIndex = (EquipmentIndex)equipment.Count;
+            equipment.Add(def);
+        }
+
+        public static EquipmentDef GetEquipmentDef(EquipmentIndex equipmentIndex) => equipmentIndex >= 0 && (int)equipmentIndex < equipment.Count ? equipment[(int)equipmentIndex] : null;
+
+        public static EquipmentIndex FindEquipmentIndex(string equipmentName)
+        {
+            foreach (var def in equipment) if (def.name == equipmentName) return def.equipmentIndex;
+            return EquipmentIndex.None;
+        }
+    }
+
+    public static class SkillCatalog
+    {
+        static readonly List<SkillDef> skills = new List<SkillDef>();
+        static readonly List<SkillFamily> families = new List<SkillFamily>();
+
+        public static IEnumerable<SkillDef> allSkillDefs => skills;
+        public static IEnumerable<SkillFamily> allSkillFamilies => families;
+
+        internal static void Clear()
+        {
+            skills.Clear();
+            families.Clear();
+        }
+
+        internal static void Register(SkillDef def)
+        {
+            if (def == null || skills.Contains(def)) return;
+            def.skillIndex = skills.Count;
+            skills.Add(def);
+        }
+
+        internal static void Register(SkillFamily family)
+        {
+            if (family == null || families.Contains(family)) return;
+            family.catalogIndex = families.Count;
+            families.Add(family);
+        }
+
+        public static SkillDef GetSkillDef(int skillDefIndex) => skillDefIndex >= 0 && skillDefIndex < skills.Count ? skills[skillDefIndex] : null;
+
+        public static SkillDef FindSkillDef(string skillName)
+        {
+            foreach (var def in skills) if (def.skillName == skillName) return def;
+            return null;
+        }
+    }
+
+    public static class Language
+    {
+        static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
+
+        public static string GetString(string token) => token != null && strings.TryGetValue(token, out string value) ? value : token ?? "";
+        public static void SetString(string token, string value) { if (token != null) strings[token] = value ?? ""; }
+        public static bool TokenIsRegistered(string token) => token != null && strings.ContainsKey(token);
+    }
+}
+
+namespace RoR2.ExpansionManagement
+{
+    public class ExpansionDef : ScriptableObject
+    {
+        public string nameToken = "";
+    }
+}

@@ -1,0 +1,108 @@
+// Stand-in for the host game's libraries (KinematicCharacterController, HG): the character motor core and blendable values.
+using UnityEngine;
+
+namespace KinematicCharacterController
+{
+    public class BaseCharacterController : MonoBehaviour
+    {
+        public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
+
+        public virtual void OnForceUnground() { }
+    }
+
+    public class KinematicCharacterMotor : MonoBehaviour
+    {
+        public float Capsule_Radius = 0.5f;
+        public float Capsule_Height = 2f;
+        public bool InterpolationEnabled = true;
+        bool _mustUnground;
+        float _mustUngroundTimeCounter;
+        bool _solveGrounding = true;
+
+        public bool MustUnground => _mustUnground || _mustUngroundTimeCounter > 0f;
+        public Vector3 TransientPosition => transform.position;
+        public Quaternion TransientRotation => transform.rotation;
+        public Vector3 InitialSimulationPosition { get; private set; }
+        public Vector3 CharacterUp => transform.up;
+        public Vector3 CharacterForward => transform.forward;
+
+        public void SetPosition(Vector3 position, bool bypassInterpolation = true)
+        {
+            transform.position = position;
+            InitialSimulationPosition = position;
+        }
+
+        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true)
+        {
+            transform.rotation = rotation;
+        }
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true)
+        {
+            SetPosition(position, bypassInterpolation);
+            SetRotation(rotation, bypassInterpolation);
+        }
+
+        public void ForceUnground(float time = 0.1f)
+        {
+            _mustUnground = true;
+            _mustUngroundTimeCounter = time;
+            var controller = GetComponent<BaseCharacterController>();
+            if (controller != null) controller.OnForceUnground();
+        }
+
+        public void Tick()
+        {
+            _mustUngroundTimeCounter -= Time.fixedDeltaTime;
+            if (_mustUngroundTimeCounter <= 0f)
+            {
+                _mustUngroundTimeCounter = 0f;
+                _mustUnground = false;
+            }
+        }
+    }
+}
+
+namespace HG
+{
+    internal static class NamespaceMarker { }
+}
+
+namespace HG.BlendableTypes
+{
+    public struct BlendableFloat
+    {
+        public float value;
+        public float alpha;
+
+        public BlendableFloat(float value)
+        {
+            this.value = value;
+            alpha = 1f;
+        }
+
+        public static implicit operator BlendableFloat(float value) => new BlendableFloat(value);
+    }
+
+    public struct BlendableVector3
+    {
+        public Vector3 value;
+        public float alpha;
+
+        public BlendableVector3(Vector3 value)
+        {
+            this.value = value;
+            alpha = 1f;
+        }
+
+        public static implicit operator BlendableVector3(Vector3 value) => new BlendableVector3(value);
+    }
+
+    public struct BlendableBool
+    {
+        public bool value;
+        public float alpha;
+
+        public static implicit operator BlendableBool(bool value) => new BlendableBool { value = value, alpha = 1f };
+    }
+}

@@ -1,0 +1,78 @@
+// Stand-in for the host engine's asset system (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement): loads answer
+// at once from a registry the host part fills.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using UnityEngine.ResourceManagement.AsyncOperations;
+
+namespace UnityEngine.ResourceManagement.AsyncOperations
+{
+    public enum AsyncOperationStatus
+    {
+        None, Succeeded, Failed
+    }
+
+    // Completed on creation; yielding it in a coroutine continues on the next step.
+    public struct AsyncOperationHandle<TObject> : IEnumerator
+    {
+        readonly bool valid;
+
+        internal AsyncOperationHandle(TObject result, AsyncOperationStatus status, Exception exception)
+        {
+            valid = true;
+            Result = result;
+            Status = status;
+            OperationException = exception;
+        }
+
+        public TObject Result { get; }
+        public AsyncOperationStatus Status { get; }
+        public Exception OperationException { get; }
+        public bool IsDone => valid;
+        public float PercentComplete => valid ? 1f : 0f;
+        public bool IsValid() => valid;
+        public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
+        public TObject WaitForCompletion() => Result;
+        public void Release() { }
+
+        public event Action<AsyncOperationHandle<TObject>> Completed
+        {
+            add { value?.Invoke(this); }
+            remove { }
+        }
+
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => !IsDone;
+        void IEnumerator.Reset() { }
+    }
+}
+
+namespace UnityEngine.ResourceManagement.ResourceProviders
+{
+    internal static class NamespaceMarker { }
+}
+
+namespace UnityEngine.AddressableAssets
+{
+    public static class Addressables
+    {
+        static readonly Dictionary<string, object> assets = new Dictionary<string, object>();
+
+        // Host side: what a key loads.
+        public static void Register(string key, object asset) => assets[key] = asset;
+        public static bool Unregister(string key) => assets.Remove(key);
+
+        // An unknown key or an asset of another type fails with a null result.
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
+        {
+            if (key != null && assets.TryGetValue(key.ToString(), out object asset) && asset is TObject result)
+                return new AsyncOperationHandle<TObject>(result, AsyncOperationStatus.Succeeded, null);
+            return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed,
+                new InvalidOperationException("No asset of type " + typeof(TObject).Name + " under key " + key));
+        }
+
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
+        public static void Release<TObject>(TObject obj) { }
+    }
+}
