@@ -22,5 +22,11 @@ namespace EvsaVel.Stage3Preview
             public int[][] states;
             public Bind[] binds;
         }
+
+        /// <summary>
+        /// The recorded hard-reaction timelines. Only original recordings can fill it; it is empty
+        /// until they are added, so the timeline check reports its case count as failed.
+        /// </summary>
+        public static readonly Case[] Cases = new Case[0];
     }
 }

@@ -43,6 +43,31 @@ public static class DraratixMainEffectsAssets{
   for(int i=0;i<flashes.Length;i++)flashes[i]=new Flash();
  }
  /// <summary>
+ /// A shot the particle component takes as effect 0 counts as the pulse with no pooled flash. Otherwise a flash already
+ /// following the same attachment is restarted (Merged) rather than stacked, else a free one is taken; with all 64 busy
+ /// the shot is counted in Dropped.
+ /// </summary>
+ public void Fire(Vector3 position,Vector3 direction,Transform attachment){if(!Ready)return;var original=GetComponent<DraratixOriginalParticleEffects>();if(original!=null&&original.Play(0,position,direction,attachment)){Pulses++;return;}
+  Flash f=null;if(attachment!=null)foreach(var c in flashes)if(c.active&&c.muzzle==attachment){f=c;Merged++;break;}if(f==null)foreach(var c in flashes)if(!c.active){f=c;break;}if(f==null){Dropped++;return;}
+  // Layers are built on first use and kept: layer 0 is the Muzzle[0] streak quad, the others the MeshEmissions copies of
+  // the Muzzle[1] mesh (names ending in 3).
+  if(f.root==null){f.root=new GameObject("OriginalMainMuzzleLayers");int count=1+DraratixMainSourceCurves.MeshEmissions;f.layers=new Transform[count];f.renderers=new Renderer[count];for(int j=0;j<count;j++){var go=new GameObject("SourceMainMuzzleNode_"+(j==0?1:3));go.transform.SetParent(f.root.transform,false);go.AddComponent<MeshFilter>().sharedMesh=j==0?quad:DraratixCombatAssets.Meshes[DraratixMainSourceCurves.Muzzle[1].mesh].mesh;var r=f.renderers[j]=go.AddComponent<MeshRenderer>();r.sharedMaterial=materials[j==0?0:1];r.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;r.receiveShadows=false;f.layers[j]=go.transform;}}
+  f.origin=position;f.launch=RoR2.Util.QuaternionSafeLookRotation(direction);f.muzzle=attachment;f.attachmentRotation=attachment==null?Quaternion.identity:attachment.rotation;f.started=Time.time;f.active=true;f.root.SetActive(true);int live=0;foreach(var c in flashes)if(c.active)live++;PeakActive=Mathf.Max(PeakActive,live);Pulses++;Draw(f,0);}
+ /// <summary>
+ /// The flash follows its attachment, turned by the attachment's rotation change since firing. Source units are drawn at
+ /// 0.13168553 x MuzzleScale, the main muzzle size of the particle path; each layer samples 13 curves (position,
+ /// rotation, scale, colour) and hides once its node life (60 Hz frames) is over.
+ /// </summary>
+ void Draw(Flash f,float age){const float scale=0.13168553f*DraratixMainColor.MuzzleScale;f.root.transform.SetPositionAndRotation(f.muzzle==null?f.origin:f.muzzle.position,f.muzzle==null?f.launch:f.muzzle.rotation*Quaternion.Inverse(f.attachmentRotation)*f.launch);if(f.muzzle!=null)AttachmentError=Mathf.Max(AttachmentError,Vector3.Distance(f.root.transform.position,f.muzzle.position));
+  for(int j=0;j<f.layers.Length;j++){var n=DraratixMainSourceCurves.Muzzle[j==0?0:1];bool alive=age<n.life/60f;f.renderers[j].enabled=alive;if(!alive)continue;float percent=age*6000f/n.life;var t=f.layers[j];t.localPosition=DraratixMissileEffectAssets.Position(n,percent)*scale;t.localRotation=(j==0?Quaternion.Euler(0,90,0):Quaternion.AngleAxis((j-1)*360f/(f.layers.Length-1),Vector3.forward))*DraratixMissileEffectAssets.Rotation(n,percent);var s=n.Scale(percent)*scale;if(j==0)s.z=scale;t.localScale=s;
+   var d=Vector3.Scale((j==0?quad:DraratixCombatAssets.Meshes[n.mesh].mesh).bounds.size,s);LargestLayerDimension=Mathf.Max(LargestLayerDimension,Mathf.Max(d.x,Mathf.Max(d.y,d.z)));
+   var c=DraratixMainColor.Muzzle(n.Color(percent),j>0);MaximumAlpha=Mathf.Max(MaximumAlpha,c.a);f.block.SetColor("_Color",c);f.block.SetColor("_TintColor",c);f.renderers[j].SetPropertyBlock(f.block);SourceCurveSamples+=13;if(f.renderers[j].isVisible)CameraVisibleFrames++;}
+  RenderedFrames++;}
+ /// <summary>
+ /// A flash ends after MuzzleDuration (the longest muzzle node life), or at once when the pilot body is gone or dead.
+ /// </summary>
+ void LateUpdate(){if(!Ready)return;bool owner=pilot!=null&&pilot.Body!=null&&pilot.Body.healthComponent!=null&&pilot.Body.healthComponent.alive;foreach(var f in flashes)if(f.active){float age=Time.time-f.started;if(!owner||age>=DraratixMainSourceCurves.MuzzleDuration){f.active=false;f.root.SetActive(false);continue;}Draw(f,age);}}
+ /// <summary>
  /// Flashes are only hidden here, not destroyed, so the pool can be reused after re-enabling.
  /// </summary>
  public void Clear(){var original=GetComponent<DraratixOriginalParticleEffects>();if(original!=null)original.Clear(0);foreach(var f in flashes)if(f!=null){f.active=false;if(f.root)f.root.SetActive(false);}}

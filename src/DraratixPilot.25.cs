@@ -223,9 +223,8 @@ namespace EvsaVel.Stage3Preview
             foreach (DraratixNIStageAssets.Reference c in DraratixNIStageAssets.References)
             {
                 DraratixNIStage vm = new DraratixNIStage();
-                vm.HasTarget = () => c.hasTarget != 0;
+                vm.HasTarget = () => c.target;
                 vm.Distance = () => c.distance;
-                vm.TargetAngle = () => c.targetAngle;
                 vm.Enter();
                 for (int i = 0; i < c.rows.Length; i++)
                 {

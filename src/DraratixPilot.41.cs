@@ -12,7 +12,7 @@ namespace EvsaVel.Stage3Preview
 {
     public sealed partial class DraratixPilot : MonoBehaviour
     {
-        IEnumerator VerifyBDKeyZeroInput()
+        IEnumerator BDInputSmoke()
         {
             // The late-tap check later waits this window plus 0.08 s, so a change to
             // BoostDoubleTapWindow moves that probe as well.
@@ -97,7 +97,7 @@ namespace EvsaVel.Stage3Preview
             for(int i=0;i<result.cases.Count;i++){if(i>0)json+=",";json+=UnityEngine.JsonUtility.ToJson(result.cases[i]);}json+="]}";
             File.WriteAllText(EvidencePath("bd_input_smoke.json"),json);Debug.Log("[EvsaVel.Playable] BD_INPUT "+UnityEngine.JsonUtility.ToJson(result));
         }
-        IEnumerator VerifyBDMainShots()
+        IEnumerator BDMainSmoke()
         {
             var result=new BDMainCheck();
             Vector3 origin=qaSafeFootReady?qaSafeFoot:Body.footPosition;

@@ -20,7 +20,7 @@ namespace EvsaVel.Stage3Preview
 		/// changes is restored in the finally block, which also writes the JSON result even when a
 		/// step throws.
 		/// </summary>
-		private IEnumerator CheckEquipmentCtrl()
+		private IEnumerator EquipmentCtrlSmoke()
 		{
 			EquipmentCtrlCheck check = new EquipmentCtrlCheck();
 			Rewired.Player p = LocalUserManager.GetFirstLocalUser().inputPlayer;
@@ -123,7 +123,7 @@ namespace EvsaVel.Stage3Preview
 		/// layer and hit effect colours and textures with the source curves. The shared state it
 		/// changes is restored in finally, and results go to JSON and the log.
 		/// </summary>
-		private IEnumerator CheckMainColor()
+		private IEnumerator MainColorSmoke()
 		{
 			MainColorCheck check = new MainColorCheck();
 			DraratixMainSourceCurves.Load();

@@ -29,7 +29,7 @@ namespace EvsaVel.Stage3Preview
         /// cancel, side-move cancels and a dash override. It writes the results to
         /// special_melee_smoke.json and restores the body, target lock and ammo at the end.
         /// </summary>
-        IEnumerator SpecialMeleeSmokeTest(Vector3 fixtureStart)
+        IEnumerator SpecialMeleeSmoke()
         {
             var result = new SpecialMoveCheck();
             var cases = new List<SpecialMoveCase>();
@@ -215,9 +215,10 @@ namespace EvsaVel.Stage3Preview
 
         /// <summary>
         /// Detonates one burst missile at a spawned beetle and records the persistent sphere's
-        /// visuals, pulses, damage, lifetime and cleanup. Everything is restored in finally.
+        /// visuals, pulses, damage, lifetime and cleanup. Everything is restored in finally, which
+        /// then writes spherical_blast_smoke.json.
         /// </summary>
-        IEnumerator VerifySphericalBlast()
+        IEnumerator SphericalBlastSmoke()
         {
             var result = new SphericalBlastCheck();
             Vector3 target = Body.footPosition;
@@ -379,7 +380,9 @@ namespace EvsaVel.Stage3Preview
                 StopWeaponAction();
                 OriginalMotion.Stop();
                 UnityEngine.Object.Destroy(projectile);
-                UnityEngine.Object.Destroy(fixture);
+                // The body is destroyed separately from the master object so that neither outlives
+                // the check.
+                if (fixture != null) { CharacterBody body = fixture.GetBody(); if (body != null) NetworkServer.Destroy(body.gameObject); NetworkServer.Destroy(fixture.gameObject); }
                 TeleportHelper.TeleportBody(Body, target);
                 motor.gravityScale = gravity;
                 motor.velocity = Vector3.zero;
@@ -388,6 +391,10 @@ namespace EvsaVel.Stage3Preview
                 // The handle is released after the fixture is destroyed, so the beetle prefab is
                 // not freed while in use.
                 load.Release();
+                // cleanup requires gravity to be back at the saved value and no missile pending.
+                result.cleanup = motor.gravityScale == gravity && DraratixBurstMissile.Pending == null;
+                File.WriteAllText(EvidencePath("spherical_blast_smoke.json"), JsonUtility.ToJson(result, true));
+                Debug.Log("[EvsaVel.Playable] SPHERICAL_BLAST " + JsonUtility.ToJson(result));
             }
         }
     }

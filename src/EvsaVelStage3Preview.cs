@@ -18,8 +18,47 @@ namespace EvsaVel.Stage3Preview
 {
     public sealed partial class Preview : MonoBehaviour
     {
+        private sealed class ah
+        {
+            public string suffix;
+
+            internal bool bsx(Clip c)
+            {
+                return c.name.EndsWith(suffix, StringComparison.Ordinal);
+            }
+        }
+
         private sealed partial class bz : IEnumerator<object>, IDisposable, IEnumerator
         {
+            private int bxa;
+
+            private object bxb;
+
+            public Preview bxc;
+
+            private Preview.ah bxd;
+
+            private Clip bxe;
+
+            private string[] bxf;
+
+            private int bxg;
+
+            private Clip bxh;
+
+            private int bxi;
+
+            [DebuggerHidden]
+            public bz(int state)
+            {
+                bxa = state;
+            }
+
+            [DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+            }
+
             object IEnumerator<object>.Current
             {
                 [DebuggerHidden]
@@ -100,8 +139,8 @@ namespace EvsaVel.Stage3Preview
                             preview.Fail(ex);
                             return false;
                         }
-                        // The reference capture uses root motion off, and the mask-enabled pose
-                        // after it turns root motion on.
+                        // The reference capture has the mask off, and the mask-enabled pose after
+                        // it turns the mask on.
                         return PoseMaskEnabled(preview);
                     case 16:
                         bxa = -1;
@@ -236,7 +275,7 @@ namespace EvsaVel.Stage3Preview
                 }
                 if (preview.settings.replayAllFrames)
                 {
-                    bxb = preview.ReplayNativeFrames();
+                    bxb = preview.CaptureClips();
                     bxa = 12;
                     return true;
                 }
@@ -289,7 +328,7 @@ namespace EvsaVel.Stage3Preview
                 {
                     try
                     {
-                        preview.Pose(bxe, 0f, rootMotion: false);
+                        preview.Pose(bxe, 0f, mask: false);
                     }
                     catch (Exception ex)
                     {
@@ -313,7 +352,7 @@ namespace EvsaVel.Stage3Preview
                 {
                     try
                     {
-                        preview.Pose(bxh, bxh.duration * bxi / 2f, rootMotion: false);
+                        preview.Pose(bxh, bxh.duration * bxi / 2f, mask: false);
                     }
                     catch (Exception ex)
                     {
@@ -334,7 +373,7 @@ namespace EvsaVel.Stage3Preview
             {
                 try
                 {
-                    preview.Pose(bxe, 0f, rootMotion: true);
+                    preview.Pose(bxe, 0f, mask: true);
                 }
                 catch (Exception ex)
                 {

@@ -28,7 +28,7 @@ public sealed class OriginalBattleTables
         return 0;
     }
 
-    public uint Query(uint[] a)
+    public uint Query(params uint[] a)
     {
         if (a.Length != 3 || a[0] != 0x00010001U)
             throw new InvalidDataException("Battle table query extent/opcode");

@@ -54,7 +54,7 @@ namespace RoR2
         public float baseArmor, levelArmor;
         public float level = 1f;
         public GameObject currentVehicle;
-        public NetworkInstanceId netId;
+        public NetworkInstanceId netId => GetComponent<NetworkIdentity>() is NetworkIdentity id ? id.netId : NetworkInstanceId.Invalid;
         public CharacterMaster master;
         public bool authorityOverride = true;
 

@@ -8,7 +8,7 @@ namespace EvsaVel.Tests
 {
     public class DecodingTests
     {
-        static byte[] Program(byte[] code, params uint[] entries)
+        internal static byte[] Program(byte[] code, params uint[] entries)
         {
             int table = (code.Length + 48 + 15) & ~15;
             var bytes = new byte[table + entries.Length * 4];
