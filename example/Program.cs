@@ -1,0 +1,88 @@
+// The example host: runs the plug-in's BepInEx start (default) or its mod-loader start (stage3 <folder>) on the stand-ins.
+using System;
+using System.IO;
+using System.Linq;
+using EvsaVel.Example;
+using EvsaVel.Stage3Preview;
+using RoR2;
+using RoR2.Modding;
+using UnityEngine;
+using Console = System.Console;
+
+if (args.Length >= 2 && args[0] == "stage3") return Stage3(Path.GetFullPath(args[1]));
+
+string root = Path.Combine(Path.GetTempPath(), "evsavel-example-" + Guid.NewGuid().ToString("N"));
+GameHost.LayOutPlugin(root, "[Controls]\nStepDoubleTapWindow = 0.2\n", args.Where(a => a.EndsWith(".flag")).ToArray());
+GameHost.RegisterStockAssets();
+GameHost.StartPlugin();
+Console.WriteLine("plug-in folder: " + GameHost.PluginFolder);
+Console.WriteLine("content root:   " + (DraratixContent.Root ?? "(start-up failed)"));
+Console.WriteLine("restored from the DLL: " + DraratixEmbeddedResources.UsedEmbedded + " (" + DraratixEmbeddedResources.RepairedFiles + " files)");
+Console.WriteLine("survivor registered: " + (DraratixContent.Survivor != null) + ", body index " + (int)BodyCatalog.FindBodyIndex("EvsaVelPreviewBody"));
+if (DraratixContent.Survivor == null) return Finish(1);
+
+GameHost.StartSession();
+if (DraratixContent.AutoTest)
+{
+    Console.WriteLine("auto test: running the pregame and the QA branch");
+    HostLoop.RunUntil(() => RoR2.Console.submittedCommands.Contains("pregame_start_run"), 60 * 200);
+    Console.WriteLine("console commands: " + string.Join(" | ", RoR2.Console.submittedCommands));
+}
+else GameHost.StartRun();
+var body = LocalUserManager.GetFirstLocalUser().cachedBody;
+var pilot = body.GetComponent<DraratixPilot>();
+Console.WriteLine("body spawned: " + body.name + " with " + body.GetComponents<MonoBehaviour>().Length + " components");
+HostLoop.RunUntil(() => pilot.Visual != null && (pilot.Visual.PilotReady || pilot.Visual.LoadFailed), 600);
+Console.WriteLine("original model ready: " + (pilot.Visual != null && pilot.Visual.PilotReady));
+if (DraratixContent.AutoTest) HostLoop.RunSeconds(120f);
+else
+{
+    void Report(string what)
+    {
+        var hud = pilot.ReadBattleHUD();
+        Console.WriteLine($"{what,-22} shots {pilot.SourceShotsFired,3}  missiles {pilot.MissilesFired,2}  main {hud.main,3}  missile {hud.missile,2}  boost {hud.boost,5:F1}  awakening {hud.awakening,5:F1}  awakened {pilot.Awakened}  state {body.GetComponent<EntityStateMachine>().state?.GetType().Name}  at {body.transform.position}");
+    }
+    Report("ready");
+    GameHost.Press(KeyCode.J, 60); Report("primary fire (J)");
+    GameHost.Press(KeyCode.U); GameHost.Frames(30); Report("missile (U)");
+    GameHost.Press(KeyCode.K); GameHost.Frames(60); Report("volley (K)");
+    GameHost.Press(KeyCode.O); GameHost.Frames(60); Report("spin (O)");
+    GameHost.Press(KeyCode.Space); GameHost.Frames(20); Report("jump (Space)");
+    GameHost.Press(KeyCode.L); GameHost.Frames(5); GameHost.Press(KeyCode.L, 40); GameHost.Frames(30); Report("boost dash (L L)");
+    GameHost.Press(KeyCode.I); GameHost.Frames(60); Report("step (I)");
+    GameHost.Press(KeyCode.D, 3); GameHost.Frames(2); GameHost.Press(KeyCode.D, 3); GameHost.Frames(60); Report("directional move (D D)");
+    pilot.AwakeningGauge = 100f;
+    GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening (Q)");
+}
+return Finish(0);
+
+static int Finish(int code)
+{
+    foreach (string line in GameHost.Log.Where(l => l.Contains("[EvsaVel")).Take(40)) Console.WriteLine("log " + line);
+    string evidence = EvsaVel.Stage3Preview.DraratixRuntimeFiles.EvidenceDirectory;
+    if (evidence != null && Directory.Exists(evidence))
+        foreach (string file in Directory.GetFiles(evidence).OrderBy(f => f)) Console.WriteLine("evidence " + Path.GetFileName(file));
+    return code;
+}
+
+static int Stage3(string folder)
+{
+    Directory.CreateDirectory(folder);
+    string game = Path.GetDirectoryName(Path.GetDirectoryName(folder));
+    Application.dataPath = Path.Combine(game, "Risk of Rain 2_Data");
+    string settings = Path.Combine(folder, "stage3-preview.json");
+    if (!File.Exists(settings))
+    {
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Runtime", "stage3_preview.bin"), Path.Combine(folder, "stage3_preview.bin"), true);
+        File.WriteAllText(settings, "{\"dataPath\":\"stage3_preview.bin\",\"startupDelaySeconds\":0.5,\"imageSize\":64,\"outputDirectory\":\"" + Path.Combine(folder, "capture").Replace("\\", "/") + "\"}");
+    }
+    bool complete = false;
+    Application.logMessageReceived += (text, trace, type) => { Console.WriteLine(type + ": " + text); complete |= text.Contains("_COMPLETE"); };
+    Entry.PreLaunch(new Mod(Path.GetFileName(folder)));
+    var preview = UnityEngine.Object.FindObjectOfType<Preview>();
+    HostLoop.RunUntil(() => complete || preview.LoadFailed, 60 * 120);
+    string output = Path.Combine(folder, "capture");
+    if (Directory.Exists(output))
+        foreach (string file in Directory.GetFiles(output, "*", SearchOption.AllDirectories).OrderBy(f => f)) Console.WriteLine("wrote " + file);
+    return preview != null && preview.LoadFailed ? 1 : 0;
+}
