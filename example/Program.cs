@@ -47,8 +47,10 @@ else
     GameHost.Press(KeyCode.U); GameHost.Frames(30); Report("missile (U)");
     GameHost.Press(KeyCode.K); GameHost.Frames(60); Report("volley (K)");
     GameHost.Press(KeyCode.O); GameHost.Frames(60); Report("spin (O)");
-    GameHost.Press(KeyCode.Space); GameHost.Frames(20); Report("jump (Space)");
-    GameHost.Press(KeyCode.L); GameHost.Frames(5); GameHost.Press(KeyCode.L, 40); GameHost.Frames(30); Report("boost dash (L L)");
+    Input.SetKey(KeyCode.W, true); GameHost.Frames(30); Input.SetKey(KeyCode.W, false); GameHost.Frames(10); Report("walk (W)");
+    GameHost.Press(KeyCode.Space, 20); Report("jump (Space)");
+    GameHost.Frames(180); Report("landed");
+    GameHost.Press(KeyCode.L); GameHost.Frames(3); GameHost.Press(KeyCode.L, 40); Report($"boost dash (L L) x{pilot.BDStarts}");
     GameHost.Press(KeyCode.I); GameHost.Frames(60); Report("step (I)");
     GameHost.Press(KeyCode.D, 3); GameHost.Frames(2); GameHost.Press(KeyCode.D, 3); GameHost.Frames(60); Report("directional move (D D)");
     pilot.AwakeningGauge = 100f;

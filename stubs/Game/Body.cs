@@ -320,6 +320,20 @@ namespace RoR2
         public NetworkUser networkUser;
         public CharacterMaster master => GetComponent<CharacterMaster>();
         public CharacterBody body => master != null ? master.GetBody() : null;
+
+        // The game maps the player's keys to the body's input bank: WASD moves along the view's
+        // flattened axes.
+        void Update()
+        {
+            var current = body;
+            if (current == null || current.inputBank == null || networkUser == null || networkUser.localUser == null) return;
+            var rig = networkUser.localUser.cameraRigController;
+            Transform view = rig != null && rig.sceneCam != null ? rig.sceneCam.transform : current.transform;
+            Vector3 forward = Vector3.ProjectOnPlane(view.forward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
+            float x = (Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f);
+            float z = (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f);
+            current.inputBank.moveVector = Vector3.ClampMagnitude(right * x + forward * z, 1f);
+        }
     }
 
     public class MasterSummon
