@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EvsaVel.Tests
 {
-    public class PrimaryFireRuleTests
+    public class PlayRuleTests
     {
         [Fact]
         public void ScriptMachineRunsAFunctionOnItsArgument()
@@ -50,6 +50,16 @@ namespace EvsaVel.Tests
             var partitioned = new DraratixMainPoseClock(1f);
             for (int i = 0; i < 20; i++) { partitioned.Advance(0.01f, null, null); partitioned.Advance(0.04f, null, null); }
             Assert.Equal(60, partitioned.Tick);
+        }
+
+        [Fact]
+        public void BoostDashReleaseSelectorEndsOnlyWhenTheBoostButtonIsReleased()
+        {
+            var selector = new DraratixBDInputSelector();
+            selector.Select(29, 1, false, 100, 128 | 4);
+            Assert.False(selector.IsEnd);
+            selector.Select(29, 1, true, 100, 4);
+            Assert.True(selector.IsEnd);
         }
     }
 }

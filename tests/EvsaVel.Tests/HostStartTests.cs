@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace EvsaVel.Tests
+{
+    /// <summary>Runs the example host (the BepInEx start and the mod-loader start) as the README does.</summary>
+    public class HostStartTests
+    {
+        internal static readonly string Repository = FindRepository();
+        static readonly Lazy<string> played = new Lazy<string>(() => RunExample(null));
+
+        static string FindRepository()
+        {
+            var directory = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(directory.FullName, "README.md"))) directory = directory.Parent;
+            return directory.FullName;
+        }
+
+        /// <summary>Runs the built example with the arguments; stops early once a line matches <paramref name="until"/>.</summary>
+        static string RunExample(string until, params string[] arguments)
+        {
+            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            start.ArgumentList.Add(Path.Combine(Repository, "example", "bin", configuration, "net10.0", "EvsaVel.Example.dll"));
+            foreach (string argument in arguments) start.ArgumentList.Add(argument);
+            var output = new StringBuilder();
+            using var process = Process.Start(start);
+            process.ErrorDataReceived += (sender, e) => { };
+            process.BeginErrorReadLine();
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != null)
+            {
+                output.AppendLine(line);
+                if (until != null && line.Contains(until)) { process.Kill(true); break; }
+            }
+            process.WaitForExit();
+            return output.ToString();
+        }
+
+        static Match Row(string name) =>
+            Regex.Match(played.Value, "^" + Regex.Escape(name) + @"\s+shots\s+(\d+)\s+missiles\s+(\d+)\s+main\s+(\d+).*awakened (\w+).*at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)", RegexOptions.Multiline);
+
+        [Fact]
+        public void StartUpResolvesTheDataAndRegistersTheSurvivor()
+        {
+            string output = played.Value;
+            Assert.Contains("survivor registered: True", output);
+            Assert.Matches(@"content root:\s+/.*BepInEx/plugins/EvsaVel", output);
+            Assert.Contains("evidence original_friction_check.json", output);
+            Assert.Contains("evidence original_prefab_isolation.json", output);
+        }
+
+        [Fact]
+        public void SpawnedBodyLoadsTheOriginalModel()
+        {
+            Assert.Matches(@"body spawned: EvsaVelPreviewBody\(Clone\) with \d+ components", played.Value);
+            Assert.Contains("original model ready: True", played.Value);
+            Assert.Contains("evidence pilot_ready.json", played.Value);
+        }
+
+        [Fact]
+        public void PrimaryFireShootsAndSpendsAmmunition()
+        {
+            var fired = Row("primary fire (J)");
+            Assert.True(fired.Success);
+            Assert.True(int.Parse(fired.Groups[1].Value) > 0);
+            Assert.True(int.Parse(fired.Groups[3].Value) < 150);
+        }
+
+        [Fact]
+        public void JumpLiftsTheBodyAndItLands()
+        {
+            Assert.True(float.Parse(Row("jump (Space)").Groups[6].Value) > 1f);
+            Assert.Equal(0f, float.Parse(Row("landed").Groups[6].Value), 2);
+        }
+
+        [Fact]
+        public void AwakeningStartsFromAFullGauge()
+        {
+            Assert.Equal("False", Row("directional move (D D)").Groups[4].Value);
+            Assert.Equal("True", Row("awakening (Q)").Groups[4].Value);
+        }
+
+        [Fact]
+        public void AutoStartFlagHostsARunThroughTheConsole()
+        {
+            string output = RunExample("pregame_start_run", "auto_start_playable_once.flag");
+            Assert.Contains("transition_command \"gamemode ClassicRun; host 0;\" | pregame_start_run", output);
+        }
+
+        [Fact]
+        public void ModLoaderStartWritesItsCaptureEvidence()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "evsavel-test-" + Guid.NewGuid().ToString("N"), "Mods", "evsavel");
+            string output = RunExample(null, "stage3", folder);
+            Assert.Contains("PreLaunch entered: " + folder, output);
+            Assert.True(File.Exists(Path.Combine(folder, "capture", "unity_runtime_evidence.json")));
+        }
+    }
+}
