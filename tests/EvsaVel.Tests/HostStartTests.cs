@@ -94,6 +94,13 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
+        public void ProbeFlagSelectsItsJoinedQaSuite()
+        {
+            string output = RunExample("STEP_REPEAT", "auto_start_playable_once.flag", "step_repeat_probe_once.flag");
+            Assert.Contains("[EvsaVel.Playable] STEP_REPEAT", output);
+        }
+
+        [Fact]
         public void ModLoaderStartWritesItsCaptureEvidence()
         {
             string folder = Path.Combine(Path.GetTempPath(), "evsavel-test-" + Guid.NewGuid().ToString("N"), "Mods", "evsavel");
