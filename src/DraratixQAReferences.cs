@@ -45,21 +45,11 @@ namespace EvsaVel.Stage3Preview
     }
 
     /// <summary>
-    /// Marks one missile muzzle found by MuzzleSmoke with a small sphere, so the screenshot shows
-    /// where each source muzzle sits. The marker goes with the component.
+    /// Tags one missile muzzle found by MuzzleSmoke with its source index.
     /// </summary>
     public sealed class DraratixMuzzleIndicator : MonoBehaviour
     {
         public int SourceIndex;
-        GameObject marker;
-        void Start()
-        {
-            marker = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            Destroy(marker.GetComponent<Collider>());
-            marker.name = "source_muzzle_indicator_" + SourceIndex;
-            marker.transform.SetParent(transform, false);
-        }
-        void OnDestroy() { if (marker != null) Destroy(marker); }
     }
 
     /// <summary>
