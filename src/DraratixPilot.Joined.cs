@@ -317,16 +317,7 @@ namespace EvsaVel.Stage3Preview
                     e.allPaths &= path.started && path.loopPose && path.actualMovement && path.bodyFollows && path.maxCompositionError < .0001f;
                     e.paths.Add(path);
                 }
-                yield return PrepareBDTurnFlight(origin);
-                qaBDTurnMask = 4;
-                StartBD(KeyCode.L, false);
-                yield return new WaitForSeconds(.3f);
-                yield return new WaitForEndOfFrame();
-                int tick = NormalBDSource == null ? -1 : NormalBDSource.Tick;
-                Time.timeScale = 0f;
-                yield return new WaitForSecondsRealtime(.06f);
-                e.pauseFrozen = NormalBDSource != null && NormalBDSource.Tick == tick;
-                Time.timeScale = 1f;
+                yield return BDPauseProbe(origin, frozen => e.pauseFrozen = frozen);
                 e.shaderRetained = Visual.AllModelMaterialsUseShader(DraratixShaders.ModelShader);
             }
             finally
@@ -343,6 +334,23 @@ namespace EvsaVel.Stage3Preview
                 File.WriteAllText(EvidencePath("bd_flow_smoke.json"), Visual.NativeTransitionJson(e));
                 Debug.Log("[EvsaVel.Playable] BD_FLOW allPaths=" + e.allPaths + " paths=" + e.paths.Count + " maxThrustError=" + e.maxThrustVectorError);
             }
+        }
+        /// <summary>
+        /// Starts a straight dash at the fixture and pauses the game for 0.06 s of real time; the
+        /// BD source must not tick while paused.
+        /// </summary>
+        IEnumerator BDPauseProbe(Vector3 origin, Action<bool> frozen)
+        {
+            yield return PrepareBDTurnFlight(origin);
+            qaBDTurnMask = 4;
+            StartBD(KeyCode.L, false);
+            yield return new WaitForSeconds(.3f);
+            yield return new WaitForEndOfFrame();
+            int tick = NormalBDSource == null ? -1 : NormalBDSource.Tick;
+            Time.timeScale = 0f;
+            yield return new WaitForSecondsRealtime(.06f);
+            frozen(NormalBDSource != null && NormalBDSource.Tick == tick);
+            Time.timeScale = 1f;
         }
         /// <summary>
         /// Flies one forward boost dash per loop input (masks 4 straight, 16 left, 32 right, camera
@@ -401,15 +409,7 @@ namespace EvsaVel.Stage3Preview
                     e.allPaths &= path.started && path.loopPose && path.bodyFollows && path.finite && path.bent == (mask != 4) && path.maxCompositionError < .0001f;
                     e.paths.Add(path);
                 }
-                yield return PrepareBDTurnFlight(origin);
-                StartBD(KeyCode.L, false);
-                yield return new WaitForSeconds(.3f);
-                yield return new WaitForEndOfFrame();
-                int tick = NormalBDSource == null ? -1 : NormalBDSource.Tick;
-                Time.timeScale = 0f;
-                yield return new WaitForSecondsRealtime(.06f);
-                e.pauseFrozen = NormalBDSource != null && NormalBDSource.Tick == tick;
-                Time.timeScale = 1f;
+                yield return BDPauseProbe(origin, frozen => e.pauseFrozen = frozen);
                 e.shaderRetained = Visual.AllModelMaterialsUseShader(DraratixShaders.ModelShader);
             }
             finally
