@@ -55,6 +55,7 @@ else
     GameHost.Press(KeyCode.D, 3); GameHost.Frames(2); GameHost.Press(KeyCode.D, 3); GameHost.Frames(60); Report("directional move (D D)");
     pilot.AwakeningGauge = 100f;
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening (Q)");
+    GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening attack (Q)");
 }
 return Finish(0);
 
