@@ -41,11 +41,6 @@ namespace MonoMod.RuntimeDetour
             }
         }
 
-        internal static bool IsApplied(Entry e)
-        {
-            lock (gate) return chains.TryGetValue(Key(e.Target), out List<Entry> list) && list.Contains(e);
-        }
-
         /// <summary>
         /// Called first by every detourable stand-in method, e.g.
         /// <c>if (DetourTable.TryRun(MethodBase.GetCurrentMethod(), this, new object[] { name }, out object r)) return (bool)r;</c>

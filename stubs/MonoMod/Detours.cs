@@ -16,23 +16,14 @@ namespace MonoMod.RuntimeDetour
         readonly Entry entry;
 
         public Hook(MethodBase from, Delegate to) : this(from, to.Method, to.Target, to) { }
-        public Hook(MethodBase from, MethodInfo to) : this(from, to, null, null) { }
-        public Hook(MethodBase from, MethodInfo to, object target) : this(from, to, target, null) { }
 
         Hook(MethodBase from, MethodInfo to, object target, Delegate handler)
         {
             if (from == null) throw new ArgumentNullException(nameof(from));
             if (to == null) throw new ArgumentNullException(nameof(to));
-            Method = from;
-            Target = to;
             entry = new Entry { Target = from, To = to, Instance = target, Handler = handler };
             Apply();
         }
-
-        public MethodBase Method { get; }
-        public MethodBase Target { get; }
-        public bool IsValid => true;
-        public bool IsApplied => DetourTable.IsApplied(entry);
 
         public void Apply() => DetourTable.Add(entry);
         public void Undo() => DetourTable.Remove(entry);
@@ -65,31 +56,22 @@ namespace MonoMod.RuntimeDetour
     {
         readonly Entry entry;
 
-        public NativeDetour(MethodBase from, MethodBase to) : this(from, to, default) { }
 
         public NativeDetour(MethodBase from, MethodBase to, NativeDetourConfig config)
         {
             if (from == null) throw new ArgumentNullException(nameof(from));
             if (to == null) throw new ArgumentNullException(nameof(to));
-            Method = from;
-            Target = to;
             entry = new Entry { Target = from, To = to };
             if (!config.ManualApply) Apply();
         }
-
-        public MethodBase Method { get; }
-        public MethodBase Target { get; }
-        public bool IsValid => true;
-        public bool IsApplied => DetourTable.IsApplied(entry);
 
         public void Apply() => DetourTable.Add(entry);
         public void Undo() => DetourTable.Remove(entry);
         public void Free() => Undo();
         public void Dispose() => Undo();
 
-        // A delegate that runs the original body of Method, whether or not this detour is applied.
+        // A delegate that runs the original body of the detoured method, whether or not this detour is applied.
         public T GenerateTrampoline<T>() where T : Delegate => (T)DetourTable.MakeOriginal(typeof(T), entry);
-        public Delegate GenerateTrampoline(Type delegateType) => DetourTable.MakeOriginal(delegateType, entry);
 
         sealed class Entry : DetourTable.Entry
         {
