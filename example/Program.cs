@@ -61,6 +61,8 @@ return Finish(0);
 
 static int Finish(int code)
 {
+    HostLoop.Quit();
+    HostLoop.Reset();
     foreach (string line in GameHost.Log.Where(l => l.Contains("[EvsaVel")).Take(40)) Console.WriteLine("log " + line);
     string evidence = EvsaVel.Stage3Preview.DraratixRuntimeFiles.EvidenceDirectory;
     if (evidence != null && Directory.Exists(evidence))

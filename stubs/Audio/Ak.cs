@@ -8,31 +8,29 @@ using UnityEngine;
 
 public enum AKRESULT
 {
-    AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2, AK_PartialSuccess = 3, AK_NotCompatible = 4,
+    AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2,
     AK_IDNotFound = 15, AK_InvalidParameter = 31, AK_BankAlreadyLoaded = 54
 }
 
 [Flags]
 public enum AkCallbackType : uint
 {
-    AK_EndOfEvent = 0x1, AK_EndOfDynamicSequenceItem = 0x2, AK_Marker = 0x4, AK_Duration = 0x8,
-    AK_SpeakerVolumeMatrix = 0x10, AK_Starvation = 0x20, AK_MusicPlaylistSelect = 0x40, AK_MusicPlayStarted = 0x80,
+    AK_EndOfEvent = 0x1, AK_Duration = 0x8,
     AK_EnableGetSourcePlayPosition = 0x100000
 }
 
 public enum AkMonitorErrorLevel
 {
-    ErrorLevel_Message = 1, ErrorLevel_Error = 2, ErrorLevel_All = 3
+    ErrorLevel_All = 3
 }
 
 public enum AkMonitorErrorCode
 {
-    ErrorCode_NoError = 0, ErrorCode_FileNotFound = 1, ErrorCode_CannotOpenFile = 2
+    ErrorCode_NoError = 0
 }
 
 public class AkCallbackInfo
 {
-    public ulong gameObjID;
 }
 
 public class AkEventCallbackInfo : AkCallbackInfo
@@ -44,10 +42,6 @@ public class AkEventCallbackInfo : AkCallbackInfo
 public class AkDurationCallbackInfo : AkEventCallbackInfo
 {
     public float fDuration;
-    public float fEstimatedDuration;
-    public uint audioNodeID;
-    public uint mediaID;
-    public bool bStreaming;
 }
 
 public class AkChannelConfig
@@ -67,8 +61,6 @@ public class AkAudioFormat
 {
     public uint uSampleRate = 48000;
     public AkChannelConfig channelConfig = AkChannelConfig.Standard(3u);
-    public uint uBitsPerSample = 32;
-    public uint uBlockAlign = 8;
 }
 
 public static class AkCallbackManager
@@ -84,10 +76,6 @@ public static class AkCallbackManager
         MonitoringLevel = in_Level;
         m_MonitoringCB = in_CB;
     }
-
-    // Host side: raises a monitoring message to the callback in place.
-    public static void Monitor(AkMonitorErrorCode code, AkMonitorErrorLevel level, uint playingID, ulong gameObjID, string message) =>
-        m_MonitoringCB?.Invoke(code, level, playingID, gameObjID, message);
 }
 
 public static class AkAudioInputManager
@@ -106,19 +94,6 @@ public static class AkAudioInputManager
         inputs[id] = (sampleDelegate, formatDelegate);
         formatDelegate?.Invoke(id, new AkAudioFormat());
         return id;
-    }
-
-    public static uint PostAudioInputEvent(string akEventName, GameObject gameObject, AudioSamplesDelegate sampleDelegate, AudioFormatDelegate formatDelegate) =>
-        PostAudioInputEvent(AkSoundEngine.GetIDFromString(akEventName), gameObject, sampleDelegate, formatDelegate);
-
-    // Host side: pulls one buffer per channel from an input event; false once the source ended or is unknown.
-    public static bool Pull(uint playingID, uint channels, float[] buffer)
-    {
-        if (!inputs.TryGetValue(playingID, out var input) || input.samples == null) return false;
-        bool more = true;
-        for (uint c = 0; c < channels; c++) more &= input.samples(playingID, c, buffer);
-        if (!more) inputs.Remove(playingID);
-        return more;
     }
 
     internal static void Forget(uint playingID) => inputs.Remove(playingID);
@@ -148,9 +123,6 @@ public static class AkSoundEngine
     // Host side: engine state and what was posted.
     public static bool Initialized = true;
     public static readonly List<Posted> History = new List<Posted>();
-    public static IEnumerable<uint> PlayingIDs => playing.Keys;
-    public static IEnumerable<uint> LoadedBanks => banks.Keys;
-    public static readonly Dictionary<string, float> RTPCValues = new Dictionary<string, float>();
 
     public static bool IsInitialized() => Initialized;
 
@@ -179,8 +151,6 @@ public static class AkSoundEngine
     public static AKRESULT UnloadBank(uint in_bankID, IntPtr in_pInMemoryBankPtr) =>
         banks.Remove(in_bankID) ? AKRESULT.AK_Success : AKRESULT.AK_IDNotFound;
 
-    public static AKRESULT RegisterGameObj(GameObject gameObject) => RegisterGameObj(gameObject, gameObject == null ? "" : gameObject.name);
-
     public static AKRESULT RegisterGameObj(GameObject gameObject, string name)
     {
         if (gameObject == null) return AKRESULT.AK_InvalidParameter;
@@ -194,20 +164,7 @@ public static class AkSoundEngine
     public static AKRESULT SetObjectPosition(GameObject gameObject, Transform transform) =>
         gameObject == null || transform == null ? AKRESULT.AK_InvalidParameter : AKRESULT.AK_Success;
 
-    public static AKRESULT SetObjectPosition(GameObject gameObject, Vector3 position, Vector3 forward, Vector3 up) =>
-        gameObject == null ? AKRESULT.AK_InvalidParameter : AKRESULT.AK_Success;
-
-    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value, GameObject in_gameObjectID = null)
-    {
-        RTPCValues[in_pszRtpcName ?? ""] = in_value;
-        return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT SetRTPCValue(uint in_rtpcID, float in_value, GameObject in_gameObjectID = null) =>
-        SetRTPCValue("#" + in_rtpcID, in_value, in_gameObjectID);
-
     public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID) => PostEvent(in_eventID, in_gameObjectID, 0, null, null);
-    public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID) => PostEvent(in_pszEventName, in_gameObjectID, 0, null, null);
 
     public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID, uint in_uFlags, AkCallbackManager.EventCallback in_pfnCallback, object in_pCookie)
     {
@@ -251,14 +208,6 @@ public static class AkSoundEngine
         p.stopped = true;
         if (p.callback != null && (p.flags & (uint)AkCallbackType.AK_EndOfEvent) != 0)
             p.callback(p.cookie, AkCallbackType.AK_EndOfEvent, new AkEventCallbackInfo { playingID = playingID, eventID = p.eventID });
-    }
-
-    // Host side: raises the duration callback of a playing event.
-    public static void RaiseDuration(uint playingID, float durationMs)
-    {
-        if (!playing.TryGetValue(playingID, out Posted p) || p.callback == null || (p.flags & (uint)AkCallbackType.AK_Duration) == 0) return;
-        p.callback(p.cookie, AkCallbackType.AK_Duration,
-            new AkDurationCallbackInfo { playingID = playingID, eventID = p.eventID, fDuration = durationMs, fEstimatedDuration = durationMs });
     }
 
     public static AKRESULT StartOutputCapture(string in_CaptureFileName)

@@ -141,7 +141,6 @@ namespace BepInEx.Configuration
         public T DefaultValue { get; }
         public string Description { get; }
         public T Value { get; set; }
-        public object BoxedValue { get => Value; set => Value = (T)value; }
     }
 }
 
@@ -150,7 +149,7 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63
+        None = 0, Fatal = 1, Error = 2, Warning = 4
     }
 
     public class ManualLogSource
@@ -165,12 +164,7 @@ namespace BepInEx.Logging
             else Console.WriteLine(line);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 

@@ -22,13 +22,7 @@ namespace RoR2
         public enum BodyFlags : uint
         {
             None = 0,
-            IgnoreFallDamage = 1,
-            Mechanical = 2,
-            Masterless = 4,
-            ImmuneToExecutes = 8,
-            SprintAnyDirection = 16,
-            ResistantToAOE = 32,
-            HasBackstabImmunity = 64
+            IgnoreFallDamage = 1
         }
 
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
@@ -89,10 +83,8 @@ namespace RoR2
         public float attackSpeed { get { EnsureStats(); return _attackSpeed; } }
         public float crit { get { EnsureStats(); return _crit; } }
         public float armor { get { EnsureStats(); return _armor; } }
-        public float maxJumpHeight => jumpPower * jumpPower / 60f;
         public float bestFitActualRadius => bestFitRadius;
         public bool hasEffectiveAuthority => authorityOverride;
-        public bool hasAuthority => authorityOverride;
 
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
@@ -101,10 +93,8 @@ namespace RoR2
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
-        public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
         public HurtBox mainHurtBox => GetComponentInChildren<HurtBox>();
         public Inventory inventory => master != null ? master.inventory : GetComponent<Inventory>();
-        public GameObject masterObject => master != null ? master.gameObject : null;
 
         public Vector3 corePosition
         {
@@ -116,7 +106,6 @@ namespace RoR2
         }
 
         public Vector3 footPosition => transform.position;
-        public Vector3 aimOrigin => inputBank != null ? inputBank.aimOrigin : corePosition;
 
         void OnEnable()
         {
@@ -187,11 +176,6 @@ namespace RoR2
             buffs[buffDef] = buffDef.canStack || count == 0 ? count + 1 : count;
         }
 
-        public void AddBuff(BuffIndex buffIndex)
-        {
-            AddBuff(BuffCatalog.GetBuffDef(buffIndex));
-        }
-
         public void RemoveBuff(BuffDef buffDef)
         {
             if (buffDef == null || !buffs.TryGetValue(buffDef, out int count)) return;
@@ -199,37 +183,12 @@ namespace RoR2
             else buffs[buffDef] = count - 1;
         }
 
-        public void RemoveBuff(BuffIndex buffIndex)
-        {
-            RemoveBuff(BuffCatalog.GetBuffDef(buffIndex));
-        }
-
-        public void AddTimedBuff(BuffDef buffDef, float duration)
-        {
-            if (buffDef == null) return;
-            AddBuff(buffDef);
-            timedBuffs.Add(new KeyValuePair<BuffDef, float>(buffDef, duration));
-        }
-
-        public void ClearTimedBuffs(BuffDef buffDef)
-        {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-            {
-                if (timedBuffs[i].Key != buffDef) continue;
-                timedBuffs.RemoveAt(i);
-                RemoveBuff(buffDef);
-            }
-        }
-
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
-        public bool HasBuff(BuffIndex buffIndex) => HasBuff(BuffCatalog.GetBuffDef(buffIndex));
 
         public int GetBuffCount(BuffDef buffDef)
         {
             return buffDef != null && buffs.TryGetValue(buffDef, out int count) ? count : 0;
         }
-
-        public int GetBuffCount(BuffIndex buffIndex) => GetBuffCount(BuffCatalog.GetBuffDef(buffIndex));
 
         public bool RollCrit()
         {
@@ -261,14 +220,11 @@ namespace RoR2
         }
 
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public bool hasBody => GetBody() != null;
 
         public CharacterBody GetBody()
         {
             return bodyInstanceObject != null ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         }
-
-        public GameObject GetBodyObject() => bodyInstanceObject;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -306,12 +262,6 @@ namespace RoR2
             if (bodyInstanceObject != null) UnityEngine.Object.Destroy(bodyInstanceObject);
             bodyInstanceObject = null;
             return SpawnBody(footPosition, rotation);
-        }
-
-        public void TrueKill()
-        {
-            var body = GetBody();
-            if (body != null && body.healthComponent != null) body.healthComponent.Suicide(null, null, default(DamageTypeCombo));
         }
     }
 
@@ -384,7 +334,6 @@ namespace RoR2
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
-        public bool isHealthLow => combinedHealthFraction <= 0.25f;
 
         void Awake()
         {
@@ -487,11 +436,6 @@ namespace RoR2
                 Run.instance.BeginGameOver();
             }
         }
-
-        public void ResetDeath()
-        {
-            deathRaised = false;
-        }
     }
 
     public interface IOnTakeDamageServerReceiver
@@ -499,16 +443,10 @@ namespace RoR2
         void OnTakeDamageServer(DamageReport damageReport);
     }
 
-    public interface IOnIncomingDamageServerReceiver
-    {
-        void OnIncomingDamageServer(DamageInfo damageInfo);
-    }
-
     public class CharacterDeathBehavior : MonoBehaviour
     {
         public EntityStateMachine deathStateMachine;
         public SerializableEntityStateType deathState;
-        public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
 
         public void OnDeath()
         {
@@ -525,11 +463,7 @@ namespace RoR2
         public Vector3 moveDirection;
         public float gravityScale = 1f;
         public float airControl = 0.25f;
-        public float mass = 100f;
         public float capsuleHeight = 1.82f;
-        public float capsuleRadius = 0.5f;
-        public bool disableAirControlUntilCollision;
-        public float jumpCount;
         bool isAirControlForced;
         bool grounded = true;
 
@@ -592,19 +526,12 @@ namespace RoR2
             grounded = false;
             if (Motor != null) Motor.ForceUnground(0.1f);
         }
-
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
-        {
-            velocity += force / Mathf.Max(1f, mass);
-            this.disableAirControlUntilCollision |= disableAirControlUntilCollision;
-        }
     }
 
     public class CharacterDirection : MonoBehaviour
     {
         public Vector3 moveVector;
         public float turnSpeed = 720f;
-        public Transform targetTransform;
 
         public Vector3 forward
         {
@@ -614,12 +541,6 @@ namespace RoR2
                 value.y = 0f;
                 if (value.sqrMagnitude > 1e-6f) transform.rotation = Util.QuaternionSafeLookRotation(value);
             }
-        }
-
-        public float yaw
-        {
-            get { return transform.eulerAngles.y; }
-            set { transform.rotation = Quaternion.Euler(0f, value, 0f); }
         }
 
         void FixedUpdate()
@@ -637,7 +558,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool hasPressBeenClaimed;
-            public bool justReleased => !down && wasDown;
             public bool justPressed => down && !wasDown;
 
             public void PushState(bool newState)
@@ -648,9 +568,8 @@ namespace RoR2
             }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, interact, jump, sprint, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, activateEquipment;
         public Vector3 moveVector;
-        public float lookPitch, lookYaw;
         Vector3 _aimDirection = Vector3.forward;
         Vector3? _aimOrigin;
 
@@ -672,8 +591,6 @@ namespace RoR2
         }
 
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
-
-        public bool CheckAnyButtonDown() => skill1.down || skill2.down || skill3.down || skill4.down || interact.down || jump.down || sprint.down || activateEquipment.down || ping.down;
     }
 
     public enum TeamIndex : sbyte
@@ -682,8 +599,6 @@ namespace RoR2
         Neutral = 0,
         Player = 1,
         Monster = 2,
-        Lunar = 3,
-        Void = 4,
         Count = 5
     }
 
@@ -691,11 +606,9 @@ namespace RoR2
     {
         public byte a;
 
-        public static readonly TeamMask none = default(TeamMask);
         public static readonly TeamMask all = new TeamMask { a = 0x1F };
 
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
-        public void AddTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= (byte)(1 << (int)teamIndex); }
         public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex); }
 
         public static TeamMask GetEnemyTeams(TeamIndex teamIndex)
@@ -705,19 +618,11 @@ namespace RoR2
             mask.RemoveTeam(TeamIndex.Neutral);
             return mask;
         }
-
-        public static TeamMask AllExcept(TeamIndex teamIndex)
-        {
-            var mask = all;
-            mask.RemoveTeam(teamIndex);
-            return mask;
-        }
     }
 
     public class TeamComponent : MonoBehaviour
     {
         public TeamIndex teamIndex = TeamIndex.Player;
-        public CharacterBody body => GetComponent<CharacterBody>();
     }
 
     public static class FriendlyFireManager
@@ -730,8 +635,6 @@ namespace RoR2
             var team = victim.GetComponent<TeamComponent>();
             return team == null || friendlyFire || team.teamIndex != attackerTeamIndex || attackerTeamIndex == TeamIndex.None;
         }
-
-        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => ShouldDirectHitProceed(victim, attackerTeamIndex);
     }
 
     public class Inventory : MonoBehaviour
@@ -760,35 +663,17 @@ namespace RoR2
         public event Action onInventoryChanged;
 
         public int GetItemCountPermanent(ItemDef itemDef) => itemDef != null && permanent.TryGetValue(itemDef, out int n) ? n : 0;
-        public int GetItemCountPermanent(ItemIndex itemIndex) => GetItemCountPermanent(ItemCatalog.GetItemDef(itemIndex));
         public int GetItemCountTemporary(ItemDef itemDef) => itemDef != null && temporary.TryGetValue(itemDef, out int n) ? n : 0;
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountPermanent(itemDef) + GetItemCountTemporary(itemDef);
-        public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCountEffective(ItemCatalog.GetItemDef(itemIndex));
-        public int GetItemCount(ItemDef itemDef) => GetItemCountEffective(itemDef);
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1)
         {
             Change(permanent, itemDef, count);
         }
 
-        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
-        {
-            GiveItemPermanent(ItemCatalog.GetItemDef(itemIndex), count);
-        }
-
         public void RemoveItemPermanent(ItemDef itemDef, int count = 1)
         {
             Change(permanent, itemDef, -count);
-        }
-
-        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1)
-        {
-            RemoveItemPermanent(ItemCatalog.GetItemDef(itemIndex), count);
-        }
-
-        public void GiveItemTemp(ItemDef itemDef, int count = 1)
-        {
-            Change(temporary, itemDef, count);
         }
 
         public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
@@ -828,18 +713,11 @@ namespace RoR2
     public class EquipmentSlot : MonoBehaviour
     {
         public int stock = 1;
-        public int maxStock = 1;
-        public float cooldownTimer;
-        public CharacterBody characterBody => GetComponent<CharacterBody>();
-        public EquipmentIndex equipmentIndex => characterBody != null && characterBody.inventory != null ? characterBody.inventory.currentEquipmentIndex : EquipmentIndex.None;
     }
 
     public class ModelLocator : MonoBehaviour
     {
         [SerializeField] Transform _modelTransform;
-        public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
 
         public Transform modelTransform
         {
@@ -859,8 +737,6 @@ namespace RoR2
 
         [SerializeField] NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
 
-        public int Count => transformPairs.Length;
-
         public int FindChildIndex(string childName)
         {
             for (int i = 0; i < transformPairs.Length; i++)
@@ -870,39 +746,19 @@ namespace RoR2
             return -1;
         }
 
-        public int FindChildIndex(Transform childTransform)
-        {
-            for (int i = 0; i < transformPairs.Length; i++)
-            {
-                if (transformPairs[i].transform == childTransform) return i;
-            }
-            return -1;
-        }
-
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
-        public GameObject FindChildGameObject(string childName) { var t = FindChild(childName); return t != null ? t.gameObject : null; }
-        public string FindChildName(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].name : null;
     }
 
     public class HurtBox : MonoBehaviour
     {
         [SerializeField] HealthComponent _healthComponent;
-        public bool isBullseye;
-        public bool isSniperTarget;
-        public short hurtBoxGroupIndex;
-        public TeamIndex teamIndex => healthComponent != null && healthComponent.GetComponent<TeamComponent>() != null ? healthComponent.GetComponent<TeamComponent>().teamIndex : TeamIndex.None;
 
         public HealthComponent healthComponent
         {
             get { return _healthComponent != null ? _healthComponent : GetComponentInParent<HealthComponent>(); }
             set { _healthComponent = value; }
         }
-    }
-
-    public class VehicleSeat : MonoBehaviour
-    {
-        public CharacterBody currentPassengerBody;
     }
 
     public static class TeleportHelper
@@ -920,14 +776,6 @@ namespace RoR2
             if (motor != null && motor.Motor != null) motor.Motor.SetPosition(targetFootPosition, true);
             body.transform.position = targetFootPosition;
         }
-
-        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition)
-        {
-            if (gameObject == null) return;
-            var body = gameObject.GetComponent<CharacterBody>();
-            if (body != null) TeleportBody(body, newPosition);
-            else gameObject.transform.position = newPosition;
-        }
     }
 
     public class DotController : MonoBehaviour
@@ -935,14 +783,7 @@ namespace RoR2
         public enum DotIndex
         {
             None = -1,
-            Bleed = 0,
-            Burn,
-            Helfire,
-            PercentBurn,
-            Poison,
-            Blight,
-            SuperBleed,
-            Count
+            Bleed = 0
         }
 
         sealed class DotStack
@@ -980,12 +821,6 @@ namespace RoR2
             controller.stacks.Add(new DotStack { dotIndex = dotIndex, attacker = attackerObject, damagePerTick = baseDamage * 0.2f * damageMultiplier, timeLeft = duration });
         }
 
-        public bool HasDotActive(DotIndex dotIndex)
-        {
-            foreach (var stack in stacks) if (stack.dotIndex == dotIndex) return true;
-            return false;
-        }
-
         void FixedUpdate()
         {
             var health = victimObject != null ? victimObject.GetComponent<HealthComponent>() : null;
@@ -1020,7 +855,5 @@ namespace RoR2.CharacterAI
 {
     public class BaseAI : MonoBehaviour
     {
-        public CharacterMaster master => GetComponent<CharacterMaster>();
-        public CharacterBody body => master != null ? master.GetBody() : null;
     }
 }

@@ -14,21 +14,11 @@ namespace RoR2
         Generic = 0,
         NonLethal = 1u << 0,
         BypassArmor = 1u << 1,
-        ResetCooldownsOnKill = 1u << 2,
-        SlowOnHit = 1u << 3,
-        WeakPointHit = 1u << 4,
         Stun1s = 1u << 5,
         BypassBlock = 1u << 6,
-        IgniteOnHit = 1u << 7,
-        Freeze2s = 1u << 8,
-        BypassOneShotProtection = 1u << 9,
         DoT = 1u << 10,
         FallDamage = 1u << 11,
-        AOE = 1u << 12,
-        BleedOnHit = 1u << 13,
-        Silent = 1u << 14,
-        VoidDeath = 1u << 15,
-        BonusToLowHealth = 1u << 16
+        VoidDeath = 1u << 15
     }
 
     [Flags]
@@ -43,11 +33,7 @@ namespace RoR2
         NoneSpecified = 0,
         Primary = 1,
         Secondary = 2,
-        Utility = 4,
-        Special = 8,
-        Equipment = 16,
-        Hazard = 32,
-        DOT = 64
+        Special = 8
     }
 
     [Serializable]
@@ -57,42 +43,17 @@ namespace RoR2
         public DamageTypeExtended damageTypeExtended;
         public DamageSource damageSource;
 
-        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
-        {
-            this.damageType = damageType;
-            this.damageTypeExtended = damageTypeExtended;
-            this.damageSource = damageSource;
-        }
-
-        public static DamageTypeCombo Generic => default(DamageTypeCombo);
-
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageTypeCombo b) => new DamageTypeCombo(a.damageType | b.damageType, a.damageTypeExtended | b.damageTypeExtended, a.damageSource | b.damageSource);
-        public static DamageTypeCombo operator &(DamageTypeCombo a, DamageType b) { a.damageType &= b; return a; }
-        public static bool operator ==(DamageTypeCombo a, DamageTypeCombo b) => a.Equals(b);
-        public static bool operator !=(DamageTypeCombo a, DamageTypeCombo b) => !a.Equals(b);
 
         public bool Equals(DamageTypeCombo other) => damageType == other.damageType && damageTypeExtended == other.damageTypeExtended && damageSource == other.damageSource;
         public override bool Equals(object obj) => obj is DamageTypeCombo other && Equals(other);
         public override int GetHashCode() => (int)damageType ^ (int)damageTypeExtended ^ ((int)damageSource << 24);
-        public bool IsDamageSourceSkillBased => (damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0;
     }
 
     public enum DamageColorIndex : byte
     {
-        Default,
-        Poison,
-        CritHeal,
-        Item,
-        Heal,
-        WeakPoint,
-        Bleed,
-        Nearby,
-        SuperBleed,
-        Electrocution,
-        Void,
-        Count
+        Default
     }
 
     public enum ProcType
@@ -102,8 +63,7 @@ namespace RoR2
         ChainLightning,
         Missile,
         LightningStrikeOnHit,
-        BleedOnHit,
-        Count
+        BleedOnHit
     }
 
     [Serializable]
@@ -112,9 +72,7 @@ namespace RoR2
         public ulong mask;
 
         public void AddProc(ProcType procType) => mask |= 1UL << (int)procType;
-        public void RemoveProc(ProcType procType) => mask &= ~(1UL << (int)procType);
         public bool HasProc(ProcType procType) => (mask & (1UL << (int)procType)) != 0;
-        public bool HasAnyProc() => mask != 0;
         public bool Equals(ProcChainMask other) => mask == other.mask;
         public override bool Equals(object obj) => obj is ProcChainMask other && Equals(other);
         public override int GetHashCode() => mask.GetHashCode();
@@ -134,7 +92,6 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
-        public bool canRejectForce = true;
     }
 
     public class DamageReport
@@ -167,8 +124,6 @@ namespace RoR2
             attackerMaster = attackerBody != null ? attackerBody.master : null;
             attackerTeamIndex = attackerBody != null && attackerBody.teamComponent != null ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
         }
-
-        public bool isFallDamage => (damageType.damageType & DamageType.FallDamage) != 0;
     }
 
     public class GlobalEventManager : MonoBehaviour
@@ -255,8 +210,7 @@ namespace RoR2
         public enum FalloffModel
         {
             None,
-            DefaultBullet,
-            Buckshot
+            DefaultBullet
         }
 
         public GameObject owner;
@@ -278,9 +232,6 @@ namespace RoR2
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
         public string muzzleName = "";
         public GameObject tracerEffectPrefab;
-        public GameObject hitEffectPrefab;
-        public bool stopperMask = true;
-        public LayerMask hitMask = LayerIndex.world.mask | LayerIndex.entityPrecise.mask;
 
         public void Fire()
         {
@@ -342,77 +293,8 @@ namespace RoR2
         }
     }
 
-    public class BlastAttack
-    {
-        public enum FalloffModel
-        {
-            None,
-            Linear,
-            SweetSpot
-        }
-
-        public struct Result
-        {
-            public int hitCount;
-            public Vector3[] hitPoints;
-        }
-
-        public GameObject attacker;
-        public GameObject inflictor;
-        public TeamIndex teamIndex = TeamIndex.None;
-        public Vector3 position;
-        public float radius;
-        public float baseDamage;
-        public float baseForce;
-        public Vector3 bonusForce;
-        public bool crit;
-        public float procCoefficient = 1f;
-        public ProcChainMask procChainMask;
-        public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
-        public FalloffModel falloffModel = FalloffModel.Linear;
-
-        public Result Fire()
-        {
-            var points = new List<Vector3>();
-            foreach (var body in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
-            {
-                var health = body != null ? body.healthComponent : null;
-                if (health == null || !health.alive || !FriendlyFireManager.ShouldSplashHitProceed(health, teamIndex)) continue;
-                Vector3 offset = body.corePosition - position;
-                float distance = Mathf.Max(0f, offset.magnitude - body.bestFitActualRadius);
-                if (distance > radius) continue;
-                float t = radius > 0f ? distance / radius : 0f;
-                float scale = falloffModel == FalloffModel.None ? 1f : falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(t) * 0.75f : t < 0.25f ? 1f : 0.25f;
-                var info = new DamageInfo
-                {
-                    attacker = attacker,
-                    inflictor = inflictor,
-                    damage = baseDamage * scale,
-                    crit = crit,
-                    force = (offset.sqrMagnitude > 1e-8f ? offset.normalized : Vector3.up) * baseForce * scale + bonusForce,
-                    position = body.corePosition,
-                    procChainMask = procChainMask,
-                    procCoefficient = procCoefficient,
-                    damageType = damageType | DamageType.AOE,
-                    damageColorIndex = damageColorIndex
-                };
-                health.TakeDamage(info);
-                GlobalEventManager.instance.OnHitEnemy(info, body.gameObject);
-                GlobalEventManager.instance.OnHitAll(info, body.gameObject);
-                points.Add(body.corePosition);
-            }
-            return new Result { hitCount = points.Count, hitPoints = points.ToArray() };
-        }
-    }
-
     public static class MissileUtils
     {
-        public static void FireMissile(Vector3 position, CharacterBody attackerBody, ProcChainMask procChainMask, GameObject victim, float missileDamage, bool isCrit, GameObject projectilePrefab, DamageColorIndex damageColorIndex, bool addMissileProc)
-        {
-            FireMissile(position, attackerBody, procChainMask, victim, missileDamage, isCrit, projectilePrefab, damageColorIndex, Vector3.up + UnityEngine.Random.insideUnitSphere * 0.1f, 200f, addMissileProc);
-        }
-
         public static void FireMissile(Vector3 position, CharacterBody attackerBody, ProcChainMask procChainMask, GameObject victim, float missileDamage, bool isCrit, GameObject projectilePrefab, DamageColorIndex damageColorIndex, Vector3 initialDirection, float force, bool addMissileProc)
         {
             if (projectilePrefab == null) return;
@@ -451,11 +333,6 @@ namespace RoR2
         public Vector3 origin;
         public Vector3 start;
         public Quaternion rotation = Quaternion.identity;
-        public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
-        public uint genericUInt;
-        public float genericFloat;
-        public bool genericBool;
         public GameObject rootObject;
         public short modelChildIndex = -1;
 
@@ -463,12 +340,6 @@ namespace RoR2
         {
             this.rootObject = rootObject;
             modelChildIndex = (short)childIndex;
-        }
-
-        public void SetHurtBoxReference(GameObject gameObject)
-        {
-            rootObject = gameObject;
-            modelChildIndex = -1;
         }
 
         public Transform ResolveChildLocatorTransformReference()
@@ -494,10 +365,6 @@ namespace RoR2
     public class EffectComponent : MonoBehaviour
     {
         public EffectData effectData;
-        public bool positionAtReferencedTransform;
-        public bool parentToReferencedTransform;
-        public bool applyScale;
-        public uint effectIndex;
     }
 
     public static class EffectManager
@@ -514,21 +381,12 @@ namespace RoR2
         {
             SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
         }
-
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (obj == null) return;
-            SimpleEffect(effectPrefab, obj.transform.position, obj.transform.rotation, transmit);
-        }
     }
 
     public class Tracer : MonoBehaviour
     {
         public float speed = 1000f;
         public float length = 20f;
-        public Transform startTransform;
-        public Transform headTransform;
-        public Transform tailTransform;
         Vector3 startPos;
         Vector3 endPos;
         float distanceTraveled;
@@ -574,32 +432,10 @@ namespace RoR2
         }
 
         public LayerMask mask => (LayerMask)(intVal >= 0 ? 1 << intVal : 0);
-        public LayerMask collisionMask => mask;
 
-        public static readonly LayerIndex invalidLayer = new LayerIndex(-1);
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
-        public static readonly LayerIndex transparentFX = new LayerIndex(1);
-        public static readonly LayerIndex ignoreRaycast = new LayerIndex(2);
-        public static readonly LayerIndex water = new LayerIndex(4);
-        public static readonly LayerIndex ui = new LayerIndex(5);
-        public static readonly LayerIndex fakeActor = new LayerIndex(8);
-        public static readonly LayerIndex noCollision = new LayerIndex(9);
-        public static readonly LayerIndex pickups = new LayerIndex(10);
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex entityPrecise = new LayerIndex(12);
-        public static readonly LayerIndex debris = new LayerIndex(13);
         public static readonly LayerIndex projectile = new LayerIndex(14);
-        public static readonly LayerIndex manualRender = new LayerIndex(15);
-        public static readonly LayerIndex background = new LayerIndex(16);
-        public static readonly LayerIndex ragdoll = new LayerIndex(17);
-        public static readonly LayerIndex noDraw = new LayerIndex(18);
-        public static readonly LayerIndex prefabBrowser = new LayerIndex(19);
-        public static readonly LayerIndex postProcess = new LayerIndex(20);
-        public static readonly LayerIndex uiWorldSpace = new LayerIndex(21);
-        public static readonly LayerIndex playerBody = new LayerIndex(22);
-        public static readonly LayerIndex enemyBody = new LayerIndex(23);
-        public static readonly LayerIndex triggerZone = new LayerIndex(24);
-        public static readonly LayerIndex collideWithCharacterHullOnly = new LayerIndex(25);
     }
 
     public static class Util
@@ -611,11 +447,6 @@ namespace RoR2
             return forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
         }
 
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
-        {
-            return forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
-        }
-
         public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
         {
             if (percentChance <= 0f) return false;
@@ -624,26 +455,6 @@ namespace RoR2
         }
 
         public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, 0f, master);
-
-        public static uint PlaySound(string soundString, GameObject gameObject) => string.IsNullOrEmpty(soundString) ? 0u : 1u;
-        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject);
-
-        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax)
-        {
-            return outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
-        }
-
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            var body = bodyObject != null ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body != null ? Language.GetString(body.baseNameToken) : "???";
-        }
-
-        public static CharacterBody HurtBoxColliderToBody(Collider collider)
-        {
-            var box = collider != null ? collider.GetComponent<HurtBox>() : null;
-            return box != null && box.healthComponent != null ? box.healthComponent.body : null;
-        }
     }
 }
 
@@ -663,8 +474,6 @@ namespace RoR2.Projectile
         public ProcChainMask procChainMask;
         public DamageTypeCombo? damageTypeOverride;
         public bool useSpeedOverride;
-        public bool useFuseOverride;
-        public float fuseOverride;
         float _speedOverride;
 
         public float speedOverride
@@ -696,8 +505,6 @@ namespace RoR2.Projectile
         public GameObject owner;
         public ProcChainMask procChainMask;
         public float procCoefficient = 1f;
-        public bool allowPrediction = true;
-        public bool isPrediction;
         public ushort predictionId;
         public int catalogIndex = -1;
         public TeamIndex teamIndex = TeamIndex.None;
@@ -709,8 +516,6 @@ namespace RoR2.Projectile
         {
             onInitialized?.Invoke(this);
         }
-
-        public bool shouldPlaySounds => true;
     }
 
     public class ProjectileDamage : MonoBehaviour
@@ -730,24 +535,16 @@ namespace RoR2.Projectile
     public class ProjectileSimple : MonoBehaviour
     {
         public float desiredForwardSpeed = 20f;
-        public float lifetime = 5f;
     }
 
     public class MissileController : MonoBehaviour
     {
         public float maxVelocity = 25f;
-        public float rollVelocity;
         public float acceleration = 3f;
-        public float delayTimer = 0.3f;
-        public float giveupTimer = 8f;
-        public float deathTimer = 10f;
-        public float turbulence;
-        public float maxSeekDistance = 40f;
     }
 
     public class ProjectileSingleTargetImpact : MonoBehaviour, IProjectileImpactBehavior
     {
-        public bool destroyWhenNotAlive = true;
         public bool destroyOnWorld;
         public GameObject impactEffect;
         bool alive = true;
@@ -810,23 +607,6 @@ namespace RoR2.Projectile
             if (_instance == null) _instance = this;
         }
 
-        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit, DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f)
-        {
-            FireProjectile(new FireProjectileInfo
-            {
-                projectilePrefab = prefab,
-                position = position,
-                rotation = rotation,
-                owner = owner,
-                damage = damage,
-                force = force,
-                crit = crit,
-                damageColorIndex = damageColorIndex,
-                target = target,
-                speedOverride = speedOverride
-            });
-        }
-
         public void FireProjectile(FireProjectileInfo fireProjectileInfo)
         {
             FireProjectileServer(fireProjectileInfo, null, ++nextPredictionId, 0.0);
@@ -872,19 +652,11 @@ namespace RoR2.Projectile
             }
             projectileController.RaiseInitialized();
         }
-
-        public static void ReportImpact(GameObject projectile, ProjectileImpactInfo impactInfo)
-        {
-            if (projectile == null) return;
-            foreach (var behavior in projectile.GetComponents<IProjectileImpactBehavior>()) behavior.OnProjectileImpact(impactInfo);
-        }
     }
 
     public static class ProjectileCatalog
     {
         static readonly List<GameObject> prefabs = new List<GameObject>();
-
-        public static int projectilePrefabCount => prefabs.Count;
 
         internal static void Register(GameObject prefab)
         {
@@ -901,7 +673,5 @@ namespace RoR2.Projectile
             if (controller != null && controller.catalogIndex >= 0) return controller.catalogIndex;
             return prefabs.IndexOf(projectileObject);
         }
-
-        public static GameObject GetProjectilePrefab(int projectileIndex) => projectileIndex >= 0 && projectileIndex < prefabs.Count ? prefabs[projectileIndex] : null;
     }
 }

@@ -56,10 +56,6 @@ namespace RoR2.ContentManagement
     {
         readonly List<TAsset> assets = new List<TAsset>();
 
-        public int Count => assets.Count;
-        public int Length => assets.Count;
-        public TAsset this[int index] => assets[index];
-
         public void Add(TAsset[] newAssets)
         {
             if (newAssets == null) return;
@@ -69,28 +65,10 @@ namespace RoR2.ContentManagement
             }
         }
 
-        public void Add(TAsset asset) => Add(new[] { asset });
-        public void Clear() => assets.Clear();
-        public bool Contains(TAsset asset) => assets.Contains(asset);
-        public TAsset[] ToArray() => assets.ToArray();
-
         public void CopyFrom(NamedAssetCollection<TAsset> other)
         {
             assets.Clear();
             if (other != null) assets.AddRange(other.assets);
-        }
-
-        public TAsset Find(string assetName)
-        {
-            foreach (var asset in assets) if (NameOf(asset) == assetName) return asset;
-            return default(TAsset);
-        }
-
-        static string NameOf(TAsset asset)
-        {
-            if (asset is UnityEngine.Object obj) return obj.name;
-            if (asset is Type type) return type.FullName;
-            return asset != null ? asset.ToString() : null;
         }
 
         public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
@@ -156,9 +134,6 @@ namespace RoR2.ContentManagement
         {
             this.src = src;
         }
-
-        public string identifier => src != null ? src.identifier : "";
-        public bool ContainsBody(GameObject prefab) => src != null && src.bodyPrefabs.Contains(prefab);
     }
 
     public static class ContentManager
@@ -170,11 +145,6 @@ namespace RoR2.ContentManagement
 
         static readonly List<ContentPack> packs = new List<ContentPack>();
         static readonly List<string> failures = new List<string>();
-
-        public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
-
-        /// <summary>Failed providers as "identifier: exception", in the order they failed.</summary>
-        public static IReadOnlyList<string> loadFailures => failures;
 
         public static bool loaded { get; private set; }
 
@@ -267,61 +237,29 @@ namespace RoR2
         None = -1
     }
 
-    public enum ItemTier
-    {
-        Tier1,
-        Tier2,
-        Tier3,
-        Lunar,
-        Boss,
-        NoTier
-    }
-
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
-        public string nameToken = "";
-        public string pickupToken = "";
-        public string descriptionToken = "";
-        public ItemTier tier = ItemTier.NoTier;
-        public bool hidden;
-        public bool canRemove = true;
     }
 
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex = BuffIndex.None;
-        public Color buffColor = Color.white;
         public bool canStack;
-        public bool isDebuff;
-        public bool isHidden;
     }
 
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
-        public string nameToken = "";
-        public float cooldown = 45f;
-        public bool canDrop = true;
     }
 
     public class UnlockableDef : ScriptableObject
     {
-        public string cachedName = "";
-        public string nameToken = "";
     }
 
     public class EffectDef
     {
-        public GameObject prefab;
-        public string prefabName => prefab != null ? prefab.name : "";
-
         public EffectDef() { }
-
-        public EffectDef(GameObject prefab)
-        {
-            this.prefab = prefab;
-        }
     }
 
     public class SurvivorDef : ScriptableObject
@@ -333,9 +271,6 @@ namespace RoR2
         public string unlockableName = "";
         public string displayNameToken = "";
         public string descriptionToken = "";
-        public string outroFlavorToken = "";
-        public string mainEndingEscapeFailureFlavorToken = "";
-        public Color primaryColor = Color.white;
         public float desiredSortPosition;
         public bool hidden;
         public SurvivorIndex survivorIndex = SurvivorIndex.None;
@@ -427,9 +362,6 @@ namespace RoR2
     {
         static readonly List<GameObject> bodies = new List<GameObject>();
 
-        public static int bodyCount => bodies.Count;
-        public static IEnumerable<GameObject> allBodyPrefabs => bodies;
-
         internal static void Clear() => bodies.Clear();
 
         /// <summary>Adds a body prefab (the content loading does this for every pack); returns its index.</summary>
@@ -452,17 +384,6 @@ namespace RoR2
             for (int i = 0; i < bodies.Count; i++) if (bodies[i] != null && bodies[i].name == bodyName) return (BodyIndex)i;
             return BodyIndex.None;
         }
-
-        public static BodyIndex FindBodyIndex(GameObject bodyObject)
-        {
-            var body = bodyObject != null ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body != null ? body.bodyIndex : BodyIndex.None;
-        }
-
-        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
-        public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => bodyIndex >= 0 && (int)bodyIndex < bodies.Count ? bodies[(int)bodyIndex] : null;
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex bodyIndex) { var prefab = GetBodyPrefab(bodyIndex); return prefab != null ? prefab.GetComponent<CharacterBody>() : null; }
-        public static string GetBodyName(BodyIndex bodyIndex) { var prefab = GetBodyPrefab(bodyIndex); return prefab != null ? prefab.name : null; }
     }
 
     public static class MasterCatalog
@@ -473,29 +394,11 @@ namespace RoR2
         {
             if (prefab != null && !masters.Contains(prefab)) masters.Add(prefab);
         }
-
-        public static GameObject FindMasterPrefab(string masterName)
-        {
-            foreach (var master in masters) if (master != null && master.name == masterName) return master;
-            return null;
-        }
     }
 
     public static class SurvivorCatalog
     {
         static readonly List<SurvivorDef> survivors = new List<SurvivorDef>();
-
-        public static int survivorCount => survivors.Count;
-        public static IEnumerable<SurvivorDef> allSurvivorDefs => survivors;
-        public static IEnumerable<SurvivorDef> orderedSurvivorDefs
-        {
-            get
-            {
-                var sorted = new List<SurvivorDef>(survivors);
-                sorted.Sort((a, b) => a.desiredSortPosition.CompareTo(b.desiredSortPosition));
-                return sorted;
-            }
-        }
 
         internal static void Clear() => survivors.Clear();
 
@@ -506,28 +409,11 @@ namespace RoR2
             if (string.IsNullOrEmpty(def.cachedName)) def.cachedName = def.name;
             survivors.Add(def);
         }
-
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex) => survivorIndex >= 0 && (int)survivorIndex < survivors.Count ? survivors[(int)survivorIndex] : null;
-
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab)
-        {
-            foreach (var def in survivors) if (def.bodyPrefab == bodyPrefab) return def;
-            return null;
-        }
-
-        public static SurvivorIndex FindSurvivorIndex(string survivorName)
-        {
-            foreach (var def in survivors) if (def.cachedName == survivorName || def.name == survivorName) return def.survivorIndex;
-            return SurvivorIndex.None;
-        }
     }
 
     public static class ItemCatalog
     {
         static readonly List<ItemDef> items = new List<ItemDef>();
-
-        public static int itemCount => items.Count;
-        public static IEnumerable<ItemDef> allItemDefs => items;
 
         internal static void Clear() => items.Clear();
 
@@ -537,21 +423,11 @@ namespace RoR2
             def.itemIndex = (ItemIndex)items.Count;
             items.Add(def);
         }
-
-        public static ItemDef GetItemDef(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < items.Count ? items[(int)itemIndex] : null;
-
-        public static ItemIndex FindItemIndex(string itemName)
-        {
-            foreach (var def in items) if (def.name == itemName) return def.itemIndex;
-            return ItemIndex.None;
-        }
     }
 
     public static class BuffCatalog
     {
         static readonly List<BuffDef> buffs = new List<BuffDef>();
-
-        public static int buffCount => buffs.Count;
 
         internal static void Clear() => buffs.Clear();
 
@@ -561,21 +437,11 @@ namespace RoR2
             def.buffIndex = (BuffIndex)buffs.Count;
             buffs.Add(def);
         }
-
-        public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffs.Count ? buffs[(int)buffIndex] : null;
-
-        public static BuffIndex FindBuffIndex(string buffName)
-        {
-            foreach (var def in buffs) if (def.name == buffName) return def.buffIndex;
-            return BuffIndex.None;
-        }
     }
 
     public static class EquipmentCatalog
     {
         static readonly List<EquipmentDef> equipment = new List<EquipmentDef>();
-
-        public static int equipmentCount => equipment.Count;
 
         internal static void Clear() => equipment.Clear();
 
@@ -585,23 +451,12 @@ namespace RoR2
             def.equipmentIndex = (EquipmentIndex)equipment.Count;
             equipment.Add(def);
         }
-
-        public static EquipmentDef GetEquipmentDef(EquipmentIndex equipmentIndex) => equipmentIndex >= 0 && (int)equipmentIndex < equipment.Count ? equipment[(int)equipmentIndex] : null;
-
-        public static EquipmentIndex FindEquipmentIndex(string equipmentName)
-        {
-            foreach (var def in equipment) if (def.name == equipmentName) return def.equipmentIndex;
-            return EquipmentIndex.None;
-        }
     }
 
     public static class SkillCatalog
     {
         static readonly List<SkillDef> skills = new List<SkillDef>();
         static readonly List<SkillFamily> families = new List<SkillFamily>();
-
-        public static IEnumerable<SkillDef> allSkillDefs => skills;
-        public static IEnumerable<SkillFamily> allSkillFamilies => families;
 
         internal static void Clear()
         {
@@ -622,14 +477,6 @@ namespace RoR2
             family.catalogIndex = families.Count;
             families.Add(family);
         }
-
-        public static SkillDef GetSkillDef(int skillDefIndex) => skillDefIndex >= 0 && skillDefIndex < skills.Count ? skills[skillDefIndex] : null;
-
-        public static SkillDef FindSkillDef(string skillName)
-        {
-            foreach (var def in skills) if (def.skillName == skillName) return def;
-            return null;
-        }
     }
 
     public static class Language
@@ -637,8 +484,6 @@ namespace RoR2
         static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
 
         public static string GetString(string token) => token != null && strings.TryGetValue(token, out string value) ? value : token ?? "";
-        public static void SetString(string token, string value) { if (token != null) strings[token] = value ?? ""; }
-        public static bool TokenIsRegistered(string token) => token != null && strings.ContainsKey(token);
     }
 }
 
@@ -646,6 +491,5 @@ namespace RoR2.ExpansionManagement
 {
     public class ExpansionDef : ScriptableObject
     {
-        public string nameToken = "";
     }
 }

@@ -12,35 +12,18 @@ namespace KinematicCharacterController
 
     public class KinematicCharacterMotor : MonoBehaviour
     {
-        public float Capsule_Radius = 0.5f;
-        public float Capsule_Height = 2f;
-        public bool InterpolationEnabled = true;
         bool _mustUnground;
         float _mustUngroundTimeCounter;
         bool _solveGrounding = true;
 
         public bool MustUnground => _mustUnground || _mustUngroundTimeCounter > 0f;
         public Vector3 TransientPosition => transform.position;
-        public Quaternion TransientRotation => transform.rotation;
         public Vector3 InitialSimulationPosition { get; private set; }
-        public Vector3 CharacterUp => transform.up;
-        public Vector3 CharacterForward => transform.forward;
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true)
         {
             transform.position = position;
             InitialSimulationPosition = position;
-        }
-
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true)
-        {
-            transform.rotation = rotation;
-        }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true)
-        {
-            SetPosition(position, bypassInterpolation);
-            SetRotation(rotation, bypassInterpolation);
         }
 
         public void ForceUnground(float time = 0.1f)

@@ -16,7 +16,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = new ReadOnlyCollection<LocalUser>(users);
 
         public static event Action<LocalUser> onUserSignIn;
-        public static event Action<LocalUser> onUserSignOut;
 
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
 
@@ -28,17 +27,6 @@ namespace RoR2
             users.Add(user);
             onUserSignIn?.Invoke(user);
             return user;
-        }
-
-        public static void RemoveUser(LocalUser user)
-        {
-            if (user != null && users.Remove(user)) onUserSignOut?.Invoke(user);
-        }
-
-        public static LocalUser FindLocalUser(Rewired.Player inputPlayer)
-        {
-            foreach (var user in users) if (user.inputPlayer == inputPlayer) return user;
-            return null;
         }
     }
 
@@ -72,25 +60,17 @@ namespace RoR2
             }
             set { _cachedBody = value; }
         }
-
-        public GameObject cachedMasterObject => cachedMaster != null ? cachedMaster.gameObject : null;
-        public GameObject cachedBodyObject => cachedBody != null ? cachedBody.gameObject : null;
     }
 
     public class NetworkUser : MonoBehaviour
     {
         static readonly List<NetworkUser> instances = new List<NetworkUser>();
-        public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = new ReadOnlyCollection<NetworkUser>(instances);
 
         public LocalUser localUser;
         public CharacterMaster master;
         public NetworkConnection connectionToClient;
-        public string userName = "";
         SurvivorDef survivorPreference;
 
-        public bool isLocalPlayer => localUser != null;
-        public GameObject masterObject => master != null ? master.gameObject : null;
-        public CharacterBody GetCurrentBody() => master != null ? master.GetBody() : null;
         public SurvivorDef GetSurvivorPreference() => survivorPreference;
 
         public void SetSurvivorPreferenceClient(SurvivorDef survivorDef)
@@ -132,7 +112,6 @@ namespace RoR2
 
         public bool isGameOverServer;
         public float ambientLevel = 1f;
-        public int stageClearCount;
         public float fixedTime;
 
         void Awake()
@@ -212,11 +191,6 @@ namespace RoR2
             submittedCommands.Add(cmd);
             onCommandSubmitted?.Invoke(sender, cmd);
         }
-
-        public void SubmitCmd(LocalUser sender, string cmd, bool recordSubmit = false)
-        {
-            SubmitCmd(sender != null ? sender.currentNetworkUser : null, cmd, recordSubmit);
-        }
     }
 
     public static class PauseManager
@@ -257,14 +231,6 @@ namespace RoR2
     {
         public float pitch;
         public float yaw;
-
-        public PitchYawPair(float pitch, float yaw)
-        {
-            this.pitch = pitch;
-            this.yaw = yaw;
-        }
-
-        public static readonly PitchYawPair zero = new PitchYawPair(0f, 0f);
     }
 
     public interface ICameraStateProvider
@@ -278,7 +244,6 @@ namespace RoR2
     public class CameraRigController : MonoBehaviour
     {
         public Camera sceneCam;
-        public Camera uiCam;
         public HUD hud;
         public LocalUser localUserViewer;
         public GameObject target;
@@ -298,9 +263,6 @@ namespace RoR2
 
         public CameraTargetParams targetParams => target != null ? target.GetComponent<CameraTargetParams>() : null;
         public bool hasOverride => overrideCam != null && !(overrideCam is UnityEngine.Object o && o == null);
-        public bool isControlAllowed => !hasOverride || overrideCam.IsUserControlAllowed(this);
-        public bool isHudAllowed => !hasOverride || overrideCam.IsHudAllowed(this);
-        public bool isUserLookAllowed => !hasOverride || overrideCam.IsUserLookAllowed(this);
 
         public bool IsOverrideCam(ICameraStateProvider cameraStateProvider) => hasOverride && ReferenceEquals(overrideCam, cameraStateProvider);
 
@@ -345,7 +307,6 @@ namespace RoR2
     {
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
-        public bool dontRaycastToPivot;
 
         public CharacterCameraParamsData currentCameraParamsData => cameraParams != null ? cameraParams.data : CharacterCameraParamsData.basic;
     }
@@ -439,15 +400,12 @@ namespace RoR2.Networking
     public class NetworkManagerSystem : MonoBehaviour
     {
         public static event Action onStartServerGlobal;
-        public static event Action onStopServerGlobal;
         public static event Action<NetworkClient> onStartClientGlobal;
         public static event Action onStopClientGlobal;
 
         /// <summary>Raise the network lifecycle events (the host part calls these).</summary>
         public static void RaiseStartServer() => onStartServerGlobal?.Invoke();
-        public static void RaiseStopServer() => onStopServerGlobal?.Invoke();
         public static void RaiseStartClient(NetworkClient client) => onStartClientGlobal?.Invoke(client);
-        public static void RaiseStopClient() => onStopClientGlobal?.Invoke();
     }
 }
 
@@ -457,7 +415,6 @@ namespace RoR2.UI
     {
         public static readonly List<HUD> instancesList = new List<HUD>();
 
-        public GameObject mainContainer;
         public HealthBar healthBar;
         public LevelText levelText;
         public ExpBar expBar;
@@ -465,8 +422,6 @@ namespace RoR2.UI
         public SprintIcon sprintIcon;
         public EquipmentIcon[] equipmentIcons = Array.Empty<EquipmentIcon>();
         public ItemIcon keyItemIcon;
-        public CameraRigController cameraRigController;
-        public GameObject targetBodyObject;
 
         void OnEnable()
         {
@@ -481,36 +436,29 @@ namespace RoR2.UI
 
     public class HealthBar : MonoBehaviour
     {
-        public HealthComponent source;
     }
 
     public class LevelText : MonoBehaviour
     {
-        public CharacterMaster source;
     }
 
     public class ExpBar : MonoBehaviour
     {
-        public CharacterMaster source;
     }
 
     public class SkillIcon : MonoBehaviour
     {
-        public SkillSlot targetSkillSlot;
-        public GenericSkill targetSkill;
     }
 
     public class SprintIcon : MonoBehaviour { }
 
     public class ItemIcon : MonoBehaviour
     {
-        public ItemIndex itemIndex = ItemIndex.None;
     }
 
     public class EquipmentIcon : MonoBehaviour
     {
         public GameObject activationKeyDisplayObject;
-        public Inventory targetInventory;
     }
 
     public class ObjectivePanelController : MonoBehaviour { }
@@ -518,7 +466,6 @@ namespace RoR2.UI
     public class InputBindingDisplayController : MonoBehaviour
     {
         public string actionName = "";
-        public bool useExplicitInputSource;
         [SerializeField] Component guiLabel;
         [SerializeField] Component label;
 
@@ -538,8 +485,6 @@ namespace RoR2.Modding
     public class Mod
     {
         public string identifier = "";
-        public string name = "";
-        public string version = "";
 
         public Mod() { }
 

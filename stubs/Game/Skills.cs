@@ -25,8 +25,6 @@ namespace RoR2
         public GenericSkill secondary { get { return Find(SkillSlot.Secondary); } set { Assign(value, SkillSlot.Secondary); } }
         public GenericSkill utility { get { return Find(SkillSlot.Utility); } set { Assign(value, SkillSlot.Utility); } }
         public GenericSkill special { get { return Find(SkillSlot.Special); } set { Assign(value, SkillSlot.Special); } }
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public int skillSlotCount => allSkills.Length;
 
         GenericSkill Find(SkillSlot slot)
         {
@@ -37,16 +35,6 @@ namespace RoR2
         static void Assign(GenericSkill skill, SkillSlot slot)
         {
             if (skill != null) skill.slot = slot;
-        }
-
-        public GenericSkill GetSkill(SkillSlot skillSlot) => Find(skillSlot);
-
-        public SkillSlot FindSkillSlot(GenericSkill skill) => skill != null ? skill.slot : SkillSlot.None;
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var skill in GetComponents<GenericSkill>()) if (skill.skillName == skillName) return skill;
-            return null;
         }
 
         public void ResetSkills()
@@ -79,7 +67,6 @@ namespace RoR2
         [SerializeField] SkillFamily _skillFamily;
         public string skillName = "";
         public SkillSlot slot = SkillSlot.None;
-        public bool hideInCharacterSelect;
         public float cooldownScale = 1f;
         public float flatCooldownReduction;
         public float temporaryCooldownPenalty;
@@ -98,9 +85,6 @@ namespace RoR2
         public int maxStock => (skillDef != null ? skillDef.baseMaxStock : 1) + bonusStockFromBody;
         public float baseRechargeInterval => skillDef != null ? skillDef.baseRechargeInterval : 0f;
         public int rechargeStock => skillDef != null ? skillDef.rechargeStock : 1;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
-        public string skillNameToken => skillDef != null ? skillDef.skillNameToken : "";
-        public string skillDescriptionToken => skillDef != null ? skillDef.skillDescriptionToken : "";
 
         public float finalRechargeInterval
         {
@@ -114,23 +98,6 @@ namespace RoR2
         public void SetSkillFamily(SkillFamily family)
         {
             _skillFamily = family;
-        }
-
-        public void SetVariantIndex(int index)
-        {
-            variantIndex = index;
-            stocked = false;
-        }
-
-        public void SetSkillOverride(SkillDef def)
-        {
-            skillOverride = def;
-            stock = maxStock;
-        }
-
-        public void UnsetSkillOverride()
-        {
-            skillOverride = null;
         }
 
         public void SetBonusStockFromBody(int bonus)
@@ -171,8 +138,6 @@ namespace RoR2
             return def != null && !def.suppressSkillActivation && stock >= def.requiredStock;
         }
 
-        public bool IsReady() => CanExecute();
-
         public bool ExecuteIfReady()
         {
             if (!CanExecute()) return false;
@@ -185,21 +150,6 @@ namespace RoR2
             stock -= def.stockToConsume;
             if (def.resetCooldownTimerOnUse) rechargeStopwatch = 0f;
             return true;
-        }
-
-        public void DeductStock(int count)
-        {
-            stock = Mathf.Max(0, stock - count);
-        }
-
-        public void AddOneStock()
-        {
-            stock = Mathf.Min(maxStock, stock + 1);
-        }
-
-        public void RunRecharge(float dt)
-        {
-            rechargeStopwatch += dt;
         }
 
         public void Reset()
@@ -237,8 +187,6 @@ namespace RoR2
         {
             if (stateType != null) registered.Add(stateType);
         }
-
-        public static bool IsRegistered(Type stateType) => stateType != null && registered.Contains(stateType);
 
         public static EntityState InstantiateState(SerializableEntityStateType serializableStateType) => InstantiateState(serializableStateType.stateType);
 
@@ -344,10 +292,6 @@ namespace RoR2
             SetNextState(newNextState);
             return true;
         }
-
-        public bool IsInMainState() => state != null && mainStateType.stateType != null && state.GetType() == mainStateType.stateType;
-
-        public bool IsInInitialState() => state != null && initialStateType.stateType != null && state.GetType() == initialStateType.stateType;
     }
 
     public static class ViewablesCatalog
@@ -366,26 +310,13 @@ namespace RoR2
                 if (parent != null) SetParent(parent);
             }
 
-            public IReadOnlyList<Node> childNodes => children;
-
             public void SetParent(Node newParent)
             {
                 if (parent != null) parent.children.Remove(this);
                 parent = newParent;
                 if (parent != null) parent.children.Add(this);
             }
-
-            public string fullName => parent == null ? name : parent.fullName + (parent.isFolder ? "/" : "") + name;
         }
-
-        static readonly Dictionary<string, Node> nodes = new Dictionary<string, Node>();
-
-        public static void AddNodeToRoot(Node node)
-        {
-            if (node != null) nodes[node.fullName] = node;
-        }
-
-        public static Node FindNode(string fullName) => fullName != null && nodes.TryGetValue(fullName, out var node) ? node : null;
     }
 }
 
@@ -396,7 +327,6 @@ namespace RoR2.Skills
         public string skillName = "";
         public string skillNameToken = "";
         public string skillDescriptionToken = "";
-        public string[] keywordTokens = Array.Empty<string>();
         public SerializableEntityStateType activationState;
         public string activationStateMachineName = "Weapon";
         public InterruptPriority interruptPriority = InterruptPriority.Any;
@@ -406,16 +336,9 @@ namespace RoR2.Skills
         public int requiredStock = 1;
         public int stockToConsume = 1;
         public bool resetCooldownTimerOnUse;
-        public bool fullRestockOnAssign = true;
-        public bool dontAllowPastMaxStocks;
-        public bool beginSkillCooldownOnSkillEnd;
         public bool cancelSprintingOnActivation = true;
-        public bool forceSprintDuringState;
-        public bool canceledFromSprinting;
-        public bool isCombatSkill = true;
         public bool mustKeyPress;
         public bool suppressSkillActivation;
-        public bool attackSpeedBuffsRestockSpeed;
         public int skillIndex = -1;
     }
 
@@ -425,15 +348,11 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
             public ViewablesCatalog.Node viewableNode;
         }
 
         public Variant[] variants = Array.Empty<Variant>();
-        public uint defaultVariantIndex;
         public int catalogIndex = -1;
-
-        public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
     }
 }
 
@@ -461,13 +380,6 @@ namespace EntityStates
             _typeName = stateType != null ? stateType.AssemblyQualifiedName : "";
         }
 
-        public SerializableEntityStateType(string typeName)
-        {
-            _typeName = typeName ?? "";
-        }
-
-        public string typeName => _typeName ?? "";
-
         public Type stateType
         {
             get { return string.IsNullOrEmpty(_typeName) ? null : Type.GetType(_typeName); }
@@ -482,16 +394,12 @@ namespace EntityStates
         public float age { get; protected set; }
 
         protected GameObject gameObject => outer != null ? outer.gameObject : null;
-        protected Transform transform => outer != null ? outer.transform : null;
         protected bool isAuthority => characterBody == null || characterBody.hasEffectiveAuthority;
         protected CharacterBody characterBody => GetComponent<CharacterBody>();
         protected CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         protected CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         protected InputBankTest inputBank => GetComponent<InputBankTest>();
-        protected HealthComponent healthComponent => GetComponent<HealthComponent>();
         protected SkillLocator skillLocator => GetComponent<SkillLocator>();
-        protected TeamComponent teamComponent => GetComponent<TeamComponent>();
-        protected ModelLocator modelLocator => GetComponent<ModelLocator>();
 
         protected T GetComponent<T>() where T : Component => outer != null ? outer.GetComponent<T>() : null;
 
@@ -538,40 +446,15 @@ namespace EntityStates
             critStat = body.crit;
             moveSpeedStat = body.moveSpeed;
         }
-
-        protected Ray GetAimRay()
-        {
-            var bank = inputBank;
-            return bank != null ? bank.GetAimRay() : new Ray(transform.position, transform.forward);
-        }
-
-        protected bool RollCrit() => characterBody != null && characterBody.RollCrit();
     }
 
     public class BaseSkillState : BaseState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-
-        protected bool IsKeyDownAuthority()
-        {
-            var bank = inputBank;
-            var locator = skillLocator;
-            if (bank == null || locator == null || activatorSkillSlot == null) return false;
-            switch (activatorSkillSlot.slot)
-            {
-                case SkillSlot.Primary: return bank.skill1.down;
-                case SkillSlot.Secondary: return bank.skill2.down;
-                case SkillSlot.Utility: return bank.skill3.down;
-                case SkillSlot.Special: return bank.skill4.down;
-                default: return false;
-            }
-        }
     }
 
     public class BaseCharacterMain : BaseState
     {
-        protected bool useRootMotion;
-        protected bool isGrounded => characterMotor != null && characterMotor.isGrounded;
     }
 
     public class GenericCharacterMain : BaseCharacterMain

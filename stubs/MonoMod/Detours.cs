@@ -8,7 +8,6 @@ namespace MonoMod.RuntimeDetour
     public struct NativeDetourConfig
     {
         public bool ManualApply;
-        public int Priority;
     }
 
     public class Hook : IDisposable
@@ -27,7 +26,6 @@ namespace MonoMod.RuntimeDetour
 
         public void Apply() => DetourTable.Add(entry);
         public void Undo() => DetourTable.Remove(entry);
-        public void Free() => Undo();
         public void Dispose() => Undo();
 
         sealed class Entry : DetourTable.Entry

@@ -30,7 +30,6 @@ namespace Rewired
         public int id { get; }
         public string name { get; }
         public string descriptiveName { get; set; }
-        public bool isPlaying { get; set; } = true;
 
         static string Key(int actionId)
         {
@@ -52,11 +51,6 @@ namespace Rewired
             if (b.frame != frame) { b.previous = b.held; b.frame = frame; }
             return b;
         }
-
-        // Host side: the state of an action this frame; it stays until set again.
-        public void SetButton(string actionName, bool held) => State(Key(actionName)).held = held;
-        public void SetButton(int actionId, bool held) => State(Key(actionId)).held = held;
-        public void ClearButtons() => buttons.Clear();
 
         public bool GetButton(string actionName)
         {
@@ -101,17 +95,12 @@ namespace Rewired
 
     public static class ReInput
     {
-        public static bool isReady { get; set; } = true;
         public static PlayerHelper players { get; } = new PlayerHelper();
         public static MappingHelper mapping { get; } = new MappingHelper();
 
         public sealed class PlayerHelper
         {
             readonly List<Player> list = new List<Player>();
-
-            public int playerCount => list.Count;
-            public IList<Player> Players => list;
-            public IList<Player> AllPlayers => list;
 
             // Players are made on first request.
             public Player GetPlayer(int playerId)
@@ -122,12 +111,6 @@ namespace Rewired
                 list.Add(made);
                 return made;
             }
-
-            public Player GetPlayer(string name)
-            {
-                foreach (Player p in list) if (p.name == name) return p;
-                return null;
-            }
         }
 
         public sealed class MappingHelper
@@ -137,17 +120,6 @@ namespace Rewired
             {
                 new InputAction(4, "jump"), new InputAction(6, "equipment"), new InputAction(11, "info")
             };
-
-            public IList<InputAction> Actions => actions;
-
-            // Host side: adds or renames an action.
-            public InputAction AddAction(int id, string name)
-            {
-                actions.RemoveAll(a => a.id == id);
-                var made = new InputAction(id, name);
-                actions.Add(made);
-                return made;
-            }
 
             public InputAction GetAction(int actionId)
             {

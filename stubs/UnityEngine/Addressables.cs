@@ -30,17 +30,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status { get; }
         public Exception OperationException { get; }
         public bool IsDone => valid;
-        public float PercentComplete => valid ? 1f : 0f;
-        public bool IsValid() => valid;
-        public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
-        public TObject WaitForCompletion() => Result;
         public void Release() { }
-
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add { value?.Invoke(this); }
-            remove { }
-        }
 
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => !IsDone;
@@ -61,7 +51,6 @@ namespace UnityEngine.AddressableAssets
 
         // Host side: what a key loads.
         public static void Register(string key, object asset) => assets[key] = asset;
-        public static bool Unregister(string key) => assets.Remove(key);
 
         // An unknown key or an asset of another type fails with a null result.
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
@@ -71,8 +60,5 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed,
                 new InvalidOperationException("No asset of type " + typeof(TObject).Name + " under key " + key));
         }
-
-        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
-        public static void Release<TObject>(TObject obj) { }
     }
 }

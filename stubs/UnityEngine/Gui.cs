@@ -5,12 +5,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum EventType { MouseDown = 0, Repaint = 7 }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
+    public enum ScaleMode { StretchToFill }
     public enum TextClipping { Overflow, Clip }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     // Host entry: set Event.current around OnGUI calls; it is a Repaint event by default.
     public sealed class Event
@@ -135,25 +135,14 @@ namespace UnityEngine.UI
     {
         readonly List<UIVertex> verts = new List<UIVertex>();
         readonly List<int> indexList = new List<int>();
-        public IReadOnlyList<UIVertex> vertices => verts;
-        public IReadOnlyList<int> indices => indexList;
-        public int currentVertCount => verts.Count;
         public void Clear() { verts.Clear(); indexList.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddTriangle(int idx0, int idx1, int idx2) { indexList.Add(idx0); indexList.Add(idx1); indexList.Add(idx2); }
-        public void AddUIVertexQuad(UIVertex[] quad)
-        {
-            int start = verts.Count;
-            for (int i = 0; i < 4; i++) verts.Add(quad[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
     }
 
     public abstract class Graphic : EventSystems.UIBehaviour
     {
         static Material defaultMaterial;
-        VertexHelper built;
         public static Material defaultGraphicMaterial =>
             defaultMaterial != null ? defaultMaterial : (defaultMaterial = new Material(Shader.Registered("UI/Default") ?? Shader.Register("UI/Default")) { name = "Default UI Material" });
         public bool raycastTarget { get; set; } = true;
@@ -163,20 +152,6 @@ namespace UnityEngine.UI
         public virtual Texture mainTexture => Texture2D.whiteTexture;
         public virtual void SetVerticesDirty() => verticesDirty = true;
         public virtual void SetMaterialDirty() => materialDirty = true;
-        // Host entry: the geometry the canvas would draw, rebuilt through OnPopulateMesh when the vertices are dirty.
-        public VertexHelper mesh
-        {
-            get
-            {
-                if (built == null || verticesDirty)
-                {
-                    built = new VertexHelper();
-                    OnPopulateMesh(built);
-                    verticesDirty = materialDirty = false;
-                }
-                return built;
-            }
-        }
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }
 
@@ -184,8 +159,8 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : EventSystems.UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand }
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
@@ -207,6 +182,5 @@ namespace UnityEngine.SceneManagement
         static int lastHandle = 1;
         static Scene active = new Scene(lastHandle, "title");
         public static Scene GetActiveScene() => active;
-        public static void LoadScene(string sceneName) => active = new Scene(++lastHandle, sceneName ?? "");
     }
 }

@@ -59,20 +59,6 @@ namespace UnityEngine
                 throw new ArgumentException("JSON parse error: " + e.Message, e);
             }
         }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            try
-            {
-                using (var json2 = new JsonTextReader(new StringReader(json)))
-                    reader.Populate(json2, objectToOverwrite);
-            }
-            catch (JsonException e)
-            {
-                throw new ArgumentException("JSON parse error: " + e.Message, e);
-            }
-        }
     }
 
     // The engine's rules: instance fields only (public, or private/protected with [SerializeField]; not readonly, not

@@ -6,8 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-    public enum Space { World = 0, Self = 1 }
+    public enum PrimitiveType { Sphere = 0, Cube = 3, Plane = 4, Quad = 5 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -23,7 +22,6 @@ namespace UnityEngine
     {
         public MissingReferenceException() { }
         public MissingReferenceException(string message) : base(message) { }
-        public MissingReferenceException(string message, Exception inner) : base(message, inner) { }
     }
 
     public class Object
@@ -73,7 +71,6 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
@@ -81,31 +78,16 @@ namespace UnityEngine
             foreach (Object o in Engine.FindAll(typeof(T), includeInactive)) list.Add((T)o);
             return list.ToArray();
         }
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
         public static Object FindObjectOfType(Type type, bool includeInactive)
         {
             foreach (Object o in Engine.FindAll(type, includeInactive)) return o;
             return null;
         }
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Engine.FindAll(type, includeInactive).ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Clone(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, null, false, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, false, true, position, rotation);
-        public static Object Instantiate(Object original) => Clone(original, null, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
-            Clone(original, parent, instantiateInWorldSpace, false, default, default);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Clone(original, null, false, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Clone(original, parent, false, true, position, rotation);
 
         static Object Clone(Object original, Transform parent, bool worldStays, bool setPose, Vector3 pos, Quaternion rot)
         {
@@ -156,23 +138,12 @@ namespace UnityEngine
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
-        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -238,9 +209,7 @@ namespace UnityEngine
             return Coroutines.Start(this, routine);
         }
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, null, routine);
         public void StopAllCoroutines() => Coroutines.StopAll(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -275,7 +244,6 @@ namespace UnityEngine
             foreach (Type t in components) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public Transform transform
         {
             get
@@ -340,16 +308,6 @@ namespace UnityEngine
             foreach (Component c in m_components) if (c is T t && Live(c)) return t;
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components) if (type.IsInstanceOfType(c) && Live(c)) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -361,7 +319,6 @@ namespace UnityEngine
             results.Clear();
             foreach (Component c in m_components) if (c is T t && Live(c)) results.Add(t);
         }
-        public Component[] GetComponents(Type type) => Collect(type, false, true, false).ToArray();
 
         List<Component> Collect(Type type, bool children, bool includeInactive, bool first)
         {
@@ -390,26 +347,12 @@ namespace UnityEngine
             return r;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             List<Component> l = Collect(typeof(T), true, includeInactive, true);
             return l.Count > 0 ? (T)(object)l[0] : default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            List<Component> l = Collect(type, true, includeInactive, true);
-            return l.Count > 0 ? l[0] : null;
-        }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Cast<T>(Collect(typeof(T), true, includeInactive, false));
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Collect(type, true, includeInactive, false).ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
@@ -417,7 +360,6 @@ namespace UnityEngine
             Component c = GetComponentInParent(typeof(T), includeInactive);
             return c != null ? (T)(object)c : default;
         }
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (Transform t = m_transform; t != null; t = t.m_parent)
@@ -426,13 +368,6 @@ namespace UnityEngine
                 foreach (Component c in t.m_go.m_components) if (type.IsInstanceOfType(c) && Live(c)) return c;
             }
             return null;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-                Collect(t, typeof(T), false, includeInactive, false, list);
-            return Cast<T>(list);
         }
 
         public static GameObject Find(string name)
@@ -451,12 +386,6 @@ namespace UnityEngine
             for (int i = parts.Length - 1; i >= 0; i--, t = t.m_parent)
                 if (t == null || t.m_go.m_name != parts[i]) return false;
             return !path.StartsWith("/") || t == null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Engine.s_gameObjects) if (!go.m_destroyed && go.activeInHierarchy && go.m_tag == tag) return go;
-            return null;
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -542,7 +471,6 @@ namespace UnityEngine
             get => m_parent;
             set => SetParent(value, true);
         }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
@@ -578,28 +506,15 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true;
             return false;
         }
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null) return;
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Math.Max(0, Math.Min(index, m_parent.m_children.Count)), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (Transform c in m_children.ToArray()) c.SetParent(null, true); }
-        public bool hasChanged { get; set; }
 
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -623,7 +538,6 @@ namespace UnityEngine
         }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -633,33 +547,21 @@ namespace UnityEngine
                 return m_parent != null ? m_parent.localToWorldMatrix * m : m;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 v = m_localRotation * Vector3.Scale(p, m_localScale) + m_localPosition;
             return m_parent != null ? m_parent.TransformPoint(v) : v;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-        public Vector3 TransformVector(Vector3 v)
-        {
-            Vector3 w = m_localRotation * Vector3.Scale(v, m_localScale);
-            return m_parent != null ? m_parent.TransformVector(w) : w;
-        }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 v = m_parent != null ? m_parent.InverseTransformPoint(p) : p;
             return InvScale(Quaternion.Inverse(m_localRotation) * (v - m_localPosition));
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformVector(Vector3 v)
         {
             Vector3 w = m_parent != null ? m_parent.InverseTransformVector(v) : v;
@@ -667,33 +569,6 @@ namespace UnityEngine
         }
         Vector3 InvScale(Vector3 v) => new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
 
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) =>
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_localRotation * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-        public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -713,21 +588,6 @@ namespace UnityEngine
             get => new Vector2(m_localPosition.x, m_localPosition.y);
             set => m_localPosition = new Vector3(value.x, value.y, m_localPosition.z);
         }
-        public Vector3 anchoredPosition3D
-        {
-            get => m_localPosition;
-            set => m_localPosition = value;
-        }
-        public Vector2 offsetMin
-        {
-            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
-            set { Vector2 d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); }
-        }
-        public Vector2 offsetMax
-        {
-            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
-            set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
-        }
         public Rect rect
         {
             get
@@ -740,12 +600,6 @@ namespace UnityEngine
                 }
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
-        }
-        public void SetSizeWithCurrentAnchors(int axis, float size)
-        {
-            Vector2 s = sizeDelta;
-            s[axis] = size;
-            sizeDelta = s;
         }
         public void GetLocalCorners(Vector3[] corners)
         {

@@ -22,8 +22,6 @@ namespace UnityEngine
         }
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
         public Quaternion normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
-        public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
 
         public Vector3 eulerAngles
         {
@@ -133,7 +131,6 @@ namespace UnityEngine
             }
             return Normalize(q);
         }
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             float dot = Dot(a, b);
@@ -143,7 +140,6 @@ namespace UnityEngine
             float wa = (float)(Math.Sin((1 - t) * theta) / sin), wb = (float)(Math.Sin(t * theta) / sin);
             return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
         }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
@@ -153,13 +149,6 @@ namespace UnityEngine
         {
             float angle = Angle(from, to);
             return angle == 0f ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
-        }
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this);
-            angle = 2f * (float)Math.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float s = (float)Math.Sqrt(Math.Max(0f, 1f - q.w * q.w));
-            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
         }
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -231,17 +220,11 @@ namespace UnityEngine
         }
         public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-        public bool isIdentity => this == identity;
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
         public void SetColumn(int index, Vector4 column)
         {
             this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-        }
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
         }
 
         public Matrix4x4 transpose
@@ -251,14 +234,6 @@ namespace UnityEngine
                 var t = new Matrix4x4();
                 for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = this[c, r];
                 return t;
-            }
-        }
-        public float determinant
-        {
-            get
-            {
-                Cofactors(out float[] inv);
-                return m00 * inv[0] + m01 * inv[4] + m02 * inv[8] + m03 * inv[12];
             }
         }
         public Matrix4x4 inverse
@@ -299,20 +274,6 @@ namespace UnityEngine
             for (int i = 0; i < 16; i++) inv[i] = (float)a[i];
         }
 
-        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 s = lossyScale;
-                Matrix4x4 m = identity;
-                m.SetColumn(0, s.x > 0f ? (Vector4)((Vector3)GetColumn(0) / s.x) : new Vector4(1f, 0f, 0f, 0f));
-                m.SetColumn(1, s.y > 0f ? (Vector4)((Vector3)GetColumn(1) / s.y) : new Vector4(0f, 1f, 0f, 0f));
-                m.SetColumn(2, s.z > 0f ? (Vector4)((Vector3)GetColumn(2) / s.z) : new Vector4(0f, 0f, 1f, 0f));
-                return Quaternion.FromBasis(m);
-            }
-        }
-
         public static Matrix4x4 Rotate(Quaternion q)
         {
             float x2 = q.x * 2f, y2 = q.y * 2f, z2 = q.z * 2f;
@@ -342,7 +303,6 @@ namespace UnityEngine
             m.m03 = position.x; m.m13 = position.y; m.m23 = position.z;
             return m;
         }
-        public void SetTRS(Vector3 position, Quaternion q, Vector3 s) => this = TRS(position, q, s);
         public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar) => new Matrix4x4
         {
             m00 = 2f / (right - left), m11 = 2f / (top - bottom), m22 = -2f / (zFar - zNear),
@@ -359,12 +319,6 @@ namespace UnityEngine
             };
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 r = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return r / w;
-        }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
@@ -387,8 +341,6 @@ namespace UnityEngine
             m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
             m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
         public bool Equals(Matrix4x4 o)
         {
             for (int i = 0; i < 16; i++) if (!this[i].Equals(o[i])) return false;

@@ -62,10 +62,10 @@ namespace UnityEngine
             }
             return condition();
         }
+        // The application quits: OnApplicationQuit on every live behaviour.
         public static void Quit()
         {
             foreach (MonoBehaviour mb in Engine.Sorted()) if (Object.IsAlive(mb)) Engine.Call(mb, "OnApplicationQuit");
-            Application.RaiseQuitting();
         }
         // Destroys every object (with OnDisable/OnDestroy) and resets time and input.
         public static void Reset()
@@ -445,18 +445,6 @@ namespace UnityEngine
         }
         public override void Reset() => m_until = -1;
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
 
     public static class Time
     {
@@ -481,25 +469,16 @@ namespace UnityEngine
             s_fixedDeltaTime = 0.02f;
             s_frameCount = 0;
         }
-        // Host part: marks the current time as the start of a new level (timeSinceLevelLoad).
-        public static void MarkLevelLoad() => s_timeAtLevelLoad = s_time;
 
         public static float time => (float)(s_inFixed ? s_fixedTime : s_time);
         public static double timeAsDouble => s_inFixed ? s_fixedTime : s_time;
         public static float deltaTime => s_inFixed ? s_fixedDeltaTime : s_deltaTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
         public static float fixedDeltaTime { get => s_fixedDeltaTime; set => s_fixedDeltaTime = Math.Max(0.0001f, value); }
-        public static float fixedUnscaledDeltaTime => s_timeScale > 0f ? s_fixedDeltaTime / s_timeScale : s_fixedDeltaTime;
         public static float unscaledTime => (float)s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float realtimeSinceStartup => (float)s_unscaledTime;
-        public static double realtimeSinceStartupAsDouble => s_unscaledTime;
-        public static float timeSinceLevelLoad => (float)(s_time - s_timeAtLevelLoad);
         public static int frameCount => s_frameCount;
-        public static bool inFixedTimeStep => s_inFixed;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale
         {
