@@ -87,6 +87,13 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
+        public void QuitDefersTheSoundEngineTeardown()
+        {
+            Assert.Contains("AUDIO_QUIT_NATIVE_TEARDOWN_DEFERRED", played.Value);
+            Assert.Contains("evidence audio_quit_guard.json", played.Value);
+        }
+
+        [Fact]
         public void AutoStartFlagHostsARunThroughTheConsole()
         {
             string output = RunExample("pregame_start_run", "auto_start_playable_once.flag");
