@@ -13,6 +13,7 @@ namespace EvsaVel.Tests
     {
         internal static readonly string Repository = FindRepository();
         static readonly Lazy<string> played = new Lazy<string>(() => RunExample(null));
+        static readonly Lazy<string> autoStarted = new Lazy<string>(() => RunExample("CONTROLLED_SMOKE", "auto_start_playable_once.flag"));
 
         static string FindRepository()
         {
@@ -79,6 +80,38 @@ namespace EvsaVel.Tests
             Assert.Equal(0f, float.Parse(Row("landed").Groups[6].Value), 2);
         }
 
+        static int Missiles(string row) => int.Parse(Row(row).Groups[2].Value);
+
+        [Fact]
+        public void MissileKeyFiresOneMicroMissile()
+        {
+            Assert.Equal(Missiles("primary fire (J)") + 1, Missiles("missile (U)"));
+        }
+
+        [Fact]
+        public void VolleyFiresItsMissileSalvo()
+        {
+            Assert.True(Missiles("volley (K)") > Missiles("missile (U)"));
+        }
+
+        [Fact]
+        public void SpinShotFiresAMissile()
+        {
+            Assert.True(Missiles("spin (O)") > Missiles("volley (K)"));
+        }
+
+        [Fact]
+        public void BoostKeyTwiceStartsABoostDash()
+        {
+            Assert.Contains("boost dash (L L) x1 ", played.Value);
+        }
+
+        [Fact]
+        public void AwakeningAttackFiresItsWarheads()
+        {
+            Assert.True(Missiles("awakening attack (Q)") > Missiles("awakening (Q)"));
+        }
+
         [Fact]
         public void AwakeningStartsFromAFullGauge()
         {
@@ -96,8 +129,13 @@ namespace EvsaVel.Tests
         [Fact]
         public void AutoStartFlagHostsARunThroughTheConsole()
         {
-            string output = RunExample("pregame_start_run", "auto_start_playable_once.flag");
-            Assert.Contains("transition_command \"gamemode ClassicRun; host 0;\" | pregame_start_run", output);
+            Assert.Contains("transition_command \"gamemode ClassicRun; host 0;\" | pregame_start_run", autoStarted.Value);
+        }
+
+        [Fact]
+        public void AutoStartedRunWithoutProbeFlagRunsTheControlledSmoke()
+        {
+            Assert.Matches("CONTROLLED_SMOKE .*\"bullets_fired\":true,\"missiles_fired\":true", autoStarted.Value);
         }
 
         [Fact]
