@@ -22,6 +22,13 @@ Console.WriteLine("survivor registered: " + (DraratixContent.Survivor != null) +
 if (DraratixContent.Survivor == null) return Finish(1);
 
 GameHost.StartSession();
+// The character-select lobby shows the survivor's display prefab.
+var lobby = UnityEngine.Object.Instantiate(DraratixContent.Survivor.displayPrefab);
+lobby.SetActive(true);
+var lobbyModel = lobby.GetComponentInChildren<Preview>(true);
+HostLoop.RunUntil(() => (lobbyModel ??= lobby.GetComponentInChildren<Preview>(true)) != null && (lobbyModel.PilotReady || lobbyModel.LoadFailed), 600);
+Console.WriteLine("lobby display model ready: " + (lobbyModel != null && lobbyModel.PilotReady));
+UnityEngine.Object.Destroy(lobby);
 if (DraratixContent.AutoTest)
 {
     Console.WriteLine("auto test: running the pregame and the QA branch");
@@ -56,6 +63,14 @@ else
     pilot.AwakeningGauge = 100f;
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening (Q)");
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening attack (Q)");
+    GameHost.Frames(60 * 16);
+    // An enemy's shot from the front, then a killing blow, as the game's server deals them.
+    body.healthComponent.TakeDamage(new DamageInfo { damage = 30f, position = body.corePosition + body.transform.forward, force = -body.transform.forward });
+    GameHost.Frames(30);
+    Console.WriteLine($"hit reaction: events {pilot.OriginalReactionEvents}, health {body.healthComponent.health:F0}");
+    body.healthComponent.Suicide();
+    GameHost.Frames(60);
+    Console.WriteLine("death playback: " + (DraratixDeath.Last != null));
 }
 return Finish(0);
 

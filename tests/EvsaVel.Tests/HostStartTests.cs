@@ -80,6 +80,19 @@ namespace EvsaVel.Tests
             Assert.Equal(0f, float.Parse(Row("landed").Groups[6].Value), 2);
         }
 
+        [Fact]
+        public void LobbyDisplayLoadsTheOriginalModel()
+        {
+            Assert.Contains("lobby display model ready: True", played.Value);
+        }
+
+        [Fact]
+        public void HitStartsAReactionAndDeathItsPlayback()
+        {
+            Assert.Matches(@"hit reaction: events [1-9]", played.Value);
+            Assert.Contains("death playback: True", played.Value);
+        }
+
         static int Missiles(string row) => int.Parse(Row(row).Groups[2].Value);
 
         [Fact]
