@@ -93,6 +93,12 @@ namespace EvsaVel.Tests
             Assert.Contains("death playback: True", played.Value);
         }
 
+        [Fact]
+        public void BackquoteAndCtrlReadAsInfoAndEquipmentForThisBodyOnly()
+        {
+            Assert.Contains("rewired: info True, equipment True, jump False", played.Value);
+        }
+
         static int Missiles(string row) => int.Parse(Row(row).Groups[2].Value);
 
         [Fact]
