@@ -50,8 +50,14 @@ else
         Console.WriteLine($"{what,-22} shots {pilot.SourceShotsFired,3}  missiles {pilot.MissilesFired,2}  main {hud.main,3}  missile {hud.missile,2}  boost {hud.boost,5:F1}  awakening {hud.awakening,5:F1}  awakened {pilot.Awakened}  state {body.GetComponent<EntityStateMachine>().state?.GetType().Name}  at {body.transform.position}");
     }
     Report("ready");
+    // The stage spawns an enemy ten metres ahead; the target lock picks it up.
+    var beetle = new MasterSummon { masterPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab").Result, position = new Vector3(0f, 0f, 10f), rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster }.Perform().GetBody();
+    GameHost.Frames(30);
+    Console.WriteLine("target lock: " + (pilot.TargetLock.Target != null ? pilot.TargetLock.Target.name : "none"));
     GameHost.Press(KeyCode.J, 60); Report("primary fire (J)");
     GameHost.Press(KeyCode.U); GameHost.Frames(30); Report("missile (U)");
+    GameHost.Press(KeyCode.U, 90); GameHost.Frames(60); Report("charged shot (hold U)");
+    Console.WriteLine($"enemy health after the missiles: {beetle.healthComponent.health:F0} of {beetle.healthComponent.fullHealth:F0}");
     GameHost.Press(KeyCode.K); GameHost.Frames(60); Report("volley (K)");
     GameHost.Press(KeyCode.O); GameHost.Frames(60); Report("spin (O)");
     Input.SetKey(KeyCode.W, true); GameHost.Frames(30); Input.SetKey(KeyCode.W, false); GameHost.Frames(10); Report("walk (W)");
@@ -64,6 +70,7 @@ else
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening (Q)");
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening attack (Q)");
     GameHost.Frames(60 * 16);
+    Console.WriteLine($"effects: muzzle pulses {body.GetComponent<DraratixCombatEffects>().MuzzlePulses}; sound events posted {AkSoundEngine.History.Count}");
     // The game polls its Rewired actions; for this body ` reads as "info" and Ctrl as the equipment.
     Input.SetKey(KeyCode.BackQuote, true); Input.SetKey(KeyCode.LeftControl, true); GameHost.Frames(1);
     var player = GameHost.User.inputPlayer;

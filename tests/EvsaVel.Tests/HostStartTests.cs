@@ -94,9 +94,30 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
-        public void BackquoteAndCtrlReadAsInfoAndEquipmentForThisBodyOnly()
+        public void BackquoteAndCtrlReadAsInfoAndEquipment()
         {
             Assert.Contains("rewired: info True, equipment True, jump False", played.Value);
+        }
+
+        [Fact]
+        public void MissilesFlyToTheEnemyAndDamageIt()
+        {
+            var health = Regex.Match(played.Value, @"enemy health after the missiles: (\d+) of (\d+)");
+            Assert.True(int.Parse(health.Groups[1].Value) < int.Parse(health.Groups[2].Value));
+        }
+
+        [Fact]
+        public void TargetLockPicksTheEnemyAhead()
+        {
+            Assert.Contains("target lock: BeetleBody(Clone)", played.Value);
+        }
+
+        [Fact]
+        public void WeaponsPlayTheirEffectsAndSounds()
+        {
+            var effects = Regex.Match(played.Value, @"effects: muzzle pulses (\d+); sound events posted (\d+)");
+            Assert.True(int.Parse(effects.Groups[1].Value) > 0);
+            Assert.True(int.Parse(effects.Groups[2].Value) > 0);
         }
 
         static int Missiles(string row) => int.Parse(Row(row).Groups[2].Value);
@@ -108,9 +129,15 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
+        public void HeldMissileKeyReleasesTheChargedLegMissiles()
+        {
+            Assert.True(Missiles("charged shot (hold U)") >= Missiles("missile (U)") + 6);
+        }
+
+        [Fact]
         public void VolleyFiresItsMissileSalvo()
         {
-            Assert.True(Missiles("volley (K)") > Missiles("missile (U)"));
+            Assert.True(Missiles("volley (K)") > Missiles("charged shot (hold U)"));
         }
 
         [Fact]
