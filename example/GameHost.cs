@@ -62,7 +62,9 @@ namespace EvsaVel.Example
             Addressables.Register("RoR2/Base/Commando/TracerCommandoDefault.prefab", HostPrefabs.CreateTracerPrefab("TracerCommandoDefault"));
             Addressables.Register("RoR2/Base/Common/MissileProjectile.prefab", HostPrefabs.CreateMissilePrefab("MissileProjectile"));
             Addressables.Register("RoR2/Base/Characters/Scav/Skills/OmniExplosionVFXScavCannonImpactExplosion.prefab", Stored(new GameObject("OmniExplosionVFXScavCannonImpactExplosion")));
-            Addressables.Register("RoR2/Base/Beetle/BeetleMaster.prefab", HostPrefabs.CreateMasterPrefab("BeetleMaster", HostPrefabs.CreateBodyPrefab("BeetleBody", false)));
+            var beetle = HostPrefabs.CreateBodyPrefab("BeetleBody", false);
+            beetle.GetComponent<CharacterBody>().baseMaxHealth = 600f;
+            Addressables.Register("RoR2/Base/Beetle/BeetleMaster.prefab", HostPrefabs.CreateMasterPrefab("BeetleMaster", beetle));
             Addressables.Register("RoR2/Base/Wisp/WispMaster.prefab", HostPrefabs.CreateMasterPrefab("WispMaster", HostPrefabs.CreateBodyPrefab("WispBody", false)));
         }
 

@@ -55,9 +55,10 @@ else
     GameHost.Frames(30);
     Console.WriteLine("target lock: " + (pilot.TargetLock.Target != null ? pilot.TargetLock.Target.name : "none"));
     GameHost.Press(KeyCode.J, 60); Report("primary fire (J)");
+    Console.WriteLine("enemy health after the primary fire: " + Health(beetle));
     GameHost.Press(KeyCode.U); GameHost.Frames(30); Report("missile (U)");
     GameHost.Press(KeyCode.U, 90); GameHost.Frames(60); Report("charged shot (hold U)");
-    Console.WriteLine($"enemy health after the missiles: {beetle.healthComponent.health:F0} of {beetle.healthComponent.fullHealth:F0}");
+    Console.WriteLine("enemy health after the missiles: " + Health(beetle));
     GameHost.Press(KeyCode.K); GameHost.Frames(60); Report("volley (K)");
     GameHost.Press(KeyCode.O); GameHost.Frames(60); Report("spin (O)");
     Input.SetKey(KeyCode.W, true); GameHost.Frames(30); Input.SetKey(KeyCode.W, false); GameHost.Frames(10); Report("walk (W)");
@@ -85,6 +86,8 @@ else
     Console.WriteLine("death playback: " + (DraratixDeath.Last != null));
 }
 return Finish(0);
+
+static string Health(CharacterBody enemy) => enemy != null ? $"{enemy.healthComponent.health:F0} of {enemy.healthComponent.fullHealth:F0}" : "destroyed";
 
 static int Finish(int code)
 {

@@ -71,6 +71,7 @@ namespace EvsaVel.Tests
             Assert.True(fired.Success);
             Assert.True(int.Parse(fired.Groups[1].Value) > 0);
             Assert.True(int.Parse(fired.Groups[3].Value) < 150);
+            Assert.True(EnemyHealth("primary fire") < 600);
         }
 
         [Fact]
@@ -102,8 +103,7 @@ namespace EvsaVel.Tests
         [Fact]
         public void MissilesFlyToTheEnemyAndDamageIt()
         {
-            var health = Regex.Match(played.Value, @"enemy health after the missiles: (\d+) of (\d+)");
-            Assert.True(int.Parse(health.Groups[1].Value) < int.Parse(health.Groups[2].Value));
+            Assert.True(EnemyHealth("missiles") < EnemyHealth("primary fire"));
         }
 
         [Fact]
@@ -119,6 +119,9 @@ namespace EvsaVel.Tests
             Assert.True(int.Parse(effects.Groups[1].Value) > 0);
             Assert.True(int.Parse(effects.Groups[2].Value) > 0);
         }
+
+        static int EnemyHealth(string after) =>
+            int.Parse(Regex.Match(played.Value, "enemy health after the " + after + @": (\d+) of").Groups[1].Value);
 
         static int Missiles(string row) => int.Parse(Row(row).Groups[2].Value);
 
