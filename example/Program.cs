@@ -67,7 +67,14 @@ else
     GameHost.Press(KeyCode.L); GameHost.Frames(3); GameHost.Press(KeyCode.L, 40); Report($"boost dash (L L) x{pilot.BDStarts}");
     GameHost.Press(KeyCode.I); GameHost.Frames(60); Report("step (I)");
     GameHost.Press(KeyCode.D, 3); GameHost.Frames(2); GameHost.Press(KeyCode.D, 3); GameHost.Frames(60); Report("directional move (D D)");
-    pilot.AwakeningGauge = 100f;
+    // Damage taken fills the awakening gauge; the game's healing tops the body up between the hits.
+    for (int i = 0; i < 2; i++)
+    {
+        body.healthComponent.TakeDamage(new DamageInfo { damage = 150f, position = body.corePosition, force = -body.transform.forward });
+        GameHost.Frames(5);
+        body.healthComponent.HealFraction(1f, default);
+        GameHost.Frames(5);
+    }
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening (Q)");
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening attack (Q)");
     GameHost.Frames(60 * 16);

@@ -150,9 +150,9 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
-        public void BoostKeyTwiceStartsABoostDash()
+        public void BoostKeyTwiceDashesTheBodyForward()
         {
-            Assert.Contains("boost dash (L L) x1 ", played.Value);
+            Assert.True(float.Parse(Row("boost dash (L L) x1").Groups[7].Value) > float.Parse(Row("landed").Groups[7].Value) + 5f);
         }
 
         [Fact]
@@ -162,7 +162,7 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
-        public void AwakeningStartsFromAFullGauge()
+        public void AwakeningStartsOnceDamageFillsTheGauge()
         {
             Assert.Equal("False", Row("directional move (D D)").Groups[4].Value);
             Assert.Equal("True", Row("awakening (Q)").Groups[4].Value);
