@@ -263,10 +263,7 @@ namespace EvsaVel.Stage3Preview
         /// </summary>
         IEnumerator BDFlowSmoke()
         {
-            var e = new BDFlowCheck(); var motor = Body.characterMotor; var foot = Body.footPosition; float gravity = motor.gravityScale;
-            var target = TargetLock.Target; bool locked = TargetLock.Enabled;
-            var inventory = Body.inventory; var item = DLC4Content.Items.IgnoreMapZonesUntilRemoval;
-            int originalItem = inventory.GetItemCountPermanent(item), immune = Body.GetBuffCount(RoR2Content.Buffs.Immune); bool given = false;
+            var e = new BDFlowCheck(); var motor = Body.characterMotor; var fixture = new BDFlightFixture(this); var foot = fixture.Foot;
             try
             {
                 var cases = DraratixBDFlowData.Cases;
@@ -275,8 +272,7 @@ namespace EvsaVel.Stage3Preview
                 var selectors = DraratixBDFlowData.Selectors;
                 e.nativeInputReferences = selectors != null && selectors.Length > 0;
                 if (selectors != null) foreach (var s in selectors) { e.inputCases++; e.inputValues += s.Length; }
-                TargetLock.Enabled = false; TargetLock.Target = null;
-                Body.AddBuff(RoR2Content.Buffs.Immune); inventory.GiveItemPermanent(item, 1); given = true;
+                fixture.Hold();
                 var origin = BDClearQAOrigin(foot + Vector3.up * 120f);
                 foreach (int mask in new[] { 4, 8, 16, 32 })
                 {
@@ -323,16 +319,42 @@ namespace EvsaVel.Stage3Preview
             finally
             {
                 Time.timeScale = 1f; captureBDFlow = null;
-                ResetBDTransitionFixture();
-                qaBDTurnInput = false; qaBDTurnMask = 0; Visual.CommonMoveIntentQA = -1;
-                motor.gravityScale = gravity; TargetLock.Enabled = locked; TargetLock.Target = target;
-                TeleportHelper.TeleportBody(Body, foot - Vector3.up * .1f); motor.velocity = Vector3.zero;
-                while (Body.GetBuffCount(RoR2Content.Buffs.Immune) > immune) Body.RemoveBuff(RoR2Content.Buffs.Immune);
-                if (given) inventory.RemoveItemPermanent(item, 1);
-                e.mapBoundsItemRestored = inventory.GetItemCountPermanent(item) == originalItem;
+                e.mapBoundsItemRestored = fixture.Restore();
                 e.cleanup = !IsBoostDashing && !BDReleaseActive && captureBDFlow == null;
                 File.WriteAllText(EvidencePath("bd_flow_smoke.json"), Visual.NativeTransitionJson(e));
                 Debug.Log("[EvsaVel.Playable] BD_FLOW allPaths=" + e.allPaths + " paths=" + e.paths.Count + " maxThrustError=" + e.maxThrustVectorError);
+            }
+        }
+        /// <summary>
+        /// What a BD flight suite changes on the pilot: Hold takes it over (no target lock, immune,
+        /// the map-bounds item) and Restore puts body, lock, buffs and item back, telling whether
+        /// the item count is as before.
+        /// </summary>
+        sealed class BDFlightFixture
+        {
+            readonly DraratixPilot pilot; public readonly Vector3 Foot; readonly float gravity; readonly CharacterBody target; readonly bool locked;
+            readonly Inventory inventory; readonly ItemDef item = DLC4Content.Items.IgnoreMapZonesUntilRemoval; readonly int originalItem, immune; bool given;
+            public BDFlightFixture(DraratixPilot pilot)
+            {
+                this.pilot = pilot; Foot = pilot.Body.footPosition; gravity = pilot.Body.characterMotor.gravityScale;
+                target = pilot.TargetLock.Target; locked = pilot.TargetLock.Enabled; inventory = pilot.Body.inventory;
+                originalItem = inventory.GetItemCountPermanent(item); immune = pilot.Body.GetBuffCount(RoR2Content.Buffs.Immune);
+            }
+            public void Hold()
+            {
+                pilot.TargetLock.Enabled = false; pilot.TargetLock.Target = null;
+                pilot.Body.AddBuff(RoR2Content.Buffs.Immune); inventory.GiveItemPermanent(item, 1); given = true;
+            }
+            public bool Restore()
+            {
+                var motor = pilot.Body.characterMotor;
+                pilot.ResetBDTransitionFixture();
+                pilot.qaBDTurnInput = false; pilot.qaBDTurnMask = 0; pilot.Visual.CommonMoveIntentQA = -1;
+                motor.gravityScale = gravity; pilot.TargetLock.Enabled = locked; pilot.TargetLock.Target = target;
+                TeleportHelper.TeleportBody(pilot.Body, Foot - Vector3.up * .1f); motor.velocity = Vector3.zero;
+                while (pilot.Body.GetBuffCount(RoR2Content.Buffs.Immune) > immune) pilot.Body.RemoveBuff(RoR2Content.Buffs.Immune);
+                if (given) inventory.RemoveItemPermanent(item, 1);
+                return inventory.GetItemCountPermanent(item) == originalItem;
             }
         }
         /// <summary>
@@ -360,17 +382,13 @@ namespace EvsaVel.Stage3Preview
         /// </summary>
         IEnumerator BDTurnSmoke()
         {
-            var e = new BDTurnCheck(); var motor = Body.characterMotor; var foot = Body.footPosition; float gravity = motor.gravityScale;
-            var target = TargetLock.Target; bool locked = TargetLock.Enabled;
-            var inventory = Body.inventory; var item = DLC4Content.Items.IgnoreMapZonesUntilRemoval;
-            int originalItem = inventory.GetItemCountPermanent(item), immune = Body.GetBuffCount(RoR2Content.Buffs.Immune); bool given = false;
+            var e = new BDTurnCheck(); var motor = Body.characterMotor; var fixture = new BDFlightFixture(this); var foot = fixture.Foot;
             try
             {
                 var cases = DraratixBDTurnData.Cases;
                 e.nativeReferences = cases != null && cases.Length > 15;
                 if (cases != null) foreach (var c in cases) { e.sourceCases++; e.sourceRows += c.rows.Length; foreach (var row in c.rows) e.sourceValues += row.state.Length; }
-                TargetLock.Enabled = false; TargetLock.Target = null;
-                Body.AddBuff(RoR2Content.Buffs.Immune); inventory.GiveItemPermanent(item, 1); given = true;
+                fixture.Hold();
                 var origin = BDClearQAOrigin(foot + Vector3.up * 120f);
                 foreach (int mask in new[] { 4, 16, 32 })
                 {
@@ -415,13 +433,7 @@ namespace EvsaVel.Stage3Preview
             finally
             {
                 Time.timeScale = 1f; captureBDTurnPath = null;
-                ResetBDTransitionFixture();
-                qaBDTurnInput = false; qaBDTurnMask = 0; Visual.CommonMoveIntentQA = -1;
-                motor.gravityScale = gravity; TargetLock.Enabled = locked; TargetLock.Target = target;
-                TeleportHelper.TeleportBody(Body, foot - Vector3.up * .1f); motor.velocity = Vector3.zero;
-                while (Body.GetBuffCount(RoR2Content.Buffs.Immune) > immune) Body.RemoveBuff(RoR2Content.Buffs.Immune);
-                if (given) inventory.RemoveItemPermanent(item, 1);
-                e.mapBoundsItemRestored = inventory.GetItemCountPermanent(item) == originalItem;
+                e.mapBoundsItemRestored = fixture.Restore();
                 e.cleanup = !IsBoostDashing && !BDReleaseActive && captureBDTurnPath == null;
                 File.WriteAllText(EvidencePath("bd_turn_smoke.json"), Visual.NativeTransitionJson(e));
                 Debug.Log("[EvsaVel.Playable] BD_TURN allPaths=" + e.allPaths + " paths=" + e.paths.Count + " maxNativeVelocityError=" + e.maxNativeVelocityError);
