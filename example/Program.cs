@@ -47,7 +47,7 @@ else
     void Report(string what)
     {
         var hud = pilot.ReadBattleHUD();
-        Console.WriteLine($"{what,-22} shots {pilot.SourceShotsFired,3}  missiles {pilot.MissilesFired,2}  main {hud.main,3}  missile {hud.missile,2}  boost {hud.boost,5:F1}  awakening {hud.awakening,5:F1}  awakened {pilot.Awakened}  state {body.GetComponent<EntityStateMachine>().state?.GetType().Name}  at {body.transform.position}");
+        Console.WriteLine($"{what,-22} shots {pilot.SourceShotsFired,3}  missiles {pilot.MissilesFired,2}  main {hud.main,3}  missile {hud.missile,2}  boost {hud.boost,5:F1}  awakening {hud.awakening,5:F1}  awakened {pilot.Awakened}  state {body.GetComponent<EntityStateMachine>().state?.GetType().Name}  at {body.footPosition}");
     }
     Report("ready");
     // The stage spawns an enemy ten metres ahead; the target lock picks it up.

@@ -105,7 +105,7 @@ namespace RoR2
             }
         }
 
-        public Vector3 footPosition => transform.position;
+        public Vector3 footPosition => characterMotor != null ? transform.position - Vector3.up * characterMotor.capsuleHeight * 0.5f : transform.position;
 
         void OnEnable()
         {
@@ -226,9 +226,12 @@ namespace RoR2
             return bodyInstanceObject != null ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         }
 
+        /// <summary>Spawns the body with its foot at <paramref name="position"/>.</summary>
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (bodyPrefab == null) return null;
+            var prefabMotor = bodyPrefab.GetComponent<CharacterMotor>();
+            if (prefabMotor != null) position += Vector3.up * prefabMotor.capsuleHeight * 0.5f;
             var instance = UnityEngine.Object.Instantiate(bodyPrefab, position, rotation);
             instance.SetActive(true);
             var body = instance.GetComponent<CharacterBody>();
@@ -500,9 +503,10 @@ namespace RoR2
             if (velocity.y <= 0f && !ungroundForced)
             {
                 float reach = 0.3f + Mathf.Abs(velocity.y) * dt;
-                if (Physics.Raycast(transform.position + Vector3.up * 0.3f, Vector3.down, out RaycastHit hit, reach + 0.3f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                float half = capsuleHeight * 0.5f;
+                if (Physics.Raycast(transform.position + Vector3.up * (0.3f - half), Vector3.down, out RaycastHit hit, reach + 0.3f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
-                    position.y = hit.point.y;
+                    position.y = hit.point.y + half;
                     landed = true;
                 }
             }
@@ -773,8 +777,9 @@ namespace RoR2
             if (body == null) return;
             if (forceOutOfVehicle) body.currentVehicle = null;
             var motor = body.characterMotor;
-            if (motor != null && motor.Motor != null) motor.Motor.SetPosition(targetFootPosition, true);
-            body.transform.position = targetFootPosition;
+            Vector3 position = motor != null ? targetFootPosition + Vector3.up * motor.capsuleHeight * 0.5f : targetFootPosition;
+            if (motor != null && motor.Motor != null) motor.Motor.SetPosition(position, true);
+            body.transform.position = position;
         }
     }
 

@@ -74,6 +74,7 @@ namespace RoR2
             }
             var model = new GameObject("Model");
             model.transform.SetParent(go.transform, false);
+            model.transform.localPosition = new Vector3(0f, -go.GetComponent<CharacterMotor>().capsuleHeight * 0.5f, 0f);
             model.AddComponent<ChildLocator>();
             go.AddComponent<ModelLocator>().modelTransform = model.transform;
             var hurt = new GameObject("MainHurtBox");
