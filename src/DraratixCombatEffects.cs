@@ -232,7 +232,7 @@ public sealed class DraratixCombatEffects : MonoBehaviour {
 	/// Main shots are delegated to DraratixMainEffects and are never drawn from the pool. The
 	/// counter still increments even if that component is absent.
 	/// </summary>
-	public void Muzzle(Vector3 position, Vector3 direction, Transform attachment, bool main = false) {
+	public void Muzzle(Vector3 position, Vector3 direction, Transform attachment = null, bool main = false) {
 		if (main) {
 			var shot = GetComponent<DraratixMainEffects>();
 			if (shot != null) shot.Fire(position, direction, attachment);

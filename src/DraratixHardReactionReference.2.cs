@@ -24,8 +24,8 @@ namespace EvsaVel.Stage3Preview
         }
 
         /// <summary>
-        /// The recorded hard-reaction timelines. Only original recordings can fill it; it is empty
-        /// until they are added, so the timeline check reports its case count as failed.
+        /// The recorded hard-reaction timelines. The table holds no case, so the timeline check
+        /// reports its case count as failed.
         /// </summary>
         public static readonly Case[] Cases = new Case[0];
     }

@@ -6,7 +6,7 @@ namespace EvsaVel.Stage3Preview {
 // Once fired, each tick at the end of the loop wraps it back to frame 0 and rebinds the aim.
 // Recovery jumps to the end of the loop and plays out to the end of the clip.
 public sealed class DraratixMainPoseClock {
-  const int Turn=10;
+  const int Turn=(int)DraratixPilot.MainTurnFrames;
   readonly float duration;float remainder;int frame;bool recovering;
   public int Tick,StartupFrames,LoopBinds;public bool Fired{get;set;}
   public DraratixMainPoseClock(float durationSeconds){duration=durationSeconds;}

@@ -366,7 +366,7 @@ namespace EvsaVel.Stage3Preview {
             yield return new WaitForSeconds(.24f);
             foreach (Transform t in Visual.GetComponentsInChildren<Transform>()) {
                 var p = t.transform.position - Body.corePosition;
-                if (p.x > 0f) { int i = MissileVM(t.name); if (i >= 0) { AddIndicator(t.transform, i); } }
+                if (p.x > 0f) { int i = DraratixSourceWeapons.MissileVM(t.name); if (i >= 0) { AddIndicator(t.transform, i); } }
             }
             var parent = transform; var worldScale = Vector3.one;
             for (var node = Visual.pilotTransform; node != null; node = node.parent)
@@ -374,11 +374,11 @@ namespace EvsaVel.Stage3Preview {
                     node.GetComponentsInChildren<MeshFilter>().Length == 282) {
                     parent = node; worldScale = node.lossyScale; break;
                 }
-            for (int i = 0; i < VMMissileMuzzles.Count; ++i) {
+            for (int i = 0; i < DraratixSourceWeapons.VMMissileMuzzles.Count; ++i) {
                 var attach = new GameObject("source_indicator").transform;
                 attach.SetParent(parent, false);
                 attach.localRotation = Quaternion.identity;
-                var c = Vector3.one; float local = VMMissileMuzzles[i].offset.x < 0f ? .025f : .04f;
+                var c = Vector3.one; float local = DraratixSourceWeapons.VMMissileMuzzles[i].X < 0f ? .025f : .04f;
                 // Dividing by the parent's lossy scale gives the indicator a fixed world size of
                 // .025 or .04. The 1e-5 floor avoids division by zero.
                 c.x = local / Mathf.Max(worldScale.x, 1e-5f); c.y = local / Mathf.Max(worldScale.y, 1e-5f); c.z = local / Mathf.Max(worldScale.z, 1e-5f); attach.localScale = c;

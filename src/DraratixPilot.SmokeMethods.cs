@@ -272,7 +272,7 @@ namespace EvsaVel.Stage3Preview
             DraratixCombatEffects effects = GetComponent<DraratixCombatEffects>();
             // 80 muzzle flashes fill the pool of short-lived effects; the blast must stay ready
             // anyway, which shows it does not depend on that pool.
-            for (int i = 0; i < 80; ++i) effects.Muzzle(Body.corePosition + Vector3.up * 10f, Vector3.forward, null);
+            for (int i = 0; i < 80; ++i) effects.Muzzle(Body.corePosition + Vector3.up * 10f, Vector3.forward);
             e.independentOfTransientPool = blast != null && blast.Ready;
             yield return new WaitForSeconds(.55f); yield return new WaitForEndOfFrame();
             // About 0.55 seconds must give at least seven damage pulses.

@@ -6,8 +6,7 @@ namespace EvsaVel.Stage3Preview
     /// <summary>
     /// Recorded weak-reaction timelines: per case the globals listed in Globals for every frame,
     /// plus the end tick and bound pose. The hard-reaction timeline reads the same Globals columns.
-    /// Only original recordings can fill it; it is empty until they are added, so the timeline
-    /// checks report their case counts as failed.
+    /// The table holds no case, so the timeline checks report their case counts as failed.
     /// </summary>
     public static class DraratixWeakReactionReference
     {
@@ -27,8 +26,7 @@ namespace EvsaVel.Stage3Preview
     /// <summary>
     /// Original main-gun loop recording, one row per 60 Hz tick: start group, frame (shots from
     /// frame 14), clock seconds after the tick and loop binds on that tick, as DraratixMainPoseClock
-    /// steps them. Only the original recording can fill it; empty until then, so MainAxisSmoke
-    /// reports nativePoseLoop false.
+    /// steps them. The table holds no row, so MainAxisSmoke reports nativePoseLoop false.
     /// </summary>
     public static class DraratixMainLoopReference
     {
@@ -53,9 +51,8 @@ namespace EvsaVel.Stage3Preview
     }
 
     /// <summary>
-    /// Lighting checkpoints of the native GameObjectLighting on the body. Nothing adds it in this
-    /// build, so LightingSmoke records its failure; when present it reports the body's renderers
-    /// and whether their shaders are supported.
+    /// Lighting checkpoints of the native GameObjectLighting on the body: CaptureCheck reports the
+    /// body's enabled renderers and whether their shaders are supported.
     /// </summary>
     public sealed class DraratixSourceLightingCheckpoints : MonoBehaviour
     {
@@ -76,7 +73,6 @@ namespace EvsaVel.Stage3Preview
             check.shaders = shaders.ToArray();
             check.variants = shaders.Count;
             check.allVariantsSupported &= check.variants > 0;
-            check.cleanup = true;
             return check;
         }
     }

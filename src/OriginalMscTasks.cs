@@ -56,7 +56,7 @@ namespace EvsaVel.Stage3Preview{
   OriginalMscTaskLine Line(int index){if(index<0||index>=Lines.Length)throw Error("line index");return Lines[index];}
   // Binding address zero kills a non-permanent line.  A nonzero binding must
   // target a begin; its arguments and their count are pushed for that begin.
-  public void Bind(int index,uint address,uint[]args=null){args=args??new uint[0];OriginalMscTaskLine line=Line(index);if(address==0){if(!line.Permanent)line.State=1;return;}if(At(address).Op!=OriginalMscOpcodes.Begin)throw Error("binding must target original begin");OriginalMscTaskFrame f=line.Frame;f.ClearStack();f.Entry=address;f.Current=0;f.Mode=2;line.Previous=line.Time=0;line.State=0;foreach(var value in args)Push(f,unchecked((int)value));Push(f,args.Length);}
+  public void Bind(int index,uint address,params uint[]args){OriginalMscTaskLine line=Line(index);if(address==0){if(!line.Permanent)line.State=1;return;}if(At(address).Op!=OriginalMscOpcodes.Begin)throw Error("binding must target original begin");OriginalMscTaskFrame f=line.Frame;f.ClearStack();f.Entry=address;f.Current=0;f.Mode=2;line.Previous=line.Time=0;line.State=0;foreach(var value in args)Push(f,unchecked((int)value));Push(f,args.Length);}
   public uint TaskSyscall(uint[] a){if(a.Length==0)return 0;switch(a[0]){
    // Arguments are (0, line, address, args...). Line 0 is never rebound this way.
    case 0:{if(a.Length<3)throw Error("SYS2 bind extent");int i=unchecked((int)a[1]);if(i!=0){uint[]args=new uint[a.Length-3];Array.Copy(a,3,args,0,args.Length);Bind(i,a[2],args);Line(i).Previous=Line(i).Time=0;}return 0;}

@@ -30,6 +30,21 @@ namespace EvsaVel.Stage3Preview {
         public static readonly Dictionary<uint, Shot> Shots = new Dictionary<uint, Shot>();
         public static readonly Dictionary<string, Action> Actions = new Dictionary<string, Action>();
         public static readonly Dictionary<uint, Dictionary<uint, string>> ModelBones = new Dictionary<uint, Dictionary<uint, string>>();
+        /// <summary>
+        /// Missile muzzles: the first missile shot (kind 3) of each bone, in table order, with the x
+        /// of its offset.
+        /// </summary>
+        public sealed class Muzzle { public string bone; public float X; }
+        public static List<Muzzle> VMMissileMuzzles {
+            get {
+                Load();
+                var muzzles = new List<Muzzle>();
+                foreach (var shot in Shots.Values)
+                    if (shot.kind == 3 && !muzzles.Exists(m => m.bone == shot.bone)) muzzles.Add(new Muzzle { bone = shot.bone, X = shot.offset.x });
+                return muzzles;
+            }
+        }
+        public static int MissileVM(string bone) => VMMissileMuzzles.FindIndex(m => m.bone == bone);
 
         /// <summary>
         /// Reads a string stored as an Int32 byte count followed by UTF-8 bytes; counts outside

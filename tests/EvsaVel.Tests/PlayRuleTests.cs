@@ -10,7 +10,7 @@ namespace EvsaVel.Tests
         public void ScriptMachineRunsAFunctionOnItsArgument()
         {
             // Begin(1 argument, 1 local); push local 0; push 2; multiply; return the expression.
-            var code = new byte[] { 0x02, 0, 1, 0, 1, 0x80 | 11, 0, 0, 0, 0x80 | 10, 0, 0, 0, 2, 0x80 | 16, 7 };
+            var code = new byte[] { 0x02, 0, 1, 0, 1, 0x80 | 11, 0, 0, 0, 0x80 | 10, 0, 0, 0, 2, 0x80 | 16, 6 };
             var machine = new OriginalMscMachine(new OriginalMscProgram(DecodingTests.Program(code, 0)));
             Assert.Equal(42, machine.Run(0, new uint[] { 21 }));
         }

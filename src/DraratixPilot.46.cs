@@ -21,22 +21,6 @@ namespace EvsaVel.Stage3Preview
         public int ActionVMFrame => (int)Math.Floor(ActionAccumulatedVMFrames);
         /// <summary>The frame of the pose the visual shows for the action.</summary>
         public float ActionVirtualVMFrame => sourcePoseTime * 60f;
-        /// <summary>
-        /// Missile muzzles of the source weapon table: the first missile shot (kind 3) of each
-        /// bone, in table order.
-        /// </summary>
-        static List<DraratixSourceWeapons.Shot> VMMissileMuzzles
-        {
-            get
-            {
-                DraratixSourceWeapons.Load();
-                var muzzles = new List<DraratixSourceWeapons.Shot>();
-                foreach (var shot in DraratixSourceWeapons.Shots.Values)
-                    if (shot.kind == 3 && !muzzles.Exists(m => m.bone == shot.bone)) muzzles.Add(shot);
-                return muzzles;
-            }
-        }
-        static int MissileVM(string bone) => VMMissileMuzzles.FindIndex(m => m.bone == bone);
 
         [Serializable] public sealed class InputAccuracyCheck
         {
@@ -108,7 +92,7 @@ namespace EvsaVel.Stage3Preview
                 c.enabled = false;
                 e.disableClears &= (c != hit || hit.ActiveCount == 0) && (c != missile || missile.ActiveCount == 0);
                 c.enabled = true;
-                e.reEnabled &= c.enabled;
+                e.reEnabled &= c.isActiveAndEnabled;
                 c.enabled = was;
             }
             e.readyKept = ready() == readyBefore;
