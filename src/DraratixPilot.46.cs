@@ -256,6 +256,8 @@ namespace EvsaVel.Stage3Preview
                 var selectors = DraratixBDFlowData.Selectors;
                 e.nativeInputReferences = selectors != null && selectors.Length > 0;
                 if (selectors != null) foreach (var s in selectors) { e.inputCases++; e.inputValues += s.Length; }
+                e.priorLoopRows = BDLoopReferenceRows(); e.priorLoopReferences = e.priorLoopRows > 0;
+                LoadBDSpeed(); e.oldSpeedRows = bdNativeSpeed.Length; e.oldSpeedReferences = e.oldSpeedRows > 0;
                 fixture.Hold();
                 var origin = BDClearQAOrigin(foot + Vector3.up * 120f);
                 foreach (int mask in new[] { 4, 8, 16, 32 })
@@ -298,6 +300,19 @@ namespace EvsaVel.Stage3Preview
                     e.paths.Add(path);
                 }
                 yield return BDPauseProbe(origin, frozen => e.pauseFrozen = frozen);
+                // A release during the startup ends the dash only once the source reaches its loop.
+                yield return PrepareBDTurnFlight(origin);
+                qaBDTurnMask = 4; StartBD(KeyCode.L, false); qaHoldBD = false;
+                float released = Time.time, late = Time.time + 1f;
+                while (IsBoostDashing && Time.time < late) { e.earlyReleaseTick = NormalBDSource.Tick; yield return null; }
+                e.earlyReleaseSeconds = Time.time - released;
+                e.earlyReleaseWaitsForGate = !IsBoostDashing && NormalBDSource.Loop && e.earlyReleaseTick > 0;
+                var probe = new BDHeldProbe();
+                yield return BDHeldProbes(origin, 4, probe);
+                e.boostHoldKeepsBD = probe.holdKeeps; e.directionKeepsBD = probe.directionKeeps; e.releaseAfterGate = probe.releaseStops;
+                e.releasePose = probe.releasePose; e.reentryFresh = probe.reentryFresh; e.mainKeepsSource = probe.mainKeepsSource;
+                e.mainRounds = probe.mainRounds; e.ordinaryUParallel = probe.ordinaryUParallel; e.stepStopsOldSource = probe.stepStops;
+                e.IInherits = probe.IInherits; e.zeroGaugeStops = probe.zeroGaugeStops; e.rejectedPreserves = probe.rejectedPreserves;
                 e.shaderRetained = Visual.AllModelMaterialsUseShader(DraratixShaders.ModelShader);
             }
             finally
@@ -358,6 +373,87 @@ namespace EvsaVel.Stage3Preview
             frozen(NormalBDSource != null && NormalBDSource.Tick == tick);
             Time.timeScale = 1f;
         }
+        /// <summary>Loop rows of the normal BD source reference (phase 1).</summary>
+        static int BDLoopReferenceRows()
+        {
+            int rows = 0;
+            foreach (int[] row in DraratixBDNormalData.Reference) if (row[1] == 1) rows++;
+            return rows;
+        }
+        sealed class BDHeldProbe
+        {
+            public bool holdKeeps, directionKeeps, releaseStops, releasePose, reentryFresh, mainKeepsSource,
+                ordinaryUParallel, stepStops, IInherits, zeroGaugeStops, rejectedPreserves;
+            public int mainRounds;
+        }
+        /// <summary>
+        /// Starts a dash at the fixture with the given loop input held and waits for its loop.
+        /// </summary>
+        IEnumerator HeldBDLoop(Vector3 origin, int mask)
+        {
+            yield return PrepareBDTurnFlight(origin);
+            qaBDTurnMask = mask;
+            StartBD(KeyCode.L, false);
+            float deadline = Time.time + .5f;
+            while (IsBoostDashing && !NativeBDLoopReady && Time.time < deadline) yield return new WaitForFixedUpdate();
+        }
+        /// <summary>
+        /// Each probe flies a fresh held dash (loop input mask) into its loop, as BDReleaseSmoke
+        /// warms its release: holding keeps the dash and another direction keeps it; a release
+        /// ends it and its source stops, with the release pose, and a new start has a fresh
+        /// source; main fire keeps the dash and source; an ordinary U fires beside it; I inherits
+        /// the dash speed; a step stops the old source; an empty gauge ends the dash, and the
+        /// refused start keeps the last capture.
+        /// </summary>
+        IEnumerator BDHeldProbes(Vector3 origin, int mask, BDHeldProbe p)
+        {
+            yield return HeldBDLoop(origin, mask);
+            var source = NormalBDSource; int starts = BDStarts;
+            yield return new WaitForSeconds(.3f);
+            p.holdKeeps = IsBoostDashing && NormalBDSource == source && source.Loop && BDStarts == starts;
+            qaBDTurnMask = mask == 16 ? 32 : 16;
+            yield return new WaitForSeconds(.2f);
+            p.directionKeeps = IsBoostDashing && NormalBDSource == source && BDStarts == starts;
+            qaBDTurnMask = mask;
+            yield return new WaitForFixedUpdate();
+            qaHoldBD = false;
+            yield return null;
+            int tick = source.Tick, turns = source.TurnWrites;
+            yield return new WaitForFixedUpdate(); yield return new WaitForFixedUpdate();
+            p.releaseStops = !IsBoostDashing && source.Tick == tick && source.TurnWrites == turns;
+            Visual.RefreshPilotPose(true);
+            p.releasePose = Visual.NativeCommonState == 31 && Visual.PublishedPilotClip.Contains("boostend_sht_gnd_fr");
+            qaHoldBD = true;
+            p.reentryFresh = StartBD(KeyCode.L, false) && NormalBDSource != source && NormalBDSource.Phase == 0 && NormalBDSource.Tick == 0;
+            yield return HeldBDLoop(origin, mask);
+            source = NormalBDSource; starts = BDStarts; int rounds = Rounds;
+            qaAimEnabled = true; qaAimPoint = Body.corePosition + BDSteeringForward * 150f;
+            mainAmmo = 150; mainReload = 0f; qaFire = true;
+            yield return new WaitForSeconds(.15f);
+            qaFire = qaAimEnabled = false;
+            p.mainRounds = Rounds - rounds;
+            p.mainKeepsSource = p.mainRounds > 0 && IsBoostDashing && NormalBDSource == source && BDStarts == starts;
+            yield return HeldBDLoop(origin, mask);
+            source = NormalBDSource; tick = source.Tick; int missiles = MissilesFired;
+            missileAmmo = 40; missileReload = nextMissile = 0f; FireOrdinaryMicro();
+            yield return new WaitForSeconds(.03f);
+            p.ordinaryUParallel = MissilesFired == missiles + 1 && IsBoostDashing && NormalBDSource == source && source.Tick > tick;
+            yield return HeldBDLoop(origin, mask);
+            float speed = new Vector2(Body.characterMotor.velocity.x, Body.characterMotor.velocity.z).magnitude;
+            p.IInherits = ExecuteI("left", -1f) && !IsBoostDashing && OriginalMotion.InheritedSideCarry.magnitude > speed * .4f;
+            yield return HeldBDLoop(origin, mask);
+            source = NormalBDSource;
+            bool stepped = StartStep("right"); tick = source.Tick; turns = source.TurnWrites;
+            yield return new WaitForFixedUpdate(); yield return new WaitForFixedUpdate();
+            p.stepStops = stepped && !IsBoostDashing && source.Tick == tick && source.TurnWrites == turns;
+            yield return HeldBDLoop(origin, mask);
+            BoostGauge = 0f;
+            yield return new WaitForFixedUpdate(); yield return null;
+            p.zeroGaugeStops = !IsBoostDashing;
+            int serial = NativeBDStartSerial; float heading = NativeBDStartHeading;
+            p.rejectedPreserves = !StartBD(KeyCode.L, false) && NativeBDStartSerial == serial && NativeBDStartHeading == heading;
+            BoostGauge = 100f;
+        }
         /// <summary>
         /// Flies one forward boost dash per loop input (masks 4 straight, 16 left, 32 right, camera
         /// ahead) and captures each as a BDTurnPath through RecordBDTurnQA. Thrust is compared with
@@ -372,6 +468,7 @@ namespace EvsaVel.Stage3Preview
                 var cases = DraratixBDTurnData.Cases;
                 e.nativeReferences = cases != null && cases.Length > 15;
                 if (cases != null) foreach (var c in cases) { e.sourceCases++; e.sourceRows += c.rows.Length; foreach (var row in c.rows) e.sourceValues += row.state.Length; }
+                LoadBDSpeed(); e.oldSpeedRows = bdNativeSpeed.Length; e.oldSpeedReferences = e.oldSpeedRows > 0;
                 fixture.Hold();
                 var origin = BDClearQAOrigin(foot + Vector3.up * 120f);
                 foreach (int mask in new[] { 4, 16, 32 })
@@ -412,6 +509,12 @@ namespace EvsaVel.Stage3Preview
                     e.paths.Add(path);
                 }
                 yield return BDPauseProbe(origin, frozen => e.pauseFrozen = frozen);
+                // The probes hold a left turn, so a release or step must also stop the turning.
+                var probe = new BDHeldProbe();
+                yield return BDHeldProbes(origin, 16, probe);
+                e.releaseStopsTurn = probe.releaseStops; e.stepStopsTurn = probe.stepStops; e.mainKeepsSource = probe.mainKeepsSource;
+                e.mainRounds = probe.mainRounds; e.ordinaryUParallel = probe.ordinaryUParallel; e.IInherits = probe.IInherits;
+                e.zeroGaugeStops = probe.zeroGaugeStops; e.rejectedPreserves = probe.rejectedPreserves;
                 e.shaderRetained = Visual.AllModelMaterialsUseShader(DraratixShaders.ModelShader);
             }
             finally
