@@ -156,6 +156,12 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
+        public void BoostDashDrainsTheGauge()
+        {
+            Assert.True(float.Parse(Regex.Match(played.Value, @"^boost dash \(L L\) x1 .*boost\s+([\d.]+)", RegexOptions.Multiline).Groups[1].Value) < 100f);
+        }
+
+        [Fact]
         public void AwakeningAttackFiresItsWarheads()
         {
             Assert.True(Missiles("awakening attack (Q)") > Missiles("awakening (Q)"));
