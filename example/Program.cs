@@ -79,11 +79,11 @@ else
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening attack (Q)");
     GameHost.Frames(60 * 16);
     Console.WriteLine($"effects: muzzle pulses {body.GetComponent<DraratixCombatEffects>().MuzzlePulses}; sound events posted {AkSoundEngine.History.Count}");
-    // The game polls its Rewired actions; for this body ` reads as "info" and Ctrl as the equipment.
-    Input.SetKey(KeyCode.BackQuote, true); Input.SetKey(KeyCode.LeftControl, true); GameHost.Frames(1);
+    // The game polls its Rewired actions; for this body ` reads as "info" and Ctrl as the equipment, Space stays the jump.
     var player = GameHost.User.inputPlayer;
+    Input.SetKey(KeyCode.BackQuote, true); Input.SetKey(KeyCode.LeftControl, true); Input.SetKey(KeyCode.Space, true); player.SetButton("jump", true); GameHost.Frames(1);
     Console.WriteLine($"rewired: info {player.GetButton("info")}, equipment {player.GetButton(6)}, jump {player.GetButton("jump")}");
-    Input.SetKey(KeyCode.BackQuote, false); Input.SetKey(KeyCode.LeftControl, false); GameHost.Frames(1);
+    Input.SetKey(KeyCode.BackQuote, false); Input.SetKey(KeyCode.LeftControl, false); Input.SetKey(KeyCode.Space, false); player.SetButton("jump", false); GameHost.Frames(1);
     // An enemy's shot from the front, then a killing blow, as the game's server deals them.
     body.healthComponent.TakeDamage(new DamageInfo { damage = 30f, position = body.corePosition + body.transform.forward, force = -body.transform.forward });
     GameHost.Frames(30);

@@ -52,6 +52,15 @@ namespace Rewired
             return b;
         }
 
+        // Host part: sets a stock action's held state; GetButtonDown/GetButtonUp report the change during the next frame.
+        public void SetButton(string actionName, bool held)
+        {
+            Button b = State(Key(actionName));
+            b.previous = b.held;
+            b.held = held;
+            b.frame = UnityEngine.Time.frameCount + 1;
+        }
+
         public bool GetButton(string actionName)
         {
             if (DetourTable.TryRun(MethodBase.GetCurrentMethod(), this, new object[] { actionName }, out object r)) return (bool)r;

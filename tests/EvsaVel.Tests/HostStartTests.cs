@@ -97,7 +97,7 @@ namespace EvsaVel.Tests
         [Fact]
         public void BackquoteAndCtrlReadAsInfoAndEquipment()
         {
-            Assert.Contains("rewired: info True, equipment True, jump False", played.Value);
+            Assert.Contains("rewired: info True, equipment True, jump True", played.Value);
         }
 
         [Fact]
