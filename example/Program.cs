@@ -110,8 +110,10 @@ static int Finish(int code)
 static int Stage3(string folder)
 {
     Directory.CreateDirectory(folder);
-    string game = Path.GetDirectoryName(Path.GetDirectoryName(folder));
-    Application.dataPath = Path.Combine(game, "Risk of Rain 2_Data");
+    // Both starts run in one process: the BepInEx plug-in and its content load come first.
+    GameHost.LayOutPlugin(Path.GetDirectoryName(Path.GetDirectoryName(folder)));
+    GameHost.RegisterStockAssets();
+    GameHost.StartPlugin();
     string settings = Path.Combine(folder, "stage3-preview.json");
     if (!File.Exists(settings))
     {

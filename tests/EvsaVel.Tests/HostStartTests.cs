@@ -12,8 +12,8 @@ namespace EvsaVel.Tests
     public class HostStartTests
     {
         internal static readonly string Repository = FindRepository();
-        static readonly Lazy<string> played = new Lazy<string>(() => RunExample(null));
-        static readonly Lazy<string> autoStarted = new Lazy<string>(() => RunExample("CONTROLLED_SMOKE", "auto_start_playable_once.flag"));
+        static readonly Lazy<string> played = new Lazy<string>(() => RunExample(null).Output);
+        static readonly Lazy<string> autoStarted = new Lazy<string>(() => RunExample("CONTROLLED_SMOKE", "auto_start_playable_once.flag").Output);
 
         static string FindRepository()
         {
@@ -23,7 +23,7 @@ namespace EvsaVel.Tests
         }
 
         /// <summary>Runs the built example with the arguments; stops early once a line matches <paramref name="until"/>.</summary>
-        static string RunExample(string until, params string[] arguments)
+        static (string Output, int ExitCode) RunExample(string until, params string[] arguments)
         {
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
@@ -40,7 +40,7 @@ namespace EvsaVel.Tests
                 if (until != null && line.Contains(until)) { process.Kill(true); break; }
             }
             process.WaitForExit();
-            return output.ToString();
+            return (output.ToString(), process.ExitCode);
         }
 
         static Match Row(string name) =>
@@ -190,7 +190,7 @@ namespace EvsaVel.Tests
         [Fact]
         public void ProbeFlagSelectsItsJoinedQaSuite()
         {
-            string output = RunExample("STEP_REPEAT", "auto_start_playable_once.flag", "step_repeat_probe_once.flag");
+            string output = RunExample("STEP_REPEAT", "auto_start_playable_once.flag", "step_repeat_probe_once.flag").Output;
             Assert.Contains("[EvsaVel.Playable] STEP_REPEAT", output);
         }
 
@@ -198,9 +198,14 @@ namespace EvsaVel.Tests
         public void ModLoaderStartWritesItsCaptureEvidence()
         {
             string folder = Path.Combine(Path.GetTempPath(), "evsavel-test-" + Guid.NewGuid().ToString("N"), "Mods", "evsavel");
-            string output = RunExample(null, "stage3", folder);
-            Assert.Contains("PreLaunch entered: " + folder, output);
-            Assert.True(File.Exists(Path.Combine(folder, "capture", "unity_runtime_evidence.json")));
+            var (output, exitCode) = RunExample(null, "stage3", folder);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("[EvsaVel.Stage3] RUNTIME_CAPTURE_COMPLETE", output);
+            string capture = Path.Combine(folder, "capture");
+            Assert.Contains(Directory.GetFiles(capture, "*_0.png"), png => File.Exists(Path.ChangeExtension(png, ".vertices.bin")));
+            string evidence = File.ReadAllText(Path.Combine(capture, "unity_runtime_evidence.json"));
+            Assert.Contains("\"assetLoaded\":true", evidence);
+            Assert.DoesNotContain("\"error\":\"", evidence);
         }
     }
 }
