@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using EvsaVel.Stage3Preview;
 using RoR2;
@@ -117,11 +118,14 @@ namespace EvsaVel.Example
             User.currentNetworkUser = networkUser;
         }
 
+        /// <summary>The survivor the player picks in the lobby: the one with the plug-in's body, from the catalog the content load filled.</summary>
+        public static SurvivorDef Survivor => SurvivorCatalog.allSurvivorDefs.FirstOrDefault(s => s.bodyPrefab != null && s.bodyPrefab.name == "EvsaVelPreviewBody");
+
         /// <summary>Starts a run and spawns the chosen survivor's body for the local user, as the game does.</summary>
         public static CharacterBody StartRun()
         {
             if (User.currentNetworkUser == null) EnterPregame();
-            if (User.currentNetworkUser.GetSurvivorPreference() == null) User.currentNetworkUser.SetSurvivorPreferenceClient(DraratixContent.Survivor);
+            if (User.currentNetworkUser.GetSurvivorPreference() == null) User.currentNetworkUser.SetSurvivorPreferenceClient(Survivor);
             if (PreGameController.instance != null) UnityEngine.Object.Destroy(PreGameController.instance.gameObject);
             var run = new GameObject("Run").AddComponent<Run>();
             Body = run.SpawnPlayerBody(User.currentNetworkUser, Vector3.zero, Quaternion.identity);

@@ -12,24 +12,27 @@ using Console = System.Console;
 if (args.Length >= 2 && args[0] == "stage3") return Stage3(Path.GetFullPath(args[1]));
 
 string root = Path.Combine(Path.GetTempPath(), "evsavel-example-" + Guid.NewGuid().ToString("N"));
-GameHost.LayOutPlugin(root, "[Controls]\nStepDoubleTapWindow = 0.2\n", args.Where(a => a.EndsWith(".flag")).ToArray());
+// With a flag file laid out, the plug-in starts the run itself.
+string[] flags = args.Where(a => a.EndsWith(".flag")).ToArray();
+GameHost.LayOutPlugin(root, "[Controls]\nStepDoubleTapWindow = 0.2\n", flags);
 GameHost.RegisterStockAssets();
 GameHost.StartPlugin();
 Console.WriteLine("plug-in folder: " + GameHost.PluginFolder);
 Console.WriteLine("content root:   " + (DraratixContent.Root ?? "(start-up failed)"));
 Console.WriteLine("restored from the DLL: " + DraratixEmbeddedResources.UsedEmbedded + " (" + DraratixEmbeddedResources.RepairedFiles + " files)");
-Console.WriteLine("survivor registered: " + (DraratixContent.Survivor != null) + ", body index " + (int)BodyCatalog.FindBodyIndex("EvsaVelPreviewBody"));
-if (DraratixContent.Survivor == null) return Finish(1);
+var survivor = GameHost.Survivor;
+Console.WriteLine("survivor registered: " + (survivor != null) + ", body index " + (int)BodyCatalog.FindBodyIndex("EvsaVelPreviewBody"));
+if (survivor == null) return Finish(1);
 
 GameHost.StartSession();
 // The character-select lobby shows the survivor's display prefab.
-var lobby = UnityEngine.Object.Instantiate(DraratixContent.Survivor.displayPrefab);
+var lobby = UnityEngine.Object.Instantiate(survivor.displayPrefab);
 lobby.SetActive(true);
 var lobbyModel = lobby.GetComponentInChildren<Preview>(true);
 HostLoop.RunUntil(() => (lobbyModel ??= lobby.GetComponentInChildren<Preview>(true)) != null && (lobbyModel.PilotReady || lobbyModel.LoadFailed), 600);
 Console.WriteLine("lobby display model ready: " + (lobbyModel != null && lobbyModel.PilotReady));
 UnityEngine.Object.Destroy(lobby);
-if (DraratixContent.AutoTest)
+if (flags.Length > 0)
 {
     Console.WriteLine("auto test: running the pregame and the QA branch");
     HostLoop.RunUntil(() => RoR2.Console.submittedCommands.Contains("pregame_start_run"), 60 * 200);
@@ -41,7 +44,7 @@ var pilot = body.GetComponent<DraratixPilot>();
 Console.WriteLine("body spawned: " + body.name + " with " + body.GetComponents<MonoBehaviour>().Length + " components");
 HostLoop.RunUntil(() => pilot.Visual != null && (pilot.Visual.PilotReady || pilot.Visual.LoadFailed), 600);
 Console.WriteLine("original model ready: " + (pilot.Visual != null && pilot.Visual.PilotReady));
-if (DraratixContent.AutoTest) HostLoop.RunSeconds(120f);
+if (flags.Length > 0) HostLoop.RunSeconds(120f);
 else
 {
     void Report(string what)
@@ -54,6 +57,7 @@ else
     var beetle = new MasterSummon { masterPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab").Result, position = new Vector3(0f, 0f, 10f), rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster }.Perform().GetBody();
     GameHost.Frames(30);
     Console.WriteLine("target lock: " + (pilot.TargetLock.Target != null ? pilot.TargetLock.Target.name : "none"));
+    int sounds = AkSoundEngine.History.Count;
     GameHost.Press(KeyCode.J, 60); Report("primary fire (J)");
     Console.WriteLine("enemy health after the primary fire: " + Health(beetle));
     GameHost.Press(KeyCode.U); GameHost.Frames(30); Report("missile (U)");
@@ -61,6 +65,7 @@ else
     Console.WriteLine("enemy health after the missiles: " + Health(beetle));
     GameHost.Press(KeyCode.K); GameHost.Frames(60); Report("volley (K)");
     GameHost.Press(KeyCode.O); GameHost.Frames(60); Report("spin (O)");
+    int weaponSounds = AkSoundEngine.History.Count;
     Input.SetKey(KeyCode.W, true); GameHost.Frames(30); Input.SetKey(KeyCode.W, false); GameHost.Frames(10); Report("walk (W)");
     GameHost.Press(KeyCode.Space, 20); Report("jump (Space)");
     GameHost.Frames(180); Report("landed");
@@ -78,16 +83,17 @@ else
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening (Q)");
     GameHost.Press(KeyCode.Q); GameHost.Frames(120); Report("awakening attack (Q)");
     GameHost.Frames(60 * 16);
-    Console.WriteLine($"effects: muzzle pulses {body.GetComponent<DraratixCombatEffects>().MuzzlePulses}; sound events posted {AkSoundEngine.History.Count}");
+    Console.WriteLine($"effects: muzzle pulses {body.GetComponent<DraratixCombatEffects>().MuzzlePulses}; sound events posted {sounds} before the weapons, {weaponSounds} after");
     // The game polls its Rewired actions; for this body ` reads as "info" and Ctrl as the equipment, Space stays the jump.
     var player = GameHost.User.inputPlayer;
     Input.SetKey(KeyCode.BackQuote, true); Input.SetKey(KeyCode.LeftControl, true); Input.SetKey(KeyCode.Space, true); player.SetButton("jump", true); GameHost.Frames(1);
     Console.WriteLine($"rewired: info {player.GetButton("info")}, equipment {player.GetButton(6)}, jump {player.GetButton("jump")}");
     Input.SetKey(KeyCode.BackQuote, false); Input.SetKey(KeyCode.LeftControl, false); Input.SetKey(KeyCode.Space, false); player.SetButton("jump", false); GameHost.Frames(1);
     // An enemy's shot from the front, then a killing blow, as the game's server deals them.
+    int reactions = pilot.OriginalReactionEvents;
     body.healthComponent.TakeDamage(new DamageInfo { damage = 30f, position = body.corePosition + body.transform.forward, force = -body.transform.forward });
     GameHost.Frames(30);
-    Console.WriteLine($"hit reaction: events {pilot.OriginalReactionEvents}, health {body.healthComponent.health:F0}");
+    Console.WriteLine($"hit reaction: events {reactions} before the hit, {pilot.OriginalReactionEvents} after, health {body.healthComponent.health:F0}");
     body.healthComponent.Suicide();
     GameHost.Frames(60);
     Console.WriteLine("death playback: " + (DraratixDeath.Last != null));

@@ -401,6 +401,7 @@ namespace RoR2
         static readonly List<SurvivorDef> survivors = new List<SurvivorDef>();
 
         internal static void Clear() => survivors.Clear();
+        public static IEnumerable<SurvivorDef> allSurvivorDefs => survivors;
 
         internal static void Register(SurvivorDef def)
         {

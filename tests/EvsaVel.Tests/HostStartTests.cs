@@ -90,7 +90,8 @@ namespace EvsaVel.Tests
         [Fact]
         public void HitStartsAReactionAndDeathItsPlayback()
         {
-            Assert.Matches(@"hit reaction: events [1-9]", played.Value);
+            var events = Regex.Match(played.Value, @"hit reaction: events (\d+) before the hit, (\d+) after");
+            Assert.True(int.Parse(events.Groups[2].Value) > int.Parse(events.Groups[1].Value));
             Assert.Contains("death playback: True", played.Value);
         }
 
@@ -115,9 +116,9 @@ namespace EvsaVel.Tests
         [Fact]
         public void WeaponsPlayTheirEffectsAndSounds()
         {
-            var effects = Regex.Match(played.Value, @"effects: muzzle pulses (\d+); sound events posted (\d+)");
+            var effects = Regex.Match(played.Value, @"effects: muzzle pulses (\d+); sound events posted (\d+) before the weapons, (\d+) after");
             Assert.True(int.Parse(effects.Groups[1].Value) > 0);
-            Assert.True(int.Parse(effects.Groups[2].Value) > 0);
+            Assert.True(int.Parse(effects.Groups[3].Value) > int.Parse(effects.Groups[2].Value));
         }
 
         static int EnemyHealth(string after) =>
