@@ -9,6 +9,7 @@ using Xunit;
 namespace EvsaVel.Tests
 {
     /// <summary>Runs the example host (the BepInEx start and the mod-loader start) as the README does.</summary>
+    [Collection("example host")]
     public class HostStartTests
     {
         internal static readonly string Repository = FindRepository();

@@ -6,27 +6,61 @@ using Xunit;
 namespace EvsaVel.Tests
 {
     /// <summary>The shipped run-time data, through the plug-in's own loaders.</summary>
+    [Collection("example host")]
     public class RuntimeDataTests
     {
         static readonly string Shipped = Path.Combine(HostStartTests.Repository, "src", "Assets", "Runtime");
 
+        static string Fresh() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evsavel-data-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        /// <summary>All shipped files, with <paramref name="file"/> cut to half when <paramref name="cut"/>.</summary>
         static string FolderWith(string file, bool cut)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "evsavel-data-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string folder = Fresh();
+            foreach (string shipped in Directory.GetFiles(Shipped, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(folder, Path.GetRelativePath(Shipped, shipped));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(shipped, target);
+            }
             byte[] bytes = File.ReadAllBytes(Path.Combine(Shipped, file));
-            File.WriteAllBytes(Path.Combine(folder, file), cut ? bytes[..(bytes.Length / 2)] : bytes);
+            if (cut) File.WriteAllBytes(Path.Combine(folder, file), bytes[..(bytes.Length / 2)]);
             return folder;
+        }
+
+        /// <summary>Resolves the plug-in folder with the caches (local data, then temp) under <paramref name="cacheRoot"/>.</summary>
+        static string ResolveWithCacheRoot(string pluginFolder, string cacheRoot)
+        {
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME"), temp = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", cacheRoot);
+            Environment.SetEnvironmentVariable("TMPDIR", cacheRoot);
+            try { return DraratixEmbeddedResources.Resolve(pluginFolder); }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+                Environment.SetEnvironmentVariable("TMPDIR", temp);
+            }
         }
 
         [Fact]
         public void EmbeddedResourcesRestoreIntoAnEmptyPluginFolder()
         {
-            string empty = FolderWith("original_step_windows.bin", false);
-            string root = DraratixEmbeddedResources.Resolve(empty);
-            Assert.NotEqual(empty, root);
+            string cache = Fresh();
+            int repaired = DraratixEmbeddedResources.RepairedFiles;
+            string root = ResolveWithCacheRoot(Fresh(), cache);
+            Assert.Equal(Path.Combine(cache, "EvsaVel", "Runtime", DraratixEmbeddedResources.Identity), root);
+            Assert.True(DraratixEmbeddedResources.UsedEmbedded);
+            Assert.Equal(repaired + DraratixEmbeddedResources.Manifest.Length, DraratixEmbeddedResources.RepairedFiles);
             Assert.True(DraratixEmbeddedResources.Complete(root, out string problem), problem);
-            Assert.True(DraratixEmbeddedResources.Manifest.Length >= 100);
+        }
+
+        [Fact]
+        public void IncompletePluginFolderWithoutWritableCacheFailsTheStartUp()
+        {
+            string blocked = Path.Combine(Fresh(), "file");
+            File.WriteAllText(blocked, "");
+            var error = Assert.Throws<IOException>(() => ResolveWithCacheRoot(Fresh(), blocked));
+            Assert.StartsWith("Original assets could not be restored. " + Path.Combine(blocked, "EvsaVel", "Runtime", DraratixEmbeddedResources.Identity), error.Message);
         }
 
         [Fact]
@@ -72,7 +106,8 @@ namespace EvsaVel.Tests
                 _ => DraratixSideIReferences.Load,
             };
             DraratixContent.Root = FolderWith(file, true);
-            Assert.ThrowsAny<Exception>(load);
+            var refusal = Record.Exception(load);
+            Assert.True(refusal is InvalidDataException || refusal is EndOfStreamException, refusal?.ToString());
             DraratixContent.Root = Shipped;
             load();
         }
