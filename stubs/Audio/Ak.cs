@@ -1,5 +1,5 @@
 // Stand-in for the host's sound engine (Wwise integration, global Ak* types): calls succeed, return playing ids and are
-// remembered; callbacks are kept and raised on stop or by the host; nothing sounds.
+// remembered; callbacks are kept and raised on stop; nothing sounds.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,7 +35,6 @@ public class AkCallbackInfo
 
 public class AkEventCallbackInfo : AkCallbackInfo
 {
-    public uint playingID;
     public uint eventID;
 }
 
@@ -46,14 +45,9 @@ public class AkDurationCallbackInfo : AkEventCallbackInfo
 
 public class AkChannelConfig
 {
-    public uint uNumChannels;
-    public uint uChannelMask;
-
     public static AkChannelConfig Standard(uint in_uChannelMask)
     {
-        uint count = 0;
-        for (uint m = in_uChannelMask; m != 0; m &= m - 1) count++;
-        return new AkChannelConfig { uNumChannels = count, uChannelMask = in_uChannelMask };
+        return new AkChannelConfig();
     }
 }
 
@@ -69,11 +63,9 @@ public static class AkCallbackManager
     public delegate void MonitoringCallback(AkMonitorErrorCode in_errorCode, AkMonitorErrorLevel in_errorLevel, uint in_playingID, ulong in_gameObjID, string in_msg);
 
     static MonitoringCallback m_MonitoringCB;
-    public static AkMonitorErrorLevel MonitoringLevel { get; private set; }
 
     public static void SetMonitoringCallback(AkMonitorErrorLevel in_Level, MonitoringCallback in_CB)
     {
-        MonitoringLevel = in_Level;
         m_MonitoringCB = in_CB;
     }
 }
@@ -104,12 +96,11 @@ public static class AkSoundEngine
     public sealed class Posted
     {
         public uint playingID, eventID;
-        public string eventName;
         public GameObject gameObject;
         public uint flags;
         public AkCallbackManager.EventCallback callback;
         public object cookie;
-        public float startTime;
+        internal float startTime;
         public bool stopped;
     }
 
@@ -127,7 +118,7 @@ public static class AkSoundEngine
     public static bool IsInitialized() => Initialized;
 
     // FNV-1 32-bit hash of the lower-cased name, as event and bank names map to ids.
-    public static uint GetIDFromString(string in_pszString)
+    internal static uint GetIDFromString(string in_pszString)
     {
         uint h = 2166136261;
         foreach (byte b in System.Text.Encoding.UTF8.GetBytes((in_pszString ?? "").ToLowerInvariant())) h = (h * 16777619u) ^ b;
@@ -168,9 +159,7 @@ public static class AkSoundEngine
 
     public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID, uint in_uFlags, AkCallbackManager.EventCallback in_pfnCallback, object in_pCookie)
     {
-        uint id = PostEvent(GetIDFromString(in_pszEventName), in_gameObjectID, in_uFlags, in_pfnCallback, in_pCookie);
-        if (id != 0) playing[id].eventName = in_pszEventName;
-        return id;
+        return PostEvent(GetIDFromString(in_pszEventName), in_gameObjectID, in_uFlags, in_pfnCallback, in_pCookie);
     }
 
     public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID, uint in_uFlags, AkCallbackManager.EventCallback in_pfnCallback, object in_pCookie)
@@ -199,15 +188,15 @@ public static class AkSoundEngine
     public static void StopPlayingID(uint in_playingID) => StopPlayingID(in_playingID, 0);
     public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration) => EndEvent(in_playingID);
 
-    // Host side (also what a stop does): ends a playing event, raising its end-of-event callback when asked for.
-    public static void EndEvent(uint playingID)
+    // What a stop does: ends a playing event, raising its end-of-event callback when asked for.
+    internal static void EndEvent(uint playingID)
     {
         if (!playing.TryGetValue(playingID, out Posted p)) return;
         playing.Remove(playingID);
         AkAudioInputManager.Forget(playingID);
         p.stopped = true;
         if (p.callback != null && (p.flags & (uint)AkCallbackType.AK_EndOfEvent) != 0)
-            p.callback(p.cookie, AkCallbackType.AK_EndOfEvent, new AkEventCallbackInfo { playingID = playingID, eventID = p.eventID });
+            p.callback(p.cookie, AkCallbackType.AK_EndOfEvent, new AkEventCallbackInfo { eventID = p.eventID });
     }
 
     public static AKRESULT StartOutputCapture(string in_CaptureFileName)

@@ -27,13 +27,12 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
+        internal BepInPlugin Metadata { get; set; }
         public string Location { get; set; }
         public BaseUnityPlugin Instance { get; set; }
     }
@@ -82,7 +81,6 @@ namespace BepInEx.Configuration
         // Reads "[Section]" headers and "key = value" lines; '#' and ';' start comments.
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (string.IsNullOrEmpty(configPath) || !File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath))
@@ -95,15 +93,13 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath { get; }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
             string id = section + "\n" + key;
             if (entries.TryGetValue(id, out object known) && known is ConfigEntry<T> same) return same;
             T value = defaultValue;
             if (values.TryGetValue(id, out string text) && TryParse(text, out T parsed)) value = parsed;
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description) { Value = value };
+            var entry = new ConfigEntry<T> { Value = value };
             entries[id] = entry;
             return entry;
         }
@@ -128,18 +124,6 @@ namespace BepInEx.Configuration
 
     public class ConfigEntry<T>
     {
-        public ConfigEntry(string section, string key, T defaultValue, string description)
-        {
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
-            Description = description;
-        }
-
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
-        public string Description { get; }
         public T Value { get; set; }
     }
 }
@@ -155,7 +139,7 @@ namespace BepInEx.Logging
     public class ManualLogSource
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
+        internal string SourceName { get; }
 
         public void Log(LogLevel level, object data)
         {

@@ -37,20 +37,15 @@ namespace RoR2
         public SerializableEntityStateType preferredInitialStateType;
         public bool rootMotionInMainState;
         public bool isPlayerControlled;
-        public float bestFitRadius = 0.5f;
+        internal float bestFitRadius = 0.5f;
         public float baseMaxHealth = 110f, levelMaxHealth = 33f;
-        public float baseRegen = 1f, levelRegen = 0.2f;
-        public float baseMoveSpeed = 7f, levelMoveSpeed;
-        public float baseJumpPower = 15f, levelJumpPower;
-        public float baseDamage = 12f, levelDamage = 2.4f;
-        public float baseAttackSpeed = 1f, levelAttackSpeed;
-        public float baseCrit = 1f, levelCrit;
-        public float baseArmor, levelArmor;
+        public float baseRegen = 1f, baseMoveSpeed = 7f, baseJumpPower = 15f, baseDamage = 12f;
+        internal float levelRegen = 0.2f, levelMoveSpeed, levelJumpPower, levelDamage = 2.4f, baseAttackSpeed = 1f, levelAttackSpeed, baseCrit = 1f, levelCrit, baseArmor, levelArmor;
         public float level = 1f;
         public GameObject currentVehicle;
         public NetworkInstanceId netId => GetComponent<NetworkIdentity>() is NetworkIdentity id ? id.netId : NetworkInstanceId.Invalid;
         public CharacterMaster master;
-        public bool authorityOverride = true;
+        internal bool authorityOverride = true;
 
         sealed class BuffState
         {
@@ -76,9 +71,9 @@ namespace RoR2
         float _maxHealth, _regen, _moveSpeed, _jumpPower, _damage, _attackSpeed, _crit, _armor;
 
         public float maxHealth { get { EnsureStats(); return _maxHealth; } }
-        public float regen { get { EnsureStats(); return _regen; } }
+        internal float regen { get { EnsureStats(); return _regen; } }
         public float moveSpeed { get { EnsureStats(); return _moveSpeed; } }
-        public float jumpPower { get { EnsureStats(); return _jumpPower; } }
+        internal float jumpPower { get { EnsureStats(); return _jumpPower; } }
         public float damage { get { EnsureStats(); return _damage; } }
         public float attackSpeed { get { EnsureStats(); return _attackSpeed; } }
         public float crit { get { EnsureStats(); return _crit; } }
@@ -195,7 +190,7 @@ namespace RoR2
             return Util.CheckRoll(crit, master);
         }
 
-        public void SetBodyStateToPreferredInitialState()
+        internal void SetBodyStateToPreferredInitialState()
         {
             var machine = EntityStateMachine.FindByCustomName(gameObject, "Body");
             if (machine != null && preferredInitialStateType.stateType != null) machine.SetState(EntityStateCatalog.InstantiateState(preferredInitialStateType));
@@ -207,8 +202,8 @@ namespace RoR2
         public GameObject bodyPrefab;
         public bool preventGameOver = true;
         public TeamIndex teamIndex = TeamIndex.Player;
-        public GameObject bodyInstanceObject;
-        public float spawnLevel = 1f;
+        internal GameObject bodyInstanceObject;
+        internal float spawnLevel = 1f;
 
         public Inventory inventory
         {
@@ -226,7 +221,7 @@ namespace RoR2
             return bodyInstanceObject != null ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         }
 
-        public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
+        internal CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (bodyPrefab == null) return null;
             var instance = UnityEngine.Object.Instantiate(bodyPrefab, position, rotation);
@@ -295,8 +290,6 @@ namespace RoR2
         public TeamIndex? teamIndexOverride;
         public bool ignoreTeamMemberLimit;
         public bool useAmbientLevel = true;
-        public Inventory inventoryToCopy;
-        public Action<CharacterMaster> preSpawnSetupCallback;
 
         public CharacterMaster Perform()
         {
@@ -309,9 +302,6 @@ namespace RoR2
             if (teamIndexOverride.HasValue) team = teamIndexOverride.Value;
             else if (summonerBodyObject != null && summonerBodyObject.GetComponent<TeamComponent>() != null) team = summonerBodyObject.GetComponent<TeamComponent>().teamIndex;
             master.teamIndex = team;
-            if (useAmbientLevel && Run.instance != null) master.spawnLevel = Run.instance.ambientLevel;
-            if (inventoryToCopy != null) master.inventory.CopyItemsFrom(inventoryToCopy);
-            preSpawnSetupCallback?.Invoke(master);
             master.SpawnBody(position, rotation);
             return master;
         }
@@ -322,16 +312,13 @@ namespace RoR2
         public float health = 100f;
         public float shield;
         public float barrier;
-        public bool godMode;
-        public GameObject lastHitAttacker;
         bool deathRaised;
 
         public CharacterBody body => GetComponent<CharacterBody>();
         public float fullHealth => body != null ? body.maxHealth : 100f;
-        public float fullShield => 0f;
-        public float fullBarrier => fullCombinedHealth;
+        internal float fullBarrier => fullCombinedHealth;
         public float combinedHealth => health + shield + barrier;
-        public float fullCombinedHealth => fullHealth + fullShield;
+        public float fullCombinedHealth => fullHealth;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
 
@@ -374,13 +361,13 @@ namespace RoR2
             };
             float dealt = combinedHealth;
             health = shield = barrier = 0f;
-            var report = new DamageReport(info, this, dealt, dealt);
+            var report = new DamageReport(info, this, dealt);
             Died(report);
         }
 
         public void TakeDamage(DamageInfo damageInfo)
         {
-            if (damageInfo == null || !alive || godMode) return;
+            if (damageInfo == null || !alive) return;
             var victim = body;
             if (victim != null && victim.HasBuff(RoR2Content.Buffs.Immune) && (damageInfo.damageType.damageType & DamageType.BypassBlock) == 0) damageInfo.rejected = true;
             if (damageInfo.rejected) return;
@@ -398,7 +385,6 @@ namespace RoR2
                 amount *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             }
             amount = Mathf.Max(0f, amount);
-            float before = combinedHealth;
             float left = amount;
             float fromBarrier = Mathf.Min(barrier, left);
             barrier -= fromBarrier;
@@ -409,8 +395,7 @@ namespace RoR2
             bool nonLethal = (damageInfo.damageType.damageType & DamageType.NonLethal) != 0 && health >= 1f;
             health = Mathf.Max(nonLethal ? 1f : 0f, health - left);
             if ((damageInfo.damageType.damageType & DamageType.VoidDeath) != 0) health = 0f;
-            lastHitAttacker = damageInfo.attacker;
-            var report = new DamageReport(damageInfo, this, amount, before);
+            var report = new DamageReport(damageInfo, this, amount);
             foreach (var receiver in GetComponents<IOnTakeDamageServerReceiver>()) receiver.OnTakeDamageServer(report);
             GlobalEventManager.RaiseDamageDealt(report);
             if (!alive) Died(report);
@@ -445,10 +430,10 @@ namespace RoR2
 
     public class CharacterDeathBehavior : MonoBehaviour
     {
-        public EntityStateMachine deathStateMachine;
+        internal EntityStateMachine deathStateMachine;
         public SerializableEntityStateType deathState;
 
-        public void OnDeath()
+        internal void OnDeath()
         {
             var machine = deathStateMachine != null ? deathStateMachine : EntityStateMachine.FindByCustomName(gameObject, "Body");
             if (machine != null && deathState.stateType != null) machine.SetNextState(EntityStateCatalog.InstantiateState(deathState));
@@ -457,7 +442,7 @@ namespace RoR2
 
     public class CharacterMotor : BaseCharacterController
     {
-        public static bool simulateMotion = true;
+        internal static bool simulateMotion = true;
 
         public Vector3 velocity;
         public Vector3 moveDirection;
@@ -531,7 +516,7 @@ namespace RoR2
     public class CharacterDirection : MonoBehaviour
     {
         public Vector3 moveVector;
-        public float turnSpeed = 720f;
+        internal float turnSpeed = 720f;
 
         public Vector3 forward
         {
@@ -556,9 +541,9 @@ namespace RoR2
         public struct ButtonState
         {
             public bool down;
-            public bool wasDown;
+            internal bool wasDown;
             public bool hasPressBeenClaimed;
-            public bool justPressed => down && !wasDown;
+            internal bool justPressed => down && !wasDown;
 
             public void PushState(bool newState)
             {
@@ -568,7 +553,7 @@ namespace RoR2
             }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, activateEquipment;
+        public ButtonState skill1, skill2, skill3, skill4, jump, activateEquipment;
         public Vector3 moveVector;
         Vector3 _aimDirection = Vector3.forward;
         Vector3? _aimOrigin;
@@ -579,7 +564,7 @@ namespace RoR2
             set { _aimDirection = value.sqrMagnitude > 1e-8f ? value.normalized : Vector3.forward; }
         }
 
-        public Vector3 aimOrigin
+        internal Vector3 aimOrigin
         {
             get
             {
@@ -609,7 +594,7 @@ namespace RoR2
         public static readonly TeamMask all = new TeamMask { a = 0x1F };
 
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
-        public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex); }
+        internal void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex); }
 
         public static TeamMask GetEnemyTeams(TeamIndex teamIndex)
         {
@@ -627,7 +612,7 @@ namespace RoR2
 
     public static class FriendlyFireManager
     {
-        public static bool friendlyFire;
+        internal static bool friendlyFire;
 
         public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex)
         {
@@ -643,13 +628,11 @@ namespace RoR2
         {
             public Inventory owner;
             public readonly Dictionary<ItemDef, int> permanent = new Dictionary<ItemDef, int>();
-            public readonly Dictionary<ItemDef, int> temporary = new Dictionary<ItemDef, int>();
         }
 
         // A clone copies this reference from its original, so the owner check gives each inventory its own counts.
         ItemState itemState;
         Dictionary<ItemDef, int> permanent => State.permanent;
-        Dictionary<ItemDef, int> temporary => State.temporary;
 
         ItemState State
         {
@@ -660,11 +643,9 @@ namespace RoR2
             }
         }
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
-        public event Action onInventoryChanged;
 
         public int GetItemCountPermanent(ItemDef itemDef) => itemDef != null && permanent.TryGetValue(itemDef, out int n) ? n : 0;
-        public int GetItemCountTemporary(ItemDef itemDef) => itemDef != null && temporary.TryGetValue(itemDef, out int n) ? n : 0;
-        public int GetItemCountEffective(ItemDef itemDef) => GetItemCountPermanent(itemDef) + GetItemCountTemporary(itemDef);
+        public int GetItemCountEffective(ItemDef itemDef) => GetItemCountPermanent(itemDef);
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1)
         {
@@ -682,14 +663,6 @@ namespace RoR2
             Changed();
         }
 
-        public void CopyItemsFrom(Inventory other)
-        {
-            if (other == null) return;
-            permanent.Clear();
-            foreach (var pair in other.permanent) permanent[pair.Key] = pair.Value;
-            Changed();
-        }
-
         void Change(Dictionary<ItemDef, int> table, ItemDef itemDef, int delta)
         {
             if (itemDef == null || delta == 0) return;
@@ -702,7 +675,6 @@ namespace RoR2
 
         void Changed()
         {
-            onInventoryChanged?.Invoke();
             foreach (var body in CharacterBody.readOnlyInstancesList)
             {
                 if (body != null && body.inventory == this) body.RecalculateStats();
@@ -790,11 +762,11 @@ namespace RoR2
         {
             public DotIndex dotIndex;
             public GameObject attacker;
-            public float damagePerTick;
-            public float timeLeft;
+            internal float damagePerTick;
+            internal float timeLeft;
         }
 
-        public GameObject victimObject;
+        internal GameObject victimObject;
         readonly List<DotStack> stacks = new List<DotStack>();
         float tickTimer;
         static readonly Dictionary<GameObject, DotController> byVictim = new Dictionary<GameObject, DotController>();
@@ -806,7 +778,7 @@ namespace RoR2
             return null;
         }
 
-        public static void InflictDot(GameObject victimObject, GameObject attackerObject, DotIndex dotIndex, float duration = 8f, float damageMultiplier = 1f)
+        internal static void InflictDot(GameObject victimObject, GameObject attackerObject, DotIndex dotIndex, float duration = 8f, float damageMultiplier = 1f)
         {
             if (victimObject == null || dotIndex == DotIndex.None) return;
             var controller = FindDotController(victimObject);

@@ -22,12 +22,6 @@ namespace RoR2
     }
 
     [Flags]
-    public enum DamageTypeExtended : ulong
-    {
-        Generic = 0
-    }
-
-    [Flags]
     public enum DamageSource : uint
     {
         NoneSpecified = 0,
@@ -40,15 +34,14 @@ namespace RoR2
     public struct DamageTypeCombo : IEquatable<DamageTypeCombo>
     {
         public DamageType damageType;
-        public DamageTypeExtended damageTypeExtended;
         public DamageSource damageSource;
 
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
 
-        public bool Equals(DamageTypeCombo other) => damageType == other.damageType && damageTypeExtended == other.damageTypeExtended && damageSource == other.damageSource;
+        public bool Equals(DamageTypeCombo other) => damageType == other.damageType && damageSource == other.damageSource;
         public override bool Equals(object obj) => obj is DamageTypeCombo other && Equals(other);
-        public override int GetHashCode() => (int)damageType ^ (int)damageTypeExtended ^ ((int)damageSource << 24);
+        public override int GetHashCode() => (int)damageType ^ ((int)damageSource << 24);
     }
 
     public enum DamageColorIndex : byte
@@ -90,7 +83,6 @@ namespace RoR2
         public ProcChainMask procChainMask;
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
     }
 
@@ -100,29 +92,21 @@ namespace RoR2
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
         public readonly CharacterMaster victimMaster;
-        public readonly TeamIndex victimTeamIndex;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
-        public readonly CharacterMaster attackerMaster;
-        public readonly TeamIndex attackerTeamIndex;
         public readonly float damageDealt;
-        public readonly float combinedHealthBeforeDamage;
         public readonly DamageTypeCombo damageType;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        internal DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
             this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             damageType = damageInfo != null ? damageInfo.damageType : default(DamageTypeCombo);
             victimBody = victim != null ? victim.body : null;
             victimMaster = victimBody != null ? victimBody.master : null;
-            victimTeamIndex = victimBody != null && victimBody.teamComponent != null ? victimBody.teamComponent.teamIndex : TeamIndex.None;
             attacker = damageInfo != null ? damageInfo.attacker : null;
             attackerBody = attacker != null ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody != null ? attackerBody.master : null;
-            attackerTeamIndex = attackerBody != null && attackerBody.teamComponent != null ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
         }
     }
 
@@ -132,7 +116,6 @@ namespace RoR2
 
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onServerDamageDealt;
-        public static event Action<DamageReport> onClientDamageNotified;
 
         public static GlobalEventManager instance
         {
@@ -156,7 +139,6 @@ namespace RoR2
         internal static void RaiseDamageDealt(DamageReport report)
         {
             onServerDamageDealt?.Invoke(report);
-            onClientDamageNotified?.Invoke(report);
         }
 
         internal static void RaiseCharacterDeath(DamageReport report)
@@ -228,7 +210,6 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
         public string muzzleName = "";
         public GameObject tracerEffectPrefab;
@@ -271,8 +252,7 @@ namespace RoR2
                         position = end,
                         procChainMask = procChainMask,
                         procCoefficient = procCoefficient,
-                        damageType = damageType,
-                        damageColorIndex = damageColorIndex
+                        damageType = damageType
                     };
                     victim.healthComponent.TakeDamage(info);
                     GlobalEventManager.instance.OnHitEnemy(info, victim.gameObject);
@@ -313,8 +293,7 @@ namespace RoR2
                 owner = attackerBody != null ? attackerBody.gameObject : null,
                 damage = damage,
                 crit = isCrit,
-                force = force,
-                damageColorIndex = damageColorIndex
+                force = force
             };
             ProjectileManager.instance.FireProjectile(info);
             if (extra <= 0) return;
@@ -333,8 +312,8 @@ namespace RoR2
         public Vector3 origin;
         public Vector3 start;
         public Quaternion rotation = Quaternion.identity;
-        public GameObject rootObject;
-        public short modelChildIndex = -1;
+        internal GameObject rootObject;
+        internal short modelChildIndex = -1;
 
         public void SetChildLocatorTransformReference(GameObject rootObject, int childIndex)
         {
@@ -367,19 +346,14 @@ namespace RoR2
         public EffectData effectData;
     }
 
-    public static class EffectManager
+    internal static class EffectManager
     {
-        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
+        internal static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
             if (effectPrefab == null || effectData == null) return;
             var instance = UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
             var component = instance.GetComponent<EffectComponent>();
             if (component != null) component.effectData = effectData.Clone();
-        }
-
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
-        {
-            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
         }
     }
 
@@ -447,14 +421,14 @@ namespace RoR2
             return forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
         }
 
-        public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
+        internal static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
         {
             if (percentChance <= 0f) return false;
             if (percentChance >= 100f) return true;
             return random.NextDouble() * 100.0 < percentChance;
         }
 
-        public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, 0f, master);
+        internal static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, 0f, master);
     }
 }
 
@@ -470,21 +444,8 @@ namespace RoR2.Projectile
         public float damage;
         public float force;
         public bool crit;
-        public DamageColorIndex damageColorIndex;
         public ProcChainMask procChainMask;
-        public DamageTypeCombo? damageTypeOverride;
-        public bool useSpeedOverride;
-        float _speedOverride;
-
-        public float speedOverride
-        {
-            get { return _speedOverride; }
-            set
-            {
-                useSpeedOverride = value != -1f;
-                _speedOverride = value;
-            }
-        }
+        public float speedOverride { get; set; }
     }
 
     public struct ProjectileImpactInfo
@@ -505,10 +466,8 @@ namespace RoR2.Projectile
         public GameObject owner;
         public ProcChainMask procChainMask;
         public float procCoefficient = 1f;
-        public ushort predictionId;
-        public int catalogIndex = -1;
+        internal int catalogIndex = -1;
         public TeamIndex teamIndex = TeamIndex.None;
-        public float startTime;
 
         public event Action<ProjectileController> onInitialized;
 
@@ -523,18 +482,12 @@ namespace RoR2.Projectile
         public float damage;
         public bool crit;
         public float force;
-        public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
     }
 
     public class ProjectileTargetComponent : MonoBehaviour
     {
         public Transform target;
-    }
-
-    public class ProjectileSimple : MonoBehaviour
-    {
-        public float desiredForwardSpeed = 20f;
     }
 
     public class MissileController : MonoBehaviour
@@ -545,8 +498,6 @@ namespace RoR2.Projectile
 
     public class ProjectileSingleTargetImpact : MonoBehaviour, IProjectileImpactBehavior
     {
-        public bool destroyOnWorld;
-        public GameObject impactEffect;
         bool alive = true;
 
         public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
@@ -569,15 +520,13 @@ namespace RoR2.Projectile
                     position = impactInfo.estimatedPointOfImpact,
                     procChainMask = controller != null ? controller.procChainMask : default(ProcChainMask),
                     procCoefficient = controller != null ? controller.procCoefficient : 1f,
-                    damageType = damage.damageType,
-                    damageColorIndex = damage.damageColorIndex
+                    damageType = damage.damageType
                 };
                 box.healthComponent.TakeDamage(info);
                 GlobalEventManager.instance.OnHitEnemy(info, box.healthComponent.gameObject);
                 GlobalEventManager.instance.OnHitAll(info, box.healthComponent.gameObject);
             }
-            else if (!destroyOnWorld) return;
-            if (impactEffect != null) EffectManager.SimpleEffect(impactEffect, impactInfo.estimatedPointOfImpact, transform.rotation, true);
+            else return;
             alive = false;
             Destroy(gameObject);
         }
@@ -619,7 +568,6 @@ namespace RoR2.Projectile
             instance.SetActive(true);
             var controller = instance.GetComponent<ProjectileController>();
             if (controller == null) return instance;
-            controller.predictionId = predictionId;
             InitializeProjectile(controller, fireProjectileInfo);
             return instance;
         }
@@ -630,7 +578,6 @@ namespace RoR2.Projectile
             var go = projectileController.gameObject;
             projectileController.owner = fireProjectileInfo.owner;
             projectileController.procChainMask = fireProjectileInfo.procChainMask;
-            projectileController.startTime = Time.time;
             var ownerTeam = fireProjectileInfo.owner != null ? fireProjectileInfo.owner.GetComponent<TeamComponent>() : null;
             projectileController.teamIndex = ownerTeam != null ? ownerTeam.teamIndex : TeamIndex.None;
             go.transform.SetPositionAndRotation(fireProjectileInfo.position, fireProjectileInfo.rotation);
@@ -640,16 +587,9 @@ namespace RoR2.Projectile
                 damage.damage = fireProjectileInfo.damage;
                 damage.force = fireProjectileInfo.force;
                 damage.crit = fireProjectileInfo.crit;
-                damage.damageColorIndex = fireProjectileInfo.damageColorIndex;
-                if (fireProjectileInfo.damageTypeOverride.HasValue) damage.damageType = fireProjectileInfo.damageTypeOverride.Value;
             }
             var targeting = go.GetComponent<ProjectileTargetComponent>();
             if (targeting != null && fireProjectileInfo.target != null) targeting.target = fireProjectileInfo.target.transform;
-            if (fireProjectileInfo.useSpeedOverride)
-            {
-                var simple = go.GetComponent<ProjectileSimple>();
-                if (simple != null) simple.desiredForwardSpeed = fireProjectileInfo.speedOverride;
-            }
             projectileController.RaiseInitialized();
         }
     }

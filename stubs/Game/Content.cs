@@ -33,24 +33,14 @@ namespace RoR2.ContentManagement
     public class GetContentPackAsyncArgs : ContentLoadArgs
     {
         public readonly ContentPack output;
-        public readonly int retriesRemaining;
 
-        public GetContentPackAsyncArgs(ContentPack output, int retriesRemaining = 0)
+        internal GetContentPackAsyncArgs(ContentPack output)
         {
             this.output = output;
-            this.retriesRemaining = retriesRemaining;
         }
     }
 
-    public class FinalizeAsyncArgs : ContentLoadArgs
-    {
-        public readonly ReadOnlyContentPack finalContentPack;
-
-        public FinalizeAsyncArgs(ContentPack finalContentPack)
-        {
-            this.finalContentPack = new ReadOnlyContentPack(finalContentPack);
-        }
-    }
+    public class FinalizeAsyncArgs : ContentLoadArgs { }
 
     public class NamedAssetCollection<TAsset> : IEnumerable<TAsset>
     {
@@ -79,18 +69,11 @@ namespace RoR2.ContentManagement
     {
         public string identifier { get; private set; } = "";
         public readonly NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
-        public readonly NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
         public readonly NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
-        public readonly NamedAssetCollection<GameObject> gameModePrefabs = new NamedAssetCollection<GameObject>();
-        public readonly NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
         public readonly NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
         public readonly NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
         public readonly NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
-        public readonly NamedAssetCollection<ItemDef> itemDefs = new NamedAssetCollection<ItemDef>();
         public readonly NamedAssetCollection<EquipmentDef> equipmentDefs = new NamedAssetCollection<EquipmentDef>();
-        public readonly NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
-        public readonly NamedAssetCollection<UnlockableDef> unlockableDefs = new NamedAssetCollection<UnlockableDef>();
-        public readonly NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
         public readonly NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
 
         public ContentPack() { }
@@ -110,29 +93,12 @@ namespace RoR2.ContentManagement
         {
             identifier = src.identifier;
             bodyPrefabs.CopyFrom(src.bodyPrefabs);
-            masterPrefabs.CopyFrom(src.masterPrefabs);
             projectilePrefabs.CopyFrom(src.projectilePrefabs);
-            gameModePrefabs.CopyFrom(src.gameModePrefabs);
-            networkedObjectPrefabs.CopyFrom(src.networkedObjectPrefabs);
             skillDefs.CopyFrom(src.skillDefs);
             skillFamilies.CopyFrom(src.skillFamilies);
             survivorDefs.CopyFrom(src.survivorDefs);
-            itemDefs.CopyFrom(src.itemDefs);
             equipmentDefs.CopyFrom(src.equipmentDefs);
-            buffDefs.CopyFrom(src.buffDefs);
-            unlockableDefs.CopyFrom(src.unlockableDefs);
-            effectDefs.CopyFrom(src.effectDefs);
             entityStateTypes.CopyFrom(src.entityStateTypes);
-        }
-    }
-
-    public struct ReadOnlyContentPack
-    {
-        readonly ContentPack src;
-
-        public ReadOnlyContentPack(ContentPack src)
-        {
-            this.src = src;
         }
     }
 
@@ -170,7 +136,7 @@ namespace RoR2.ContentManagement
             packs.Add(RoR2Content.BuiltInPack());
             foreach (var entry in generated) packs.Add(entry.Value);
             Catalogs.Build(packs);
-            foreach (var entry in generated) Drive(SafeIdentifier(entry.Key), () => entry.Key.FinalizeAsync(new FinalizeAsyncArgs(entry.Value)));
+            foreach (var entry in generated) Drive(SafeIdentifier(entry.Key), () => entry.Key.FinalizeAsync(new FinalizeAsyncArgs()));
             loaded = true;
         }
 
@@ -217,35 +183,18 @@ namespace RoR2.ContentManagement
 
 namespace RoR2
 {
-    public enum ItemIndex
-    {
-        None = -1
-    }
-
-    public enum BuffIndex
-    {
-        None = -1
-    }
-
     public enum EquipmentIndex
-    {
-        None = -1
-    }
-
-    public enum SurvivorIndex
     {
         None = -1
     }
 
     public class ItemDef : ScriptableObject
     {
-        public ItemIndex itemIndex = ItemIndex.None;
     }
 
     public class BuffDef : ScriptableObject
     {
-        public BuffIndex buffIndex = BuffIndex.None;
-        public bool canStack;
+        internal bool canStack;
     }
 
     public class EquipmentDef : ScriptableObject
@@ -257,14 +206,8 @@ namespace RoR2
     {
     }
 
-    public class EffectDef
-    {
-        public EffectDef() { }
-    }
-
     public class SurvivorDef : ScriptableObject
     {
-        public string cachedName = "";
         public GameObject bodyPrefab;
         public GameObject displayPrefab;
         public UnlockableDef unlockableDef;
@@ -273,7 +216,6 @@ namespace RoR2
         public string descriptionToken = "";
         public float desiredSortPosition;
         public bool hidden;
-        public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
 
     public static class RoR2Content
@@ -309,8 +251,6 @@ namespace RoR2
         internal static ContentPack BuiltInPack()
         {
             var pack = new ContentPack("RoR2.BaseContent");
-            pack.itemDefs.Add(new[] { Items.AlienHead, Items.BleedOnHit, Items.Crowbar, Items.ExtraLife, Items.ExtraLifeConsumed, Items.SecondarySkillMagazine, Items.Syringe, DLC1Content.Items.MoreMissile, DLC4Content.Items.IgnoreMapZonesUntilRemoval });
-            pack.buffDefs.Add(new[] { Buffs.Immune });
             pack.equipmentDefs.Add(new[] { Equipment.Fruit });
             return pack;
         }
@@ -338,21 +278,13 @@ namespace RoR2
         {
             BodyCatalog.Clear();
             SurvivorCatalog.Clear();
-            ItemCatalog.Clear();
-            BuffCatalog.Clear();
             EquipmentCatalog.Clear();
-            SkillCatalog.Clear();
             foreach (var pack in packs)
             {
                 foreach (var body in pack.bodyPrefabs) BodyCatalog.Register(body);
-                foreach (var master in pack.masterPrefabs) MasterCatalog.Register(master);
                 foreach (var projectile in pack.projectilePrefabs) ProjectileCatalog.Register(projectile);
                 foreach (var survivor in pack.survivorDefs) SurvivorCatalog.Register(survivor);
-                foreach (var item in pack.itemDefs) ItemCatalog.Register(item);
-                foreach (var buff in pack.buffDefs) BuffCatalog.Register(buff);
                 foreach (var equipment in pack.equipmentDefs) EquipmentCatalog.Register(equipment);
-                foreach (var skill in pack.skillDefs) SkillCatalog.Register(skill);
-                foreach (var family in pack.skillFamilies) SkillCatalog.Register(family);
                 foreach (var type in pack.entityStateTypes) EntityStateCatalog.Register(type);
             }
         }
@@ -386,16 +318,6 @@ namespace RoR2
         }
     }
 
-    public static class MasterCatalog
-    {
-        static readonly List<GameObject> masters = new List<GameObject>();
-
-        internal static void Register(GameObject prefab)
-        {
-            if (prefab != null && !masters.Contains(prefab)) masters.Add(prefab);
-        }
-    }
-
     public static class SurvivorCatalog
     {
         static readonly List<SurvivorDef> survivors = new List<SurvivorDef>();
@@ -406,41 +328,11 @@ namespace RoR2
         internal static void Register(SurvivorDef def)
         {
             if (def == null || survivors.Contains(def)) return;
-            def.survivorIndex = (SurvivorIndex)survivors.Count;
-            if (string.IsNullOrEmpty(def.cachedName)) def.cachedName = def.name;
             survivors.Add(def);
         }
     }
 
-    public static class ItemCatalog
-    {
-        static readonly List<ItemDef> items = new List<ItemDef>();
-
-        internal static void Clear() => items.Clear();
-
-        internal static void Register(ItemDef def)
-        {
-            if (def == null || items.Contains(def)) return;
-            def.itemIndex = (ItemIndex)items.Count;
-            items.Add(def);
-        }
-    }
-
-    public static class BuffCatalog
-    {
-        static readonly List<BuffDef> buffs = new List<BuffDef>();
-
-        internal static void Clear() => buffs.Clear();
-
-        internal static void Register(BuffDef def)
-        {
-            if (def == null || buffs.Contains(def)) return;
-            def.buffIndex = (BuffIndex)buffs.Count;
-            buffs.Add(def);
-        }
-    }
-
-    public static class EquipmentCatalog
+    internal static class EquipmentCatalog
     {
         static readonly List<EquipmentDef> equipment = new List<EquipmentDef>();
 
@@ -454,32 +346,6 @@ namespace RoR2
         }
     }
 
-    public static class SkillCatalog
-    {
-        static readonly List<SkillDef> skills = new List<SkillDef>();
-        static readonly List<SkillFamily> families = new List<SkillFamily>();
-
-        internal static void Clear()
-        {
-            skills.Clear();
-            families.Clear();
-        }
-
-        internal static void Register(SkillDef def)
-        {
-            if (def == null || skills.Contains(def)) return;
-            def.skillIndex = skills.Count;
-            skills.Add(def);
-        }
-
-        internal static void Register(SkillFamily family)
-        {
-            if (family == null || families.Contains(family)) return;
-            family.catalogIndex = families.Count;
-            families.Add(family);
-        }
-    }
-
     public static class Language
     {
         static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
@@ -490,7 +356,5 @@ namespace RoR2
 
 namespace RoR2.ExpansionManagement
 {
-    public class ExpansionDef : ScriptableObject
-    {
-    }
+    internal static class NamespaceMarker { }
 }

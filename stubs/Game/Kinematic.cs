@@ -14,11 +14,10 @@ namespace KinematicCharacterController
     {
         bool _mustUnground;
         float _mustUngroundTimeCounter;
-        bool _solveGrounding = true;
 
-        public bool MustUnground => _mustUnground || _mustUngroundTimeCounter > 0f;
+        internal bool MustUnground => _mustUnground || _mustUngroundTimeCounter > 0f;
         public Vector3 TransientPosition => transform.position;
-        public Vector3 InitialSimulationPosition { get; private set; }
+        internal Vector3 InitialSimulationPosition { get; private set; }
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true)
         {
@@ -81,7 +80,7 @@ namespace HG.BlendableTypes
         public static implicit operator BlendableVector3(Vector3 value) => new BlendableVector3(value);
     }
 
-    public struct BlendableBool
+    internal struct BlendableBool
     {
         public bool value;
         public float alpha;

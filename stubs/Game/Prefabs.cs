@@ -113,7 +113,6 @@ namespace RoR2
         {
             var def = ScriptableObject.CreateInstance<SurvivorDef>();
             def.name = name;
-            def.cachedName = name;
             def.bodyPrefab = bodyPrefab;
             def.displayPrefab = displayPrefab;
             def.displayNameToken = name.ToUpperInvariant() + "_NAME";

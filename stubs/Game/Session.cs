@@ -15,8 +15,6 @@ namespace RoR2
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = new ReadOnlyCollection<LocalUser>(users);
 
-        public static event Action<LocalUser> onUserSignIn;
-
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
 
         /// <summary>Signs a local user in (the host part calls this); returns the user.</summary>
@@ -25,7 +23,6 @@ namespace RoR2
             if (user == null || users.Contains(user)) return user;
             user.id = users.Count;
             users.Add(user);
-            onUserSignIn?.Invoke(user);
             return user;
         }
     }
@@ -38,24 +35,12 @@ namespace RoR2
         public NetworkUser currentNetworkUser;
         public bool isUIFocused;
         CharacterBody _cachedBody;
-        CharacterMaster _cachedMaster;
-
-        public CharacterMaster cachedMaster
-        {
-            get
-            {
-                if (_cachedMaster != null) return _cachedMaster;
-                return currentNetworkUser != null ? currentNetworkUser.master : null;
-            }
-            set { _cachedMaster = value; }
-        }
-
         public CharacterBody cachedBody
         {
             get
             {
                 if (_cachedBody != null) return _cachedBody;
-                var master = cachedMaster;
+                var master = currentNetworkUser != null ? currentNetworkUser.master : null;
                 return master != null ? master.GetBody() : null;
             }
             set { _cachedBody = value; }
@@ -107,21 +92,13 @@ namespace RoR2
     public class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
-        public static event Action<Run> onRunStartGlobal;
-        public static event Action<Run> onRunDestroyGlobal;
 
         public bool isGameOverServer;
-        public float ambientLevel = 1f;
         public float fixedTime;
 
         void Awake()
         {
             instance = this;
-        }
-
-        void Start()
-        {
-            onRunStartGlobal?.Invoke(this);
         }
 
         void FixedUpdate()
@@ -131,11 +108,10 @@ namespace RoR2
 
         void OnDestroy()
         {
-            onRunDestroyGlobal?.Invoke(this);
             if (instance == this) instance = null;
         }
 
-        public void BeginGameOver()
+        internal void BeginGameOver()
         {
             isGameOverServer = true;
         }
@@ -198,9 +174,6 @@ namespace RoR2
         static bool open;
         static float savedTimeScale = 1f;
 
-        public static event Action onPauseStartGlobal;
-        public static event Action onPauseEndGlobal;
-
         public static bool PauseScreenIsOpen() => open;
 
         public static void TogglePauseScreen()
@@ -210,12 +183,10 @@ namespace RoR2
             {
                 savedTimeScale = Time.timeScale;
                 Time.timeScale = 0f;
-                onPauseStartGlobal?.Invoke();
             }
             else
             {
                 Time.timeScale = savedTimeScale > 0f ? savedTimeScale : 1f;
-                onPauseEndGlobal?.Invoke();
             }
         }
     }
@@ -250,7 +221,7 @@ namespace RoR2
         public bool isCutscene;
         public CameraModeBase cameraMode = new CameraModePlayerBasic();
         public CameraState currentCameraState;
-        public float baseFov = 60f;
+        internal float baseFov = 60f;
         ICameraStateProvider overrideCam;
         float overrideLerpDuration;
         readonly Dictionary<CameraModeBase, object> modeData = new Dictionary<CameraModeBase, object>();
@@ -261,7 +232,7 @@ namespace RoR2
             set { target = value != null ? value.gameObject : null; }
         }
 
-        public CameraTargetParams targetParams => target != null ? target.GetComponent<CameraTargetParams>() : null;
+        internal CameraTargetParams targetParams => target != null ? target.GetComponent<CameraTargetParams>() : null;
         public bool hasOverride => overrideCam != null && !(overrideCam is UnityEngine.Object o && o == null);
 
         public bool IsOverrideCam(ICameraStateProvider cameraStateProvider) => hasOverride && ReferenceEquals(overrideCam, cameraStateProvider);
@@ -308,7 +279,7 @@ namespace RoR2
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
 
-        public CharacterCameraParamsData currentCameraParamsData => cameraParams != null ? cameraParams.data : CharacterCameraParamsData.basic;
+        internal CharacterCameraParamsData currentCameraParamsData => cameraParams != null ? cameraParams.data : CharacterCameraParamsData.basic;
     }
 
     public class CharacterCameraParams : ScriptableObject
@@ -321,12 +292,12 @@ namespace RoR2
     {
         public BlendableFloat minPitch;
         public BlendableFloat maxPitch;
-        public BlendableFloat wallCushion;
+        internal BlendableFloat wallCushion;
         public BlendableFloat pivotVerticalOffset;
         public BlendableVector3 idealLocalCameraPos;
         public BlendableFloat fov;
-        public BlendableBool isFirstPerson;
-        public BlendableFloat overrideFirstPersonFadeDuration;
+        internal BlendableBool isFirstPerson;
+        internal BlendableFloat overrideFirstPersonFadeDuration;
 
         public static readonly CharacterCameraParamsData basic = new CharacterCameraParamsData
         {
@@ -370,9 +341,9 @@ namespace RoR2.CameraModes
         public abstract void UpdateCamera(CameraRigController cameraRigController, ref CameraState cameraState);
     }
 
-    public class CameraModePlayerBasic : CameraModeBase
+    internal class CameraModePlayerBasic : CameraModeBase
     {
-        public class InstanceData
+        internal class InstanceData
         {
             public PitchYawPair pitchYaw;
         }

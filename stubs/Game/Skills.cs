@@ -50,7 +50,7 @@ namespace RoR2
             }
         }
 
-        public void RecalculateSkills(Inventory inventory)
+        internal void RecalculateSkills(Inventory inventory)
         {
             int alien = inventory != null ? inventory.GetItemCountEffective(RoR2Content.Items.AlienHead) : 0;
             int magazine = inventory != null ? inventory.GetItemCountEffective(RoR2Content.Items.SecondarySkillMagazine) : 0;
@@ -72,21 +72,21 @@ namespace RoR2
         public float temporaryCooldownPenalty;
         public float cooldownOverride;
         public int stock;
-        public float rechargeStopwatch;
-        public int bonusStockFromBody;
+        internal float rechargeStopwatch;
+        internal int bonusStockFromBody;
         SkillDef skillOverride;
         int variantIndex;
         bool stocked;
 
         public SkillFamily skillFamily => _skillFamily;
-        public SkillDef baseSkill => _skillFamily != null && _skillFamily.variants != null && _skillFamily.variants.Length > 0 ? _skillFamily.variants[Mathf.Clamp(variantIndex, 0, _skillFamily.variants.Length - 1)].skillDef : null;
+        internal SkillDef baseSkill => _skillFamily != null && _skillFamily.variants != null && _skillFamily.variants.Length > 0 ? _skillFamily.variants[Mathf.Clamp(variantIndex, 0, _skillFamily.variants.Length - 1)].skillDef : null;
         public SkillDef skillDef => skillOverride != null ? skillOverride : baseSkill;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public int maxStock => (skillDef != null ? skillDef.baseMaxStock : 1) + bonusStockFromBody;
         public float baseRechargeInterval => skillDef != null ? skillDef.baseRechargeInterval : 0f;
-        public int rechargeStock => skillDef != null ? skillDef.rechargeStock : 1;
+        internal int rechargeStock => skillDef != null ? skillDef.rechargeStock : 1;
 
-        public float finalRechargeInterval
+        internal float finalRechargeInterval
         {
             get
             {
@@ -95,12 +95,12 @@ namespace RoR2
             }
         }
 
-        public void SetSkillFamily(SkillFamily family)
+        internal void SetSkillFamily(SkillFamily family)
         {
             _skillFamily = family;
         }
 
-        public void SetBonusStockFromBody(int bonus)
+        internal void SetBonusStockFromBody(int bonus)
         {
             int before = maxStock;
             bonusStockFromBody = bonus;
@@ -131,7 +131,7 @@ namespace RoR2
             }
         }
 
-        public bool CanExecute()
+        internal bool CanExecute()
         {
             EnsureStocked();
             var def = skillDef;
@@ -146,9 +146,7 @@ namespace RoR2
             if (machine == null || def.activationState.stateType == null) return false;
             var state = EntityStateCatalog.InstantiateState(def.activationState);
             if (state == null || !machine.SetInterruptState(state, def.interruptPriority)) return false;
-            if (state is BaseSkillState skillState) skillState.activatorSkillSlot = this;
             stock -= def.stockToConsume;
-            if (def.resetCooldownTimerOnUse) rechargeStopwatch = 0f;
             return true;
         }
 
@@ -179,7 +177,7 @@ namespace RoR2
         }
     }
 
-    public static class EntityStateCatalog
+    internal static class EntityStateCatalog
     {
         static readonly HashSet<Type> registered = new HashSet<Type>();
 
@@ -188,9 +186,9 @@ namespace RoR2
             if (stateType != null) registered.Add(stateType);
         }
 
-        public static EntityState InstantiateState(SerializableEntityStateType serializableStateType) => InstantiateState(serializableStateType.stateType);
+        internal static EntityState InstantiateState(SerializableEntityStateType serializableStateType) => InstantiateState(serializableStateType.stateType);
 
-        public static EntityState InstantiateState(Type stateType)
+        internal static EntityState InstantiateState(Type stateType)
         {
             if (stateType == null || !typeof(EntityState).IsAssignableFrom(stateType) || stateType.IsAbstract) return null;
             return (EntityState)Activator.CreateInstance(stateType);
@@ -203,11 +201,11 @@ namespace RoR2
         public SerializableEntityStateType initialStateType;
         public SerializableEntityStateType mainStateType;
         public EntityState state { get; private set; }
-        public EntityState nextState { get; private set; }
+        internal EntityState nextState { get; private set; }
         public bool destroying;
         bool started;
 
-        public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
+        internal static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
             if (gameObject == null) return null;
             foreach (var machine in gameObject.GetComponents<EntityStateMachine>()) if (machine.customName == customName) return machine;
@@ -255,7 +253,7 @@ namespace RoR2
             state = null;
         }
 
-        public void SetState(EntityState newState)
+        internal void SetState(EntityState newState)
         {
             if (newState == null) return;
             started = true;
@@ -267,7 +265,7 @@ namespace RoR2
             state.OnEnter();
         }
 
-        public void SetNextState(EntityState newNextState)
+        internal void SetNextState(EntityState newNextState)
         {
             if (newNextState == null) return;
             newNextState.outer = this;
@@ -280,13 +278,13 @@ namespace RoR2
             SetNextState(main ?? new Idle());
         }
 
-        public bool CanInterruptState(InterruptPriority interruptPriority)
+        internal bool CanInterruptState(InterruptPriority interruptPriority)
         {
             var current = nextState ?? state;
             return current == null || current.GetMinimumInterruptPriority() <= interruptPriority;
         }
 
-        public bool SetInterruptState(EntityState newNextState, InterruptPriority interruptPriority)
+        internal bool SetInterruptState(EntityState newNextState, InterruptPriority interruptPriority)
         {
             if (!CanInterruptState(interruptPriority)) return false;
             SetNextState(newNextState);
@@ -299,14 +297,12 @@ namespace RoR2
         public class Node
         {
             public readonly string name;
-            public readonly bool isFolder;
             public Node parent;
             readonly List<Node> children = new List<Node>();
 
             public Node(string name, bool isFolder, Node parent = null)
             {
                 this.name = name;
-                this.isFolder = isFolder;
                 if (parent != null) SetParent(parent);
             }
 
@@ -329,17 +325,15 @@ namespace RoR2.Skills
         public string skillDescriptionToken = "";
         public SerializableEntityStateType activationState;
         public string activationStateMachineName = "Weapon";
-        public InterruptPriority interruptPriority = InterruptPriority.Any;
+        internal InterruptPriority interruptPriority = InterruptPriority.Any;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1;
-        public int rechargeStock = 1;
+        internal int rechargeStock = 1;
         public int requiredStock = 1;
         public int stockToConsume = 1;
-        public bool resetCooldownTimerOnUse;
         public bool cancelSprintingOnActivation = true;
         public bool mustKeyPress;
         public bool suppressSkillActivation;
-        public int skillIndex = -1;
     }
 
     public class SkillFamily : ScriptableObject
@@ -352,7 +346,6 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = Array.Empty<Variant>();
-        public int catalogIndex = -1;
     }
 }
 
@@ -424,7 +417,7 @@ namespace EntityStates
         protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
     }
 
-    public class Idle : EntityState
+    internal class Idle : EntityState
     {
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
     }
@@ -450,7 +443,6 @@ namespace EntityStates
 
     public class BaseSkillState : BaseState
     {
-        public GenericSkill activatorSkillSlot { get; set; }
     }
 
     public class BaseCharacterMain : BaseState
@@ -462,7 +454,6 @@ namespace EntityStates
         protected Vector3 moveVector;
         protected Vector3 aimDirection;
         protected bool jumpInputReceived;
-        protected bool sprintInputReceived;
         readonly bool[] skillDown = new bool[4];
         readonly bool[] skillPressed = new bool[4];
 
@@ -482,7 +473,6 @@ namespace EntityStates
             moveVector = bank.moveVector;
             aimDirection = bank.aimDirection;
             jumpInputReceived = bank.jump.justPressed && !bank.jump.hasPressBeenClaimed;
-            sprintInputReceived = bank.sprint.down;
             var buttons = new[] { bank.skill1, bank.skill2, bank.skill3, bank.skill4 };
             for (int i = 0; i < 4; i++)
             {
@@ -523,9 +513,9 @@ namespace EntityStates
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
     }
 
-    public class GenericCharacterDeath : BaseState
+    internal class GenericCharacterDeath : BaseState
     {
-        public static float bodyLifetime = 2f;
+        internal static float bodyLifetime = 2f;
         bool removed;
 
         public override void FixedUpdate()

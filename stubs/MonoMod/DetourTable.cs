@@ -8,7 +8,7 @@ using System.Runtime.ExceptionServices;
 
 namespace MonoMod.RuntimeDetour
 {
-    public static class DetourTable
+    internal static class DetourTable
     {
         // One detour standing on a method: Hook or NativeDetour.
         internal abstract class Entry
@@ -46,7 +46,7 @@ namespace MonoMod.RuntimeDetour
         /// <c>if (DetourTable.TryRun(MethodBase.GetCurrentMethod(), this, new object[] { name }, out object r)) return (bool)r;</c>
         /// When a hook or an applied detour stands on <paramref name="method"/>, runs it and returns true with its result.
         /// </summary>
-        public static bool TryRun(MethodBase method, object self, object[] args, out object result)
+        internal static bool TryRun(MethodBase method, object self, object[] args, out object result)
         {
             result = null;
             if (method == null) return false;

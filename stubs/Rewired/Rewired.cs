@@ -7,10 +7,9 @@ namespace Rewired
 {
     public class InputAction
     {
-        public InputAction(int id, string name) { this.id = id; this.name = name; descriptiveName = name; }
+        public InputAction(int id, string name) { this.id = id; this.name = name; }
         public int id { get; }
         public string name { get; }
-        public string descriptiveName { get; set; }
     }
 
     // Named by the plug-in only through an alias.
@@ -26,10 +25,9 @@ namespace Rewired
 
         readonly Dictionary<string, Button> buttons = new Dictionary<string, Button>();
 
-        public Player(int id, string name) { this.id = id; this.name = name; descriptiveName = name; }
+        public Player(int id, string name) { this.id = id; this.name = name; }
         public int id { get; }
         public string name { get; }
-        public string descriptiveName { get; set; }
 
         static string Key(int actionId)
         {

@@ -8,28 +8,19 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus
-    {
-        None, Succeeded, Failed
-    }
-
     // Completed on creation; yielding it in a coroutine continues on the next step.
     public struct AsyncOperationHandle<TObject> : IEnumerator
     {
         readonly bool valid;
 
-        internal AsyncOperationHandle(TObject result, AsyncOperationStatus status, Exception exception)
+        internal AsyncOperationHandle(TObject result)
         {
             valid = true;
             Result = result;
-            Status = status;
-            OperationException = exception;
         }
 
         public TObject Result { get; }
-        public AsyncOperationStatus Status { get; }
-        public Exception OperationException { get; }
-        public bool IsDone => valid;
+        internal bool IsDone => valid;
         public void Release() { }
 
         object IEnumerator.Current => null;
@@ -55,10 +46,7 @@ namespace UnityEngine.AddressableAssets
         // An unknown key or an asset of another type fails with a null result.
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
-            if (key != null && assets.TryGetValue(key.ToString(), out object asset) && asset is TObject result)
-                return new AsyncOperationHandle<TObject>(result, AsyncOperationStatus.Succeeded, null);
-            return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed,
-                new InvalidOperationException("No asset of type " + typeof(TObject).Name + " under key " + key));
+            return new AsyncOperationHandle<TObject>(key != null && assets.TryGetValue(key.ToString(), out object asset) && asset is TObject result ? result : default);
         }
     }
 }

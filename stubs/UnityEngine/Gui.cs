@@ -115,11 +115,11 @@ namespace UnityEngine
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
     }
 
-    public struct UIVertex
+    internal struct UIVertex
     {
         public Vector3 position;
         public Color32 color;
-        public Vector2 uv0;
+        internal Vector2 uv0;
     }
 }
 
@@ -146,12 +146,10 @@ namespace UnityEngine.UI
         public static Material defaultGraphicMaterial =>
             defaultMaterial != null ? defaultMaterial : (defaultMaterial = new Material(Shader.Registered("UI/Default") ?? Shader.Register("UI/Default")) { name = "Default UI Material" });
         public bool raycastTarget { get; set; } = true;
-        public bool verticesDirty { get; private set; } = true;
-        public bool materialDirty { get; private set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
         public virtual Texture mainTexture => Texture2D.whiteTexture;
-        public virtual void SetVerticesDirty() => verticesDirty = true;
-        public virtual void SetMaterialDirty() => materialDirty = true;
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }
 

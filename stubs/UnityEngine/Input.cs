@@ -1,4 +1,4 @@
-// Stand-in for the host engine (UnityEngine): keyboard and mouse input answered from a key state the host part sets.
+// Stand-in for the host engine (UnityEngine): keyboard input answered from a key state the host part sets.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -44,12 +44,10 @@ namespace UnityEngine
             s_up.Clear();
             s_nextDown.Clear();
             s_nextUp.Clear();
-            mousePosition = Vector3.zero;
         }
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static Vector3 mousePosition { get; private set; }
     }
 }

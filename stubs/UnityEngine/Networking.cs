@@ -118,10 +118,10 @@ namespace UnityEngine.Networking
 
     public class NetworkMessage
     {
-        public short msgType;
+        internal short msgType;
         public NetworkConnection conn;
         public NetworkReader reader;
-        public int channelId;
+        internal int channelId;
 
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
         {
@@ -151,7 +151,7 @@ namespace UnityEngine.Networking
     {
         static int nextConnectionId;
 
-        public int connectionId = nextConnectionId++;
+        internal int connectionId = nextConnectionId++;
         public string address = "localClient";
         public NetworkClient client;
 
@@ -188,7 +188,7 @@ namespace UnityEngine.Networking
         public void UnregisterHandler(short msgType) => handlerTable.Remove(msgType);
 
         // Host side: connects this client to the server of this process.
-        public void ConnectLocal()
+        internal void ConnectLocal()
         {
             isConnected = true;
             active = true;
@@ -211,7 +211,7 @@ namespace UnityEngine.Networking
         // Host side: whether this process runs the server.
         public static bool active { get; set; }
         public static Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
-        public static List<NetworkConnection> connections { get; } = new List<NetworkConnection>();
+        internal static List<NetworkConnection> connections { get; } = new List<NetworkConnection>();
 
         public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public static void UnregisterHandler(short msgType) => handlers.Remove(msgType);
@@ -239,8 +239,6 @@ namespace UnityEngine.Networking
 
     public static class ClientScene
     {
-        public static NetworkConnection readyConnection { get; set; }
-
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkIdentity.Find(netId);
 
         // Host side: a client connected to the server of this process.
@@ -248,7 +246,6 @@ namespace UnityEngine.Networking
         {
             var client = new NetworkClient();
             client.ConnectLocal();
-            readyConnection = client.connection;
             return client;
         }
     }

@@ -16,7 +16,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
+    internal sealed class SerializeField : Attribute { }
 
     public class MissingReferenceException : Exception
     {
@@ -135,7 +135,7 @@ namespace UnityEngine
         }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
+        internal bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
@@ -254,7 +254,7 @@ namespace UnityEngine
         }
         public int layer { get; set; }
         public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
-        public bool CompareTag(string tag) => m_tag == tag;
+        internal bool CompareTag(string tag) => m_tag == tag;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy
         {
@@ -562,7 +562,7 @@ namespace UnityEngine
             return InvScale(Quaternion.Inverse(m_localRotation) * (v - m_localPosition));
         }
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformVector(Vector3 v)
+        internal Vector3 InverseTransformVector(Vector3 v)
         {
             Vector3 w = m_parent != null ? m_parent.InverseTransformVector(v) : v;
             return InvScale(Quaternion.Inverse(m_localRotation) * w);
@@ -601,7 +601,7 @@ namespace UnityEngine
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
-        public void GetLocalCorners(Vector3[] corners)
+        internal void GetLocalCorners(Vector3[] corners)
         {
             Rect r = rect;
             corners[0] = new Vector3(r.xMin, r.yMin, 0f);

@@ -129,7 +129,7 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider : Collider
+    internal class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
@@ -174,7 +174,7 @@ namespace UnityEngine
         public float drag { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool freezeRotation { get; set; }
+        internal bool freezeRotation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
 
         public void MoveRotation(Quaternion r) => transform.rotation = r;
@@ -184,12 +184,12 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~4, AllLayers = ~0;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSimulation { get; set; } = true;
+        internal static bool queriesHitTriggers { get; set; } = true;
+        internal static bool autoSimulation { get; set; } = true;
         public static void SyncTransforms() { }
 
         // Moves the non-kinematic rigidbodies by their velocities (no collision response).
-        public static void Simulate(float step)
+        internal static void Simulate(float step)
         {
             foreach (Object o in Engine.FindAll(typeof(Rigidbody), false))
             {

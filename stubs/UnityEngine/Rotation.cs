@@ -309,7 +309,7 @@ namespace UnityEngine
             m03 = -(right + left) / (right - left), m13 = -(top + bottom) / (top - bottom), m23 = -(zFar + zNear) / (zFar - zNear),
             m33 = 1f
         };
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        internal static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
         {
             float cot = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad / 2f);
             return new Matrix4x4

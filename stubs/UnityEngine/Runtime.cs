@@ -9,8 +9,8 @@ namespace UnityEngine
     // Host entry: drives the simulated engine one frame at a time.
     public static class HostLoop
     {
-        public static float FrameStep { get; set; } = 1f / 60f;
-        public static bool InFrame { get; private set; }
+        internal static float FrameStep { get; set; } = 1f / 60f;
+        internal static bool InFrame { get; private set; }
 
         public static void Frame()
         {
@@ -431,7 +431,7 @@ namespace UnityEngine
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
         double m_until = -1;
-        public float waitTime { get; set; }
+        internal float waitTime { get; set; }
         public WaitForSecondsRealtime(float time) { waitTime = time; }
         public override bool keepWaiting
         {
@@ -479,7 +479,7 @@ namespace UnityEngine
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float realtimeSinceStartup => (float)s_unscaledTime;
         public static int frameCount => s_frameCount;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        internal static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale
         {
             get => s_timeScale;

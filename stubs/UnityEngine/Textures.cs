@@ -162,20 +162,12 @@ namespace UnityEngine
             }
         }
 
-        // Copies from RenderTexture.active's kept pixels; with none kept (or no active target) the area reads blank.
+        // Nothing renders into RenderTexture.active, so the area reads blank.
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
-            RenderTexture rt = RenderTexture.active;
-            Color[] src = rt != null ? rt.keptPixels : null;
-            int sx = (int)source.x, sy = (int)source.y, w = (int)source.width, h = (int)source.height;
-            for (int j = 0; j < h; j++)
-                for (int i = 0; i < w; i++)
-                {
-                    int x = sx + i, y = sy + j;
-                    bool inside = src != null && x >= 0 && y >= 0 && x < rt.width && y < rt.height && y * rt.width + x < src.Length;
-                    SetPixel(destX + i, destY + j, inside ? src[y * rt.width + x] : Color.clear);
-                }
+            for (int j = 0; j < (int)source.height; j++)
+                for (int i = 0; i < (int)source.width; i++) SetPixel(destX + i, destY + j, Color.clear);
         }
 
         internal byte[] EncodePng()
