@@ -35,7 +35,6 @@ public class AkCallbackInfo
 
 public class AkEventCallbackInfo : AkCallbackInfo
 {
-    public uint eventID;
 }
 
 public class AkDurationCallbackInfo : AkEventCallbackInfo
@@ -95,13 +94,11 @@ public static class AkSoundEngine
 {
     public sealed class Posted
     {
-        public uint playingID, eventID;
-        public GameObject gameObject;
-        public uint flags;
-        public AkCallbackManager.EventCallback callback;
-        public object cookie;
+        internal uint playingID;
+        internal uint flags;
+        internal AkCallbackManager.EventCallback callback;
+        internal object cookie;
         internal float startTime;
-        public bool stopped;
     }
 
     static uint nextPlayingID = 1;
@@ -112,7 +109,7 @@ public static class AkSoundEngine
     static float captureStart;
 
     // Host side: engine state and what was posted.
-    public static bool Initialized = true;
+    internal static bool Initialized = true;
     public static readonly List<Posted> History = new List<Posted>();
 
     public static bool IsInitialized() => Initialized;
@@ -167,7 +164,7 @@ public static class AkSoundEngine
         if (!Initialized || in_gameObjectID == null) return 0;
         var posted = new Posted
         {
-            playingID = nextPlayingID++, eventID = in_eventID, gameObject = in_gameObjectID, flags = in_uFlags,
+            playingID = nextPlayingID++, flags = in_uFlags,
             callback = in_pfnCallback, cookie = in_pCookie, startTime = Time.realtimeSinceStartup
         };
         if (nextPlayingID == 0) nextPlayingID = 1;
@@ -194,9 +191,8 @@ public static class AkSoundEngine
         if (!playing.TryGetValue(playingID, out Posted p)) return;
         playing.Remove(playingID);
         AkAudioInputManager.Forget(playingID);
-        p.stopped = true;
         if (p.callback != null && (p.flags & (uint)AkCallbackType.AK_EndOfEvent) != 0)
-            p.callback(p.cookie, AkCallbackType.AK_EndOfEvent, new AkEventCallbackInfo { eventID = p.eventID });
+            p.callback(p.cookie, AkCallbackType.AK_EndOfEvent, new AkEventCallbackInfo());
     }
 
     public static AKRESULT StartOutputCapture(string in_CaptureFileName)

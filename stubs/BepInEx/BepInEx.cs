@@ -14,14 +14,10 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
-        public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
+        internal string Name { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -34,7 +30,6 @@ namespace BepInEx
     {
         internal BepInPlugin Metadata { get; set; }
         public string Location { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -57,8 +52,7 @@ namespace BepInEx
                     info = new PluginInfo
                     {
                         Metadata = GetType().GetCustomAttribute<BepInPlugin>() ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0"),
-                        Location = HostLocation ?? GetType().Assembly.Location,
-                        Instance = this
+                        Location = HostLocation ?? GetType().Assembly.Location
                     };
                 }
                 return info;

@@ -31,7 +31,6 @@ namespace RoR2
         public string baseNameToken = "";
         public string subtitleNameToken = "";
         public BodyFlags bodyFlags;
-        public BodyIndex bodyIndex = BodyIndex.None;
         public Texture portraitIcon;
         public GameObject preferredPodPrefab;
         public SerializableEntityStateType preferredInitialStateType;
@@ -77,7 +76,7 @@ namespace RoR2
         public float damage { get { EnsureStats(); return _damage; } }
         public float attackSpeed { get { EnsureStats(); return _attackSpeed; } }
         public float crit { get { EnsureStats(); return _crit; } }
-        public float armor { get { EnsureStats(); return _armor; } }
+        internal float armor { get { EnsureStats(); return _armor; } }
         public float bestFitActualRadius => bestFitRadius;
         public bool hasEffectiveAuthority => authorityOverride;
 
@@ -504,7 +503,7 @@ namespace RoR2
             else transform.position = position;
         }
 
-        public void Jump(float horizontalMultiplier, float verticalMultiplier)
+        internal void Jump(float horizontalMultiplier, float verticalMultiplier)
         {
             var b = body;
             velocity.y = (b != null ? b.jumpPower : 15f) * verticalMultiplier;
@@ -591,7 +590,7 @@ namespace RoR2
     {
         public byte a;
 
-        public static readonly TeamMask all = new TeamMask { a = 0x1F };
+        internal static readonly TeamMask all = new TeamMask { a = 0x1F };
 
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
         internal void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex); }

@@ -91,7 +91,6 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
-        public readonly CharacterMaster victimMaster;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
         public readonly float damageDealt;
@@ -104,7 +103,6 @@ namespace RoR2
             this.damageDealt = damageDealt;
             damageType = damageInfo != null ? damageInfo.damageType : default(DamageTypeCombo);
             victimBody = victim != null ? victim.body : null;
-            victimMaster = victimBody != null ? victimBody.master : null;
             attacker = damageInfo != null ? damageInfo.attacker : null;
             attackerBody = attacker != null ? attacker.GetComponent<CharacterBody>() : null;
         }
@@ -335,7 +333,7 @@ namespace RoR2
             return rootObject.transform;
         }
 
-        public EffectData Clone()
+        internal EffectData Clone()
         {
             return (EffectData)MemberwiseClone();
         }
@@ -360,7 +358,7 @@ namespace RoR2
     public class Tracer : MonoBehaviour
     {
         public float speed = 1000f;
-        public float length = 20f;
+        internal float length = 20f;
         Vector3 startPos;
         Vector3 endPos;
         float distanceTraveled;
@@ -409,7 +407,7 @@ namespace RoR2
 
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex entityPrecise = new LayerIndex(12);
-        public static readonly LayerIndex projectile = new LayerIndex(14);
+        internal static readonly LayerIndex projectile = new LayerIndex(14);
     }
 
     public static class Util

@@ -20,12 +20,7 @@ namespace RoR2.ContentManagement
 
     public class ContentLoadArgs
     {
-        public float progress { get; private set; }
-
-        public void ReportProgress(float progress)
-        {
-            this.progress = Mathf.Clamp01(progress);
-        }
+        public void ReportProgress(float progress) { }
     }
 
     public class LoadStaticContentAsyncArgs : ContentLoadArgs { }
@@ -112,8 +107,6 @@ namespace RoR2.ContentManagement
         static readonly List<ContentPack> packs = new List<ContentPack>();
         static readonly List<string> failures = new List<string>();
 
-        public static bool loaded { get; private set; }
-
         /// <summary>
         /// Collects the providers, runs their three loading steps (yielded IEnumerators, such as asset handles, are
         /// run to completion in place) and fills the catalogs from the built-in content and the generated packs.
@@ -137,7 +130,6 @@ namespace RoR2.ContentManagement
             foreach (var entry in generated) packs.Add(entry.Value);
             Catalogs.Build(packs);
             foreach (var entry in generated) Drive(SafeIdentifier(entry.Key), () => entry.Key.FinalizeAsync(new FinalizeAsyncArgs()));
-            loaded = true;
         }
 
         static string SafeIdentifier(IContentPackProvider provider)
@@ -307,7 +299,6 @@ namespace RoR2
                 bodies.Add(prefab);
             }
             var body = prefab.GetComponent<CharacterBody>();
-            if (body != null) body.bodyIndex = (BodyIndex)index;
             return (BodyIndex)index;
         }
 

@@ -384,8 +384,6 @@ namespace RoR2.UI
 {
     public class HUD : MonoBehaviour
     {
-        public static readonly List<HUD> instancesList = new List<HUD>();
-
         public HealthBar healthBar;
         public LevelText levelText;
         public ExpBar expBar;
@@ -393,16 +391,6 @@ namespace RoR2.UI
         public SprintIcon sprintIcon;
         public EquipmentIcon[] equipmentIcons = Array.Empty<EquipmentIcon>();
         public ItemIcon keyItemIcon;
-
-        void OnEnable()
-        {
-            if (!instancesList.Contains(this)) instancesList.Add(this);
-        }
-
-        void OnDisable()
-        {
-            instancesList.Remove(this);
-        }
     }
 
     public class HealthBar : MonoBehaviour

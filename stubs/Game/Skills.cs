@@ -66,7 +66,7 @@ namespace RoR2
     {
         [SerializeField] SkillFamily _skillFamily;
         public string skillName = "";
-        public SkillSlot slot = SkillSlot.None;
+        internal SkillSlot slot = SkillSlot.None;
         public float cooldownScale = 1f;
         public float flatCooldownReduction;
         public float temporaryCooldownPenalty;
@@ -202,7 +202,6 @@ namespace RoR2
         public SerializableEntityStateType mainStateType;
         public EntityState state { get; private set; }
         internal EntityState nextState { get; private set; }
-        public bool destroying;
         bool started;
 
         internal static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
@@ -248,7 +247,6 @@ namespace RoR2
 
         void OnDestroy()
         {
-            destroying = true;
             if (state != null) state.OnExit();
             state = null;
         }
@@ -297,7 +295,7 @@ namespace RoR2
         public class Node
         {
             public readonly string name;
-            public Node parent;
+            internal Node parent;
             readonly List<Node> children = new List<Node>();
 
             public Node(string name, bool isFolder, Node parent = null)

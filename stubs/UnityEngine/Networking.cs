@@ -152,7 +152,7 @@ namespace UnityEngine.Networking
         static int nextConnectionId;
 
         internal int connectionId = nextConnectionId++;
-        public string address = "localClient";
+        internal string address = "localClient";
         public NetworkClient client;
 
         public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId)

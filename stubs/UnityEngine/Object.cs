@@ -12,7 +12,7 @@ namespace UnityEngine
     public sealed class DefaultExecutionOrder : Attribute
     {
         public DefaultExecutionOrder(int order) { this.order = order; }
-        public int order { get; }
+        internal int order { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -490,7 +490,7 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        internal Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
