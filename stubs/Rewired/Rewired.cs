@@ -7,10 +7,9 @@ namespace Rewired
 {
     public class InputAction
     {
-        public InputAction(int id, string name) { this.id = id; this.name = name; descriptiveName = name; }
+        public InputAction(int id, string name) { this.id = id; this.name = name; }
         public int id { get; }
         public string name { get; }
-        public string descriptiveName { get; set; }
     }
 
     // Named by the plug-in only through an alias.
@@ -26,10 +25,9 @@ namespace Rewired
 
         readonly Dictionary<string, Button> buttons = new Dictionary<string, Button>();
 
-        public Player(int id, string name) { this.id = id; this.name = name; descriptiveName = name; }
+        public Player(int id, string name) { this.id = id; this.name = name; }
         public int id { get; }
         public string name { get; }
-        public string descriptiveName { get; set; }
 
         static string Key(int actionId)
         {
@@ -50,6 +48,15 @@ namespace Rewired
             int frame = UnityEngine.Time.frameCount;
             if (b.frame != frame) { b.previous = b.held; b.frame = frame; }
             return b;
+        }
+
+        // Host part: sets a stock action's held state; GetButtonDown/GetButtonUp report the change during the next frame.
+        public void SetButton(string actionName, bool held)
+        {
+            Button b = State(Key(actionName));
+            b.previous = b.held;
+            b.held = held;
+            b.frame = UnityEngine.Time.frameCount + 1;
         }
 
         public bool GetButton(string actionName)

@@ -9,11 +9,12 @@ using Xunit;
 namespace EvsaVel.Tests
 {
     /// <summary>Runs the example host (the BepInEx start and the mod-loader start) as the README does.</summary>
+    [Collection("example host")]
     public class HostStartTests
     {
         internal static readonly string Repository = FindRepository();
-        static readonly Lazy<string> played = new Lazy<string>(() => RunExample(null));
-        static readonly Lazy<string> autoStarted = new Lazy<string>(() => RunExample("CONTROLLED_SMOKE", "auto_start_playable_once.flag"));
+        static readonly Lazy<string> played = new Lazy<string>(() => RunExample(null).Output);
+        static readonly Lazy<string> autoStarted = new Lazy<string>(() => RunExample("CONTROLLED_SMOKE", "auto_start_playable_once.flag").Output);
 
         static string FindRepository()
         {
@@ -23,7 +24,7 @@ namespace EvsaVel.Tests
         }
 
         /// <summary>Runs the built example with the arguments; stops early once a line matches <paramref name="until"/>.</summary>
-        static string RunExample(string until, params string[] arguments)
+        static (string Output, int ExitCode) RunExample(string until, params string[] arguments)
         {
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
@@ -40,7 +41,7 @@ namespace EvsaVel.Tests
                 if (until != null && line.Contains(until)) { process.Kill(true); break; }
             }
             process.WaitForExit();
-            return output.ToString();
+            return (output.ToString(), process.ExitCode);
         }
 
         static Match Row(string name) =>
@@ -90,14 +91,15 @@ namespace EvsaVel.Tests
         [Fact]
         public void HitStartsAReactionAndDeathItsPlayback()
         {
-            Assert.Matches(@"hit reaction: events [1-9]", played.Value);
+            var events = Regex.Match(played.Value, @"hit reaction: events (\d+) before the hit, (\d+) after");
+            Assert.True(int.Parse(events.Groups[2].Value) > int.Parse(events.Groups[1].Value));
             Assert.Contains("death playback: True", played.Value);
         }
 
         [Fact]
         public void BackquoteAndCtrlReadAsInfoAndEquipment()
         {
-            Assert.Contains("rewired: info True, equipment True, jump False", played.Value);
+            Assert.Contains("rewired: info True, equipment True, jump True", played.Value);
         }
 
         [Fact]
@@ -115,9 +117,9 @@ namespace EvsaVel.Tests
         [Fact]
         public void WeaponsPlayTheirEffectsAndSounds()
         {
-            var effects = Regex.Match(played.Value, @"effects: muzzle pulses (\d+); sound events posted (\d+)");
+            var effects = Regex.Match(played.Value, @"effects: muzzle pulses (\d+); sound events posted (\d+) before the weapons, (\d+) after");
             Assert.True(int.Parse(effects.Groups[1].Value) > 0);
-            Assert.True(int.Parse(effects.Groups[2].Value) > 0);
+            Assert.True(int.Parse(effects.Groups[3].Value) > int.Parse(effects.Groups[2].Value));
         }
 
         static int EnemyHealth(string after) =>
@@ -196,7 +198,7 @@ namespace EvsaVel.Tests
         [Fact]
         public void ProbeFlagSelectsItsJoinedQaSuite()
         {
-            string output = RunExample("STEP_REPEAT", "auto_start_playable_once.flag", "step_repeat_probe_once.flag");
+            string output = RunExample("STEP_REPEAT", "auto_start_playable_once.flag", "step_repeat_probe_once.flag").Output;
             Assert.Contains("[EvsaVel.Playable] STEP_REPEAT", output);
         }
 
@@ -204,9 +206,14 @@ namespace EvsaVel.Tests
         public void ModLoaderStartWritesItsCaptureEvidence()
         {
             string folder = Path.Combine(Path.GetTempPath(), "evsavel-test-" + Guid.NewGuid().ToString("N"), "Mods", "evsavel");
-            string output = RunExample(null, "stage3", folder);
-            Assert.Contains("PreLaunch entered: " + folder, output);
-            Assert.True(File.Exists(Path.Combine(folder, "capture", "unity_runtime_evidence.json")));
+            var (output, exitCode) = RunExample(null, "stage3", folder);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("[EvsaVel.Stage3] RUNTIME_CAPTURE_COMPLETE", output);
+            string capture = Path.Combine(folder, "capture");
+            Assert.Contains(Directory.GetFiles(capture, "*_0.png"), png => File.Exists(Path.ChangeExtension(png, ".vertices.bin")));
+            string evidence = File.ReadAllText(Path.Combine(capture, "unity_runtime_evidence.json"));
+            Assert.Contains("\"assetLoaded\":true", evidence);
+            Assert.DoesNotContain("\"error\":\"", evidence);
         }
     }
 }
