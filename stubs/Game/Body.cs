@@ -493,7 +493,7 @@ namespace RoR2
             var b = body;
             float speed = b != null ? b.moveSpeed : 7f;
             Vector3 wish = moveDirection * speed;
-            float control = grounded ? 1f : airControl;
+            float control = grounded && !isAirControlForced ? 1f : airControl;
             velocity.x = Mathf.MoveTowards(velocity.x, wish.x, 60f * control * dt);
             velocity.z = Mathf.MoveTowards(velocity.z, wish.z, 60f * control * dt);
             bool ungroundForced = kinematic != null && kinematic.MustUnground;
