@@ -65,8 +65,30 @@ else
     GameHost.Press(KeyCode.Space, 20); Report("jump (Space)");
     GameHost.Frames(180); Report("landed");
     GameHost.Press(KeyCode.L); GameHost.Frames(3); GameHost.Press(KeyCode.L, 40); Report($"boost dash (L L) x{pilot.BDStarts}");
-    GameHost.Press(KeyCode.I); GameHost.Frames(60); Report("step (I)");
-    GameHost.Press(KeyCode.D, 3); GameHost.Frames(2); GameHost.Press(KeyCode.D, 3); GameHost.Frames(60); Report("directional move (D D)");
+    GameHost.Press(KeyCode.I); GameHost.Frames(60); Report("directional move (I)");
+    GameHost.Press(KeyCode.D, 3); GameHost.Frames(2); GameHost.Press(KeyCode.D, 3); GameHost.Frames(60); Report("step (D D)");
+    // An enemy close ahead for the melee, the assist and the I moves; the lock moves to it.
+    var near = new MasterSummon { masterPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab").Result, position = body.footPosition + new Vector3(0f, 0f, 3f), rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster }.Perform().GetBody();
+    GameHost.Frames(60);
+    void Seen(string what)
+    {
+        Report(what);
+        var assist = pilot.AssistActor;
+        Console.WriteLine($"  enemy {Health(near)} at {near.footPosition}, assist {(assist == null ? "none" : (assist.Active ? "active" : "idle") + " at " + assist.transform.position)}, move {pilot.SpecialMoveName}");
+    }
+    void Keys(KeyCode direction, KeyCode key) { Input.SetKey(direction, true); GameHost.Press(key); Input.SetKey(direction, false); }
+    Seen("enemy close ahead");
+    Keys(KeyCode.W, KeyCode.U); GameHost.Frames(90); Seen("heel drop (W+U)");
+    Keys(KeyCode.S, KeyCode.U); GameHost.Frames(90); Seen("back melee (S+U)");
+    Keys(KeyCode.S, KeyCode.K); GameHost.Frames(60); Seen("assist (S+K)");
+    Keys(KeyCode.W, KeyCode.I); GameHost.Frames(20); Seen("moon (W+I)");
+    GameHost.Frames(100); Seen("moon landed");
+    Keys(KeyCode.A, KeyCode.I); GameHost.Frames(60); Seen("side I (A+I)");
+    GameHost.Press(KeyCode.I); GameHost.Frames(60); Seen("neutral I (I)");
+    GameHost.Press(KeyCode.W, 3); GameHost.Frames(2); GameHost.Press(KeyCode.W, 3); GameHost.Frames(60); Seen("step (W W)");
+    GameHost.Press(KeyCode.Space, 10); Input.SetKey(KeyCode.L, true); GameHost.Frames(30); Seen("thrust (hold L)");
+    GameHost.Frames(30); Seen("thrust held");
+    Input.SetKey(KeyCode.L, false); GameHost.Frames(180);
     // Damage taken fills the awakening gauge; the game's healing tops the body up between the hits.
     for (int i = 0; i < 2; i++)
     {

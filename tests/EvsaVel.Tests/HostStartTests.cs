@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Numerics;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -164,8 +165,71 @@ namespace EvsaVel.Tests
         [Fact]
         public void AwakeningStartsOnceDamageFillsTheGauge()
         {
-            Assert.Equal("False", Row("directional move (D D)").Groups[4].Value);
+            Assert.Equal("False", Row("step (D D)").Groups[4].Value);
             Assert.Equal("True", Row("awakening (Q)").Groups[4].Value);
+        }
+
+        /// <summary>A row of the close-enemy block: foot (1-3), enemy health (4) and foot (5-7), assist state (8) and place (9-11), special move (12).</summary>
+        static Match Seen(string name) =>
+            Regex.Match(played.Value, "^" + Regex.Escape(name) + @"\s+shots.*at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)\r?\n  enemy (\d+) of \d+ at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\), assist (\w+) at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\), move (\w+)", RegexOptions.Multiline);
+
+        static Vector3 At(Match row, int group) =>
+            new Vector3(float.Parse(row.Groups[group].Value), float.Parse(row.Groups[group + 1].Value), float.Parse(row.Groups[group + 2].Value));
+
+        static int Enemy(Match row) => int.Parse(row.Groups[4].Value);
+
+        [Fact]
+        public void HeelDropMovesTheBodyForwardAndDamagesTheEnemy()
+        {
+            Match before = Seen("enemy close ahead"), heel = Seen("heel drop (W+U)");
+            Assert.True(At(heel, 1).Z > At(before, 1).Z + 1f);
+            Assert.True(Enemy(heel) < Enemy(before));
+        }
+
+        [Fact]
+        public void BackMeleeDamagesTheEnemy()
+        {
+            Assert.True(Enemy(Seen("back melee (S+U)")) < Enemy(Seen("heel drop (W+U)")));
+        }
+
+        [Fact]
+        public void AssistAppearsAndReachesTheEnemy()
+        {
+            Match before = Seen("back melee (S+U)"), assist = Seen("assist (S+K)");
+            Assert.True(Vector3.Distance(At(before, 9), At(before, 5)) > 10f);
+            Assert.True(Vector3.Distance(At(assist, 9), At(assist, 5)) < 3f);
+        }
+
+        [Fact]
+        public void MoonLeavesTheGroundLandsAndLetsTheSideIFollow()
+        {
+            Match moon = Seen("moon (W+I)"), landed = Seen("moon landed");
+            Assert.Equal("Moon", moon.Groups[12].Value);
+            Assert.True(At(moon, 1).Y > 1f);
+            Assert.Equal(0f, At(landed, 1).Y, 2);
+            Assert.Equal("Side", Seen("side I (A+I)").Groups[12].Value);
+        }
+
+        [Fact]
+        public void SideIMovesTheBodySideways()
+        {
+            Vector3 move = At(Seen("side I (A+I)"), 1) - At(Seen("moon landed"), 1);
+            Assert.True(Math.Abs(move.X) > 1f && Math.Abs(move.Z) < .5f);
+        }
+
+        [Fact]
+        public void StepMovesTheBodyInItsDirection()
+        {
+            Match before = Seen("neutral I (I)"), step = Seen("step (W W)");
+            Vector3 toward = Vector3.Normalize(At(before, 5) - At(before, 1));
+            Assert.True(Vector3.Dot(At(step, 1) - At(before, 1), toward) > 1f);
+        }
+
+        [Fact]
+        public void HeldBoostThrustRises()
+        {
+            float first = At(Seen("thrust (hold L)"), 1).Y, later = At(Seen("thrust held"), 1).Y;
+            Assert.True(first > 1f && later > first);
         }
 
         [Fact]
