@@ -83,7 +83,7 @@ else
     Keys(KeyCode.S, KeyCode.K); GameHost.Frames(60); Seen("assist (S+K)");
     Keys(KeyCode.W, KeyCode.I); GameHost.Frames(20); Seen("moon (W+I)");
     GameHost.Frames(100); Seen("moon landed");
-    Keys(KeyCode.A, KeyCode.I); GameHost.Frames(60); Seen("side I (A+I)");
+    Keys(KeyCode.A, KeyCode.I); GameHost.Frames(40); Seen("side I (A+I)");
     GameHost.Press(KeyCode.I); GameHost.Frames(60); Seen("neutral I (I)");
     GameHost.Press(KeyCode.W, 3); GameHost.Frames(2); GameHost.Press(KeyCode.W, 3); GameHost.Frames(60); Seen("step (W W)");
     GameHost.Press(KeyCode.Space, 10); Input.SetKey(KeyCode.L, true); GameHost.Frames(30); Seen("thrust (hold L)");

@@ -220,8 +220,10 @@ namespace EvsaVel.Tests
         [Fact]
         public void StepMovesTheBodyInItsDirection()
         {
-            Vector3 move = At(Seen("step (W W)"), 1) - At(Seen("neutral I (I)"), 1);
-            Assert.True(move.Z > 1f && Math.Abs(move.X) < .5f);
+            // W is the front: toward the locked enemy.
+            Match before = Seen("neutral I (I)"), step = Seen("step (W W)");
+            Vector3 toward = Vector3.Normalize(At(before, 5) - At(before, 1));
+            Assert.True(Vector3.Dot(At(step, 1) - At(before, 1), toward) > 1f);
         }
 
         [Fact]
