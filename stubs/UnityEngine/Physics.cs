@@ -87,7 +87,7 @@ namespace UnityEngine
                 }
                 float t1 = (-h[i] - lo[i]) / ld[i], t2 = (h[i] - lo[i]) / ld[i];
                 float s = -1f;
-                if (t1 > t2) { float x = t1; t1 = t2; t2 = x; s = 1f; }
+                if (ld[i] < 0f) { float x = t1; t1 = t2; t2 = x; s = 1f; }
                 if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
                 if (t2 < tmax) tmax = t2;
                 if (tmin > tmax) return false;
