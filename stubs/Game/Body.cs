@@ -275,7 +275,7 @@ namespace RoR2
         public CharacterBody body => master != null ? master.GetBody() : null;
 
         // The game maps the player's keys to the body's input bank: WASD moves along the view's
-        // flattened axes.
+        // flattened axes, the player's equipment action (6) holds the equipment button.
         void Update()
         {
             var current = body;
@@ -286,6 +286,7 @@ namespace RoR2
             float x = (Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f);
             float z = (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f);
             current.inputBank.moveVector = Vector3.ClampMagnitude(right * x + forward * z, 1f);
+            current.inputBank.activateEquipment.PushState(networkUser.localUser.inputPlayer.GetButton(6));
         }
     }
 
@@ -717,6 +718,13 @@ namespace RoR2
     public class EquipmentSlot : MonoBehaviour
     {
         public int stock = 1;
+
+        // The game's part: a press of the body's equipment button uses a charge.
+        void FixedUpdate()
+        {
+            var inputBank = GetComponent<InputBankTest>();
+            if (inputBank != null && inputBank.activateEquipment.justPressed && stock > 0) stock--;
+        }
     }
 
     public class ModelLocator : MonoBehaviour
