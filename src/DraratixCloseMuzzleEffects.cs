@@ -20,7 +20,7 @@ namespace EvsaVel.Stage3Preview
             DraratixMissileEffectAssets.Load();
             // Node 1 supplies the sprite layer and node 3 the five mesh layers; the checks below
             // reject data whose links differ.
-            nodes = DraratixMainSourceCurves.Read("0x1587139A_1034.bin", 4, 81);
+            nodes = DraratixMainSourceCurves.Read("0x1587139A_1034.bin", 4, 81, false);
             if (nodes[0].count != 1 || nodes[2].count != 5 || nodes[1].texture != 1794748831U || nodes[3].mesh != 2789499285U) throw new InvalidDataException("Original close-range muzzle typed links");
             sprite = DraratixMainEffectsAssets.Additive(nodes[1].texture); mesh = DraratixMainEffectsAssets.Additive(nodes[3].texture);
             for (var i = 0; i < pool.Length; i++)

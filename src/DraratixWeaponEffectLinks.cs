@@ -36,11 +36,11 @@ namespace EvsaVel.Stage3Preview
         {
             if (Launch != null) return;
             DraratixCombatAssets.Load();
-            Launch = DraratixMainSourceCurves.Read("0x1587139A_1090.bin", 3, 59);
-            Flight = DraratixMainSourceCurves.Read("0x59C6F00B_7.bin", 4, 72);
-            Hit = DraratixMainSourceCurves.Read("0x1587139A_1007.bin", 6, 126);
-            TrailA = DraratixMainSourceCurves.Read("0x1587139A_842.bin", 2, 36);
-            TrailB = DraratixMainSourceCurves.Read("0x1587139A_1076.bin", 2, 36);
+            Launch = DraratixMainSourceCurves.Read("0x1587139A_1090.bin", 3, 59, false);
+            Flight = DraratixMainSourceCurves.Read("0x59C6F00B_7.bin", 4, 72, false);
+            Hit = DraratixMainSourceCurves.Read("0x1587139A_1007.bin", 6, 126, false);
+            TrailA = DraratixMainSourceCurves.Read("0x1587139A_842.bin", 2, 36, false);
+            TrailB = DraratixMainSourceCurves.Read("0x1587139A_1076.bin", 2, 36, false);
             // Fails fast if the curve data does not carry the texture, mesh, count and kind links
             // the drawing code indexes.
             if (Launch[0].texture != 1794748831U || Launch[1].count != 5 || Launch[2].texture != 995835875U || Hit[2].texture != 4204361643U || Hit[4].texture != 1378548269U || Hit[5].texture != 1698697293U || TrailA[1].kind != 5 || TrailB[1].kind != 5 || Flight[1].mesh != 3422290885U) throw new System.IO.InvalidDataException("Original missile typed effects");
