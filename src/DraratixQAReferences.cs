@@ -53,9 +53,9 @@ namespace EvsaVel.Stage3Preview
     }
 
     /// <summary>
-    /// Lighting checkpoints of the native GameObjectLighting on the body. Nothing adds it in this
-    /// build, so LightingSmoke records its failure; when present it reports the body's renderers
-    /// and whether their shaders are supported.
+    /// Lighting checkpoints of the native GameObjectLighting on the body (added with the body's
+    /// other components); LightingSmoke reports the body's renderers and whether their shaders are
+    /// supported.
     /// </summary>
     public sealed class DraratixSourceLightingCheckpoints : MonoBehaviour
     {
