@@ -29,6 +29,8 @@ namespace EvsaVel.Example
             string dll = Path.Combine(PluginFolder, "EvsaVel.dll");
             File.Copy(typeof(BepInExEntry).Assembly.Location, dll, true);
             string runtime = Path.Combine(AppContext.BaseDirectory, "Runtime");
+            // The self-contained install a user tries holds the DLL alone.
+            if (Array.IndexOf(flags, "selfcontained_model_probe_once.flag") < 0)
             foreach (string file in Directory.GetFiles(runtime, "*", SearchOption.AllDirectories))
             {
                 string target = Path.Combine(PluginFolder, Path.GetRelativePath(runtime, file));

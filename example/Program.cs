@@ -11,8 +11,11 @@ using Console = System.Console;
 
 if (args.Length >= 2 && args[0] == "stage3") return Stage3(Path.GetFullPath(args[1]));
 
+DateTime begun = DateTime.UtcNow;
 string root = Path.Combine(Path.GetTempPath(), "evsavel-example-" + Guid.NewGuid().ToString("N"));
 GameHost.LayOutPlugin(root, "[Controls]\nStepDoubleTapWindow = 0.2\n", args.Where(a => a.EndsWith(".flag")).ToArray());
+// The portable install's user writes the default stage3-preview.json beside the data, as the stage3 mode does.
+if (args.Contains("portable_model_probe_once.flag")) File.WriteAllText(Path.Combine(GameHost.PluginFolder, "stage3-preview.json"), DefaultSettings(GameHost.PluginFolder));
 GameHost.RegisterStockAssets();
 GameHost.StartPlugin();
 Console.WriteLine("plug-in folder: " + GameHost.PluginFolder);
@@ -41,7 +44,8 @@ var pilot = body.GetComponent<DraratixPilot>();
 Console.WriteLine("body spawned: " + body.name + " with " + body.GetComponents<MonoBehaviour>().Length + " components");
 HostLoop.RunUntil(() => pilot.Visual != null && (pilot.Visual.PilotReady || pilot.Visual.LoadFailed), 600);
 Console.WriteLine("original model ready: " + (pilot.Visual != null && pilot.Visual.PilotReady));
-if (DraratixContent.AutoTest) HostLoop.RunSeconds(120f);
+// The QA tree ends when the plug-in writes this run's cleanup evidence; a wedged run stops after half an hour of game time.
+if (DraratixContent.AutoTest) HostLoop.RunUntil(() => File.GetLastWriteTimeUtc(Path.Combine(EvsaVel.Stage3Preview.DraratixRuntimeFiles.EvidenceDirectory ?? root, "qa_cleanup.json")) >= begun, 60 * 60 * 30);
 else
 {
     void Report(string what)
@@ -107,6 +111,9 @@ static int Finish(int code)
     return code;
 }
 
+static string DefaultSettings(string folder) =>
+    "{\"dataPath\":\"stage3_preview.bin\",\"startupDelaySeconds\":0.5,\"imageSize\":64,\"outputDirectory\":\"" + Path.Combine(folder, "capture").Replace("\\", "/") + "\"}";
+
 static int Stage3(string folder)
 {
     Directory.CreateDirectory(folder);
@@ -116,7 +123,7 @@ static int Stage3(string folder)
     if (!File.Exists(settings))
     {
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Runtime", "stage3_preview.bin"), Path.Combine(folder, "stage3_preview.bin"), true);
-        File.WriteAllText(settings, "{\"dataPath\":\"stage3_preview.bin\",\"startupDelaySeconds\":0.5,\"imageSize\":64,\"outputDirectory\":\"" + Path.Combine(folder, "capture").Replace("\\", "/") + "\"}");
+        File.WriteAllText(settings, DefaultSettings(folder));
     }
     bool complete = false;
     Application.logMessageReceived += (text, trace, type) => { Console.WriteLine(type + ": " + text); complete |= text.Contains("_COMPLETE"); };
