@@ -195,6 +195,13 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
+        public void IntegrationProbeSyncsOwnedShotsAndRejectsForgedOnes()
+        {
+            string output = RunExample("NETWORK_INTEGRATION", "auto_start_playable_once.flag", "dust_probe_once.flag", "integration_only.flag");
+            Assert.Matches("NETWORK_INTEGRATION .*\"ownedLoopbackDelivered\":true,\"serverDamage\":true,\"duplicateRejected\":true,\"wrongOwnerRejected\":true", output);
+        }
+
+        [Fact]
         public void ModLoaderStartWritesItsCaptureEvidence()
         {
             string folder = Path.Combine(Path.GetTempPath(), "evsavel-test-" + Guid.NewGuid().ToString("N"), "Mods", "evsavel");
