@@ -51,8 +51,9 @@ namespace EvsaVel.Stage3Preview
     }
 
     /// <summary>
-    /// Lighting checkpoints of the native GameObjectLighting on the body: CaptureCheck reports the
-    /// body's enabled renderers and whether their shaders are supported.
+    /// Lighting checkpoints of the native GameObjectLighting on the body (added with the body's
+    /// other components): CaptureCheck reports the body's enabled renderers and whether their
+    /// shaders are supported.
     /// </summary>
     public sealed class DraratixSourceLightingCheckpoints : MonoBehaviour
     {
