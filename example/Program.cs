@@ -83,7 +83,7 @@ else
     {
         Report(what);
         var assist = pilot.AssistActor;
-        Console.WriteLine($"  enemy {Health(near)} at {near.footPosition}, assist {(assist == null ? "none" : (assist.Active ? "active" : "idle") + " at " + assist.transform.position)}, move {pilot.SpecialMoveName}");
+        Console.WriteLine($"  enemy {Health(near)} at {near.footPosition}, assist {(assist == null ? "none" : (assist.Active ? "active" : "idle") + " at " + assist.transform.position)}, move {pilot.SpecialMoveName}, assist hits {(assist == null ? 0 : assist.Hits)}");
     }
     void Keys(KeyCode direction, KeyCode key) { Input.SetKey(direction, true); GameHost.Press(key); Input.SetKey(direction, false); }
     Seen("enemy close ahead");

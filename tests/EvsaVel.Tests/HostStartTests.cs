@@ -177,9 +177,9 @@ namespace EvsaVel.Tests
             Assert.Equal("True", Row("awakening (Q)").Groups[4].Value);
         }
 
-        /// <summary>A row of the close-enemy block: foot (1-3), enemy health (4) and foot (5-7), assist state (8) and place (9-11), special move (12).</summary>
+        /// <summary>A row of the close-enemy block: foot (1-3), enemy health (4) and foot (5-7), assist state (8) and place (9-11), special move (12), assist hits (13).</summary>
         static Match Seen(string name) =>
-            Regex.Match(played.Value, "^" + Regex.Escape(name) + @"\s+shots.*at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)\r?\n  enemy (\d+) of \d+ at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\), assist (\w+) at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\), move (\w+)", RegexOptions.Multiline);
+            Regex.Match(played.Value, "^" + Regex.Escape(name) + @"\s+shots.*at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)\r?\n  enemy (\d+) of \d+ at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\), assist (\w+) at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\), move (\w+), assist hits (\d+)", RegexOptions.Multiline);
 
         static Vector3 At(Match row, int group) =>
             new Vector3(float.Parse(row.Groups[group].Value), float.Parse(row.Groups[group + 1].Value), float.Parse(row.Groups[group + 2].Value));
@@ -206,6 +206,10 @@ namespace EvsaVel.Tests
             Match before = Seen("back melee (S+U)"), assist = Seen("assist (S+K)");
             Assert.True(Vector3.Distance(At(before, 9), At(before, 5)) > 10f);
             Assert.True(Vector3.Distance(At(assist, 9), At(assist, 5)) < 3f);
+            // It is still slashing when the row is read, and its hits took the enemy's health.
+            Assert.Equal("active", assist.Groups[8].Value);
+            Assert.True(int.Parse(assist.Groups[13].Value) > int.Parse(before.Groups[13].Value));
+            Assert.True(Enemy(assist) < Enemy(before));
         }
 
         [Fact]
