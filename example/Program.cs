@@ -58,7 +58,7 @@ else
     }
     Report("ready");
     // The stage spawns an enemy ten metres ahead; the target lock picks it up.
-    var beetle = new MasterSummon { masterPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab").Result, position = new Vector3(0f, 0f, 10f), rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster }.Perform().GetBody();
+    var beetle = Beetle(new Vector3(0f, 0f, 10f));
     GameHost.Frames(30);
     Console.WriteLine("target lock: " + (pilot.TargetLock.Target != null ? pilot.TargetLock.Target.name : "none"));
     int sounds = AkSoundEngine.History.Count;
@@ -77,7 +77,7 @@ else
     GameHost.Press(KeyCode.I); GameHost.Frames(60); Report("directional move (I)");
     GameHost.Press(KeyCode.D, 3); GameHost.Frames(2); GameHost.Press(KeyCode.D, 3); GameHost.Frames(60); Report("step (D D)");
     // An enemy close ahead for the melee, the assist and the I moves; the lock moves to it.
-    var near = new MasterSummon { masterPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab").Result, position = body.footPosition + new Vector3(0f, 0f, 3f), rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster }.Perform().GetBody();
+    var near = Beetle(body.footPosition + new Vector3(0f, 0f, 3f));
     GameHost.Frames(60);
     void Seen(string what)
     {
@@ -125,6 +125,9 @@ else
     Console.WriteLine("death playback: " + (DraratixDeath.Last != null));
 }
 return Finish(0);
+
+// The stage's spawn of a monster beetle with its foot at the position.
+static CharacterBody Beetle(Vector3 at) => new MasterSummon { masterPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab").Result, position = at, rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster }.Perform().GetBody();
 
 static string Health(CharacterBody enemy) => enemy != null ? $"{enemy.healthComponent.health:F0} of {enemy.healthComponent.fullHealth:F0}" : "destroyed";
 

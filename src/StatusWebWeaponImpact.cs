@@ -35,13 +35,15 @@ namespace EvsaVel.Stage3Preview {
         /// of its offset.
         /// </summary>
         public sealed class Muzzle { public string bone; public float X; }
+        static List<Muzzle> vmMissileMuzzles;
         public static List<Muzzle> VMMissileMuzzles {
             get {
+                if (vmMissileMuzzles != null) return vmMissileMuzzles;
                 Load();
                 var muzzles = new List<Muzzle>();
                 foreach (var shot in Shots.Values)
                     if (shot.kind == 3 && !muzzles.Exists(m => m.bone == shot.bone)) muzzles.Add(new Muzzle { bone = shot.bone, X = shot.offset.x });
-                return muzzles;
+                return vmMissileMuzzles = muzzles;
             }
         }
         public static int MissileVM(string bone) => VMMissileMuzzles.FindIndex(m => m.bone == bone);
