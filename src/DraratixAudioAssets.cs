@@ -221,12 +221,14 @@ public sealed class DraratixOriginalAudio : MonoBehaviour
         {
             if (ended) return false;
             bool nonzero = false;
+            bool pastEnd = false;
+            int frame = cursor;
             for (int i = 0; i < samples.Length; i++)
             {
-                if (clip.start >= 0 && cursor >= clip.end) cursor = clip.start;
-                if (cursor < clip.frames)
+                if (clip.start >= 0 && frame >= clip.end) frame = clip.start;
+                if (frame < clip.frames)
                 {
-                    float sample = clip.pcm[cursor++];
+                    float sample = clip.pcm[frame++ * clip.channels + (int)channel];
                     samples[i] = sample;
                     nonzero |= sample != 0f;
                 }
@@ -234,8 +236,13 @@ public sealed class DraratixOriginalAudio : MonoBehaviour
                 {
                     // The object must stay alive while AK schedules its stop action.
                     samples[i] = 0f;
-                    ended = true;
+                    pastEnd = true;
                 }
+            }
+            if (channel + 1 >= (uint)clip.channels)
+            {
+                cursor = frame;
+                ended |= pastEnd;
             }
             // Interlocked is used because this callback can run on the audio thread while the
             // counters are read on the main thread.
@@ -247,7 +254,7 @@ public sealed class DraratixOriginalAudio : MonoBehaviour
         public void Format(uint id, AkAudioFormat format)
         {
             format.uSampleRate = (uint)clip.rate;
-            format.channelConfig = AkChannelConfig.Standard(4u);
+            format.channelConfig = AkChannelConfig.Standard(clip.channels == 2 ? 3u : 4u);
             System.Threading.Interlocked.Increment(ref owner.InputFormatCalls);
         }
     }
