@@ -330,11 +330,10 @@ namespace EvsaVel.Stage3Preview {
             qaFire = false; qaMoveUntil = 0f; ActionUntil = 0f;
             yield return new WaitForSeconds(.65f);
             SourceShotHistory.Clear();
-            var weaponStart = SourceShotsFired;
             int ordinaryShots = 0, ballisticShots = 0, bursts = 0;
-            normalMissileSide = 0; nextMissile = 0f; ordinaryShots += missileAmmo > 0 ? 2 : 0; FireOrdinaryMicro();
+            normalMissileSide = 0; nextMissile = 0f; ordinaryShots += missileAmmo > 0 ? 1 : 0; FireOrdinaryMicro();
             yield return new WaitForSeconds(.12f);
-            normalMissileSide = 1; nextMissile = 0f; ordinaryShots += missileAmmo > 0 ? 2 : 0; FireOrdinaryMicro();
+            normalMissileSide = 1; nextMissile = 0f; ordinaryShots += missileAmmo > 0 ? 1 : 0; FireOrdinaryMicro();
             yield return new WaitForSeconds(.20f);
 
             foreach (var dir in new[] { "neutral", "air", "reverse", "crossover" }) {
@@ -348,7 +347,7 @@ namespace EvsaVel.Stage3Preview {
             }
             TargetLock.Enabled = oldLock;
             ActionUntil = 0f; OriginalMotion.Stop();
-            for (var i = weaponStart; i < SourceShotHistory.Count; ++i) {
+            for (var i = 0; i < SourceShotHistory.Count; ++i) {
                 var shot = SourceShotHistory[i];
                 int item = DraratixSourceWeapons.Shots.TryGetValue(shot.key, out var row) ? row.kind : -1;
                 if (item == 0) { ++ordinaryShots; } else if (item == 1) { ++ballisticShots; }

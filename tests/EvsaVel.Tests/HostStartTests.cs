@@ -272,6 +272,13 @@ namespace EvsaVel.Tests
         }
 
         [Fact]
+        public void WeaponProbeCountsEachOrdinaryMissileOnceAndTheBallisticShots()
+        {
+            string output = RunExample("SOURCE_WEAPONS", "auto_start_playable_once.flag", "weapon_probe_once.flag").Output;
+            Assert.Matches(@"SOURCE_WEAPONS .* ordinary=2 ballistic=[1-9]", output);
+        }
+
+        [Fact]
         public void IntegrationProbeSyncsOwnedShotsAndRejectsForgedOnes()
         {
             string output = RunExample("NETWORK_INTEGRATION", "auto_start_playable_once.flag", "dust_probe_once.flag", "integration_only.flag").Output;
