@@ -317,10 +317,13 @@ namespace EvsaVel.Stage3Preview
                     // made mortal and killed so the lock is seen letting go of a dead body.
                     check.cycleChanged = TargetLock.Target != null && TargetLock.Target != firstLocked;
                     CharacterBody killed = TargetLock.Target;
-                    killed.RemoveBuff(RoR2Content.Buffs.Immune);
-                    killed.healthComponent.Suicide(gameObject, null);
-                    yield return new WaitForSeconds(0.5f);
-                    check.deadTargetReleased = !ReferenceEquals(TargetLock.Target, killed);
+                    if (killed != null)
+                    {
+                        killed.RemoveBuff(RoR2Content.Buffs.Immune);
+                        killed.healthComponent.Suicide(gameObject, null);
+                        yield return new WaitForSeconds(0.5f);
+                        check.deadTargetReleased = !ReferenceEquals(TargetLock.Target, killed);
+                    }
                     }
                 }
                 else check.enemyLoadStatus += "; body count " + validMonsters.Count;
