@@ -46,7 +46,7 @@ IEnumerator MainMaterialSmoke() {
                 // the new material again with its destination blend changed over a non-black
                 // clear.
                 for(int mode=0;mode<3;mode++) {
-                    if(mode==2) {current.SetFloat("_MainDstBlend",MainTurnFrames);}
+                    if(mode==2) {current.SetFloat("_MainDstBlend",(float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);}
                     // Mode 2 clears to (.2,.3,.4,.5) so that destination blending shows up; the
                     // other modes clear to black, so the pixel holds only the source term.
                     Graphics.SetRenderTarget(target);GL.Clear(true,true,mode==2?new Color(.2f,.3f,.4f,.5f):Color.clear);
