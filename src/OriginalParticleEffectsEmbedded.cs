@@ -57,7 +57,7 @@ void FinishLayer(Pulse p,Layer l,Color color){l.Mesh.vertices=l.Vertices;l.Mesh.
    l.Vertices[i]=new Vector3(F(geometry.VertexBytes,v),F(geometry.VertexBytes,v+4),-F(geometry.VertexBytes,v+8))*world;
    l.SourcePositions[i]=new Vector4(l.Vertices[i].x,l.Vertices[i].y,l.Vertices[i].z,F(geometry.VertexBytes,v+12));
    l.UV[i]=new Vector2(F(geometry.VertexBytes,v+32),1f-F(geometry.VertexBytes,v+36));l.OffsetUV[i]=new Vector2(F(geometry.VertexBytes,v+40),1f-F(geometry.VertexBytes,v+44));}
-  if(l.Mesh.GetIndexCount(0)!=6)l.Mesh.triangles=OriginalQuadTriangles059;
+  l.Mesh.triangles=OriginalQuadTriangles059;
   int c=p0*192+16;FinishLayer(p,l,new Color(F(geometry.VertexBytes,c),F(geometry.VertexBytes,c+4),F(geometry.VertexBytes,c+8),F(geometry.VertexBytes,c+12)));
   if(p.Kind==MissileFlight)FlightNativeGeometryFrames++;
   if(p.Kind==MissileImpact)ImpactLeafMask|=1<<node;}}
