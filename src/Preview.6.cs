@@ -105,7 +105,7 @@ public sealed partial class Preview:MonoBehaviour {
       sourceCenter=pilotCenter,
       sourceHeight=pilotBaselineHeight,
       sourceBottom=pilotBottom,
-      clip=clips[pilotClip].name,
+      clip=pilotClip>=0?clips[pilotClip].name:"",
       noPod=pilotBody==null||pilotBody.currentVehicle==null
       },true));
     }
@@ -284,7 +284,7 @@ public sealed partial class Preview:MonoBehaviour {
     /// <summary>
     /// The last active clock is taken as the newest source, and its time is reported.
     /// </summary>
-    public float NativeSourcePoseTime{get{if(nativeSourceController==null||!nativeSourceBound)return 0;List<int> active=nativeSourceController.Pool.Active;return nativeSourceController.Clocks[active[active.Count-1]].Time;}}
+    public float NativeSourcePoseTime{get{if(nativeSourceController==null||!nativeSourceBound)return 0;List<int> active=nativeSourceController.Pool.Active;if(active.Count==0)return 0;return nativeSourceController.Clocks[active[active.Count-1]].Time;}}
     public void BeginNativeSource(string owner="weapon"){
      CancelOriginalReaction();EnsureNativeStorage();PrepareNativeAssistBase();
      nativeBodyMask.Select(1u,0);nativeBodyMask.Publish();
