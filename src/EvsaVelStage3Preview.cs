@@ -18,40 +18,40 @@ namespace EvsaVel.Stage3Preview
 {
     public sealed partial class Preview : MonoBehaviour
     {
-        private sealed class ah
+        private sealed class SuffixMatch
         {
             public string suffix;
 
-            internal bool bsx(Clip c)
+            internal bool Matches(Clip c)
             {
                 return c.name.EndsWith(suffix, StringComparison.Ordinal);
             }
         }
 
-        private sealed partial class bz : IEnumerator<object>, IDisposable, IEnumerator
+        private sealed partial class StartRoutine : IEnumerator<object>, IDisposable, IEnumerator
         {
-            private int bxa;
+            private int state;
 
-            private object bxb;
+            private object current;
 
-            public Preview bxc;
+            public Preview preview;
 
-            private Preview.ah bxd;
+            private Preview.SuffixMatch suffixMatch;
 
-            private Clip bxe;
+            private Clip kamaeClip;
 
-            private string[] bxf;
+            private string[] clipSuffixes;
 
-            private int bxg;
+            private int clipIndex;
 
-            private Clip bxh;
+            private Clip clip;
 
-            private int bxi;
+            private int frame;
 
             [DebuggerHidden]
-            public bz(int state)
+            public StartRoutine(int state)
             {
-                bxa = state;
+                this.state = state;
             }
 
             [DebuggerHidden]
@@ -64,7 +64,7 @@ namespace EvsaVel.Stage3Preview
                 [DebuggerHidden]
                 get
                 {
-                    return bxb;
+                    return current;
                 }
             }
 
@@ -73,25 +73,25 @@ namespace EvsaVel.Stage3Preview
                 [DebuggerHidden]
                 get
                 {
-                    return bxb;
+                    return current;
                 }
             }
 
             bool IEnumerator.MoveNext()
             {
-                Preview preview = bxc;
-                // bxa holds the resume point. Each case continues after the previous yield, and −1
+                Preview preview = this.preview;
+                // state holds the resume point. Each case continues after the previous yield, and −1
                 // marks the step as running.
-                switch (bxa)
+                switch (state)
                 {
                     default:
                         return false;
                     case 0:
                     case 1:
-                        bxa = -1;
+                        state = -1;
                         return WaitForInitialization(preview);
                     case 2:
-                        bxa = -1;
+                        state = -1;
                         return StartPreview(preview);
                     // A replay or visual coroutine has been yielded and run, and the preview then
                     // ends without capturing clips.
@@ -105,33 +105,33 @@ namespace EvsaVel.Stage3Preview
                     case 10:
                     case 11:
                     case 12:
-                        bxa = -1;
+                        state = -1;
                         return false;
                     case 13:
-                        bxa = -1;
+                        state = -1;
                         try
                         {
                             // The capture time matches the pose set in NextFrame before the
                             // end-of-frame wait.
-                            preview.Capture(bxh, bxh.duration * bxi / 2f, false, bxd.suffix + "_" + bxi);
+                            preview.Capture(clip, clip.duration * frame / 2f, false, suffixMatch.suffix + "_" + frame);
                         }
                         catch (Exception ex)
                         {
                             preview.Fail(ex);
                             return false;
                         }
-                        bxb = null;
-                        bxa = 14;
+                        current = null;
+                        state = 14;
                         return true;
                     case 14:
-                        bxa = -1;
-                        bxi++;
+                        state = -1;
+                        frame++;
                         return NextFrame(preview);
                     case 15:
-                        bxa = -1;
+                        state = -1;
                         try
                         {
-                            preview.Capture(bxe, 0f, false, "kamae_mask_reference");
+                            preview.Capture(kamaeClip, 0f, false, "kamae_mask_reference");
                             preview.evidence.maskReferenceAdjacent = true;
                         }
                         catch (Exception ex)
@@ -143,10 +143,10 @@ namespace EvsaVel.Stage3Preview
                         // it turns the mask on.
                         return PoseMaskEnabled(preview);
                     case 16:
-                        bxa = -1;
+                        state = -1;
                         try
                         {
-                            preview.Capture(bxe, 0f, true, "kamae_mask_enabled");
+                            preview.Capture(kamaeClip, 0f, true, "kamae_mask_enabled");
                             preview.evidence.renderReadbackCompleted = true;
                             preview.SaveEvidence();
                             Debug.Log("[EvsaVel.Stage3] RUNTIME_CAPTURE_COMPLETE " + preview.evidence.captures.Count);
@@ -163,8 +163,8 @@ namespace EvsaVel.Stage3Preview
             {
                 if (!preview.initialized)
                 {
-                    bxb = null;
-                    bxa = 1;
+                    current = null;
+                    state = 1;
                     return true;
                 }
                 try
@@ -199,8 +199,8 @@ namespace EvsaVel.Stage3Preview
                     return false;
                 }
                 // Pilot modes start without the configured startup delay.
-                bxb = new WaitForSecondsRealtime((preview.pilotBody != null || preview.pilotDisplay != null) ? 0f : preview.settings.startupDelaySeconds);
-                bxa = 2;
+                current = new WaitForSecondsRealtime((preview.pilotBody != null || preview.pilotDisplay != null) ? 0f : preview.settings.startupDelaySeconds);
+                state = 2;
                 return true;
             }
 
@@ -221,62 +221,62 @@ namespace EvsaVel.Stage3Preview
                 }
                 if (preview.assistMode)
                 {
-                    bxb = preview.RunAssistVisual();
-                    bxa = 3;
+                    current = preview.RunAssistVisual();
+                    state = 3;
                     return true;
                 }
                 if (preview.pilotBody != null || preview.pilotDisplay != null)
                 {
-                    bxb = preview.RunPilotVisual();
-                    bxa = 4;
+                    current = preview.RunPilotVisual();
+                    state = 4;
                     return true;
                 }
                 if (!string.IsNullOrEmpty(preview.settings.portableFullScenePath))
                 {
-                    bxb = preview.ReplayMscTaskProof();
-                    bxa = 5;
+                    current = preview.ReplayMscTaskProof();
+                    state = 5;
                     return true;
                 }
                 if (!string.IsNullOrEmpty(preview.settings.portableDirectionPath))
                 {
-                    bxb = preview.ReplayFullDirection();
-                    bxa = 6;
+                    current = preview.ReplayFullDirection();
+                    state = 6;
                     return true;
                 }
                 if (!string.IsNullOrEmpty(preview.settings.portableUnifiedPath))
                 {
-                    bxb = preview.ReplayUnifiedAnimation();
-                    bxa = 7;
+                    current = preview.ReplayUnifiedAnimation();
+                    state = 7;
                     return true;
                 }
                 if (!string.IsNullOrEmpty(preview.settings.portableRelativeClockPath))
                 {
-                    bxb = preview.ReplayRelativeClocks();
-                    bxa = 8;
+                    current = preview.ReplayRelativeClocks();
+                    state = 8;
                     return true;
                 }
                 if (!string.IsNullOrEmpty(preview.settings.portableClockPath))
                 {
-                    bxb = preview.ReplayPortableClocks();
-                    bxa = 9;
+                    current = preview.ReplayPortableClocks();
+                    state = 9;
                     return true;
                 }
                 if (!string.IsNullOrEmpty(preview.settings.portablePosePath))
                 {
-                    bxb = preview.ReplayPortablePoseSampling();
-                    bxa = 10;
+                    current = preview.ReplayPortablePoseSampling();
+                    state = 10;
                     return true;
                 }
                 if (!string.IsNullOrEmpty(preview.settings.nativeControlPath))
                 {
-                    bxb = preview.ReplayControlledRoot();
-                    bxa = 11;
+                    current = preview.ReplayControlledRoot();
+                    state = 11;
                     return true;
                 }
                 if (preview.settings.replayAllFrames)
                 {
-                    bxb = preview.CaptureClips();
-                    bxa = 12;
+                    current = preview.CaptureClips();
+                    state = 12;
                     return true;
                 }
                 const string clipPrefix = "001hito_016gundmw_002hvarms_001_";
@@ -300,35 +300,35 @@ namespace EvsaVel.Stage3Preview
                 {
                     suffixes = new string[] { "kamae_sht_gnd_fr" };
                 }
-                bxf = suffixes;
-                bxg = 0;
+                clipSuffixes = suffixes;
+                clipIndex = 0;
                 return NextClip(preview);
             }
 
             private bool NextClip(Preview preview)
             {
-                if (bxg < bxf.Length)
+                if (clipIndex < clipSuffixes.Length)
                 {
-                    bxd = new Preview.ah();
-                    bxd.suffix = bxf[bxg];
-                    bxh = Array.Find(preview.clips, bxd.bsx);
-                    if (bxh == null)
+                    suffixMatch = new Preview.SuffixMatch();
+                    suffixMatch.suffix = clipSuffixes[clipIndex];
+                    clip = Array.Find(preview.clips, suffixMatch.Matches);
+                    if (clip == null)
                     {
-                        preview.Fail(new InvalidDataException("Missing original clip " + bxd.suffix));
+                        preview.Fail(new InvalidDataException("Missing original clip " + suffixMatch.suffix));
                         return false;
                     }
-                    bxi = 0;
+                    frame = 0;
                     return NextFrame(preview);
                 }
-                bxf = null;
+                clipSuffixes = null;
                 // The kamae clip is reused for the reference and mask-enabled captures taken after
                 // the clip list.
-                bxe = Array.Find(preview.clips, (Clip c) => c.name.EndsWith("kamae_sht_gnd_fr", StringComparison.Ordinal));
+                kamaeClip = Array.Find(preview.clips, (Clip c) => c.name.EndsWith("kamae_sht_gnd_fr", StringComparison.Ordinal));
                 if (!preview.settings.captureMaskPairOnly)
                 {
                     try
                     {
-                        preview.Pose(bxe, 0f, mask: false);
+                        preview.Pose(kamaeClip, 0f, mask: false);
                     }
                     catch (Exception ex)
                     {
@@ -337,8 +337,8 @@ namespace EvsaVel.Stage3Preview
                     }
                     // Waiting for the end of the frame lets the posed model render before its
                     // capture.
-                    bxb = new WaitForEndOfFrame();
-                    bxa = 15;
+                    current = new WaitForEndOfFrame();
+                    state = 15;
                     return true;
                 }
                 return PoseMaskEnabled(preview);
@@ -348,24 +348,24 @@ namespace EvsaVel.Stage3Preview
             {
                 // Three frames are taken per clip at 0, half and the full duration, or only frame
                 // 0 in mask-pair mode.
-                if (bxi < (preview.settings.captureMaskPairOnly ? 1 : 3))
+                if (frame < (preview.settings.captureMaskPairOnly ? 1 : 3))
                 {
                     try
                     {
-                        preview.Pose(bxh, bxh.duration * bxi / 2f, mask: false);
+                        preview.Pose(clip, clip.duration * frame / 2f, mask: false);
                     }
                     catch (Exception ex)
                     {
                         preview.Fail(ex);
                         return false;
                     }
-                    bxb = new WaitForEndOfFrame();
-                    bxa = 13;
+                    current = new WaitForEndOfFrame();
+                    state = 13;
                     return true;
                 }
-                bxh = null;
-                bxd = null;
-                bxg++;
+                clip = null;
+                suffixMatch = null;
+                clipIndex++;
                 return NextClip(preview);
             }
 
@@ -373,15 +373,15 @@ namespace EvsaVel.Stage3Preview
             {
                 try
                 {
-                    preview.Pose(bxe, 0f, mask: true);
+                    preview.Pose(kamaeClip, 0f, mask: true);
                 }
                 catch (Exception ex)
                 {
                     preview.Fail(ex);
                     return false;
                 }
-                bxb = new WaitForEndOfFrame();
-                bxa = 16;
+                current = new WaitForEndOfFrame();
+                state = 16;
                 return true;
             }
 

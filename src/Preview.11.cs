@@ -135,7 +135,7 @@ namespace EvsaVel.Stage3Preview
             Application.runInBackground = true;
             initialized = true;
         }
-        IEnumerator Start() { return new bz(0) { bxc = this }; }
+        IEnumerator Start() { return new StartRoutine(0) { preview = this }; }
         static void JsonString(StringBuilder b, string s) {
             b.Append('"');
             foreach (char c in s) { if (c=='"') b.Append("\\\""); else if (c=='\\') b.Append("\\\\"); else if (c=='\n') b.Append("\\n"); else if (c=='\r') b.Append("\\r"); else if (c=='\t') b.Append("\\t"); else if (c<32) b.Append("\\u"+((int)c).ToString("x4")); else b.Append(c); }
