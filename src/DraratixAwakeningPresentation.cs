@@ -349,7 +349,7 @@ namespace EvsaVel.Stage3Preview
         private void OnDestroy() { StopPresentation(); }
     }
 
-    public static class OriginalSingleRound059
+    public static class OriginalSingleRound
     {
         [StructLayout(LayoutKind.Explicit)]
         private struct SingleStorage { [FieldOffset(0)] public float Value; [FieldOffset(0)] public uint Bits; }

@@ -180,9 +180,9 @@ public sealed class DraratixMissileFlight:MonoBehaviour {
 	public Transform InitialTarget{get{return target;}}
 	void Initialized(ProjectileController c){
 		if(initialized)return;if(Source==null)throw new InvalidDataException("Original missile source row missing");
-		long loadStart=DraratixColdShot059.Clock();
+		long loadStart=DraratixColdShot.Clock();
 		// A missile with no shared group gets its own, so its damage reduction is tracked alone.
-		DraratixSourceWeapons.Load();DraratixProjectileRules.Load();DraratixColdShot059.Add(10,loadStart);if(Group==null)Group=new DraratixDamageGroup();
+		DraratixSourceWeapons.Load();DraratixProjectileRules.Load();DraratixColdShot.Add(10,loadStart);if(Group==null)Group=new DraratixDamageGroup();
 		var targetComponent=GetComponent<ProjectileTargetComponent>();target=targetComponent==null?null:targetComponent.target;
 		previousTarget=target==null?Vector3.zero:target.position;
 		HurtBox targetBox=target==null?null:target.GetComponent<HurtBox>();targetPilot=targetBox==null||targetBox.healthComponent==null?null:targetBox.healthComponent.GetComponent<DraratixPilot>();
@@ -194,8 +194,8 @@ public sealed class DraratixMissileFlight:MonoBehaviour {
 		launch=transform.position;motor.useGravity=false;motor.angularVelocity=Vector3.zero;motor.velocity=transform.forward*(DraratixProjectileRules.Speed(Source.key,0)*DraratixProjectileRules.WorldScale*60f);
 		DraratixCombatAssets.Load();var g=DraratixCombatAssets.Meshes[3422290885u];SourceVisualVertices=g.positions.Length;
 		DraratixPilot owner=controller.owner==null?null:controller.owner.GetComponent<DraratixPilot>();
-		long trailStart=DraratixColdShot059.Clock();gameObject.AddComponent<DraratixMissileTrail>().Initialize(owner,Source.key);DraratixColdShot059.Add(11,trailStart);
-		long effectStart=DraratixColdShot059.Clock();DraratixMissileFlightEffects effects=gameObject.AddComponent<DraratixMissileFlightEffects>();effects.Initialize(owner);DraratixColdShot059.Add(12,effectStart);OriginalVisualReady=SourceVisualVertices==202&&(effects.NativeEnabled||(originalRenderer!=null&&originalRenderer.enabled&&originalVisualMaterial!=null&&originalVisualMaterial.mainTexture==DraratixCombatAssets.Textures[3422290885u]));
+		long trailStart=DraratixColdShot.Clock();gameObject.AddComponent<DraratixMissileTrail>().Initialize(owner,Source.key);DraratixColdShot.Add(11,trailStart);
+		long effectStart=DraratixColdShot.Clock();DraratixMissileFlightEffects effects=gameObject.AddComponent<DraratixMissileFlightEffects>();effects.Initialize(owner);DraratixColdShot.Add(12,effectStart);OriginalVisualReady=SourceVisualVertices==202&&(effects.NativeEnabled||(originalRenderer!=null&&originalRenderer.enabled&&originalVisualMaterial!=null&&originalVisualMaterial.mainTexture==DraratixCombatAssets.Textures[3422290885u]));
 		initialized=true;
 	}
 	public static int FallbackModelAllocations,FallbackMaterialAllocations;

@@ -57,7 +57,7 @@ void FinishLayer(Pulse p,Layer l,Color color){l.Mesh.vertices=l.Vertices;l.Mesh.
    l.Vertices[i]=new Vector3(F(geometry.VertexBytes,v),F(geometry.VertexBytes,v+4),-F(geometry.VertexBytes,v+8))*world;
    l.SourcePositions[i]=new Vector4(l.Vertices[i].x,l.Vertices[i].y,l.Vertices[i].z,F(geometry.VertexBytes,v+12));
    l.UV[i]=new Vector2(F(geometry.VertexBytes,v+32),1f-F(geometry.VertexBytes,v+36));l.OffsetUV[i]=new Vector2(F(geometry.VertexBytes,v+40),1f-F(geometry.VertexBytes,v+44));}
-  l.Mesh.triangles=OriginalQuadTriangles059;
+  l.Mesh.triangles=OriginalQuadTriangles;
   int c=p0*192+16;FinishLayer(p,l,new Color(F(geometry.VertexBytes,c),F(geometry.VertexBytes,c+4),F(geometry.VertexBytes,c+8),F(geometry.VertexBytes,c+12)));
   if(p.Kind==MissileFlight)FlightNativeGeometryFrames++;
   if(p.Kind==MissileImpact)ImpactLeafMask|=1<<node;}}
@@ -210,26 +210,26 @@ public bool NativeUVValidQA(){int c=0;foreach(Pulse p in pool)foreach(ParticleBa
 public bool NativeFiniteQA(){int c=0;foreach(Pulse p in pool)foreach(ParticleBatch b in new[]{p.Sprite,p.Model})if(b!=null&&b.Steps>0)for(int i=0;i<b.MatrixBytes.Length;i+=4){float v=F(b.MatrixBytes,i);if(float.IsNaN(v)||float.IsInfinity(v))return false;c++;}return c>0;}
 public bool NativeSpreadQA(){foreach(Pulse p in pool){ParticleBatch b=p.Model;if(b!=null&&b.Steps!=0&&b.NodeIndices.Length>=2){Vector3? first=null;for(int s=0;s<16;s++){int o=s*640;if(F(b.ParticleBytes,o+16)<=0)continue;Vector3 current=new Vector3(F(b.ParticleBytes,o+144),F(b.ParticleBytes,o+148),F(b.ParticleBytes,o+152));if(first.HasValue&&Vector3.Distance(first.Value,current)>1e-4f)return true;first=current;}}}return false;}
 /// <summary>
-/// Runs every kind once before Ready is set, which is why it calls PlayPreparedPulse059 directly.
+/// Runs every kind once before Ready is set, which is why it calls PlayPreparedPulse directly.
 /// The seed and ClearCount are restored so warming does not shift the random sequence or that
 /// counter; the launch counters are not restored.
 /// </summary>
-void WarmNativePulses059(){long start=System.Diagnostics.Stopwatch.GetTimestamp();uint savedSeed=seed;int saved=ClearCount;GameObject attachment=null;
+void WarmNativePulses(){long start=System.Diagnostics.Stopwatch.GetTimestamp();uint savedSeed=seed;int saved=ClearCount;GameObject attachment=null;
  try{
   attachment=new GameObject("Owned native source pulse prewarm attachment059");attachment.SetActive(false);
   Vector3 origin=pilot!=null&&pilot.Body!=null?pilot.Body.corePosition:transform.position;attachment.transform.SetPositionAndRotation(origin,Quaternion.identity);
   // Only the flight is attached, to a hidden temporary object. Flight expects a basis facing
   // opposite the attachment's forward.
-  for(int kind=0;kind<6;kind++){bool flight=kind==MissileFlight;if(!PlayPreparedPulse059(kind,origin,flight?-Vector3.forward:Vector3.forward,flight?attachment.transform:null,flight?attachment.transform.rotation*Quaternion.Euler(0,180,0):(Quaternion?)null))throw new System.InvalidOperationException("Native pulse prewarm failed kind "+kind+": "+Failure);NativePulsePrewarmKinds059++;}
+  for(int kind=0;kind<6;kind++){bool flight=kind==MissileFlight;if(!PlayPreparedPulse(kind,origin,flight?-Vector3.forward:Vector3.forward,flight?attachment.transform:null,flight?attachment.transform.rotation*Quaternion.Euler(0,180,0):(Quaternion?)null))throw new System.InvalidOperationException("Native pulse prewarm failed kind "+kind+": "+Failure);NativePulsePrewarmKinds++;}
  }finally{
   // References to the temporary attachment are dropped before it is destroyed, so no pooled pulse
   // keeps pointing at it.
-  try{if(programs!=null)programs.GPU.CompleteReadbackBatch();Clear();NativePulsePrewarmCleanup059=ActiveCount==0;foreach(Pulse p in pool){if(p.Root!=null&&p.Root.activeSelf)NativePulsePrewarmCleanup059=false;if(attachment!=null&&p.Attachment==attachment.transform)p.Attachment=null;}}
-  finally{seed=savedSeed;ClearCount=saved;if(attachment!=null){attachment.SetActive(false);Object.Destroy(attachment);}NativePulsePrewarmMilliseconds059=(System.Diagnostics.Stopwatch.GetTimestamp()-start)*1000.0/System.Diagnostics.Stopwatch.Frequency;}
+  try{if(programs!=null)programs.GPU.CompleteReadbackBatch();Clear();NativePulsePrewarmCleanup=ActiveCount==0;foreach(Pulse p in pool){if(p.Root!=null&&p.Root.activeSelf)NativePulsePrewarmCleanup=false;if(attachment!=null&&p.Attachment==attachment.transform)p.Attachment=null;}}
+  finally{seed=savedSeed;ClearCount=saved;if(attachment!=null){attachment.SetActive(false);Object.Destroy(attachment);}NativePulsePrewarmMilliseconds=(System.Diagnostics.Stopwatch.GetTimestamp()-start)*1000.0/System.Diagnostics.Stopwatch.Frequency;}
  }
  // Throws outside the finally blocks. Start catches it and disables the backend through Fail.
- if(!NativePulsePrewarmCleanup059||NativePulsePrewarmKinds059!=6)throw new System.InvalidOperationException("Native pulse prewarm cleanup incomplete");NativePulsePrewarmComplete059=true;}
-public bool NativePulsePrewarmComplete059;public bool NativePulsePrewarmCleanup059;public int NativePulsePrewarmKinds059;public double NativePulsePrewarmMilliseconds059;
+ if(!NativePulsePrewarmCleanup||NativePulsePrewarmKinds!=6)throw new System.InvalidOperationException("Native pulse prewarm cleanup incomplete");NativePulsePrewarmComplete=true;}
+public bool NativePulsePrewarmComplete;public bool NativePulsePrewarmCleanup;public int NativePulsePrewarmKinds;public double NativePulsePrewarmMilliseconds;
 void Awake(){pilot=GetComponent<DraratixPilot>();}
 void Start(){try{DraratixCombatAssets.Load();var stream=typeof(DraratixOriginalParticleEffects).Assembly.GetManifestResourceStream("EvsaVel.original_effect_shaders.gz");if(stream==null)throw new System.IO.InvalidDataException("Embedded original effect bytecode unavailable");programs=new ParticlePrograms(stream);definitions=new ParticleDefinition[6];string[] names={"1091","1034","1090","1007"};
 for(int i=0;i<4;i++)definitions[i]=new ParticleDefinition(programs,System.IO.File.ReadAllBytes(System.IO.Path.Combine(DraratixContent.Root,"original_effects/0x1587139A_"+names[i]+".bin")),i==MissileImpact,false,false);
@@ -238,7 +238,7 @@ definitions[MainHit]=new ParticleDefinition(programs,System.IO.File.ReadAllBytes
 // Pool sizes per kind are Main 16, Close 4, MissileLaunch 32, MissileImpact 32, MissileFlight 64
 // and MainHit 64, 212 pulses in all. They are built once here and never grown.
 for(int kind=0;kind<6;kind++){int target=kind==Main?16:kind==MissileImpact?32:kind==Close?4:kind==MissileFlight?64:kind==MainHit?64:32;for(int i=0;i<target;i++)pool.Add(Create(kind));}
-WarmNativePulses059();
+WarmNativePulses();
 Ready=true;Debug.Log("[EvsaVel] ORIGINAL_PARTICLE_GPU_READY finite root emitters; source spawn/init1/2/3/kinetic, Unity draw adapter");
 }catch(System.Exception ex){Fail(ex);}}
 /// <summary>
@@ -273,9 +273,9 @@ Pulse Create(int kind){
  }catch{if(p.Sprite!=null)p.Sprite.Dispose();if(p.Model!=null)p.Model.Dispose();Object.Destroy(p.Root);throw;}}
 public bool Play(int kind,Vector3 origin,Vector3 direction,Transform attachment=null,Quaternion? explicitBasis=null){
  if(!Ready)return false;
- return PlayPreparedPulse059(kind,origin,direction,attachment,explicitBasis);
+ return PlayPreparedPulse(kind,origin,direction,attachment,explicitBasis);
 }
-bool PlayPreparedPulse059(int kind,Vector3 origin,Vector3 direction,Transform attachment,Quaternion? explicitBasis){
+bool PlayPreparedPulse(int kind,Vector3 origin,Vector3 direction,Transform attachment,Quaternion? explicitBasis){
  if(!enabled||!gameObject.activeInHierarchy)return false;
  Pulse pulse=null;
  // A non-launch kind already running on the same attachment is restarted rather than stacked.
@@ -289,13 +289,13 @@ bool PlayPreparedPulse059(int kind,Vector3 origin,Vector3 direction,Transform at
   // attachment's rotation is captured now so later turns are applied relative to it.
   pulse.Origin=origin;pulse.Basis=explicitBasis??RoR2.Util.QuaternionSafeLookRotation(direction.sqrMagnitude>.000001f?direction:Vector3.forward);pulse.Attachment=attachment;pulse.AttachmentBasis=attachment==null?Quaternion.identity:attachment.rotation;pulse.Started=Time.time;pulse.Ticks=0;pulse.GeometryDirty=false;pulse.Active=true;pulse.Root.SetActive(true);
   // Each graph or batch gets its own incrementing seed, so consecutive launches differ.
-  if(pulse.Flight!=null){pulse.Flight.CaptureParentQA=CaptureFlightParents;long start=DraratixColdShot059.Clock();pulse.Flight.Spawn(++seed);DraratixColdShot059.Add(13,start);}
+  if(pulse.Flight!=null){pulse.Flight.CaptureParentQA=CaptureFlightParents;long start=DraratixColdShot.Clock();pulse.Flight.Spawn(++seed);DraratixColdShot.Add(13,start);}
   if(pulse.Graph!=null){pulse.Graph.CaptureParentQA=CaptureImpactParents;pulse.Graph.Spawn(++seed);}
   if(pulse.Sprite!=null)pulse.Sprite.Spawn(++seed);if(pulse.Model!=null)pulse.Model.Spawn(++seed);
   // A flight always counts 3 particles, and an impact counts one per sprite node. The first step
   // runs immediately with publish and no queued readback, so the effect is visible in the launch
   // frame.
-  int count=pulse.Flight!=null?3:pulse.Graph!=null?definitions[kind].SpriteNodes.Length:(pulse.Sprite==null?0:pulse.Sprite.AliveCount)+(pulse.Model==null?0:pulse.Model.AliveCount);Spawned+=count;if(kind==Main){MainLaunches++;LastMainParticles=count;}else if(kind==Close){CloseLaunches++;LastCloseParticles=count;}else if(kind==MissileLaunch){MissileLaunches++;LastMissileParticles=count;}else if(kind==MissileImpact){ImpactLaunches++;LastImpactParticles=count;}else if(kind==MainHit){MainHitLaunches++;}else FlightStarts++;Launches++;ReuseCount++;long clock=DraratixColdShot059.Clock();Advance(pulse,true);DraratixColdShot059.Add(14,clock);return true;
+  int count=pulse.Flight!=null?3:pulse.Graph!=null?definitions[kind].SpriteNodes.Length:(pulse.Sprite==null?0:pulse.Sprite.AliveCount)+(pulse.Model==null?0:pulse.Model.AliveCount);Spawned+=count;if(kind==Main){MainLaunches++;LastMainParticles=count;}else if(kind==Close){CloseLaunches++;LastCloseParticles=count;}else if(kind==MissileLaunch){MissileLaunches++;LastMissileParticles=count;}else if(kind==MissileImpact){ImpactLaunches++;LastImpactParticles=count;}else if(kind==MainHit){MainHitLaunches++;}else FlightStarts++;Launches++;ReuseCount++;long clock=DraratixColdShot.Clock();Advance(pulse,true);DraratixColdShot.Add(14,clock);return true;
  }catch(System.Exception ex){Fail(ex);return false;}}
 /// <summary>
 /// Packs 19 floats. The first 16 are the camera rotation relative to the effect basis, z-flipped
@@ -355,7 +355,7 @@ void PerfLateUpdate(){LastUpdateMilliseconds=0;if(!Ready)return;if(!(pilot!=null
   // to follow the attachment.
   foreach(Pulse p in pool)if(p.Active){FinishPulse(p);if(!p.Active)continue;Vector3 o;Quaternion b;Basis(p,out o,out b);if(p.GeometryDirty)Draw(p,o,b);else UpdateAttachment(p,o,b);}}
  catch(System.Exception ex){Fail(ex);}finally{LastUpdateMilliseconds=(System.Diagnostics.Stopwatch.GetTimestamp()-start)*TimestampMilliseconds;MaximumUpdateMilliseconds=System.Math.Max(MaximumUpdateMilliseconds,LastUpdateMilliseconds);}}
-static readonly int[] OriginalQuadTriangles059=new[]{0,1,2,0,2,3};
+static readonly int[] OriginalQuadTriangles=new[]{0,1,2,0,2,3};
 static readonly double TimestampMilliseconds=1000.0/System.Diagnostics.Stopwatch.Frequency;
 public Renderer[] ActiveMainRenderers(){List<Renderer> r=new List<Renderer>();foreach(Pulse p in pool)if(p.Kind==Main&&p.Active)foreach(Layer l in p.Layers)if(l.Renderer.enabled)r.Add(l.Renderer);return r.ToArray();}
 /// <summary>

@@ -59,7 +59,7 @@ namespace EvsaVel.Stage3Preview
     /// Looks up the listed shot methods by reflection and asks for their entry pointers ahead of
     /// use. None of them is invoked.
     /// </summary>
-    public static class DraratixShotJit059
+    public static class DraratixShotJit
     {
         public static Result Last;
         /// <summary>
@@ -210,7 +210,7 @@ namespace EvsaVel.Stage3Preview
         }
     }
 
-    public static class DraratixColdShot059
+    public static class DraratixColdShot
     {
         [Serializable]
         public sealed class Shot
