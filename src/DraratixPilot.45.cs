@@ -22,12 +22,12 @@ namespace EvsaVel.Stage3Preview
             public string direction, awakeType;
         }
         private enum SpecialMove { None, Moon, Side, Landing }
-        IEnumerator StepRepeatSmoke() { return new ip(0) { fcc = this }; }
-        private sealed class ip : IEnumerator<object>, IEnumerator, IDisposable
+        IEnumerator StepRepeatSmoke() { return new StepRepeatSmokeRoutine(0) { pilot = this }; }
+        private sealed class StepRepeatSmokeRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object yielded;
-            public DraratixPilot fcc;
+            public DraratixPilot pilot;
             private StepRepeatCheck check;
             private List<StepRepeatCase> observed;
             private Vector3 originalFoot;
@@ -53,7 +53,7 @@ namespace EvsaVel.Stage3Preview
             private float remainingBefore;
             private IEnumerator<object> steps;
             [System.Diagnostics.DebuggerHidden]
-            public ip(int state)
+            public StepRepeatSmokeRoutine(int state)
             {
                 this.state = state;
             }
@@ -103,7 +103,7 @@ namespace EvsaVel.Stage3Preview
             }
             private IEnumerator<object> Run()
             {
-                DraratixPilot pilot = fcc;
+                DraratixPilot pilot = this.pilot;
                 check = new StepRepeatCheck();
                 observed = new List<StepRepeatCase>();
                 // The saved safe foot is preferred when ready. Otherwise the current foot position
@@ -349,7 +349,7 @@ namespace EvsaVel.Stage3Preview
             private void Finish()
             {
                 state = -1;
-                DraratixPilot pilot = fcc;
+                DraratixPilot pilot = this.pilot;
                 Time.timeScale = timeScale;
                 pilot.qaStepKeyDown = KeyCode.None;
                 pilot.qaHoldBD = pilot.qaFire = pilot.qaHeadingMoving = false;
