@@ -71,10 +71,10 @@ namespace EvsaVel.Stage3Preview {
                 material = DraratixMainEffectsAssets.Additive(
                     DraratixDeathEffectAssets.Surfaces[index].texture);
                 material.mainTexture = premultiplied;
-                // SrcBlend and DstBlend of 1 give One/One additive blending, which expects the
+                // SrcBlend and DstBlend set to One give additive blending, which expects the
                 // premultiplied texture built above.
-                material.SetFloat("_SrcBlend", 1f);
-                material.SetFloat("_DstBlend", 1f);
+                material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.One);
+                material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.One);
             }
             material.name = "OriginalDeathSourceMaterial_" + index;
             materials[index] = material;

@@ -172,10 +172,10 @@ namespace EvsaVel.Stage3Preview {
    if(shader==null){using(System.IO.Stream stream=typeof(DraratixNativeMainMaterial).Assembly.GetManifestResourceStream("EvsaVel.original_effect_053.bundle")){if(stream==null)throw new System.IO.InvalidDataException("Original main shader resource absent");byte[] bytes=new byte[checked((int)stream.Length)];int offset=0;while(offset<bytes.Length){int read=stream.Read(bytes,offset,bytes.Length-offset);if(read<=0)throw new System.IO.EndOfStreamException();offset+=read;}bundle=AssetBundle.LoadFromMemory(bytes);}if(bundle==null)throw new System.IO.InvalidDataException("Original main bundle rejected");Shader[] shaders=bundle.LoadAllAssets<Shader>();if(shaders.Length!=1||!shaders[0].isSupported)throw new System.IO.InvalidDataException("Original main D3D11 shader unsupported");shader=shaders[0];}
    // The blend ids pick the blend factors: 0 gives One/Zero (opaque), 1 gives
    // SrcAlpha/OneMinusSrcAlpha, and 2 gives SrcAlpha/One (additive).
-   Material material=new Material(shader);material.name="OriginalMainNativeVSPS";material.SetTexture("_MainTex",texture);material.SetFloat("_MainDstBlend",blend==0?0f:blend==1?10f:1f);
+   Material material=new Material(shader);material.name="OriginalMainNativeVSPS";material.SetTexture("_MainTex",texture);material.SetFloat("_MainDstBlend",blend==0?(float)UnityEngine.Rendering.BlendMode.Zero:blend==1?(float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha:(float)UnityEngine.Rendering.BlendMode.One);
    // A ZTest of 4 is LessEqual; ZWrite and Cull start off and CreateSource overrides them per
    // element.
-   material.SetFloat("_MainSrcBlend",blend==0?1f:5f);material.SetFloat("_MainZTest",4f);material.SetFloat("_MainZWrite",0f);material.SetFloat("_MainCull",0f);
+   material.SetFloat("_MainSrcBlend",blend==0?(float)UnityEngine.Rendering.BlendMode.One:(float)UnityEngine.Rendering.BlendMode.SrcAlpha);material.SetFloat("_MainZTest",4f);material.SetFloat("_MainZWrite",0f);material.SetFloat("_MainCull",0f);
    // The placeholder depth is the far plane value, 0 under reversed Z and 1 otherwise, so depth
    // tests against it do not clip.
    material.SetTexture("_MainDepthTex",SystemInfo.usesReversedZBuffer?Texture2D.blackTexture:Texture2D.whiteTexture);material.SetTexture("_MainOffsetTex",Texture2D.whiteTexture);

@@ -27,10 +27,10 @@ public static class DraratixMainEffectsAssets{
  public int Pulses,RenderedFrames,CameraVisibleFrames,Dropped,SourceCurveSamples,Merged,PeakActive;
  public float LargestLayerDimension,MaximumAlpha,AttachmentError;
  /// <summary>
- /// AdditiveBlend compares against 5 and 1, the numeric values of BlendMode.SrcAlpha and
- /// BlendMode.One set in Additive.
+ /// AdditiveBlend checks for the BlendMode.SrcAlpha and BlendMode.One factors set in
+ /// Additive.
  /// </summary>
- public bool Ready=>materials!=null;public string ShaderName=>materials==null?"":materials[0].shader.name;public bool AdditiveBlend=>materials!=null&&materials[0].GetFloat("_SrcBlend")==5f&&materials[0].GetFloat("_DstBlend")==1f;
+ public bool Ready=>materials!=null;public string ShaderName=>materials==null?"":materials[0].shader.name;public bool AdditiveBlend=>materials!=null&&materials[0].GetFloat("_SrcBlend")==(float)UnityEngine.Rendering.BlendMode.SrcAlpha&&materials[0].GetFloat("_DstBlend")==(float)UnityEngine.Rendering.BlendMode.One;
 
  void Awake(){pilot=GetComponent<DraratixPilot>();}
  /// <summary>

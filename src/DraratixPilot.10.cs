@@ -20,8 +20,8 @@ public sealed partial class DraratixPilot : MonoBehaviour {
  // air, so only the temporary wall can catch the missiles.
  Body.inventory.GiveItemPermanent(DLC4Content.Items.IgnoreMapZonesUntilRemoval,1);given=true;motor.gravityScale=0f;TeleportHelper.TeleportBody(Body,BDClearQAOrigin(foot+Vector3.up*100f));motor.velocity=Vector3.zero;motor.Motor.ForceUnground(5f);qaAimEnabled=true;Body.characterDirection.moveVector=Body.characterDirection.forward=Vector3.forward;yield return null;
  // Aim is set after one frame so corePosition reflects the teleport. Every missile material must
- // use a supported shader with _SrcBlend 5; one failure clears the flag.
- qaAimPoint=Body.corePosition+Vector3.forward*100f;e.typedSource=DraratixMissileEffectAssets.Launch[1].count==5&&DraratixMissileEffectAssets.Hit[2].life==64f&&DraratixMissileEffectAssets.Hit[4].life==32f&&DraratixMissileEffectAssets.TrailA[1].life==20f;e.pooledBeforeFiring=fx.CreatedLayers==384;e.materials=true;foreach(var m in DraratixMissileEffectAssets.Materials.Values)e.materials&=m.shader!=null&&m.shader.isSupported&&m.GetFloat("_SrcBlend")==5f;
+ // use a supported shader with _SrcBlend SrcAlpha; one failure clears the flag.
+ qaAimPoint=Body.corePosition+Vector3.forward*100f;e.typedSource=DraratixMissileEffectAssets.Launch[1].count==5&&DraratixMissileEffectAssets.Hit[2].life==64f&&DraratixMissileEffectAssets.Hit[4].life==32f&&DraratixMissileEffectAssets.TrailA[1].life==20f;e.pooledBeforeFiring=fx.CreatedLayers==384;e.materials=true;foreach(var m in DraratixMissileEffectAssets.Materials.Values)e.materials&=m.shader!=null&&m.shader.isSupported&&m.GetFloat("_SrcBlend")==(float)UnityEngine.Rendering.BlendMode.SrcAlpha;
  // SyncTransforms makes the new collider visible to physics queries right away, before the first
  // missile is fired.
  wall=new GameObject("Owned original missile effects collision fixture");wall.layer=LayerIndex.world.intVal;wall.transform.position=Body.corePosition+Vector3.forward*12f;wall.AddComponent<BoxCollider>().size=new Vector3(160f,160f,.2f);Physics.SyncTransforms();

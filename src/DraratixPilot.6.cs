@@ -97,7 +97,7 @@ public sealed partial class DraratixPilot:MonoBehaviour{
     var projection=GL.GetGPUProjectionMatrix(Matrix4x4.Ortho(0,1,0,1,.1f,1f),true);
     for(int row=0;row<4;row++)material.SetVector("_MainView"+(8+row),projection.GetColumn(row));
     for(int row=0;row<4;row++)material.SetVector("_MainView"+(4+row),Matrix4x4.identity.GetColumn(row));material.SetTexture("_MainTex",Texture2D.whiteTexture);
-    material.SetFloat("_MainSrcBlend",(float)BlendMode.One);material.SetFloat("_MainDstBlend",0f);material.SetFloat("_MainZTest",4f);material.SetFloat("_MainCull",0f);
+    material.SetFloat("_MainSrcBlend",(float)BlendMode.One);material.SetFloat("_MainDstBlend",(float)BlendMode.Zero);material.SetFloat("_MainZTest",4f);material.SetFloat("_MainCull",0f);
     material.SetVector("_MainDraw1",new Vector4(BitConverter.ToSingle(BitConverter.GetBytes(1u<<18),0),0,1,0));material.SetVector("_MainDraw2",new Vector4(0,100,0,0));
     r.enabled[i]=DepthPixel(material,near,far,target,pixels,true);r.disabled[i]=DepthPixel(material,near,far,target,pixels,false);
     r.nearOccludesFar&=r.enabled[i].r>.05f&&r.enabled[i].g<.001f;r.disabledControlShowsFar&=r.disabled[i].g>.05f&&r.disabled[i].r<.001f;r.variants++;

@@ -395,7 +395,7 @@ public sealed class DraratixBallistics : MonoBehaviour {
     }
     public bool OriginalAlphaLayerEnabled {
         get { return alphaMaterial != null && DraratixNativeMainMaterial.IsNative(alphaMaterial) &&
-                alphaMaterial.GetFloat("_MainDstBlend") == 10f; }
+                alphaMaterial.GetFloat("_MainDstBlend") == (float)BlendMode.OneMinusSrcAlpha; }
     }
     public bool VertexColorEnabled { get {
         return material != null && DraratixNativeMainMaterial.IsNative(material); } }

@@ -49,10 +49,9 @@ namespace EvsaVel.Stage3Preview
             Quad = new Mesh { name = "Host unit billboard for original missile EFXB sprites", vertices = new[] { new Vector3(-.5f,-.5f,0), new Vector3(.5f,-.5f,0), new Vector3(-.5f,.5f,0), new Vector3(.5f,.5f,0) }, uv = new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one }, triangles = new[] { 0,1,2,1,3,2 } }; Quad.RecalculateBounds();
             foreach (var texture in new[] { 1794748831U, 995835875U, 4204361643U, 1378548269U, 1698697293U, 4092649509U })
             {
-                // Materials for these two textures have their destination blend set to 10, the
-                // value Unity's BlendMode uses for OneMinusSrcAlpha, rather than the additive
-                // default.
-                var material = DraratixMainEffectsAssets.Additive(texture); if (texture == 4092649509U || texture == 995835875U) material.SetFloat("_DstBlend", 10); Materials.Add(texture, material);
+                // Materials for these two textures have their destination blend set to
+                // OneMinusSrcAlpha rather than the additive default.
+                var material = DraratixMainEffectsAssets.Additive(texture); if (texture == 4092649509U || texture == 995835875U) material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha); Materials.Add(texture, material);
             }
         }
         /// <summary>
