@@ -208,7 +208,7 @@ namespace EvsaVel.Stage3Preview {
                 if (n.kind == 1) scale.z = 1f;
                 // 0.13168553 converts source units into world units; the same factor is used for
                 // positions below and for stage movement speed.
-                p.go.transform.localScale = scale * .13168553f;
+                p.go.transform.localScale = scale * DraratixProjectileRules.WorldScale;
                 float speed = n.Sample(8, t);
                 // Untextured mesh debris flies outward at 15 units per second and falls with a
                 // quadratic drop of 9 × local² units.
@@ -221,7 +221,7 @@ namespace EvsaVel.Stage3Preview {
                 // The source data uses the opposite Z direction, so keyed positions are mirrored
                 // on Z.
                 keyed.z = -keyed.z;
-                p.go.transform.position = center + (offset + keyed) * .13168553f;
+                p.go.transform.position = center + (offset + keyed) * DraratixProjectileRules.WorldScale;
                 Quaternion heading = camera == null ? Quaternion.identity :
                     camera.transform.rotation;
                 // Sprites face the camera and spin by their random angle; meshes instead use the
@@ -627,7 +627,7 @@ namespace EvsaVel.Stage3Preview {
                     // per second.
                     Slot2 = Quaternion.Euler(0, Heading + (int)a[3] * .01f, 0)
                         * Vector3.forward * (Speed * .01f *
-                        .13168553f * 60f);
+                        DraratixProjectileRules.WorldScale * 60f);
                     return 0;
                 }
                 if (op == 4 && a[1] == 4) {

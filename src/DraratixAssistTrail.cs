@@ -79,7 +79,7 @@ public sealed class DraratixAssistTrail : MonoBehaviour
         Matrix4x4 matrix;
         if(actor==null || !actor.Visual.OriginalEffectMatrix("ATH_STRIP", Vector3.zero, out matrix)) throw new MissingReferenceException("Source assist blade bone");
         // Flips Z and undoes the scene scale so the effect receives a matrix in source units.
-        return matrix * Matrix4x4.Scale(new Vector3(1,1,-1)/0.13168553f);
+        return matrix * Matrix4x4.Scale(new Vector3(1,1,-1)/DraratixProjectileRules.WorldScale);
     }
     /// <summary>
     /// The material and texture copy are owned here, so they are destroyed with the component.

@@ -57,7 +57,7 @@ namespace EvsaVel.Stage3Preview
         {
             // Curve positions and scales are multiplied by this factor to match the host's world
             // size.
-            var origin = f.attachment == null ? f.origin : f.attachment.position; var basis = f.attachment == null ? f.basis : f.attachment.rotation * Quaternion.Inverse(f.initialAttachment) * f.basis; const float scale = 0.13168553f;
+            var origin = f.attachment == null ? f.origin : f.attachment.position; var basis = f.attachment == null ? f.basis : f.attachment.rotation * Quaternion.Inverse(f.initialAttachment) * f.basis; const float scale = DraratixProjectileRules.WorldScale;
             for (var j = 0; j < 6; j++)
             {
                 // Node life is in 60ths of a second and percent runs 0 to 100, e.g. life 6 gives

@@ -59,8 +59,8 @@ namespace EvsaVel.Stage3Preview {
     if(entry.Control.Kind==2){
      // Positions and radii are divided by 0.13168553 to move world units into the element data's
      // units, so the sphere test runs in one space.
-     float radius=entry.ShapeRadiusWorld>=0f?entry.ShapeRadiusWorld/0.13168553f:entry.Element.F(688)*entry.Scale;if(radius<=0f)continue;
-     Vector3 local=(camera.transform.position-entry.Position)/0.13168553f;
+     float radius=entry.ShapeRadiusWorld>=0f?entry.ShapeRadiusWorld/DraratixProjectileRules.WorldScale:entry.Element.F(688)*entry.Scale;if(radius<=0f)continue;
+     Vector3 local=(camera.transform.position-entry.Position)/DraratixProjectileRules.WorldScale;
      // Among field effects that contain the camera, the lowest slot wins, so the choice does not
      // depend on list order.
      if(PostFilter.ContainsSphere(local.x,local.y,local.z,radius,1)&&(field==null||entry.Slot<field.Slot))field=entry;
@@ -195,8 +195,8 @@ namespace EvsaVel.Stage3Preview {
    material.SetTexture("_MainOffsetTex",offset<0?Texture2D.whiteTexture:TextureFor(data.Textures[offset].TextureHash));
    // Distances are scaled into world units with a 1e-6 floor, so a zero field cannot cause a later
    // division by zero.
-   material.SetVector("_MainDraw0",new Vector4(offset<0?0f:data.Textures[offset].F(112),offset<0?0f:data.Textures[offset].F(116),BitConverter.ToSingle(BitConverter.GetBytes(mode),0),Mathf.Max(1e-6f,e.F(508)*0.13168553f)));
-   material.SetVector("_MainDraw1",new Vector4(Mathf.Max(1e-6f,e.F(700)*0.13168553f),e.F(704),0f,0f));
+   material.SetVector("_MainDraw0",new Vector4(offset<0?0f:data.Textures[offset].F(112),offset<0?0f:data.Textures[offset].F(116),BitConverter.ToSingle(BitConverter.GetBytes(mode),0),Mathf.Max(1e-6f,e.F(508)*DraratixProjectileRules.WorldScale)));
+   material.SetVector("_MainDraw1",new Vector4(Mathf.Max(1e-6f,e.F(700)*DraratixProjectileRules.WorldScale),e.F(704),0f,0f));
    // An element ZTest of 0 maps to Always (8); any other value maps to LessEqual (4).
    material.SetFloat("_MainZTest",e.ZTest==0?8f:4f);material.SetFloat("_MainZWrite",e.PublishedZWrite);material.SetFloat("_MainCull",e.CullType);
    DraratixNativeLighting.Apply(material,data,e,pass);

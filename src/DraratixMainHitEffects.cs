@@ -79,7 +79,7 @@ public sealed class DraratixMainHitEffects : MonoBehaviour
     void Draw(Pulse p,float age)
     {
         var user=LocalUserManager.GetFirstLocalUser();var camera=user==null||user.cameraRigController==null?Camera.main:user.cameraRigController.sceneCam;
-        float scale=0.13168553f;
+        float scale=DraratixProjectileRules.WorldScale;
         for(int i=0;i<14;i++)
         {
             int source=SourceNode(i);var n=DraratixMainHitAssets.Nodes[source];

@@ -89,7 +89,7 @@ namespace EvsaVel.Stage3Preview
         }
         private void Draw(Pulse p,float age)
         {
-            float persistedAsset=0.13168553f;
+            float persistedAsset=DraratixProjectileRules.WorldScale;
             var camera=DraratixMissileEffectAssets.Camera(); var set=p.hit?DraratixMissileEffectAssets.Hit:DraratixMissileEffectAssets.Launch;
             for(int i=0;i<p.layers.Length;i++)
             {

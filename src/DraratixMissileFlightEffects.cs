@@ -50,7 +50,7 @@ namespace EvsaVel.Stage3Preview
             // are built on first use.
             if(layers==null){if(originalModel!=null)originalModel.enabled=true;CreateLegacy();}
             var camera=DraratixMissileEffectAssets.Camera();
-            const float persistedAsset=0.13168553f;
+            const float persistedAsset=DraratixProjectileRules.WorldScale;
             for(int i=0;i<2;i++)
             {
                 // Flight curves loop: elapsed 60ths wrap at the node life and map to 0..100.

@@ -24,12 +24,12 @@ public sealed class DraratixMissileTrail : MonoBehaviour
         var curve = SourceEffect==0x3B93BA27u ? DraratixMissileEffectAssets.TrailB[1] : DraratixMissileEffectAssets.TrailA[1];
         // Curve life is in 60 fps frames, so 30 gives 0.5 s; 0.13168553 converts source units to
         // scene units.
-        SourceLife = curve.life/60f; SourceWidth = curve.scale.x*0.13168553f;
+        SourceLife = curve.life/60f; SourceWidth = curve.scale.x*DraratixProjectileRules.WorldScale;
         var effects=pilot==null?null:pilot.GetComponent<DraratixCharacterEffects>();
         if(effects!=null) nativeTrail=effects.Play(SourceEffect,()=>Matrix4x4.TRS(transform.position,transform.rotation,Vector3.one),-1f);
         if(nativeTrail!=null) { Ready=true; if(owner!=null) owner.MissileTrailStarts++; return; }
         visual = new GameObject("Original missile type5 trail_"+SourceEffect.ToString("X8")); visual.transform.SetParent(transform,false);
-        visual.transform.localPosition = DraratixMissileEffectAssets.Position(curve,0f)*0.13168553f;
+        visual.transform.localPosition = DraratixMissileEffectAssets.Position(curve,0f)*DraratixProjectileRules.WorldScale;
         trail = visual.AddComponent<TrailRenderer>(); trail.sharedMaterial = DraratixMissileEffectAssets.Materials[curve.texture];
         trail.time = SourceLife; trail.minVertexDistance = 0.025f; trail.startWidth = trail.endWidth = SourceWidth;
         trail.startColor = trail.endColor = DraratixMissileEffectAssets.Color(curve,0f);

@@ -16,7 +16,7 @@ namespace EvsaVel.Stage3Preview {
         /// With an envelope, the radius follows it by whole 60 Hz frames since birth and is scaled
         /// into world units. Without one, it stays at the constant size.
         /// </summary>
-        public int Frames, VisibleFrames, LastAtlasFrame; public bool Ready; public float RadiusWorld { get { return sourceEnvelope != null ? sourceEnvelope.Radius((uint)Mathf.Max(0, Mathf.FloorToInt((Time.time - born) * 60f))) * 0.13168553f : constantRadius; } }
+        public int Frames, VisibleFrames, LastAtlasFrame; public bool Ready; public float RadiusWorld { get { return sourceEnvelope != null ? sourceEnvelope.Radius((uint)Mathf.Max(0, Mathf.FloorToInt((Time.time - born) * 60f))) * DraratixProjectileRules.WorldScale : constantRadius; } }
         public DraratixCharacterEffects.Handle SourceHandle { get { return original; } }
         public DraratixBlastSphereVisual Sphere { get { return sphere; } }
         /// <summary>

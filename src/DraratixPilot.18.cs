@@ -192,7 +192,7 @@ namespace EvsaVel.Stage3Preview
                         : new Color(2f, 1f, 0.5f, 2f);
                     check.realCurveValues &= block.GetColor("_Color") == DraratixMainColor.Display(expectedColor);
                     if (i == 0) check.realCurveValues &= Vector3.Distance(child.localScale,
-                        new Vector3(0.4f, 0.4f, 0.08f) * 0.13168553f) < 0.00001f;
+                        new Vector3(0.4f, 0.4f, 0.08f) * DraratixProjectileRules.WorldScale) < 0.00001f;
                 }
                 yield return new WaitForEndOfFrame();
                 var frozenAge = fx.LastAge;

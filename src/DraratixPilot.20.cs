@@ -97,7 +97,7 @@ namespace EvsaVel.Stage3Preview
                     Vector3 expectedDisplacement = Vector3.zero;
                     // The reference deltas are mirrored on x and scaled by 0.13168553f, the same
                     // scale passed to Advance below.
-                    foreach (var row in test.rows) expectedDisplacement += new Vector3(-row.delta.x, row.delta.y, row.delta.z) * 0.13168553f;
+                    foreach (var row in test.rows) expectedDisplacement += new Vector3(-row.delta.x, row.delta.y, row.delta.z) * DraratixProjectileRules.WorldScale;
                     var entry = OriginalMotion.ProfileByName("moonsault11a_sht_gnd_fr");
                     // Four step sizes are tried, and the worst error over all of them is kept, so
                     // the displacement must not depend on the frame rate.
@@ -112,7 +112,7 @@ namespace EvsaVel.Stage3Preview
                         while (elapsed < duration - 0.0000001f)
                         {
                             float dt = Mathf.Min(integrationStep, duration - elapsed);
-                            actual += integrate.Advance(dt, entry, 0.13168553f, 1f) * dt;
+                            actual += integrate.Advance(dt, entry, DraratixProjectileRules.WorldScale, 1f) * dt;
                             elapsed += dt;
                         }
                         check.maxIntegrationError = Mathf.Max(check.maxIntegrationError, (actual - expectedDisplacement).magnitude);

@@ -23,7 +23,7 @@ public sealed partial class DraratixPilot : MonoBehaviour {
             for (int i = 0; i < 9; i++) {
                 // Row 0 is sampled before any advance, so row i lines up with the state after i
                 // fixed 60 Hz steps.
-                if (i > 0) startup.Advance(1f / 60f, null, 0.13168553f, 1.4f);
+                if (i > 0) startup.Advance(1f / 60f, null, DraratixProjectileRules.WorldScale, 1.4f);
                 var row = reference.rows[i];
                 e.referenceSamples++;
                 e.maxSlotError = Mathf.Max(e.maxSlotError,
@@ -43,7 +43,7 @@ public sealed partial class DraratixPilot : MonoBehaviour {
             // not row 8.
             for (int i = 0; i < 8; i++)
                 expected += new Vector3(reference.rows[i].slot.x, 0f,
-                    reference.rows[i].slot.z) * 0.13168553f;
+                    reference.rows[i].slot.z) * DraratixProjectileRules.WorldScale;
             // Uneven step sizes check that the result does not depend on how the 8/60 s window is
             // split.
             foreach (var dt in new[] { 0.02f, 0.01f, 0.05f, 0.033333335f }) {
@@ -56,7 +56,7 @@ public sealed partial class DraratixPilot : MonoBehaviour {
                 // 0.0333, which sum to 8/60.
                 while (left < total - 0.0000001f) {
                     float step = Mathf.Min(dt, total - left);
-                    actual += sim.Advance(step, null, 0.13168553f, 1.4f) * step;
+                    actual += sim.Advance(step, null, DraratixProjectileRules.WorldScale, 1.4f) * step;
                     left += step;
                 }
                 e.maxIntegrationError = Mathf.Max(e.maxIntegrationError,

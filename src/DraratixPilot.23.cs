@@ -103,7 +103,7 @@ namespace EvsaVel.Stage3Preview
                 // Expected displacement over the whole reference: every row but the last, each
                 // weighted by a fixed factor. The substep runs below must land within 0.0001 of
                 // this sum.
-                for (int i = 0; i < reference.rows.Length - 1; i++) combined += reference.rows[i] * 0.13168553f;
+                for (int i = 0; i < reference.rows.Length - 1; i++) combined += reference.rows[i] * DraratixProjectileRules.WorldScale;
                 // Replays the same span at 50, 30, 100 and 20 Hz. The last step is clipped to the
                 // remaining time, so every rate covers exactly (rows - 1) / 60 seconds.
                 foreach (var dt in new[] { 1f / 50f, 1f / 30f, 1f / 100f, 1f / 20f }) {

@@ -33,7 +33,7 @@ namespace EvsaVel.Stage3Preview
                 // 0.13168553, the same total the variable-step runs below must reproduce.
                 Vector3 oneStep = Vector3.zero;
                 for (int j = 0; j < r.rows.Length - 1; j++)
-                    oneStep += r.rows[j] * 0.13168553f;
+                    oneStep += r.rows[j] * DraratixProjectileRules.WorldScale;
                 // Step sizes deliberately do not divide the duration evenly (e.g. 1/30 s or 0.05
                 // s), so the clamped final step exercises partial-tick integration.
                 foreach (float dt in new[] { 0.020f, 1f / 30f, 0.010f, 0.050f })

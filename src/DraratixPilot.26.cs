@@ -33,7 +33,7 @@ namespace EvsaVel.Stage3Preview {
             niStage.HasTarget = () => TargetLock != null && TargetLock.Enabled && TargetLock.Target != null && TargetLock.Target.healthComponent.alive;
             // Distance is divided by the same factor that the speed check on line 77 multiplies
             // by, and then by 100. With no live target it reports 10000.
-            niStage.Distance = () => niStage.HasTarget() ? Vector3.Distance(Body.corePosition, TargetLock.Target.corePosition)/0.13168553f*100f : 10000f;
+            niStage.Distance = () => niStage.HasTarget() ? Vector3.Distance(Body.corePosition, TargetLock.Target.corePosition)/DraratixProjectileRules.WorldScale*100f : 10000f;
             // The angle is signed around world up against the heading captured at the start, so
             // turning the body mid-move does not shift the reference. It is scaled by 100, like
             // Distance.
@@ -108,7 +108,7 @@ namespace EvsaVel.Stage3Preview {
             check.noTargetStraight=straight.Forward==Vector3.forward;
             // The stepper's reported speed must equal the rule table speed for the previous age,
             // converted by the same factor and by 60 frames per second.
-            check.sourceSpeedUnchanged=Mathf.Abs(straight.Speed-DraratixProjectileRules.Speed(pack,straight.Age-1)*0.13168553f*60f)<0.01f;
+            check.sourceSpeedUnchanged=Mathf.Abs(straight.Speed-DraratixProjectileRules.Speed(pack,straight.Age-1)*DraratixProjectileRules.WorldScale*60f)<0.01f;
             UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<GameObject> load=Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Beetle/BeetleMaster.prefab"); yield return load;
             CharacterMaster master=null; Inventory inv=Body.inventory;
             int syringe=inv.GetItemCountPermanent(RoR2Content.Items.Syringe),icbm=inv.GetItemCountPermanent(DLC1Content.Items.MoreMissile),

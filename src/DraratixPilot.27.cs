@@ -351,7 +351,7 @@ namespace EvsaVel.Stage3Preview
                 dash.y = 0f;
                 // The flat distance is divided by 0.13168553 and multiplied by 100 before
                 // comparing with NearDistance; a target at or inside that distance takes branch 1.
-                if (dash.magnitude / 0.13168553f * 100f <= DraratixHeelApproach.NearDistance)
+                if (dash.magnitude / DraratixProjectileRules.WorldScale * 100f <= DraratixHeelApproach.NearDistance)
                     heelApproachBranch = 1;
             }
         }
@@ -527,7 +527,7 @@ namespace EvsaVel.Stage3Preview
                 // 0.13168553; the check passes if more than 5 units are covered within 0.1 of
                 // that.
                 report.heelExpected = DraratixHeelApproach.Integrate(0, 0f, clock) *
-                    0.13168553f;
+                    DraratixProjectileRules.WorldScale;
                 report.heelError = Mathf.Abs(report.heelDistance - report.heelExpected);
                 report.heelActualDisplacement = report.heelDistance > 5f && report.heelError < 0.1f;
 

@@ -251,13 +251,13 @@ namespace EvsaVel.Stage3Preview
                         {
                             carry--;
                             if (DraratixProjectileRules.CanSteer(row, age,
-                                Vector3.Distance(legacyPosition, target) / 0.13168553f,
-                                travelled / 0.13168553f, ref steering))
+                                Vector3.Distance(legacyPosition, target) / DraratixProjectileRules.WorldScale,
+                                travelled / DraratixProjectileRules.WorldScale, ref steering))
                                 legacyDirection = DraratixProjectileRules.Steer(row, legacyDirection,
                                     target - legacyPosition, age < 8 ? 1.25f : 1f);
                             age++;
                         }
-                        float speed = DraratixProjectileRules.Speed(kind, age) * 0.13168553f * 60f;
+                        float speed = DraratixProjectileRules.Speed(kind, age) * DraratixProjectileRules.WorldScale * 60f;
                         legacyPosition += legacyDirection * speed * 0.02f;
                         travelled += speed * 0.02f;
                     }

@@ -119,8 +119,8 @@ namespace EvsaVel.Stage3Preview {
                 // directly with Rigidbody velocity.
                 evidence.expectedSpeed=nativeDistance
                     /Mathf.Max(0.000001f,flight.LastPhysicsSeconds)
-                    *0.13168553f*60f;
-                evidence.sourceSpeedCap=sourceRow.maxSpeed*0.13168553f*60f;
+                    *DraratixProjectileRules.WorldScale*60f;
+                evidence.sourceSpeedCap=sourceRow.maxSpeed*DraratixProjectileRules.WorldScale*60f;
                 evidence.actualSpeedMatches=Mathf.Abs(evidence.observedSpeed
                     -evidence.expectedSpeed)<0.01f;
                 evidence.keepsInitialTarget=flight.InitialTarget==target.transform;

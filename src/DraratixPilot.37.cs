@@ -146,7 +146,7 @@ namespace EvsaVel.Stage3Preview {
                                 projectilePrefab = prefab, target = locked, position = origin,
                                 rotation = Util.QuaternionSafeLookRotation(direction), owner = gameObject,
                                 damage = damage, force = 0f, crit = crit,
-                                speedOverride = Mathf.Max(1f, shot.initialSpeed * .13168553f * 60f)
+                                speedOverride = Mathf.Max(1f, shot.initialSpeed * DraratixProjectileRules.WorldScale * 60f)
                             });
                         }
                     } finally { DraratixBurstMissile.Pending = null; DraratixMissileFlight.Pending = null; DraratixMissileFlight.PendingGroup = null; }

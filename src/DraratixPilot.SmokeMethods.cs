@@ -382,9 +382,9 @@ namespace EvsaVel.Stage3Preview
             {
                 // Distances are divided by 0.13168553 to convert them into the units the rule
                 // table uses; speeds are multiplied by it to convert back.
-                if (DraratixProjectileRules.CanSteer(rule, tick, Vector3.Distance(position, target) / 0.13168553f, travelled / 0.13168553f, ref extended))
+                if (DraratixProjectileRules.CanSteer(rule, tick, Vector3.Distance(position, target) / DraratixProjectileRules.WorldScale, travelled / DraratixProjectileRules.WorldScale, ref extended))
                     heading = DraratixProjectileRules.Steer(rule, heading, target - position, tick < 8 ? 1.25f : 1f);
-                float distance = DraratixProjectileRules.Speed(key, tick) * 0.13168553f;
+                float distance = DraratixProjectileRules.Speed(key, tick) * DraratixProjectileRules.WorldScale;
                 if (Physics.SphereCast(position, radius, heading, out _, distance, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) return false;
                 position += heading * distance;
                 travelled += distance;

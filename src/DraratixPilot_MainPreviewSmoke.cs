@@ -32,8 +32,8 @@ namespace EvsaVel.Stage3Preview {
             var source = DraratixProjectileRules.Rows[4185823173];
             // Both radius and range are scaled by the same world factor. The expected values equal
             // 2 and 2000 source units times 0.13168553.
-            result.radius = DraratixMainFlightRules.Radii[4185823173] * 0.13168553f;
-            result.range = source.range * 0.13168553f;
+            result.radius = DraratixMainFlightRules.Radii[4185823173] * DraratixProjectileRules.WorldScale;
+            result.range = source.range * DraratixProjectileRules.WorldScale;
             result.originalRadius = Mathf.Abs(result.radius - 0.26337105f) < 0.00001f;
             result.originalRange = Mathf.Abs(result.range - 263.37106f) < 0.0001f;
             var ballistic = GetComponent<DraratixBallistics>();
@@ -370,7 +370,7 @@ namespace EvsaVel.Stage3Preview {
 
         IEnumerator BDSpeedSmoke() {
             var check = new BDNormalCheck {
-                worldScale = 0.13168553f,
+                worldScale = DraratixProjectileRules.WorldScale,
                 sourceReferences = true, finite = true,
                 sourceVelocityIntegrated = true, rootPlusSlot2 = true,
                 verticalPreserved = true

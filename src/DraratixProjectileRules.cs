@@ -285,9 +285,9 @@ namespace EvsaVel.Stage3Preview {
                     // 0.13168553 converts table units to world units, and the factor of 60 turns a
                     // per-frame speed into a per-second speed. Distances are divided by the same
                     // factor to go back to table units.
-                    Speed = DraratixProjectileRules.Speed(key, Age) * .13168553f * 60;
+                    Speed = DraratixProjectileRules.Speed(key, Age) * DraratixProjectileRules.WorldScale * 60;
                     LastAllowed = !Broken && hasTarget && (ReliableHoming || DraratixProjectileRules.CanSteer(row, Age,
-                        Vector3.Distance(Position, target) / .13168553f, Traveled / .13168553f, ref Guidance));
+                        Vector3.Distance(Position, target) / DraratixProjectileRules.WorldScale, Traveled / DraratixProjectileRules.WorldScale, ref Guidance));
                     if (LastAllowed) {
                         if (ReliableHoming) {
                             Guidance = true;

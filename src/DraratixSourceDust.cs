@@ -26,7 +26,7 @@ public sealed class DraratixSourceDust : MonoBehaviour {
  /// tick counts go 1, 2, 1, 2, and a frame with no whole tick does nothing.
  /// </summary>
  void LateUpdate(){if(pilot==null||pilot.Body==null||effects==null||!effects.Ready)return;if(!pilot.Body.healthComponent.alive){requested=false;Stop(true);return;}if(Time.timeScale<=0f)return;remainder+=Time.deltaTime*60f;int frames=(int)remainder;remainder-=frames;if(frames==0)return;
-  CharacterMotor motor=pilot.Body.characterMotor;RaycastHit hit=default;float unit=0.13168553f;bool ground=motor!=null&&motor.isGrounded&&Physics.Raycast(pilot.Body.footPosition+Vector3.up*.1f,Vector3.down,out hit,.5f,RoR2.LayerIndex.world.mask,QueryTriggerInteraction.Ignore);
+  CharacterMotor motor=pilot.Body.characterMotor;RaycastHit hit=default;float unit=DraratixProjectileRules.WorldScale;bool ground=motor!=null&&motor.isGrounded&&Physics.Raycast(pilot.Body.footPosition+Vector3.up*.1f,Vector3.down,out hit,.5f,RoR2.LayerIndex.world.mask,QueryTriggerInteraction.Ignore);
   if(ground){contacts+=frames;floorPoint=hit.point;}else contacts=0;GroundFrames=contacts;
   Vector3 unitSpeed=motor==null?Vector3.zero:motor.velocity/(unit*60f);
   // Height and velocity are divided by 0.13168553 to express them in the selector's units; a key

@@ -12,7 +12,7 @@ public sealed class DraratixOriginalBulletTemplates {
         public Vector3[] Vertices; public Vector2[] UV;
         public Color[] Colors; public int[] Indices, AlphaIndices;
     }
-    const float GameUnitsPerEffectMetre = 0.13168553f;
+    const float GameUnitsPerEffectMetre = DraratixProjectileRules.WorldScale;
     readonly Dictionary<uint, Template> cache = new Dictionary<uint, Template>();
     public int Builds;
     public int NativeRounds;
@@ -150,7 +150,7 @@ public static class DraratixOriginalBulletLinks {
 /// </summary>
 [DefaultExecutionOrder(10400)]
 public sealed class DraratixBallistics : MonoBehaviour {
-    const float GameUnitsPerEffectMetre = 0.13168553f;
+    const float GameUnitsPerEffectMetre = DraratixProjectileRules.WorldScale;
     readonly List<int> alphaIndices = new List<int>();
     readonly DraratixOriginalBulletTemplates sourceTemplates = new DraratixOriginalBulletTemplates();
     /// <summary>

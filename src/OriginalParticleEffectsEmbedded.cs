@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using EvsaVel.OriginalEffects;
 namespace EvsaVel.Stage3Preview{[DefaultExecutionOrder(10549)]public sealed class DraratixOriginalParticleEffects:MonoBehaviour{
 public const int Main=0,Close=1,MissileLaunch=2,MissileImpact=3,MissileFlight=4,MainHit=5;
-const float MainScale=0.13168553f,SmokeScale=.1f,FixedHertz=60f;
+const float MainScale=DraratixProjectileRules.WorldScale,SmokeScale=.1f,FixedHertz=60f;
 ParticlePrograms programs;ParticleDefinition[] definitions;DraratixPilot pilot;
 /// <summary>
 /// Kind 1 is a four-vertex quad and Kind 3 is an instanced model mesh. DrawSerial records the last

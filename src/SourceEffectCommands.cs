@@ -171,7 +171,7 @@ namespace EvsaVel.Stage3Preview
 			// model handedness conversion once for scale and angles.
 			return m * Matrix4x4.TRS(value.Position,
 				Quaternion.Euler(value.Angles),
-				value.Scale) * Matrix4x4.Scale(new Vector3(1f, 1f, -1f) / .13168553f);
+				value.Scale) * Matrix4x4.Scale(new Vector3(1f, 1f, -1f) / DraratixProjectileRules.WorldScale);
 		}
 		private void Awake()
 		{
@@ -238,7 +238,7 @@ namespace EvsaVel.Stage3Preview
 				throw new MissingReferenceException("Original vernier attachment unavailable");
 			// The fixed particle stage applies the model-handedness correction
 			// exactly once.
-			float s = jet.scale / .13168553f;
+			float s = jet.scale / DraratixProjectileRules.WorldScale;
 			return source * Matrix4x4.Scale(new Vector3(s, s, -s));
 		}
 

@@ -214,7 +214,7 @@ namespace EvsaVel.Stage3Preview {
                 int frame = Mathf.Max(0, Mathf.FloorToInt((Time.time - born) * 60f));
                 // Multiplies the envelope radius by a fixed factor to get world units; for
                 // example, a radius of 100 gives about 13.17 world units.
-                return SourceEnvelope.Shape.Radius((uint)frame) * 0.13168553f;
+                return SourceEnvelope.Shape.Radius((uint)frame) * DraratixProjectileRules.WorldScale;
             }
         }
         /// <summary>
@@ -258,7 +258,7 @@ namespace EvsaVel.Stage3Preview {
             if (pilot != null) { pilot.AwakeningBlastEvaluations++; pilot.AwakeningBlastPulses++; }
             if (!NetworkServer.active) return;
             victims.Clear();
-            float radius = SourceEnvelope.Shape.Radius((uint)frame) * 0.13168553f;
+            float radius = SourceEnvelope.Shape.Radius((uint)frame) * DraratixProjectileRules.WorldScale;
             int count = Physics.OverlapSphereNonAlloc(transform.position, radius, overlaps, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
             for (int i = 0; i < count; i++) {
                 var hurt = overlaps[i].GetComponent<HurtBox>();
