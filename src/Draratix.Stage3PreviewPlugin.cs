@@ -48,7 +48,7 @@ namespace EvsaVel.Stage3Preview
             /// them still records these thresholds. The maximum error fields start at zero and only
             /// show a real worst case once cases have been measured.
             /// </summary>
-            public float horizontalArc = 113f, turnFrames = 10f, maximumGunError, maximumBulletAxisError, movingTargetGunError;
+            public float horizontalArc = DraratixPilot.MainHorizontalArc, turnFrames = DraratixPilot.MainTurnFrames, maximumGunError, maximumBulletAxisError, movingTargetGunError;
             public string error;
             /// <summary>
             /// Like BDInputCheck, the case list always exists and starts empty. The worst-case

@@ -115,15 +115,15 @@ namespace EvsaVel.Stage3Preview
                 // The header must match the fixed loop sizes below: 6 variants, 80 frames and the
                 // 1920x1080 reference size.
                 if (Encoding.ASCII.GetString(r.ReadBytes(8)) != "HWCUT002" || r.ReadInt32() != 6 ||
-                    r.ReadInt32() != 80 || r.ReadInt32() != 1920 || r.ReadInt32() != 1080)
+                    r.ReadInt32() != DraratixSourceCutins.CutinFrames || r.ReadInt32() != 1920 || r.ReadInt32() != 1080)
                 {
                     throw new InvalidDataException("Original cutin table");
                 }
                 timelines = new Quad[6][][];
                 for (int item = 0; item < 6; item++)
                 {
-                    timelines[item] = new Quad[80][];
-                    for (int frame = 0; frame < 80; frame++)
+                    timelines[item] = new Quad[DraratixSourceCutins.CutinFrames][];
+                    for (int frame = 0; frame < DraratixSourceCutins.CutinFrames; frame++)
                     {
                         // Each draw holds group, image, vertex count and index count, then the xy
                         // pairs, the uv pairs, an RGBA tint and the indices. The bounds cap the

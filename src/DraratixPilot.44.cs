@@ -339,7 +339,7 @@ namespace EvsaVel.Stage3Preview
                     var handle = blast.SourceHandle;
                     result.originalNativeComposition = handle.Graph.Unsupported.Count == 0 && handle.Failure == null;
                     result.originalSphereMesh = handle.Graph.Model.Count > 0;
-                    result.sphereVertices = DraratixCombatAssets.Meshes[848139320u].positions.Length;
+                    result.sphereVertices = DraratixCombatAssets.Meshes[DraratixBlastSphereAssets.MeshKey].positions.Length;
                     result.meshKey = "328D9438";
                     result.threeDimensionalBounds = result.sphereVertices == 623 && handle.MaximumDiameter > 1f;
                     result.notBillboard = handle.Graph.Model.Count > 0;
