@@ -432,7 +432,7 @@ namespace EvsaVel.Stage3Preview
             // These probes load the source weapons before running, since they depend on that data.
             if(File.Exists(Path.Combine(DraratixContent.Root,"charge_death_probe_once.flag"))){File.Delete(Path.Combine(DraratixContent.Root,"charge_death_probe_once.flag"));DraratixSourceWeapons.Load();yield return HandlingSmoke();yield return SourceChargeSmoke();yield break;}
             // The death flag is only consumed, so no probe runs and the controlled smoke test is
-            // skipped for this landing.
+            // skipped.
             if(File.Exists(Path.Combine(DraratixContent.Root,"death_probe_once.flag"))){File.Delete(Path.Combine(DraratixContent.Root,"death_probe_once.flag"));yield break;}
             if(File.Exists(Path.Combine(DraratixContent.Root,"handling_probe_once.flag"))){File.Delete(Path.Combine(DraratixContent.Root,"handling_probe_once.flag"));DraratixSourceWeapons.Load();yield return HandlingSmoke();yield return SourceChargeSmoke();yield return VoiceCoverageSmoke();yield break;}
             if(File.Exists(Path.Combine(DraratixContent.Root,"voice_coverage_probe_once.flag"))){File.Delete(Path.Combine(DraratixContent.Root,"voice_coverage_probe_once.flag"));DraratixSourceWeapons.Load();yield return VoiceSmoke();yield return VoiceCoverageSmoke();yield break;}
