@@ -178,7 +178,7 @@ namespace EvsaVel.Stage3Preview
                 {
                     var child = mesh.transform.GetChild(i);
                     var render = child.GetComponent<Renderer>();
-                    var expected = (uint)(i < 2 ? 0xa129a58cu : i < 4 ? 0x6af9b19fu : 0x09bb46f6u);
+                    var expected = i < 2 ? 0xa129a58cu : i < 4 ? 0x6af9b19fu : 0x09bb46f6u;
                     check.originalMeshTextures &= render.sharedMaterial.mainTexture == DraratixCombatAssets.Textures[expected];
                     if (i >= 4) check.sparksOutsideSurface &= Vector3.Dot(child.position - center, forward) > 0.004f;
                     if (i < 2) check.originalMeshTextures &= child.GetComponent<MeshFilter>().sharedMesh == DraratixCombatAssets.Meshes[2789499285u].mesh;

@@ -144,7 +144,7 @@ public sealed class DraratixMoonStartup
             float h = Mathf.Min(remaining, (1f - remainder) / 60f);
             // The start and end of the piece are given in clip seconds, with the partial tick
             // estimated from the current rate.
-            float rawA = (Core.Clock + 100f * Core.Rate * (float)remainder) / 6000f;
+            float rawA = (Core.Clock + 100f * Core.Rate * remainder) / 6000f;
             float rawB = (Core.Clock + 100f * Core.Rate * (float)(remainder + h * 60f)) / 6000f;
             // The root sample is clamped to the curve's last key, and X is mirrored to match the
             // engine's handedness.
@@ -156,7 +156,7 @@ public sealed class DraratixMoonStartup
             // step.
             if (remainder >= 0.99999f) { remainder = 0; Core.Step(); }
         }
-        ClipSeconds = (Core.Clock + 100f * Core.Rate * (float)remainder) / 6000f;
+        ClipSeconds = (Core.Clock + 100f * Core.Rate * remainder) / 6000f;
         if (root!=null) ClipSeconds=Mathf.Min(ClipSeconds,root.times[root.times.Length-1]);
         Rate = Core.Rate;
         // Each output is an average velocity over dt and is never zero-length by division, since
