@@ -45,7 +45,7 @@ public sealed class DraratixTraversalEffects : MonoBehaviour {
     foreach(var jet in resources.Jets){
       if(jet.effect!=0xc0674cc5u)continue;
       var vernierObject=new GameObject("OriginalVernier_"+jet.bone);vernierObject.transform.SetParent(transform,false);
-      var filter=vernierObject.AddComponent<MeshFilter>();filter.sharedMesh=DraratixCombatAssets.Meshes[0xc0674cc5u].mesh;
+      vernierObject.AddComponent<MeshFilter>().sharedMesh=DraratixCombatAssets.Meshes[0xc0674cc5u].mesh;
       var renderer=vernierObject.AddComponent<MeshRenderer>();renderer.sharedMaterial=material;renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;renderer.receiveShadows=false;
       vernierObject.SetActive(false);objects.Add(vernierObject);jets.Add(jet);
     }

@@ -236,7 +236,7 @@ public sealed partial class DraratixPilot : MonoBehaviour {
 			floor=new GameObject("Owned main-axis ground fixture");floor.layer=LayerIndex.world.intVal;floor.transform.position=origin-Vector3.up*.5f;
 			// SyncTransforms makes the new collider visible to the physics queries that follow
 			// before the next physics step.
-			var box=floor.AddComponent<BoxCollider>();box.size=new Vector3(200,1,200);Physics.SyncTransforms();
+			floor.AddComponent<BoxCollider>().size=new Vector3(200,1,200);Physics.SyncTransforms();
 			motor.gravityScale=1;TeleportHelper.TeleportBody(Body,origin+Vector3.up);motor.velocity=Vector3.zero;
 			float furnitureDeadline=Time.time+3;while((!motor.isGrounded||LandingLocked)&&Time.time<furnitureDeadline)yield return new WaitForFixedUpdate();
 			// Without ground the grounded cases would mean nothing, so the run stops here and goes

@@ -25,8 +25,7 @@ namespace EvsaVel.Stage3Preview
         private IEnumerator GroundCameraSmoke()
         {
             GroundCameraCheck check = new GroundCameraCheck(); groundCameraCheck = check;
-            CameraRigController cameraRig = LocalUserManager.GetFirstLocalUser().cameraRigController;
-            Camera camera = cameraRig.sceneCam;
+            Camera camera = LocalUserManager.GetFirstLocalUser().cameraRigController.sceneCam;
             FieldInfo scanField = typeof(DraratixTargetLock).GetField("scanAt", BindingFlags.Instance | BindingFlags.NonPublic);
             MethodInfo tickLock = typeof(DraratixTargetLock).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
             bool savedLock = TargetLock.Enabled; CharacterBody savedTarget = TargetLock.Target; float savedScan = (float)scanField.GetValue(TargetLock);

@@ -316,8 +316,7 @@ namespace EvsaVel.Stage3Preview
         private void PrepareAssist()
         {
             if (AssistActor != null) return;
-            var deathsickle = new GameObject("EvsaVel Original Deathscythe Assist");
-            AssistActor = deathsickle.AddComponent<DraratixDeathscytheActor>();
+            AssistActor = new GameObject("EvsaVel Original Deathscythe Assist").AddComponent<DraratixDeathscytheActor>();
             AssistActor.Initialize(this);
         }
 

@@ -390,7 +390,7 @@ namespace EvsaVel.Stage3Preview {
             void AddIndicator(Transform item, int i) {
                 // An indicator is added once per transform, so nodes found by both passes are not
                 // duplicated.
-                if (item == null || item.GetComponent<DraratixMuzzleIndicator>() != null) return; var m = item.gameObject.AddComponent<DraratixMuzzleIndicator>(); m.SourceIndex = i;
+                if (item == null || item.GetComponent<DraratixMuzzleIndicator>() != null) return; item.gameObject.AddComponent<DraratixMuzzleIndicator>().SourceIndex = i;
             }
         }
 

@@ -383,8 +383,7 @@ namespace EvsaVel.Stage3Preview
                 altUnlockStartsFacingBody = groundCameraCheck.altContinuousForward,
                 altContinuousForward = groundCameraCheck.altContinuousForward
             };
-            LocalUser user = LocalUserManager.GetFirstLocalUser();
-            CameraRigController camera = user.cameraRigController;
+            CameraRigController camera = LocalUserManager.GetFirstLocalUser().cameraRigController;
             FieldInfo scanAt = typeof(DraratixTargetLock).GetField("scanAt", BindingFlags.Instance | BindingFlags.NonPublic);
             bool lockEnabled = TargetLock.Enabled;
             CharacterBody oldTarget = TargetLock.Target;

@@ -233,8 +233,7 @@ namespace EvsaVel.Stage3Preview
                     extra.transform.SetParent(bodies[0].mainHurtBox.transform, false);
                     SphereCollider collider = extra.AddComponent<SphereCollider>();
                     collider.radius = 0.2f; collider.isTrigger = true;
-                    HurtBox hurtBox = extra.AddComponent<HurtBox>();
-                    hurtBox.healthComponent = bodies[0].healthComponent;
+                    extra.AddComponent<HurtBox>().healthComponent = bodies[0].healthComponent;
                     e.duplicateHurtboxes++;
                 }
                 Physics.SyncTransforms();

@@ -177,7 +177,7 @@ IEnumerator MainMaterialSmoke() {
                 // The floor's 1-unit box, centred at +49.5, has its top at +50, ten units under
                 // the body teleported to +60.
                 ownedFloor.transform.position=oldFoot+Vector3.up*49.5f;
-                var floorBox=ownedFloor.AddComponent<BoxCollider>();floorBox.size=new Vector3(2000f,1f,2000f);
+                ownedFloor.AddComponent<BoxCollider>().size=new Vector3(2000f,1f,2000f);
                 // Sync is done so the new collider exists before the teleport and unground below.
                 Physics.SyncTransforms();
                 TeleportHelper.TeleportBody(Body,oldFoot+Vector3.up*60f);motor.velocity=Vector3.zero;motor.Motor.ForceUnground(15f);

@@ -327,8 +327,7 @@ namespace EvsaVel.Stage3Preview {
             // An empty gauge always blocks; landing lock blocks unless this dash cancels a jump
             // rise.
             if(BoostGauge<=0f||(Time.time<LandingUntil&&!cancelTapRise))return false;
-            var requestedDirection=MoveDirection();
-            CaptureNativeBDStart(requestedDirection);
+            CaptureNativeBDStart(MoveDirection());
             AcceptTraversalReactionExit();
             if(cancelTapRise)LandingUntil=Time.time;
             StopWeaponAction();

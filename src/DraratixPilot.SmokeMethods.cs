@@ -249,8 +249,7 @@ namespace EvsaVel.Stage3Preview
             StopWeaponAction(); OriginalMotion.Stop(); ActionUntil = 0f; LandingUntil = 0f;
             bool oldLock = TargetLock.enabled; TargetLock.enabled = false; float gravity = Body.characterMotor.gravityScale;
             Body.characterMotor.gravityScale = 0f; Body.characterMotor.velocity = Vector3.zero;
-            LocalUser user = LocalUserManager.GetFirstLocalUser();
-            Camera camera = user.cameraRigController.sceneCam;
+            Camera camera = LocalUserManager.GetFirstLocalUser().cameraRigController.sceneCam;
             yield return new WaitForSeconds(0.3f);
             Vector3 pos = camera.transform.position + camera.transform.forward * 12f;
             int starts = PersistentBlastStarts, frames = PersistentBlastFrames, visible = PersistentBlastVisibleFrames, pulses = AwakeningBlastPulses;
