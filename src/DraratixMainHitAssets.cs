@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using UnityEngine;
 using AddressableShader=UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<UnityEngine.Shader>;
-using AddressableRequest=UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<UnityEngine.Object[]>;
 using RoR2;
 
 namespace EvsaVel.Stage3Preview

@@ -10,8 +10,6 @@ using RoR2;
 using RoR2.Audio;
 using UnityEngine;
 using UnityEngine.Networking;
-using RewiredInput = global::Rewired.ReInput;
-using RewiredAction = global::Rewired.Action;
 
 namespace EvsaVel.Stage3Preview
 {

@@ -6,8 +6,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using EvsaVel.Stage3Preview;
-using AddressableRequest = UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<UnityEngine.Shader>;
-using ObjectRequest = UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<UnityEngine.Object[]>;
 using MonoMod.RuntimeDetour;
 using RoR2;
 using UnityEngine;

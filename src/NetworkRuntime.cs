@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using R2Networking=RoR2.Networking.NetworkManagerSystem;
+using NetworkManagerSystem=RoR2.Networking.NetworkManagerSystem;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -17,9 +17,9 @@ public static class DraratixNetwork {
     public static void Install(){
         if(installed)return;
         installed=true;
-        R2Networking.onStartServerGlobal+=StartServer;
-        R2Networking.onStartClientGlobal+=StartClient;
-        R2Networking.onStopClientGlobal+=ClearClients;
+        NetworkManagerSystem.onStartServerGlobal+=StartServer;
+        NetworkManagerSystem.onStartClientGlobal+=StartClient;
+        NetworkManagerSystem.onStopClientGlobal+=ClearClients;
         // A server or client that started before Install would never raise the start events, so
         // they are hooked up here directly.
         if(NetworkServer.active)StartServer();
@@ -50,9 +50,9 @@ public static class DraratixNetwork {
     static void ClearClients(){ clients.Clear(); }
     public static void Dispose(){
         if(!installed)return;
-        R2Networking.onStartServerGlobal-=StartServer;
-        R2Networking.onStartClientGlobal-=StartClient;
-        R2Networking.onStopClientGlobal-=ClearClients;
+        NetworkManagerSystem.onStartServerGlobal-=StartServer;
+        NetworkManagerSystem.onStartClientGlobal-=StartClient;
+        NetworkManagerSystem.onStopClientGlobal-=ClearClients;
         foreach(var client in clients){
             if(client==null)continue;
             client.UnregisterHandler(Event); client.UnregisterHandler(State);

@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityInput = UnityEngine.Input;
 
 namespace EvsaVel.Stage3Preview
 {

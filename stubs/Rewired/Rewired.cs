@@ -12,9 +12,6 @@ namespace Rewired
         public string name { get; }
     }
 
-    // Named by the plug-in only through an alias.
-    public static class Action { }
-
     public class Player
     {
         sealed class Button
