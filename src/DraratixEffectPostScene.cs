@@ -59,8 +59,8 @@ namespace EvsaVel.Stage3Preview {
     if(entry.Control.Kind==2){
      // Positions and radii are divided by 0.13168553 to move world units into the element data's
      // units, so the sphere test runs in one space.
-     float radius=entry.ShapeRadiusWorld>=0f?entry.ShapeRadiusWorld/0.13168553f:entry.Element.F(688)*entry.Scale;if(radius<=0f)continue;
-     Vector3 local=(camera.transform.position-entry.Position)/0.13168553f;
+     float radius=entry.ShapeRadiusWorld>=0f?entry.ShapeRadiusWorld/DraratixProjectileRules.WorldScale:entry.Element.F(688)*entry.Scale;if(radius<=0f)continue;
+     Vector3 local=(camera.transform.position-entry.Position)/DraratixProjectileRules.WorldScale;
      // Among field effects that contain the camera, the lowest slot wins, so the choice does not
      // depend on list order.
      if(PostFilter.ContainsSphere(local.x,local.y,local.z,radius,1)&&(field==null||entry.Slot<field.Slot))field=entry;
@@ -172,10 +172,10 @@ namespace EvsaVel.Stage3Preview {
    if(shader==null){using(System.IO.Stream stream=typeof(DraratixNativeMainMaterial).Assembly.GetManifestResourceStream("EvsaVel.original_effect_053.bundle")){if(stream==null)throw new System.IO.InvalidDataException("Original main shader resource absent");byte[] bytes=new byte[checked((int)stream.Length)];int offset=0;while(offset<bytes.Length){int read=stream.Read(bytes,offset,bytes.Length-offset);if(read<=0)throw new System.IO.EndOfStreamException();offset+=read;}bundle=AssetBundle.LoadFromMemory(bytes);}if(bundle==null)throw new System.IO.InvalidDataException("Original main bundle rejected");Shader[] shaders=bundle.LoadAllAssets<Shader>();if(shaders.Length!=1||!shaders[0].isSupported)throw new System.IO.InvalidDataException("Original main D3D11 shader unsupported");shader=shaders[0];}
    // The blend ids pick the blend factors: 0 gives One/Zero (opaque), 1 gives
    // SrcAlpha/OneMinusSrcAlpha, and 2 gives SrcAlpha/One (additive).
-   Material material=new Material(shader);material.name="OriginalMainNativeVSPS";material.SetTexture("_MainTex",texture);material.SetFloat("_MainDstBlend",blend==0?0f:blend==1?10f:1f);
+   Material material=new Material(shader);material.name="OriginalMainNativeVSPS";material.SetTexture("_MainTex",texture);material.SetFloat("_MainDstBlend",blend==0?(float)UnityEngine.Rendering.BlendMode.Zero:blend==1?(float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha:(float)UnityEngine.Rendering.BlendMode.One);
    // A ZTest of 4 is LessEqual; ZWrite and Cull start off and CreateSource overrides them per
    // element.
-   material.SetFloat("_MainSrcBlend",blend==0?1f:5f);material.SetFloat("_MainZTest",4f);material.SetFloat("_MainZWrite",0f);material.SetFloat("_MainCull",0f);
+   material.SetFloat("_MainSrcBlend",blend==0?(float)UnityEngine.Rendering.BlendMode.One:(float)UnityEngine.Rendering.BlendMode.SrcAlpha);material.SetFloat("_MainZTest",4f);material.SetFloat("_MainZWrite",0f);material.SetFloat("_MainCull",0f);
    // The placeholder depth is the far plane value, 0 under reversed Z and 1 otherwise, so depth
    // tests against it do not clip.
    material.SetTexture("_MainDepthTex",SystemInfo.usesReversedZBuffer?Texture2D.blackTexture:Texture2D.whiteTexture);material.SetTexture("_MainOffsetTex",Texture2D.whiteTexture);
@@ -195,8 +195,8 @@ namespace EvsaVel.Stage3Preview {
    material.SetTexture("_MainOffsetTex",offset<0?Texture2D.whiteTexture:TextureFor(data.Textures[offset].TextureHash));
    // Distances are scaled into world units with a 1e-6 floor, so a zero field cannot cause a later
    // division by zero.
-   material.SetVector("_MainDraw0",new Vector4(offset<0?0f:data.Textures[offset].F(112),offset<0?0f:data.Textures[offset].F(116),BitConverter.ToSingle(BitConverter.GetBytes(mode),0),Mathf.Max(1e-6f,e.F(508)*0.13168553f)));
-   material.SetVector("_MainDraw1",new Vector4(Mathf.Max(1e-6f,e.F(700)*0.13168553f),e.F(704),0f,0f));
+   material.SetVector("_MainDraw0",new Vector4(offset<0?0f:data.Textures[offset].F(112),offset<0?0f:data.Textures[offset].F(116),BitConverter.ToSingle(BitConverter.GetBytes(mode),0),Mathf.Max(1e-6f,e.F(508)*DraratixProjectileRules.WorldScale)));
+   material.SetVector("_MainDraw1",new Vector4(Mathf.Max(1e-6f,e.F(700)*DraratixProjectileRules.WorldScale),e.F(704),0f,0f));
    // An element ZTest of 0 maps to Always (8); any other value maps to LessEqual (4).
    material.SetFloat("_MainZTest",e.ZTest==0?8f:4f);material.SetFloat("_MainZWrite",e.PublishedZWrite);material.SetFloat("_MainCull",e.CullType);
    DraratixNativeLighting.Apply(material,data,e,pass);

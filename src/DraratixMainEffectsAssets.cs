@@ -27,10 +27,10 @@ public static class DraratixMainEffectsAssets{
  public int Pulses,RenderedFrames,CameraVisibleFrames,Dropped,SourceCurveSamples,Merged,PeakActive;
  public float LargestLayerDimension,MaximumAlpha,AttachmentError;
  /// <summary>
- /// AdditiveBlend compares against 5 and 1, the numeric values of BlendMode.SrcAlpha and
- /// BlendMode.One set in Additive.
+ /// AdditiveBlend checks for the BlendMode.SrcAlpha and BlendMode.One factors set in
+ /// Additive.
  /// </summary>
- public bool Ready=>materials!=null;public string ShaderName=>materials==null?"":materials[0].shader.name;public bool AdditiveBlend=>materials!=null&&materials[0].GetFloat("_SrcBlend")==5f&&materials[0].GetFloat("_DstBlend")==1f;
+ public bool Ready=>materials!=null;public string ShaderName=>materials==null?"":materials[0].shader.name;public bool AdditiveBlend=>materials!=null&&materials[0].GetFloat("_SrcBlend")==(float)UnityEngine.Rendering.BlendMode.SrcAlpha&&materials[0].GetFloat("_DstBlend")==(float)UnityEngine.Rendering.BlendMode.One;
 
  void Awake(){pilot=GetComponent<DraratixPilot>();}
  /// <summary>
@@ -58,7 +58,7 @@ public static class DraratixMainEffectsAssets{
  /// 0.13168553 x MuzzleScale, the main muzzle size of the particle path; each layer samples 13 curves (position,
  /// rotation, scale, colour) and hides once its node life (60 Hz frames) is over.
  /// </summary>
- void Draw(Flash f,float age){const float scale=0.13168553f*DraratixMainColor.MuzzleScale;f.root.transform.SetPositionAndRotation(f.muzzle==null?f.origin:f.muzzle.position,f.muzzle==null?f.launch:f.muzzle.rotation*Quaternion.Inverse(f.attachmentRotation)*f.launch);if(f.muzzle!=null)AttachmentError=Mathf.Max(AttachmentError,Vector3.Distance(f.root.transform.position,f.muzzle.position));
+ void Draw(Flash f,float age){const float scale=DraratixProjectileRules.WorldScale*DraratixMainColor.MuzzleScale;f.root.transform.SetPositionAndRotation(f.muzzle==null?f.origin:f.muzzle.position,f.muzzle==null?f.launch:f.muzzle.rotation*Quaternion.Inverse(f.attachmentRotation)*f.launch);if(f.muzzle!=null)AttachmentError=Mathf.Max(AttachmentError,Vector3.Distance(f.root.transform.position,f.muzzle.position));
   for(int j=0;j<f.layers.Length;j++){var n=DraratixMainSourceCurves.Muzzle[j==0?0:1];bool alive=age<n.life/60f;f.renderers[j].enabled=alive;if(!alive)continue;float percent=age*6000f/n.life;var t=f.layers[j];t.localPosition=DraratixMissileEffectAssets.Position(n,percent)*scale;t.localRotation=(j==0?Quaternion.Euler(0,90,0):Quaternion.AngleAxis((j-1)*360f/(f.layers.Length-1),Vector3.forward))*DraratixMissileEffectAssets.Rotation(n,percent);var s=n.Scale(percent)*scale;if(j==0)s.z=scale;t.localScale=s;
    var d=Vector3.Scale((j==0?quad:DraratixCombatAssets.Meshes[n.mesh].mesh).bounds.size,s);LargestLayerDimension=Mathf.Max(LargestLayerDimension,Mathf.Max(d.x,Mathf.Max(d.y,d.z)));
    var c=DraratixMainColor.Muzzle(n.Color(percent),j>0);MaximumAlpha=Mathf.Max(MaximumAlpha,c.a);f.block.SetColor("_Color",c);f.block.SetColor("_TintColor",c);f.renderers[j].SetPropertyBlock(f.block);SourceCurveSamples+=13;if(f.renderers[j].isVisible)CameraVisibleFrames++;}

@@ -249,8 +249,7 @@ namespace EvsaVel.Stage3Preview
             StopWeaponAction(); OriginalMotion.Stop(); ActionUntil = 0f; LandingUntil = 0f;
             bool oldLock = TargetLock.enabled; TargetLock.enabled = false; float gravity = Body.characterMotor.gravityScale;
             Body.characterMotor.gravityScale = 0f; Body.characterMotor.velocity = Vector3.zero;
-            LocalUser user = LocalUserManager.GetFirstLocalUser();
-            Camera camera = user.cameraRigController.sceneCam;
+            Camera camera = LocalUserManager.GetFirstLocalUser().cameraRigController.sceneCam;
             yield return new WaitForSeconds(0.3f);
             Vector3 pos = camera.transform.position + camera.transform.forward * 12f;
             int starts = PersistentBlastStarts, frames = PersistentBlastFrames, visible = PersistentBlastVisibleFrames, pulses = AwakeningBlastPulses;
@@ -382,9 +381,9 @@ namespace EvsaVel.Stage3Preview
             {
                 // Distances are divided by 0.13168553 to convert them into the units the rule
                 // table uses; speeds are multiplied by it to convert back.
-                if (DraratixProjectileRules.CanSteer(rule, tick, Vector3.Distance(position, target) / 0.13168553f, travelled / 0.13168553f, ref extended))
+                if (DraratixProjectileRules.CanSteer(rule, tick, Vector3.Distance(position, target) / DraratixProjectileRules.WorldScale, travelled / DraratixProjectileRules.WorldScale, ref extended))
                     heading = DraratixProjectileRules.Steer(rule, heading, target - position, tick < 8 ? 1.25f : 1f);
-                float distance = DraratixProjectileRules.Speed(key, tick) * 0.13168553f;
+                float distance = DraratixProjectileRules.Speed(key, tick) * DraratixProjectileRules.WorldScale;
                 if (Physics.SphereCast(position, radius, heading, out _, distance, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) return false;
                 position += heading * distance;
                 travelled += distance;
