@@ -62,7 +62,7 @@ namespace EvsaVel.Stage3Preview
                 foreach (bool awakened in new bool[] { false, true })
                 {
                     StopWeaponAction(); OriginalMotion.Stop(); ActionUntil = LandingUntil = 0f; BoostGauge = 100f;
-                    AwakeningType = "S"; awakeUntil = awakened ? Time.time + DraratixPilot.MainTurnFrames : 0f;
+                    AwakeningType = "S"; awakeUntil = awakened ? Time.time + 10f : 0f;
                     yield return new WaitForSeconds(StepRepeatRemaining + 0.04f);
                     BeginSourceAction("sub_neutral", false, true); yield return new WaitForSeconds(0.04f);
                     int actualBefore = commands.OriginalBlueRequests; int normalBefore = commands.OriginalStepRequests;

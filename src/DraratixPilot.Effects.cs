@@ -482,8 +482,8 @@ namespace EvsaVel.Stage3Preview {
         bool RequestMoonDrop() {
             if(specialMove!=SpecialMove.Moon||moonDropped)return false;
             float clock=OriginalMotion.Elapsed*60f;
-            // A drop is only accepted between the turn frames and frame 50 of the moon.
-            if(clock<MainTurnFrames||clock>50f)return false;
+            // A drop is only accepted between frame 10 and frame 50 of the moon.
+            if(clock<10f||clock>50f)return false;
             if(moonStartup==null||moonStartup.Core.DropPending||
                moonStartup.Core.Clock+100f*moonStartup.Core.Rate>5000f)return false;
             moonStartup.Core.DropPending=true;

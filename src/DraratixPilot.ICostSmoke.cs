@@ -57,7 +57,7 @@ namespace EvsaVel.Stage3Preview {
                 voice.Silence(); TargetLock.Target=null; voice.ResetContext(); TargetLock.Enabled=true; TargetLock.Acquire(false); bool acquired=TargetLock.Target!=null; yield return new WaitForSeconds(.1f); e.actualLockVoice=acquired&&voice.LastCategory=="lock";
                 // Damage is scaled well past full combined health and bypasses armor so the victim
                 // dies in one hit.
-                TargetLock.Enabled=false; voice.Silence(); voice.ResetContext(); victim.healthComponent.TakeDamage(new DamageInfo{damage=victim.healthComponent.fullCombinedHealth*MainTurnFrames,attacker=gameObject,position=victim.corePosition,damageType=DamageType.BypassArmor});
+                TargetLock.Enabled=false; voice.Silence(); voice.ResetContext(); victim.healthComponent.TakeDamage(new DamageInfo{damage=victim.healthComponent.fullCombinedHealth*10f,attacker=gameObject,position=victim.corePosition,damageType=DamageType.BypassArmor});
                 yield return new WaitForSeconds(.15f); e.actualKillVoice=!victim.healthComponent.alive&&voice.LastCategory=="destroy"; TargetLock.Target=null;
                 voice.Silence(); voice.ResetContext(); while(Body.HasBuff(RoR2Content.Buffs.Immune)) Body.RemoveBuff(RoR2Content.Buffs.Immune); Body.healthComponent.shield=Body.healthComponent.barrier=0f;
                 // Health is brought to 20% of full after immunity, shield and barrier are removed,

@@ -90,7 +90,7 @@ namespace EvsaVel.Stage3Preview {
                 yield return null;
                 // An empty gauge with boostSpent set forces the dash to end on the next traversal
                 // update.
-                BoostGauge=0f;boostSpent=true;recoveryAt=Time.time+MainTurnFrames;
+                BoostGauge=0f;boostSpent=true;recoveryAt=Time.time+10f;
                 Body.inputBank.moveVector=Vector3.forward;
                 var reference=motor.velocity;
                 UpdateTraversal();
@@ -99,7 +99,7 @@ namespace EvsaVel.Stage3Preview {
                 // Velocity is compared exactly, so any change made by the overheat suppression
                 // fails this check.
                 q.zeroGaugeVelocityRetained=motor.velocity==reference;
-                qaHoldBD=false;InputSampleQA(0,8,0);Animate("boostend_sht_gnd_fr",MainTurnFrames);
+                qaHoldBD=false;InputSampleQA(0,8,0);Animate("boostend_sht_gnd_fr",10f);
                 Body.inputBank.moveVector=Vector3.forward;
                 yield return new WaitForEndOfFrame();q.emptyGroundClip=Visual.PublishedPilotClip;
                 q.noGroundRunAtZero=!q.emptyGroundClip.Contains("run")&&!q.emptyGroundClip.Contains("boost")&&q.emptyGroundClip.Contains("kamae");
@@ -107,9 +107,9 @@ namespace EvsaVel.Stage3Preview {
                 // Zero gravity plus a forced unground keeps the body airborne at 100 units up for
                 // the air pose check.
                 motor.gravityScale=0f;TeleportWeaponQAFoot(foot+Vector3.up*100f);motor.Motor.ForceUnground(.1f);
-                motor.velocity=new Vector3(2,-1,0);BoostGauge=0f;recoveryAt=Time.time+MainTurnFrames;
+                motor.velocity=new Vector3(2,-1,0);BoostGauge=0f;recoveryAt=Time.time+10f;
                 yield return new WaitForFixedUpdate();yield return null;
-                Animate("boostloop_sht_gnd_fr",MainTurnFrames);Body.inputBank.moveVector=Vector3.forward;
+                Animate("boostloop_sht_gnd_fr",10f);Body.inputBank.moveVector=Vector3.forward;
                 yield return new WaitForEndOfFrame();q.emptyAirClip=Visual.PublishedPilotClip;
                 q.noAirBoostAtZero=q.emptyAirClip.EndsWith("kamae_sht_air_fr",StringComparison.Ordinal);
                 // A full magazine and cleared reload let the main weapon fire while the gauge is

@@ -287,9 +287,9 @@ namespace EvsaVel.Stage3Preview {
                     Time.timeScale=0f;yield return new WaitForSecondsRealtime(0.12f);
                     e.pausedNoFire=Rounds==before;
                 } finally { Time.timeScale=oldScale; }
-                // The expected layout has a unit flare, a streak stretched over MainTurnFrames,
+                // The expected layout has a unit flare, a streak stretched ten times along x,
                 // and a hidden shell.
-                e.sourceRenderLayers=DraratixMainEffectsAssets.FlareScale==Vector3.one&&DraratixMainEffectsAssets.StreakScale==new Vector3(MainTurnFrames,1f,1f)&&DraratixMainEffectsAssets.ShellScale==Vector3.zero;
+                e.sourceRenderLayers=DraratixMainEffectsAssets.FlareScale==Vector3.one&&DraratixMainEffectsAssets.StreakScale==new Vector3(10f,1f,1f)&&DraratixMainEffectsAssets.ShellScale==Vector3.zero;
                 e.additiveMaterial=fx.AdditiveBlend;e.shader=fx.ShaderName;
                 e.actualMuzzleFollow=fx.AttachmentError<0.001f;e.attachmentError=fx.AttachmentError;
                 e.muzzlePulses=fx.Pulses;e.muzzleFrames=fx.RenderedFrames;e.bulletFrames=bullets.RenderedFrames;

@@ -131,10 +131,10 @@ namespace EvsaVel.Stage3Preview
 			DraratixSourceWeapons.Load();
 			check.sourceKeys = DraratixMainSourceCurves.Keys;
 			// Source data must have exactly 151 keys and keep the raw colours of two sample
-			// entries. Bullet alpha is compared against MainTurnFrames.
+			// entries. The bullet alpha is the raw value 10.
 			check.immutableSourceCurves = check.sourceKeys == 151 &&
 				DraratixMainSourceCurves.Muzzle[1].Color(0f) == new Color(3f, 0.5f, 0.2f, 1f) &&
-				DraratixMainSourceCurves.Bullet[0].Color(0f) == new Color(1f, 0.1f, 0f, MainTurnFrames);
+				DraratixMainSourceCurves.Bullet[0].Color(0f) == new Color(1f, 0.1f, 0f, 10f);
 			check.neutralBoundedDisplay = true;
 			for (int index = 0; index < 3; index++)
 			{

@@ -302,13 +302,13 @@ namespace EvsaVel.Stage3Preview {
                 foreach (float sideways in new float[] { 0f, 30f, -30f, 60f, -60f }) {
                     foreach (float depth in new float[] { 0f, 30f, -30f, 60f, -60f }) {
                         Vector3 candidate = origin + new Vector3(sideways, height, depth);
-                        Vector3 top = candidate + Vector3.up * MainTurnFrames;
+                        Vector3 top = candidate + Vector3.up * 10f;
                         Vector3 bottom = candidate - Vector3.up * 2f;
                         // The radius never drops below 1 unit, even for very small bodies.
                         float radius = Mathf.Max(1f, Body.bestFitActualRadius);
                         if (!Physics.CheckCapsule(top, bottom, radius, LayerIndex.world.mask,
                                 QueryTriggerInteraction.Ignore)) {
-                            Vector3 probeTop = candidate + Vector3.up * MainTurnFrames;
+                            Vector3 probeTop = candidate + Vector3.up * 10f;
                             Vector3 probeBottom = candidate - Vector3.up * 2f;
                             float probeRadius = Mathf.Max(1f, Body.bestFitActualRadius);
                             RaycastHit hit;
@@ -440,7 +440,7 @@ namespace EvsaVel.Stage3Preview {
                         Vector3.up * motor.capsuleHeight * 0.5f;
                     RaycastHit hit;
                     bool blocked = Physics.CapsuleCast(planFoot +
-                        Vector3.up * MainTurnFrames,
+                        Vector3.up * 10f,
                         planFoot - Vector3.up * 2f,
                         Mathf.Max(1f, Body.bestFitActualRadius), Vector3.forward,
                         out hit, 60f, LayerIndex.world.mask,

@@ -91,7 +91,7 @@ IEnumerator MainMaterialSmoke() {
                 // Gravity is zeroed and the body lifted 60 units so the shots fire into open air;
                 // foot keeps the return point.
                 Body.characterMotor.gravityScale=0f;TeleportHelper.TeleportBody(Body,foot+Vector3.up*60f);
-                Body.characterMotor.Motor.ForceUnground(MainTurnFrames);Body.characterMotor.velocity=Vector3.zero;
+                Body.characterMotor.Motor.ForceUnground(10f);Body.characterMotor.velocity=Vector3.zero;
                 TargetLock.Enabled=false;TargetLock.Target=null;qaAimEnabled=true;qaAimPoint=Body.corePosition+BodyHeading*150f;
                 // Ammo, reload and queued inputs are reset so the 0.55 second burst starts from a
                 // full magazine.

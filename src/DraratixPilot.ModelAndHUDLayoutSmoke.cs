@@ -238,9 +238,9 @@ namespace EvsaVel.Stage3Preview
 
             // An empty gauge with boost spent should leave the ground-stance clip after boost end
             // rather than a run.
-            BoostGauge=0f;boostSpent=true;recoveryAt=Time.time+MainTurnFrames;
+            BoostGauge=0f;boostSpent=true;recoveryAt=Time.time+10f;
             Body.inputBank.moveVector=Vector3.forward;
-            Animate("boostend_sht_gnd_fr",MainTurnFrames);
+            Animate("boostend_sht_gnd_fr",10f);
             yield return new WaitForEndOfFrame();
             check.emptyClip=Visual.PublishedPilotClip;
             check.emptyGroundStance=check.emptyClip.EndsWith("kamae_sht_gnd_fr",StringComparison.Ordinal);

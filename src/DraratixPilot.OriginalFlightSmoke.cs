@@ -168,7 +168,7 @@ namespace EvsaVel.Stage3Preview {
 				Body.inventory.GiveItemPermanent(item,1); given=true; motor.gravityScale=0f;
 				// The 120 unit lift plus the map-zone item keeps the high test spot from being
 				// treated as out of bounds.
-				TeleportHelper.TeleportBody(Body,BDClearQAOrigin(foot+Vector3.up*120f)); motor.velocity=Vector3.zero; motor.Motor.ForceUnground(MainTurnFrames);
+				TeleportHelper.TeleportBody(Body,BDClearQAOrigin(foot+Vector3.up*120f)); motor.velocity=Vector3.zero; motor.Motor.ForceUnground(10f);
 				qaAimEnabled=true; Body.characterDirection.forward=Body.characterDirection.moveVector=Vector3.forward; yield return null;
 				qaAimPoint=Body.corePosition + Vector3.forward*100f;
 				fx.CaptureFlightParents=true;

@@ -265,7 +265,7 @@ namespace EvsaVel.Stage3Preview
                 TargetLock.Enabled = false;
                 motor.gravityScale = 0f;
                 TeleportWeaponQAFoot(foot + Vector3.up * 50f);
-                motor.Motor.ForceUnground(MainTurnFrames);
+                motor.Motor.ForceUnground(10f);
                 motor.velocity = Vector3.zero;
                 yield return new WaitForFixedUpdate();
                 result.bank = Visual.ExerciseReactionBank();
@@ -409,7 +409,7 @@ namespace EvsaVel.Stage3Preview
                 qaFire = qaHoldBD = qaHeadingMoving = false;
                 motor.gravityScale = 0f;
                 TeleportWeaponQAFoot(foot + Vector3.up * 80f);
-                motor.Motor.ForceUnground(MainTurnFrames);
+                motor.Motor.ForceUnground(10f);
                 motor.velocity = Vector3.zero;
                 // Every loaded source action is run in turn from a cleared state with a full
                 // gauge, each one entered fresh.

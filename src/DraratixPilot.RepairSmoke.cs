@@ -342,7 +342,7 @@ namespace EvsaVel.Stage3Preview
                     float end = Time.time + 0.6f;
                     while (flight != null && Time.time < end)
                     {
-                        moving.transform.position += Vector3.right * MainTurnFrames * Time.fixedDeltaTime;
+                        moving.transform.position += Vector3.right * 10f * Time.fixedDeltaTime;
                         yield return new WaitForFixedUpdate();
                     }
                     if (flight != null)

@@ -32,7 +32,7 @@ namespace EvsaVel.Stage3Preview
             string[] poses = { "aimingmain_sht_gnd_fr", "issei11a_sht_gnd_fr", "45sub11a_sht_air_fr" };
             foreach (string selectedPose in poses)
             {
-                Animate(selectedPose, MainTurnFrames);
+                Animate(selectedPose, 10f);
                 // Backdating the action start by 0.3 seconds places the pose partway into its
                 // animation instead of on its first frame.
                 ActionStarted = Time.time - 0.3f;
@@ -51,7 +51,7 @@ namespace EvsaVel.Stage3Preview
                     int childIndex = legacyRootLocator.FindChildIndex(Visual.WeaponMuzzleName(key));
                     EffectData legacyRootEffect = new EffectData
                     {
-                        origin = muzzle + Facing().normalized * MainTurnFrames,
+                        origin = muzzle + Facing().normalized * 10f,
                         start = Body.corePosition
                     };
                     legacyRootEffect.SetChildLocatorTransformReference(gameObject, childIndex);

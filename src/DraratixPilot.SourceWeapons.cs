@@ -180,7 +180,7 @@ namespace EvsaVel.Stage3Preview {
             var attack = new BulletAttack {
                 owner = gameObject, weapon = gameObject, muzzleName = muzzle != null && Visual != null ? Visual.WeaponMuzzleName(key) : "",
                 origin = origin, aimVector = direction, damage = damage,
-                force = MainTurnFrames, bulletCount = 1, minSpread = 0f, maxSpread = 0f,
+                force = 10f, bulletCount = 1, minSpread = 0f, maxSpread = 0f,
                 maxDistance = 160f, procCoefficient = .5f,
                 falloffModel = BulletAttack.FalloffModel.None, tracerEffectPrefab = DraratixContent.Tracer,
                 isCrit = crit, radius = .08f

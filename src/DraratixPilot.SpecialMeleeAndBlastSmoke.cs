@@ -150,7 +150,7 @@ namespace EvsaVel.Stage3Preview
             // With ammo at zero and the reload pending, the cancel can happen without firing.
             // Rounds must stay unchanged while the body falls.
             mainAmmo = 0;
-            mainReload = Time.time + MainTurnFrames;
+            mainReload = Time.time + 10f;
             mainWasHeld = false;
             qaFire = true;
             bool fellWithoutMain = false;

@@ -312,9 +312,9 @@ namespace EvsaVel.Stage3Preview
                         float expiry = Time.time + 1.5f;
                         while (OriginalMotion.IsRootActive && OriginalMotion.Elapsed * 60f < 40f && Time.time < expiry)
                         {
-                            // Before MainTurnFrames a repeat dash must be refused without spending
+                            // Before frame 10 a repeat dash must be refused without spending
                             // gauge or replacing the current stage.
-                            if (OriginalMotion.Elapsed * 60f < MainTurnFrames)
+                            if (OriginalMotion.Elapsed * 60f < 10f)
                             {
                                 float gauge = BoostGauge;
                                 e.earlySpamRejected &= !ExecuteI(direction, 0f) && BoostGauge == gauge && ReferenceEquals(OriginalMotion.SideStage, entry);
@@ -348,7 +348,7 @@ namespace EvsaVel.Stage3Preview
                 OriginalMotion.Stop();
                 ActionUntil = LandingUntil = nextBoost = 0f;
                 TeleportWeaponQAFoot(origin);
-                Body.characterMotor.Motor.ForceUnground(MainTurnFrames);
+                Body.characterMotor.Motor.ForceUnground(10f);
                 Body.characterMotor.velocity = Vector3.forward * 12f;
                 BoostGauge = 100f;
                 qaAimPoint = Body.corePosition + Vector3.forward * 100f;
