@@ -144,7 +144,7 @@ namespace EvsaVel.OriginalEffects {
       try {
         nulls=Create(368); emitters=Create(64); leaves=Create(640);
         Geometry=new BillboardGeometry(p,d,Capacity);
-        byte[] control=new byte[64]; NativeCompute.Put(control, Capacity, 1);
+        byte[] control=new byte[64]; NativeCompute.Put(control, 16, 1);
         // Offset 20 holds the root element index. It is never -1 here, since the check above
         // throws first.
         NativeCompute.Put(control, 20, unchecked((uint)root)); NativeCompute.Put(control, 32, 6);
@@ -162,7 +162,7 @@ namespace EvsaVel.OriginalEffects {
         initialize=g.Structured(scope, new byte[Capacity*4], 4, true, true);
         counters=g.UInts(scope, new byte[32]);
         cpuParent=g.Structured(scope, Parent(), 96, false, false);
-        info=g.Buffer(scope, new byte[Capacity], 4, 0, 0, 0); shared=g.Buffer(scope, new byte[Capacity], 4, 0, 0, 0);
+        info=g.Buffer(scope, new byte[16], 4, 0, 0, 0); shared=g.Buffer(scope, new byte[16], 4, 0, 0, 0);
         system=g.Buffer(scope, NativeCompute.Words(1,1,1,0,345,0,0,0), 4, 0, 0, 0);
         environment=g.Buffer(scope, new byte[68*4], 4, 0, 0, 0); field=g.Buffer(scope, new byte[92*4], 4, 0, 0, 0);
         countStage=g.Buffer(scope, new byte[32], 0, 3, 0x20000, 0); indexStage=g.Buffer(scope, new byte[64], 0, 3, 0x20000, 0);
@@ -208,7 +208,7 @@ namespace EvsaVel.OriginalEffects {
     /// </summary>
     void CompletePublication(){
       PendingReadback=false; Geometry.ReadComplete();
-      Swap(nulls,Bounded(8)); Swap(emitters,Bounded(12)); Swap(leaves,Bounded(Capacity));
+      Swap(nulls,Bounded(8)); Swap(emitters,Bounded(12)); Swap(leaves,Bounded(16));
       GeneratedChildren+=Bounded(20); GeneratedParticles+=Bounded(24);
       // NativeParentWrites counts publications in which a null survived.
       MaximumLeafCount=Math.Max(MaximumLeafCount,Bounded(28)); if(nulls.Count>0) NativeParentWrites++;
@@ -267,7 +267,7 @@ namespace EvsaVel.OriginalEffects {
       if(!Alive) return;
       // The first publication after Spawn, and every parent capture, complete before Tick returns.
       queueReadback=queueReadback && Steps>0 && !CaptureParentQA;
-      if(camera.Length!=Capacity && camera.Length!=19) throw new ArgumentException("Source camera matrix");
+      if(camera.Length!=16 && camera.Length!=19) throw new ArgumentException("Source camera matrix");
       g.Clear();
       // 68 floats: camera at bytes 0..63, identity matrices at 64 and 128, optional camera extras
       // at 192..203, ones at 208..223.

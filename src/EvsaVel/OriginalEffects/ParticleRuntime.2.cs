@@ -426,9 +426,7 @@ namespace EvsaVel.OriginalEffects {
                 // at 32, emitter index at 36. A root's -1 becomes uint.MaxValue.
                 byte[] requestBytes = new byte[total * 64];
                 for (int i = 0; i < total; i++) {
-                    // This offset is the constant Capacity, i.e. byte 16, so changing Capacity
-                    // also moves this field.
-                    NativeCompute.Put(requestBytes, i * 64 + Capacity, 1u);
+                    NativeCompute.Put(requestBytes, i * 64 + 16, 1u);
                     NativeCompute.Put(requestBytes, i * 64 + 20,
                         (uint)NodeIndices[i]);
                     NativeCompute.Put(requestBytes, i * 64 + 32, (uint)kind);

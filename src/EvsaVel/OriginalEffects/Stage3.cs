@@ -131,11 +131,6 @@ namespace EvsaVel.OriginalEffects
             public int Count;
             public byte[] Indices=new byte[64];
         }
-        /// <summary>
-        /// Capacity also stands in for the number 16 elsewhere: as the 16-float camera length, in
-        /// camera[Capacity+i], as byte offset 16 in init and in Count(Capacity). Changing it moves
-        /// all of these.
-        /// </summary>
         public const int Capacity=16;
         readonly ParticlePrograms programs;
         readonly ParticleDefinition definition;
@@ -230,7 +225,7 @@ namespace EvsaVel.OriginalEffects
         {
             if(PendingReadback)throw new InvalidOperationException("Original flight publication pending");
 	            if(!Alive)return;
-	            if(camera.Length!=Capacity&&camera.Length!=19)
+	            if(camera.Length!=16&&camera.Length!=19)
 	                throw new ArgumentException("Source flight camera");
 		            // The cache path needs a source whose digest matches, at least one finished
 		            // step, no QA capture and no pending delete. A delete also skips catch-up and
@@ -262,7 +257,7 @@ namespace EvsaVel.OriginalEffects
 	                NativeCompute.PutFloat(cachedEnvironment,plane+i*20,1f);
 	            for(int i=0;i<4;i++)NativeCompute.PutFloat(cachedEnvironment,208+i*4,1f);
 	            for(int i=0;i<3;i++)NativeCompute.PutFloat(cachedEnvironment,192+i*4,
-	                camera.Length==19?camera[Capacity+i]:0f);
+	                camera.Length==19?camera[16+i]:0f);
 	            g.Update(environment,cachedEnvironment);
 	            g.SRV(0,new[]{Geometry.Info.SRV,Geometry.Counts.SRV,cachedSort.SRV});
 	            g.SRV(12,new[]{definition.Elements.SRV});g.Constants(0,new[]{environment});
@@ -341,7 +336,7 @@ namespace EvsaVel.OriginalEffects
             cachedBuffers=new[]{Geometry.Vertices.Buffer};
             cachedDestination=new[]{cachedVertices};
             byte[] init=new byte[64];
-            NativeCompute.Put(init,Capacity,1);
+            NativeCompute.Put(init,16,1);
             NativeCompute.Put(init,20,0);NativeCompute.Put(init,32,6);
             NativeCompute.Put(init,36,uint.MaxValue);NativeCompute.Put(init,44,12345);
             NativeCompute.Put(init,48,uint.MaxValue);
@@ -355,8 +350,8 @@ namespace EvsaVel.OriginalEffects
 	            groups=g.Structured(scope,new byte[Capacity*96],96,true,false);
 	            initialize=g.Structured(scope,new byte[64],4,true,true);
 	            counters=g.UInts(scope,new byte[32]);cpuParent=g.Structured(scope,Parent(),96,false,false);
-	            info=g.Buffer(scope,new byte[Capacity],4,0,0,0);
-	            shared=g.Buffer(scope,new byte[Capacity],4,0,0,0);
+	            info=g.Buffer(scope,new byte[16],4,0,0,0);
+	            shared=g.Buffer(scope,new byte[16],4,0,0,0);
 	            system=g.Buffer(scope,NativeCompute.Words(1,1,1,0,345,0,0,0),4,0,0,0);
 	            environment=g.Buffer(scope,new byte[272],4,0,0,0);
 	            field=g.Buffer(scope,new byte[368],4,0,0,0);
@@ -395,7 +390,7 @@ namespace EvsaVel.OriginalEffects
             // Counter offsets 8, 12 and 16 hold the survivors each pool appended to Next, and Swap
             // makes that list the live one. Tick throws while a readback is pending, so no step
             // ever sees the unswapped pair.
-            Swap(nulls,Count(8));Swap(sprites,Count(12));Swap(models,Count(Capacity));
+            Swap(nulls,Count(8));Swap(sprites,Count(12));Swap(models,Count(16));
             GeneratedChildren+=Count(20);SpawnedParticles+=Count(24)+Count(28);
             Read(sprites);Read(models);PublishedSteps++;Steps++;NativeTicks++;
         }
@@ -500,13 +495,13 @@ namespace EvsaVel.OriginalEffects
 	            // Count and Slots exist before any cached or deferred step.
 	            queueReadback=queueReadback&&Steps>0&&!CaptureParentQA;
 	            publish=publish||Steps==0||CaptureParentQA;
-	            if(camera.Length!=Capacity&&camera.Length!=19)throw new ArgumentException("Source flight camera");
+	            if(camera.Length!=16&&camera.Length!=19)throw new ArgumentException("Source flight camera");
 	            g.Clear();
 	            byte[] env=new byte[272];Buffer.BlockCopy(camera,0,env,0,64);
 	            for(int plane=64;plane<=128;plane+=64)for(int i=0;i<4;i++)
 	                NativeCompute.PutFloat(env,plane+i*20,1);
 	            for(int i=0;i<4;i++)NativeCompute.PutFloat(env,208+i*4,1);
-	            if(camera.Length==19)for(int i=0;i<3;i++)NativeCompute.PutFloat(env,192+i*4,camera[Capacity+i]);
+	            if(camera.Length==19)for(int i=0;i<3;i++)NativeCompute.PutFloat(env,192+i*4,camera[16+i]);
 	            // Counter offset 4 is shared by every pool update. Each dispatch copies its own
 	            // Used count there just before it runs, so this order must hold.
 	            g.Update(environment,env);g.Count(counters.Buffer,4,nulls.Used.UAV);
