@@ -178,7 +178,7 @@ public sealed partial class DraratixPilot : MonoBehaviour {
 			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 0, 0.0000005f) &&
 			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 0, 0.000001f) &&
 			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 0, 0.5f) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 0, normal);
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 0, 1f);
 		// The fixed 32 matches the number of Evaluate calls above and must be changed with them.
 		count = 32;
 		return ready;
