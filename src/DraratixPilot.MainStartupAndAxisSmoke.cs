@@ -157,7 +157,7 @@ public sealed partial class DraratixPilot : MonoBehaviour {
 			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 7, serial) &&
 			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 8, serial) &&
 			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 9, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, MainTurnFrames, serial) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 10, serial) &&
 			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 11, serial) &&
 			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 12, serial) &&
 			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, serial) &&
