@@ -144,36 +144,36 @@ public sealed partial class DraratixPilot : MonoBehaviour {
 	private bool VerifyMainStartupNativeRows(out int count) {
 		// These rows state the readiness table: with normal speed, only frame 13 or later, no
 		// blocking flag and one pending pair reads as ready; zero or partial speed never does, and
-		// a serial value at or below 0.0000005 overrides the frame count.
-		const float normal = 1f; const float serial = 13f;
+		// a duration value at or below 0.0000005 overrides the frame count.
+		const float normal = 1f; const float duration = 13f;
 		bool ready =
-			!OriginalAimStartupReady.Evaluate(true, true, normal, 1, 0, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 1, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 2, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 3, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 4, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 5, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 6, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 7, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 8, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 9, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 10, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 11, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 12, serial) &&
-			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, serial) &&
-			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, serial) &&
-			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, serial) &&
-			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, serial) &&
-			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, true, normal, 1, 13, serial) &&
-			OriginalAimStartupReady.Evaluate(true, false, normal, 0, 13, serial) &&
-			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, normal, 2, 13, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, 0, 1, 13, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, 0.0000005f, 1, 13, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, 0.000001f, 1, 13, serial) &&
-			!OriginalAimStartupReady.Evaluate(true, false, 0.5f, 1, 13, serial) &&
-			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, serial) &&
+			!OriginalAimStartupReady.Evaluate(true, true, normal, 1, 0, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 1, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 2, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 3, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 4, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 5, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 6, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 7, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 8, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 9, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 10, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 11, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 12, duration) &&
+			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, duration) &&
+			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, duration) &&
+			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, duration) &&
+			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, duration) &&
+			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, true, normal, 1, 13, duration) &&
+			OriginalAimStartupReady.Evaluate(true, false, normal, 0, 13, duration) &&
+			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, normal, 2, 13, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, 0, 1, 13, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, 0.0000005f, 1, 13, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, 0.000001f, 1, 13, duration) &&
+			!OriginalAimStartupReady.Evaluate(true, false, 0.5f, 1, 13, duration) &&
+			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 13, duration) &&
 			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 0, 0) &&
 			OriginalAimStartupReady.Evaluate(true, false, normal, 1, 0, 0.0000005f) &&
 			!OriginalAimStartupReady.Evaluate(true, false, normal, 1, 0, 0.000001f) &&
