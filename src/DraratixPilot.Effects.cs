@@ -346,7 +346,7 @@ namespace EvsaVel.Stage3Preview {
             AcceptTraversalReactionExit();
             // The special-contact flag is read before StopWeaponAction, which clears the special
             // move it depends on.
-            int cost=SourceStepKind;bool fallKeepsVerticalMomentum=SpecialGroundContact;
+            int kind=SourceStepKind;bool fallKeepsVerticalMomentum=SpecialGroundContact;
             bool grounded=Body.characterMotor.isGrounded;
             StopWeaponAction();
             BeginSourceBoost(grounded?2:3);
@@ -358,7 +358,7 @@ namespace EvsaVel.Stage3Preview {
             CommitStepRepeatWindow();
             groundedStep=fallKeepsVerticalMomentum;
             var effects=GetComponent<DraratixCombatEffects>();
-            if(effects!=null)effects.Step(cost);
+            if(effects!=null)effects.Step(kind);
             // A step from special ground contact ends any landing lock immediately.
             if(fallKeepsVerticalMomentum)LandingUntil=Time.time;
             return true;
