@@ -69,10 +69,10 @@ namespace EvsaVel.Stage3Preview {
     // Each frame builds a fresh velocity object, so no state carries over between frames.
     int step = r.ReadInt32(); var velocity = new OriginalSceneVelocity(); velocity.World = Matrix(r);
     for (int channel = 0; channel < 6; channel++) { velocity.Enabled[channel] = r.ReadBoolean(); for (int i = 0; i < 4; i++) velocity.Vectors[channel][i] = r.ReadSingle(); }
-    velocity.GravityFrozen = r.ReadBoolean(); velocity.GravityDisabled = r.ReadBoolean(); velocity.GroundedGravity = r.ReadBoolean(); velocity.Gravity = r.ReadSingle(); velocity.Minimum = r.ReadSingle(); velocity.Maximum = r.ReadSingle(); for (int i = 0; i < 4; i++) velocity.EnvironmentWorld[i] = r.ReadSingle(); var motion = Matrix(r); bool advance = r.ReadBoolean(); float gravity = r.ReadSingle(), scale = r.ReadSingle();
+    velocity.GravityFrozen = r.ReadBoolean(); velocity.GravityDisabled = r.ReadBoolean(); velocity.GroundedGravity = r.ReadBoolean(); velocity.Gravity = r.ReadSingle(); velocity.Minimum = r.ReadSingle(); velocity.Maximum = r.ReadSingle(); for (int i = 0; i < 4; i++) velocity.EnvironmentWorld[i] = r.ReadSingle(); var motion = Matrix(r); bool advance = r.ReadBoolean(); float delta = r.ReadSingle(), scale = r.ReadSingle();
     int syscallCount = r.ReadInt32(); for (int i = 0; i < syscallCount; i++) { int length = r.ReadInt32(); var a = new uint[length]; for (int j = 0; j < length; j++) a[j] = r.ReadUInt32(); velocity.Syscall(a); }
     // A new root motion is made for every frame, so its Delta depends only on this frame's matrix.
-    if (advance) { var root = new OriginalRootMotion(); root.Advance(motion, false); velocity.Advance(root.Delta, gravity, scale); }
+    if (advance) { var root = new OriginalRootMotion(); root.Advance(motion, false); velocity.Advance(root.Delta, delta, scale); }
     w.Write(step); velocity.Write(w);
    }
    // Trailing bytes are rejected here in the same way as in the task replay.
