@@ -177,8 +177,8 @@ namespace EvsaVel.Stage3Preview
                         {
                             sequenceFile.Write(clip.name);sequenceFile.Write(time);sequenceFile.Write(animationTime);sequenceFile.Write(Time.frameCount);sequenceFile.Write((double)Time.realtimeSinceStartup);
 
-                            int nativeFrame;
-                            FrameCamera(out nativeFrame);
+                            int vertices;
+                            FrameCamera(out vertices);
                             ReadRenderedImage(imageReadback,imageTarget);
                             byte[] rgba=imageReadback.GetRawTextureData();
                             // RGB24 at 128 by 128 is 49152 bytes; any other length means the
