@@ -54,8 +54,8 @@ public static class OriginalTaskAuxiliaryProof {
                 if(advance) { clock.Advance(wall); parts.Advance(wall); auxiliary.Advance(wall); }
                 // Bindings are read as count, then per bind: above, a, then an argument count and
                 // that many words.
-                for(int c=r.ReadInt32();c-->0;) { int above=r.ReadInt32(), a=r.ReadInt32(), id=r.ReadInt32(); uint[] arg=new uint[id]; for(int i=0;i<id;i++)arg[i]=r.ReadUInt32(); vm.Bind(above,(uint)a,arg); }
-                int world=r.ReadInt32(); int[] codes=new int[world]; for(int i=0;i<world;i++)codes[i]=r.ReadInt32();
+                for(int c=r.ReadInt32();c-->0;) { int above=r.ReadInt32(), a=r.ReadInt32(), argCount=r.ReadInt32(); uint[] arg=new uint[argCount]; for(int i=0;i<argCount;i++)arg[i]=r.ReadUInt32(); vm.Bind(above,(uint)a,arg); }
+                int codeCount=r.ReadInt32(); int[] codes=new int[codeCount]; for(int i=0;i<codeCount;i++)codes[i]=r.ReadInt32();
                 int returns=r.ReadInt32(); uint[] items=new uint[returns]; for(int i=0;i<returns;i++)items[i]=r.ReadUInt32();
                 int cursor=0; List<uint[]> callbacks=new List<uint[]>();
                 // Dispatch order matters. Auxiliary, parts, sid 70 selectors, and clock each claim
