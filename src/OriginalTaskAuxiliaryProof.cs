@@ -101,9 +101,9 @@ public static class OriginalAuxiliaryBoundaryProof {
     public static void Run(string input,string output){
         using(BinaryReader r=new BinaryReader(File.OpenRead(input))) using(BinaryWriter w=new BinaryWriter(File.Create(output))) {
             if(Encoding.ASCII.GetString(r.ReadBytes(8))!="HWEWABX1"||r.ReadInt32()!=1)throw new InvalidDataException("Auxiliary boundaries");
-            float wall=r.ReadSingle(); int count=r.ReadInt32(); w.Write(Encoding.ASCII.GetBytes("HWEWABR1")); w.Write(1); w.Write(count);
+            float epsilon=r.ReadSingle(); int count=r.ReadInt32(); w.Write(Encoding.ASCII.GetBytes("HWEWABR1")); w.Write(1); w.Write(count);
             for(int i=0;i<count;i++){
-                OriginalAuxiliaryAimPool p=new OriginalAuxiliaryAimPool(r.ReadInt32(),wall);
+                OriginalAuxiliaryAimPool p=new OriginalAuxiliaryAimPool(r.ReadInt32(),epsilon);
                 int ops=r.ReadInt32(); w.Write(ops);
                 for(int op=0;op<ops;op++){
                     int kind=r.ReadInt32(), result=-1;
