@@ -87,9 +87,9 @@ public sealed class DraratixMainHitEffects : MonoBehaviour
             // hidden.
             bool alive=age<n.life/60f;p.renderers[i].enabled=alive;
             if(!alive)continue;
-            // The frame value is a percentage of life: age 0.25 s with life 30 gives 0.25*6000/30
+            // percent is the age as a percentage of life: age 0.25 s with life 30 gives 0.25*6000/30
             // = 50.
-            float frame=age*6000f/n.life;Vector3 scaleValue=n.Scale(frame)*scale;Vector3 local=n.position;
+            float percent=age*6000f/n.life;Vector3 scaleValue=n.Scale(percent)*scale;Vector3 local=n.position;
             Quaternion rotation=p.basis*Quaternion.Euler(-n.rotation.x*Mathf.Rad2Deg,-n.rotation.y*Mathf.Rad2Deg,n.rotation.z*Mathf.Rad2Deg);
             if(source==5){
                 // Spark layers 4 to 13 sit at azimuth steps of 0.2*pi, so the ten sparks spread
@@ -105,7 +105,7 @@ public sealed class DraratixMainHitEffects : MonoBehaviour
             // fighting.
             var t=p.layers[i];t.SetPositionAndRotation(p.origin+p.normal*.004f+p.basis*local*scale,rotation);t.localScale=scaleValue;
             // Both color names are set so shaders reading either property get the same value.
-            Color c=DraratixMainColor.Display(n.Color(frame));p.block.SetColor("_Color",c);p.block.SetColor("_TintColor",c);p.renderers[i].SetPropertyBlock(p.block);
+            Color c=DraratixMainColor.Display(n.Color(percent));p.block.SetColor("_Color",c);p.block.SetColor("_TintColor",c);p.renderers[i].SetPropertyBlock(p.block);
             MaxScaleError=Mathf.Max(MaxScaleError,Vector3.Distance(t.localScale,scaleValue));
             // Reads the block back to record any gap between the color asked for and the one
             // stored.
