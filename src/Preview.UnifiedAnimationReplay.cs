@@ -25,8 +25,8 @@ namespace EvsaVel.Stage3Preview
                     if (System.Text.Encoding.ASCII.GetString(r.ReadBytes(8)) != "HWEWUNI1" || r.ReadInt32() != 5 || r.ReadInt32() != 78) {
                         throw new InvalidDataException("Unified original animation input");
                     }
-                    float[] sd = ReadFloats(r, 4), distance = ReadFloats(r, 5), duration = ReadFloats(r, 4);
-                    float truncation = r.ReadSingle();
+                    float[] sd = ReadFloats(r, 4), clockConstants = ReadFloats(r, 5), relativeConstants = ReadFloats(r, 4);
+                    float negativeEpsilon = r.ReadSingle();
                     int[] parent = new int[78];
                     for (int i = 0; i < 78; ++i) parent[i] = r.ReadInt32();
                     // Rest pose is 78 joints times 10 floats: translation at 0..2, rotation
@@ -76,9 +76,9 @@ namespace EvsaVel.Stage3Preview
                         // so that no clock or root state carries over from one scenario into the
                         // next.
                         OriginalPoseSampler poseMath = new OriginalPoseSampler(78, sd[0], sd[1], sd[2], sd[3]);
-                        OriginalUnifiedPoseSampler sampler = new OriginalUnifiedPoseSampler(poseMath, 78, sd, distance[1], rest);
-                        OriginalRelativeClockController clocks = new OriginalRelativeClockController(actor, distance, duration);
-                        OriginalClockRoots clockRoots = new OriginalClockRoots(actor, poseMath, distance[1], truncation, sd[0], sd[1], 1);
+                        OriginalUnifiedPoseSampler sampler = new OriginalUnifiedPoseSampler(poseMath, 78, sd, clockConstants[1], rest);
+                        OriginalRelativeClockController clocks = new OriginalRelativeClockController(actor, clockConstants, relativeConstants);
+                        OriginalClockRoots clockRoots = new OriginalClockRoots(actor, poseMath, clockConstants[1], negativeEpsilon, sd[0], sd[1], 1);
                         OriginalRootMotion rootMotion = new OriginalRootMotion();
                         OriginalConstraints constrainsEvaluator = new OriginalConstraints(constraints, parent, poseMath);
                         w.Write(s); w.Write(actor); w.Write(steps);
