@@ -129,12 +129,12 @@ public sealed class OriginalTaskRootObserver:System.IDisposable{
     public OriginalTaskRootObserver(string assets,string target){
         using(var r=new System.IO.BinaryReader(System.IO.File.OpenRead(assets))){
             if(System.Text.Encoding.ASCII.GetString(r.ReadBytes(8))!="HWEWTRS1"||r.ReadInt32()!=1)throw new System.IO.InvalidDataException("Task root assets");
-            var d=Floats(r,4);float baseRoot=r.ReadSingle(),actRoot=r.ReadSingle();int n=r.ReadInt32();clips=new OriginalPoseKeys[n];
+            var d=Floats(r,4);float secondsPerFrame=r.ReadSingle(),negativeEpsilon=r.ReadSingle();int n=r.ReadInt32();clips=new OriginalPoseKeys[n];
             for(int i=0;i<n;i++){var k=new OriginalPoseKeys{frames=r.ReadInt32(),durationSeconds=r.ReadSingle(),rootKeys=Floats(r,r.ReadInt32()*10)};clips[i]=k;}
             var sampler=new OriginalPoseSampler(1,d[0],d[1],d[2],d[3]);
             // Each channel gets its own root state with two slots, all sharing one single-bone
             // sampler.
-            roots=new[]{new OriginalClockRoots(2,sampler,baseRoot,actRoot,d[0],d[1],1),new OriginalClockRoots(2,sampler,baseRoot,actRoot,d[0],d[1],1)};
+            roots=new[]{new OriginalClockRoots(2,sampler,secondsPerFrame,negativeEpsilon,d[0],d[1],1),new OriginalClockRoots(2,sampler,secondsPerFrame,negativeEpsilon,d[0],d[1],1)};
             if(r.BaseStream.Position!=r.BaseStream.Length)throw new System.IO.InvalidDataException("Task root assets EOF");
         }
         output=new System.IO.BinaryWriter(System.IO.File.Create(target));output.Write(System.Text.Encoding.ASCII.GetBytes("HWEWTRR1"));output.Write(1);output.Write(122);
