@@ -182,7 +182,7 @@ namespace EvsaVel.Stage3Preview
                     if (Encoding.ASCII.GetString(input.ReadBytes(8)) != "HWEWUNI1" || input.ReadInt32() != 6 || input.ReadInt32() != 78) throw new InvalidDataException("Full original direction format");
                     // Several fields are read only to move past them, so the reader stays in step
                     // with the format.
-                    var positive = ReadFloats(input, 4); var epsilon = ReadFloats(input, 5); ReadFloats(input, 4); input.ReadSingle();
+                    var positive = ReadFloats(input, 4); var clockConstants = ReadFloats(input, 5); ReadFloats(input, 4); input.ReadSingle();
                     var parents = new int[78]; for (int i = 0; i < 78; i++) parents[i] = input.ReadInt32();
                     var rest = ReadFloats(input, 780); int sourceCount = input.ReadInt32(); if (sourceCount != 85) throw new InvalidDataException("Full direction original source count");
                     var keySources = new OriginalPoseKeys[sourceCount]; for (int s = 0; s < sourceCount; s++)
@@ -193,8 +193,8 @@ namespace EvsaVel.Stage3Preview
                     var partCommands = ReadContinuousPartCommands(input);
                     int directionSteps = input.ReadInt32(); output.Write(Encoding.ASCII.GetBytes("HWEWDFR1")); output.Write(1); output.Write(directionSteps);
                     var positiveSampler = new OriginalPoseSampler(78, positive[0], positive[1], positive[2], positive[3]);
-                    var pose = new OriginalUnifiedPoseSampler(positiveSampler, 78, positive, epsilon[1], rest);
-                    var directions = new OriginalDirectionSampler(positive[0], positive[1], epsilon[2], epsilon[1]);
+                    var pose = new OriginalUnifiedPoseSampler(positiveSampler, 78, positive, clockConstants[1], rest);
+                    var directions = new OriginalDirectionSampler(positive[0], positive[1], clockConstants[2], clockConstants[1]);
                     var originalConstraints = new OriginalConstraints(constraints, parents, positiveSampler);
                     ResetContinuousParts();
                     using (var continuousWriter = OpenContinuousBody(0, directionSteps)) using (var continuousPartWriter = OpenContinuousParts(0, directionSteps))
